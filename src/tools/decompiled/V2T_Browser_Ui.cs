@@ -1,0 +1,675 @@
+#nullable disable
+using System;
+using System.Collections.Generic;
+using System.IO;
+using MelonLoader;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace V2T;
+
+internal static partial class BrowserUi
+{
+    private static Texture2D RoundTexture(int size, int radius, float ring)
+    {
+        Texture2D val = NewTex(size, size);
+        Color32[] array = new Color32[size * size];
+        float num = (float)size / 2f;
+        float num2 = num - (float)radius;
+        for (int i = 0; i < size; i++)
+        {
+            for (int j = 0; j < size; j++)
+            {
+                float num3 = Math.Max(Math.Abs((float)j + 0.5f - num) - num2, 0f);
+                float num4 = Math.Max(Math.Abs((float)i + 0.5f - num) - num2, 0f);
+                float num5 = Mathf.Sqrt(num3 * num3 + num4 * num4) - (float)radius;
+                float num6 = Mathf.Clamp01(0.5f - num5);
+                float num7 = ((ring > 0f) ? (num6 * Mathf.Clamp01(num5 + ring + 0.5f)) : num6);
+                array[i * size + j] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(num7 * 255f));
+            }
+        }
+        val.SetPixels32(array);
+        val.Apply(false, false);
+        return val;
+    }
+
+    public static void LogSample()
+    {
+        if (_all.Count == 0)
+        {
+            return;
+        }
+        int num = Math.Min(4, _all.Count);
+        for (int i = 0; i < num; i++)
+        {
+            LobbyInfo lobbyInfo = _all[i];
+            MelonLogger.Msg($"[browser] lobby \"{lobbyInfo.Name}\" host {lobbyInfo.Host} region {lobbyInfo.RegionCode}/{lobbyInfo.RegionText} ping {lobbyInfo.PingMs} {lobbyInfo.Players}/{lobbyInfo.MaxPlayers} ship \"{lobbyInfo.Ship}\" jumps {lobbyInfo.Jumps} threat {lobbyInfo.Threat} mission \"{lobbyInfo.MissionRaw}\"" + ((lobbyInfo.ThreatR >= 0f) ? $" (colour {lobbyInfo.ThreatR:F2},{lobbyInfo.ThreatG:F2},{lobbyInfo.ThreatB:F2})" : "") + (lobbyInfo.V2T ? " V2T" : "") + ((lobbyInfo.FriendName != null) ? (" friend " + lobbyInfo.FriendName) : "") + (lobbyInfo.PlayedWith.HasValue ? " played-with" : "") + (lobbyInfo.Password ? " password" : "") + (lobbyInfo.Full ? " full" : ""));
+        }
+    }
+
+    private static Texture2D Logo()
+    {
+        if (_logo != null || _logoFailed)
+        {
+            return _logo;
+        }
+        try
+        {
+            using Stream stream = typeof(BrowserUi).Assembly.GetManifestResourceStream("V2T.icon.rgba");
+            if (stream == null)
+            {
+                _logoFailed = true;
+                return null;
+            }
+            using MemoryStream memoryStream = new MemoryStream();
+            stream.CopyTo(memoryStream);
+            byte[] array = memoryStream.ToArray();
+            int num = array[0] | (array[1] << 8);
+            int num2 = array[2] | (array[3] << 8);
+            if (num <= 0 || num2 <= 0 || array.Length < 4 + num * num2 * 4)
+            {
+                _logoFailed = true;
+                return null;
+            }
+            Color32[] array2 = new Color32[num * num2];
+            for (int i = 0; i < num2; i++)
+            {
+                for (int j = 0; j < num; j++)
+                {
+                    int num3 = 4 + ((num2 - 1 - i) * num + j) * 4;
+                    array2[i * num + j] = new Color32(array[num3], array[num3 + 1], array[num3 + 2], array[num3 + 3]);
+                }
+            }
+            Texture2D obj = new Texture2D(num, num2, TextureFormat.RGBA32, true)
+            {
+                filterMode = FilterMode.Trilinear,
+                wrapMode = TextureWrapMode.Clamp,
+                hideFlags = HideFlags.HideAndDontSave
+            };
+            obj.SetPixels32(array2);
+            obj.Apply(true, false);
+            _logo = obj;
+        }
+        catch (Exception ex)
+        {
+            _logoFailed = true;
+            MelonLogger.Warning("[browser] could not load the V2T logo: " + ex.Message);
+        }
+        return _logo;
+    }
+
+    private static Texture2D NewTex(int w, int h)
+    {
+        return new Texture2D(w, h, TextureFormat.RGBA32, false)
+        {
+            filterMode = FilterMode.Bilinear,
+            wrapMode = TextureWrapMode.Clamp,
+            hideFlags = HideFlags.HideAndDontSave
+        };
+    }
+
+    private static void Icon(Rect r, float[][] shape, Color c, float a)
+    {
+        if (Event.current.type != EventType.Repaint)
+        {
+            return;
+        }
+        if (!_icons.TryGetValue(shape, out var value) || value == null)
+        {
+            Dictionary<float[][], Texture2D> icons = _icons;
+            float[][] key = shape;
+            Texture2D value2 = (WideIcons.Contains(shape) ? BakeIcon(shape, 96, 64, mips: true) : BakeIcon(shape, 64, 64, IsCommsIcon(shape)));
+            value = (icons[key] = value2);
+        }
+        Color color = GUI.color;
+        GUI.color = Paint(c, a);
+        GUI.DrawTexture(r, value);
+        GUI.color = color;
+    }
+
+    private static void GoldGlow(Rect r, float a = 1f)
+    {
+        Glow(r, YourYellow, 0.16f * a);
+    }
+
+    private static void Glow(Rect r, Color c, float strength)
+    {
+        if (Event.current.type != EventType.Repaint || strength <= 0.002f)
+        {
+            return;
+        }
+        if (_glowRamp == null)
+        {
+            _glowRamp = NewTex(256, 1);
+            Color32[] array = new Color32[256];
+            for (int i = 0; i < 256; i++)
+            {
+                float num = (float)i / 255f;
+                float num2 = ((!(num < 0.45f)) ? Mathf.Lerp(0.3125f, 0f, (num - 0.45f) / 0.55f) : Mathf.Lerp(1f, 0.3125f, num / 0.45f));
+                array[i] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(num2 * 255f));
+            }
+            _glowRamp.SetPixels32(array);
+            _glowRamp.Apply(false, false);
+        }
+        Color color = GUI.color;
+        GUI.color = Paint(c, strength);
+        GUI.DrawTexture(r, _glowRamp);
+        GUI.color = color;
+    }
+
+    private static Texture2D BakeIcon(float[][] shape, int W, int H, bool mips)
+    {
+        Texture2D val = (mips ? new Texture2D(W, H, TextureFormat.RGBA32, true)
+        {
+            filterMode = FilterMode.Trilinear,
+            wrapMode = TextureWrapMode.Clamp,
+            hideFlags = HideFlags.HideAndDontSave
+        } : NewTex(W, H));
+        Color32[] array = new Color32[W * H];
+        for (int i = 0; i < H; i++)
+        {
+            for (int j = 0; j < W; j++)
+            {
+                int num = 0;
+                for (int k = 0; k < 4; k++)
+                {
+                    for (int l = 0; l < 4; l++)
+                    {
+                        float num2 = ((float)j + ((float)l + 0.5f) / 4f) / (float)W;
+                        float num3 = 1f - ((float)i + ((float)k + 0.5f) / 4f) / (float)H;
+                        if (Inside(shape, num2, num3))
+                        {
+                            num++;
+                        }
+                    }
+                }
+                array[i * W + j] = new Color32(255, 255, 255, (byte)(num * 255 / 16));
+            }
+        }
+        val.SetPixels32(array);
+        val.Apply(mips, false);
+        return val;
+    }
+
+    private static bool Inside(float[][] shape, float u, float v)
+    {
+        if (CommsShape(shape, u, v, out var inside))
+        {
+            return inside;
+        }
+        if (shape == Clock)
+        {
+            float num = u - 0.5f;
+            float num2 = v - 0.5f;
+            float num3 = Mathf.Sqrt(num * num + num2 * num2);
+            if (num3 <= 0.48f && num3 >= 0.36f)
+            {
+                return true;
+            }
+            if (Math.Abs(num) <= 0.05f && num2 <= 0.05f && num2 >= -0.3f)
+            {
+                return true;
+            }
+            if (Math.Abs(num2) <= 0.05f && num >= -0.05f && num <= 0.24f)
+            {
+                return true;
+            }
+            return false;
+        }
+        if (shape == Person)
+        {
+            float num4 = u - 0.5f;
+            float num5 = v - 0.3f;
+            if (num4 * num4 + num5 * num5 <= 0.2f * 0.2f)
+            {
+                return true;
+            }
+            float num6 = (u - 0.5f) / 0.42f;
+            float num7 = (v - 1f) / 0.42f;
+            if (v <= 1f && v >= 0.58f && num6 * num6 + num7 * num7 <= 1f)
+            {
+                return true;
+            }
+            return false;
+        }
+        if (shape == Padlock)
+        {
+            float num8 = u - 0.5f;
+            float num9 = v - 0.45f;
+            float num10 = Mathf.Sqrt(num8 * num8 + num9 * num9);
+            if (v <= 0.45f && num10 <= 0.3f && num10 >= 0.18f)
+            {
+                return true;
+            }
+        }
+        for (int i = 0; i < shape.Length; i++)
+        {
+            float[] array = shape[i];
+            if (array != null && InPolygon(array, u, v))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    private static bool InPolygon(float[] p, float x, float y)
+    {
+        bool flag = false;
+        int num = p.Length / 2;
+        int num2 = 0;
+        int num3 = num - 1;
+        while (num2 < num)
+        {
+            float num4 = p[num2 * 2];
+            float num5 = p[num2 * 2 + 1];
+            float num6 = p[num3 * 2];
+            float num7 = p[num3 * 2 + 1];
+            if (((num5 > y != num7 > y) ? x < (num6 - num4) * (y - num5) / (num7 - num5) + num4 : false))
+            {
+                flag = !flag;
+            }
+            num3 = num2++;
+        }
+        return flag;
+    }
+
+    private static void LogLayout()
+    {
+        try
+        {
+            GameObject gameObject = _browser.gameObject;
+            Canvas componentInParent = gameObject.GetComponentInParent<Canvas>();
+            Canvas val = ((componentInParent != null) ? componentInParent.rootCanvas : null);
+            string text = gameObject.name;
+            Transform val2 = gameObject.transform.parent;
+            for (int i = 0; i < 6 && val2 != null; i++)
+            {
+                text = val2.name + "/" + text;
+                val2 = val2.parent;
+            }
+            MelonLogger.Msg("[browser] game browser: " + text + "; canvas " + ((val != null) ? (val.name + " " + val.renderMode.ToString()) : "none") + "; own CanvasGroup " + ((gameObject.GetComponent<CanvasGroup>() != null) ? "yes" : "no") + "; raycaster " + ((val != null && val.GetComponent<GraphicRaycaster>() != null) ? "yes" : "no") + "; V2T browser " + (Prefs.LobbyBrowser.Value ? "on" : "off (LobbyBrowser = false)"));
+        }
+        catch (Exception ex)
+        {
+            MelonLogger.Msg("[browser] could not describe the game's browser: " + ex.Message);
+        }
+    }
+
+    // The status field's bar: at least 18 px high, pixel-aligned and centred vertically
+    // in the given rect.
+    internal static Rect FieldBar(Rect f, int fs)
+    {
+        float num = Mathf.Round(Math.Max(18f, (float)fs * 1.9f));
+        return new Rect(Mathf.Round(f.x), Mathf.Round(f.y + (f.height - num) / 2f), Mathf.Round(f.width), num);
+    }
+
+    private static void FieldSetup()
+    {
+        _s = Mathf.Clamp((float)Screen.height / 1080f, 0.7f, 2.2f);
+        _mono = false;
+        _dim = 1f;
+        Styles();
+    }
+
+    private static void FieldFrame(Rect bar, Color edge, float edgeA, float a)
+    {
+        float num = Math.Min(bar.height * 0.22f, 8f * _s) / _s;
+        Round(bar, Color.black, 0.85f * a, num);
+        RoundLine2(bar, edge, edgeA * a, num);
+    }
+
+    internal static void DrawStatusField(Rect bar, int fs, FieldLook look, string text, int redFrom, string chip, float level, float a)
+    {
+        if (a <= 0.001f)
+        {
+            return;
+        }
+        FieldSetup();
+        Color color = ((look == FieldLook.NoAudio || look == FieldLook.Warning) ? HealthAmber : Green);
+        FieldFrame(bar, color, (look == FieldLook.Sent) ? 0.4f : 0.9f, a);
+        float num = bar.height;
+        float num2 = Mathf.Round(num * 0.3f);
+        float num3 = Mathf.Round(num * 0.55f);
+        float centerY = bar.center.y;
+        int val = Math.Max(9, fs);
+        Icon(new Rect(Mathf.Round(bar.x + num2), Mathf.Round(centerY - num3 / 2f), num3, num3), (look == FieldLook.NoAudio) ? IcMicOff : ((look == FieldLook.Sent) ? IcCheck : ((look == FieldLook.Warning) ? IcMicOff : ((look != FieldLook.Translating) ? IcMic : IcGlobe))), color, a);
+        float num4 = bar.x + num2 + num3 + Mathf.Round(num2 * 0.8f);
+        float num5 = bar.xMax - num2;
+        if (!string.IsNullOrEmpty(chip))
+        {
+            int val2 = Math.Max(8, Mathf.RoundToInt((float)val * 0.72f));
+            float num6 = Mathf.Round(Width(chip, val2, true) + (float)val2 * 0.8f);
+            float num7 = Mathf.Round((float)val2 * 1.45f);
+            Rect r = new Rect(Mathf.Round(num5 - num6), Mathf.Round(centerY - num7 / 2f), num6, num7);
+            RoundLine(r, Green, 0.6f * a, 4f);
+            Text(r, chip, val2, Green, a, true, TextAnchor.MiddleCenter);
+            num5 = r.x - Mathf.Round(num2 * 0.6f);
+        }
+        if (look == FieldLook.Talking || (look == FieldLook.Live && level >= 0f))
+        {
+            float num8 = Math.Max(2f, Mathf.Round(num * 0.08f));
+            float num9 = Math.Max(1f, Mathf.Round(num * 0.05f));
+            float num10 = Mathf.Round(num * 0.5f);
+            int num11 = 8;
+            float num12 = (float)num11 * num8 + (float)(num11 - 1) * num9;
+            float num13 = num5 - num12;
+            float num14 = Time.unscaledTime;
+            for (int i = 0; i < num11; i++)
+            {
+                float num15 = 0.55f + 0.45f * Mathf.Sin(num14 * 7f + (float)i * 1.3f);
+                float num16 = Mathf.Clamp01(Math.Max(0f, level) * (0.6f + 0.4f * num15));
+                float num17 = Math.Max(num8, Mathf.Round(num10 * (0.15f + 0.85f * num16)));
+                Fill(new Rect(Mathf.Round(num13 + (float)i * (num8 + num9)), Mathf.Round(centerY - num17 / 2f), num8, num17), Green, (0.45f + 0.55f * num16) * a);
+            }
+            num5 = num13 - Mathf.Round(num2 * 0.6f);
+        }
+        float num18 = Math.Max(10f, num5 - num4);
+        switch (look)
+        {
+            case FieldLook.Talking:
+                TextAt(num4, centerY, "Talking", val, color, a, bold: true);
+                break;
+            case FieldLook.Listening:
+                TextAt(num4, centerY, "Listening", val, color, a, bold: true);
+                break;
+            case FieldLook.Transcribing:
+                TextAt(num4, centerY, "Transcribing" + Dots(), val, color, a, bold: true);
+                break;
+            case FieldLook.Translating:
+                TextAt(num4, centerY, "Translating" + Dots(), val, color, a, bold: true);
+                break;
+            case FieldLook.NoAudio:
+            {
+                float num19 = TextAt(num4, centerY, "No audio detected", val, HealthAmber, a, bold: true);
+                if (!string.IsNullOrEmpty(text))
+                {
+                    TextAt(num4 + num19 + (float)val * 0.6f, centerY, Fit(text, val, bold: false, num18 - num19 - (float)val * 0.6f), val, CpSub, a);
+                }
+                break;
+            }
+            case FieldLook.Warning:
+                TextAt(num4, centerY, Fit(text ?? "", val, bold: false, num18), val, HealthAmber, a, bold: true);
+                break;
+            case FieldLook.Sent:
+                TextAt(num4, centerY, Fit(text ?? "", val, bold: false, num18), val, Ink, a);
+                break;
+            default:
+                LiveText(num4, centerY, num18, text ?? "", redFrom, val, a);
+                break;
+        }
+    }
+
+    private static string Dots()
+    {
+        return new string('.', 1 + (int)(Time.unscaledTime * 3f) % 3);
+    }
+
+    // The running transcript: red from redFrom on, and cut at the front with an ellipsis
+    // when it is longer than the room, so the newest words stay on screen.
+    private static void LiveText(float x, float cy, float room, string text, int redFrom, int size, float a)
+    {
+        int num = 0;
+        if (Width(text, size) > room)
+        {
+            int num2 = 1;
+            int num3 = Math.Max(1, text.Length - 1);
+            while (num2 < num3)
+            {
+                int num4 = (num2 + num3) / 2;
+                if (Width("…" + text.Substring(num4), size) <= room)
+                {
+                    num3 = num4;
+                }
+                else
+                {
+                    num2 = num4 + 1;
+                }
+            }
+            num = num2;
+        }
+        string text2 = ((num > 0) ? "…" : "");
+        if (redFrom < 0 || redFrom >= text.Length)
+        {
+            TextAt(x, cy, text2 + text.Substring(num), size, Ink, a);
+            return;
+        }
+        int num5 = Math.Max(num, redFrom);
+        float num6 = TextAt(x, cy, text2 + text.Substring(num, num5 - num), size, Ink, a);
+        TextAt(x + num6, cy, text.Substring(num5), size, HudRed, a);
+    }
+
+    internal static void DrawTypingField(Rect bar, int fs, float a)
+    {
+        if (a <= 0.001f || !ChatBridge.TryReadInputField(out var text, out var shown, out var caret, out var selectFrom, out var selectTo))
+        {
+            return;
+        }
+        FieldSetup();
+        // Remembered for TypingFieldLate, which runs after the GUI.
+        _typingDrawnAt = Time.unscaledTime;
+        FieldFrame(bar, Green, 0.9f, a);
+        float num = bar.height;
+        float num2 = Mathf.Round(num * 0.3f);
+        float num3 = Mathf.Round(num * 0.55f);
+        float centerY = bar.center.y;
+        int val = Math.Max(9, fs);
+        Icon(new Rect(Mathf.Round(bar.x + num2), Mathf.Round(centerY - num3 / 2f), num3, num3), IcKeyboard, CpSub, a);
+        float num4 = bar.x + num2 + num3 + Mathf.Round(num2 * 0.8f);
+        float num5 = bar.xMax - num2;
+        int val2 = Math.Max(8, Mathf.RoundToInt((float)val * 0.7f));
+        float num6 = Width("Enter to send", val2);
+        if (num5 - num4 > num6 + (float)val * 8f)
+        {
+            TextAt(num5 - num6, centerY, "Enter to send", val2, CpSub, 0.8f * a);
+            num5 -= num6 + num2;
+        }
+        float num7 = Math.Max(10f, num5 - num4);
+        // The shown text can hold more than ours; the extra run after the caret is
+        // underlined, and the selection is only marked when both agree.
+        if (string.IsNullOrEmpty(shown))
+        {
+            shown = text ?? "";
+        }
+        if (text == null)
+        {
+            text = "";
+        }
+        int num8 = Math.Max(0, shown.Length - text.Length);
+        caret = Mathf.Clamp(caret, 0, text.Length);
+        float num9 = PrefixW(shown, caret + num8, val);
+        float num10 = ((num9 > num7 - 4f) ? (num9 - (num7 - 4f)) : 0f);
+        GUI.BeginGroup(new Rect(num4, bar.y, num7, bar.height));
+        float num11 = bar.height / 2f;
+        int num12 = Math.Min(selectFrom, selectTo);
+        int num13 = Math.Max(selectFrom, selectTo);
+        if (num13 > num12 && num8 == 0)
+        {
+            float num14 = PrefixW(shown, num12, val) - num10;
+            float num15 = PrefixW(shown, num13, val) - num10;
+            Fill(new Rect(Mathf.Round(num14), Mathf.Round(num11 - (float)val * 0.62f), Mathf.Round(num15 - num14), Mathf.Round((float)val * 1.24f)), Green, 0.35f * a);
+        }
+        if (shown.Length > 0)
+        {
+            TextAt(0f - num10, num11, shown, val, Ink, a);
+        }
+        if (num8 > 0)
+        {
+            float num16 = PrefixW(shown, caret, val) - num10;
+            float num17 = num9 - num10;
+            Fill(new Rect(Mathf.Round(num16), Mathf.Round(num11 + (float)val * 0.55f), Mathf.Round(num17 - num16), Math.Max(1f, Mathf.Round((float)val * 0.08f))), Ink, 0.8f * a);
+        }
+        if ((int)(Time.unscaledTime * 2f) % 2 == 0)
+        {
+            Fill(new Rect(Mathf.Round(num9 - num10 + 1f), Mathf.Round(num11 - (float)val * 0.6f), Math.Max(1f, Mathf.Round((float)val * 0.08f)), Mathf.Round((float)val * 1.2f)), Ink, a);
+        }
+        GUI.EndGroup();
+    }
+
+    private static float PrefixW(string s, int n, int size)
+    {
+        if (n <= 0)
+        {
+            return 0f;
+        }
+        return Width(s.Substring(0, Math.Min(n, s.Length)), size);
+    }
+
+    // Runs after the GUI: tells the game's input field whether ours was drawn within the
+    // last 0.3 seconds.
+    internal static void TypingFieldLate()
+    {
+        ChatBridge.HideInputField(Time.unscaledTime - _typingDrawnAt < 0.3f);
+    }
+
+    internal static bool EscOpen
+    {
+        get
+        {
+            return EscMenu != null && !ModalUp;
+        }
+    }
+
+    internal static void StatusIcon(Rect r, int which, Color c, float a)
+    {
+        _mono = false;
+        _dim = 1f;
+        float[][] shape;
+        switch (which)
+        {
+            case 0:
+                shape = IcPhonesOff;
+                break;
+            case 1:
+                shape = IcSpkOff;
+                break;
+            default:
+                shape = IcMicOff;
+                break;
+        }
+        Icon(r, shape, c, a);
+    }
+
+    internal static Vector2 DrawComms(float x, float y, int fs, VoiceHud.Speaker[] crew, bool draw, bool tx, float myLevel, float myPeak, float fade, Func<float, float> norm, Func<float, Color> zone)
+    {
+        _s = Mathf.Clamp((float)Screen.height / 1080f, 0.7f, 2.2f);
+        _mono = false;
+        _dim = 1f;
+        Styles();
+        float num = (float)fs / 20f;
+        int val = Math.Max(8, Mathf.RoundToInt((float)fs * 0.6f));
+        int num2 = Math.Max(9, Mathf.RoundToInt((float)fs * 0.75f));
+        float num3 = (float)fs * 0.7f;
+        float num4 = (float)fs * 0.5f;
+        float num5 = (float)fs * 0.4f;
+        float num6 = (float)fs * 1.4f;
+        float num7 = (float)fs * 0.3f;
+        float num8 = (float)fs * 1.5f;
+        float num9 = (float)fs * 0.15f;
+        float num10 = (float)fs * 18.6f;
+        int num11 = 1 + crew.Length;
+        float num12 = num4 + num6 + num7 + (float)num11 * num8 + (float)(num11 - 1) * num9 + num5;
+        if (!draw)
+        {
+            return new Vector2(num10, num12);
+        }
+        Event current = Event.current;
+        bool clickable = HudClickable && fade >= 0.99f;
+        float num13 = x - num3;
+        Rect rect = new Rect(Mathf.Round(num13), Mathf.Round(y), Mathf.Round(num10), Mathf.Round(num12));
+        Round(rect, Color.black, 0.74f * fade, R(12f, num));
+        RoundLine(rect, Green, 0.35f * fade, R(12f, num));
+        CommsHeader(x, num13 + num10 - num3, y + num4 + num6 / 2f, fs, fade, clickable, current, false);
+        float num14 = Mathf.Round(num13 + (float)fs * 0.6f);
+        float num15 = Mathf.Round(num10 - (float)fs * 1.2f);
+        float num16 = y + num4 + num6 + num7;
+        float num17 = (float)fs * 8f;
+        Rect rect2 = new Rect(num14, Mathf.Round(num16), num15, Mathf.Round(num8));
+        if (tx)
+        {
+            Round(rect2, Green, 0.07f * fade, R(7f, num));
+        }
+        float num18 = rect2.x + (float)fs * 0.5f;
+        float centerY = rect2.center.y;
+        string name = VoiceNames.MyDisplayName(VoicePeers.LocalKey);
+        TextAt(num18, centerY, Fit(name, num2, bold: true, num17), num2, Ink, fade, bold: true);
+        CommsMeter(rect2.xMax - (float)fs * 0.5f, centerY, fs, tx ? norm(myLevel) : 0f, tx ? norm(myPeak) : 0f, fade, zone);
+        num16 += num8 + num9;
+        VoiceHud.Speaker[] array = crew;
+        foreach (VoiceHud.Speaker speaker in array)
+        {
+            Rect it = new Rect(num14, Mathf.Round(num16), num15, Mathf.Round(num8));
+            num16 += num8 + num9;
+            centerY = it.center.y;
+            bool flag = speaker.State == VoiceHud.Link.Connected && !string.IsNullOrEmpty(speaker.Key);
+            bool flag2 = flag && PlayerMutes.IsMuted(speaker.Key);
+            bool flag3 = clickable && flag && it.Contains(current.mousePosition);
+            float num19 = ((speaker.State == VoiceHud.Link.Failed) ? (0.55f * speaker.Fade) : ((speaker.State == VoiceHud.Link.Connecting) ? 0.8f : 1f));
+            if (flag3)
+            {
+                Round(it, Green, 0.1f * fade, R(7f, num));
+            }
+            else if (flag && !flag2 && speaker.Alpha > 0.01f)
+            {
+                Round(it, Green, 0.07f * Mathf.Clamp01(speaker.Alpha) * fade, R(7f, num));
+            }
+            TextAt(num18, centerY, Fit(speaker.Name, num2, bold: true, num17), num2, flag2 ? CpSub : Ink, num19 * fade, bold: true);
+            float num20 = it.xMax - (float)fs * 0.5f;
+            if (flag3)
+            {
+                string text = (flag2 ? "Unmute" : "Mute");
+                Color color = (flag2 ? Green : HudRed);
+                float num21 = Mathf.Round((float)fs * 0.7f);
+                float num22 = Mathf.Round(num21 + Width(text, val, true) + (float)fs * 0.9f);
+                float num23 = Mathf.Round((float)fs * 1.15f);
+                Rect rect3 = new Rect(Mathf.Round(num20 - num22), Mathf.Round(centerY - num23 / 2f), num22, num23);
+                bool flag4 = rect3.Contains(current.mousePosition);
+                Round(rect3, color, (flag4 ? 0.28f : 0.16f) * fade, R(7f, num));
+                RoundLine2(rect3, color, (flag4 ? 0.9f : 0.55f) * fade, R(7f, num));
+                Icon(new Rect(rect3.x + (float)fs * 0.35f, Mathf.Round(centerY - num21 / 2f), num21, num21), flag2 ? IcSpk : IcSpkOff, color, fade);
+                TextAt(rect3.x + (float)fs * 0.35f + num21 + (float)fs * 0.2f, centerY, text, val, color, fade, bold: true);
+                if (GUI.Button(it, GUIContent.none, _invisible))
+                {
+                    PlayerMutes.Toggle(speaker.Key, speaker.Name);
+                }
+                continue;
+            }
+            if (speaker.State == VoiceHud.Link.Failed)
+            {
+                CommsPuck(num20, centerY, "No V2T", null, 2, fs, num19 * fade, num);
+                continue;
+            }
+            if (speaker.State == VoiceHud.Link.Connecting)
+            {
+                float num24 = Width("connecting", val);
+                TextAt(num20 - num24, centerY, "connecting", val, CpSub, fade);
+                float num25 = Mathf.Max(2f, Mathf.Round((float)fs * 0.25f));
+                float num26 = Mathf.Round((float)fs * 0.7f);
+                float num27 = Mathf.Round((float)fs * 0.2f);
+                float num28 = num20 - num24 - (float)fs * 0.4f - (num25 * 3f + num27 * 2f);
+                float num29 = Time.unscaledTime / 1.6f;
+                for (int j = 0; j < 3; j++)
+                {
+                    float num30 = 0.5f + 0.5f * Mathf.Cos(MathF.PI * 2f * (num29 - (float)j / 3f));
+                    Fill(new Rect(Mathf.Round(num28 + (float)j * (num25 + num27)), Mathf.Round(centerY - num26 / 2f), num25, num26), Color.Lerp(BarOff, Green, num30 * num30), fade);
+                }
+                continue;
+            }
+            if (flag2)
+            {
+                float num31 = Mathf.Round((float)fs * 0.8f);
+                Icon(new Rect(Mathf.Round(num20 - num31), Mathf.Round(centerY - num31 / 2f), num31, num31), IcSpkOff, HudRed, fade);
+                num20 -= num31 + (float)fs * 0.35f;
+            }
+            if (speaker.Muted)
+            {
+                CommsPuck(num20, centerY, "Muted", IcSpkOff, 1, fs, fade, num);
+            }
+            else
+            {
+                CommsMeter(num20, centerY, fs, norm(speaker.Level), norm(speaker.Peak), (flag2 ? 0.35f : 1f) * fade, zone);
+            }
+        }
+        return new Vector2(num10, num12);
+    }
+}
