@@ -735,20 +735,20 @@ namespace V2T
         }
 
         /// <summary>A fill with rounded corners that reaches its rectangle's edges.</summary>
-        private static void Round(Rect r, Color c, float a, float radius)
+        internal static void Round(Rect r, Color c, float a = 1f, float radius = 9f)
         {
             NineSlice(r, c, a, radius, _fills, false);
         }
 
         /// <summary>An outline with the same corners as Round's fills.</summary>
-        private static void RoundLine(Rect r, Color c, float a, float radius)
+        internal static void RoundLine(Rect r, Color c, float a = 1f, float radius = 9f)
         {
             NineSlice(r, c, a, radius, _lines, true);
         }
 
         /// <summary>An outline like RoundLine's, with a ring two pixels thick
         /// at scale.</summary>
-        private static void RoundLine2(Rect r, Color c, float a, float radius)
+        internal static void RoundLine2(Rect r, Color c, float a = 1f, float radius = 9f)
         {
             NineSlice(r, c, a, radius, _lines2, true, ring: 2f * _s);
         }

@@ -1030,8 +1030,8 @@ namespace V2T
             float radius = Mathf.Round(fs * 0.3f);
             var card = new Rect(Mathf.Round(x), Mathf.Round(y), Mathf.Round(w), h);
             float faded = a * _fade;
-            BrowserUi.HudRound(card, Color.white, 0.03f * faded, radius);
-            BrowserUi.HudRoundLine(card, Color.white, 0.07f * faded, radius);
+            BrowserUi.Round(card, Color.white, 0.03f * faded, radius);
+            BrowserUi.RoundLine(card, Color.white, 0.07f * faded, radius);
 
             float iconSize = Mathf.Round(fs * 1.25f);
             float iconX = Mathf.Round(card.x + pad * 0.6f);
@@ -1056,7 +1056,7 @@ namespace V2T
                     float tagW = Mathf.Round(BoldWidth(seg.Text, tagFs) + tagFs * 0.7f);
                     float tagH = Mathf.Round(tagFs * 1.35f);
                     var tag = new Rect(Mathf.Round(penX), Mathf.Round((h - tagH) / 2f), tagW, tagH);
-                    BrowserUi.HudRoundLine(tag, seg.Colour, 0.65f * faded, Mathf.Round(tagFs * 0.3f));
+                    BrowserUi.RoundLine(tag, seg.Colour, 0.65f * faded, Mathf.Round(tagFs * 0.3f));
                     BoldText(tag.x + Mathf.Round(tagFs * 0.35f), tag.y + Mathf.Round((tagH - Sized(tagFs).lineHeight) / 2f),
                         seg.Text, tagFs, seg.Colour, a);
                     penX += tagW + space;
@@ -1107,8 +1107,8 @@ namespace V2T
         {
             float faded = a * _fade;
             float radius = Mathf.Round(fs * 0.35f);
-            BrowserUi.HudRound(r, Color.white, 0.035f * faded, radius);
-            BrowserUi.HudRoundLine(r, Color.white, 0.08f * faded, radius);
+            BrowserUi.Round(r, Color.white, 0.035f * faded, radius);
+            BrowserUi.RoundLine(r, Color.white, 0.08f * faded, radius);
         }
 
         private static float BadgeSideFor(string[] names, int size, float floor)
@@ -1177,13 +1177,13 @@ namespace V2T
             float radius = Mathf.Round(fs * 0.35f);
             var card = new Rect(Mathf.Round(x), Mathf.Round(y), Mathf.Round(w), h);
             float faded = a * _fade;
-            BrowserUi.HudRound(card, Color.white, 0.035f * faded, radius);
-            BrowserUi.HudRoundLine(card, Color.white, 0.08f * faded, radius);
+            BrowserUi.Round(card, Color.white, 0.035f * faded, radius);
+            BrowserUi.RoundLine(card, Color.white, 0.08f * faded, radius);
 
             Color accent = p.Urgent && Time.unscaledTime - l.At < PulseSeconds ? Pulse(p.Accent) : p.Accent;
             float tileSide = h - pad * 2f;
             var tile = new Rect(card.x + pad, card.y + pad, tileSide, tileSide);
-            BrowserUi.HudRoundLine2(tile, accent, 0.9f * faded, Mathf.Round(fs * 0.3f));
+            BrowserUi.RoundLine2(tile, accent, 0.9f * faded, Mathf.Round(fs * 0.3f));
             float art = Mathf.Round(tileSide * 0.82f);
             DrawIcon(p.Art, Mathf.Round(tile.center.x - art / 2f), Mathf.Round(tile.center.y - art / 2f), art, accent, a);
 
@@ -1221,7 +1221,7 @@ namespace V2T
                 float tagW = Mathf.Round(BoldWidth(p.Tier, tagFs) + tagFs * 0.7f);
                 float tagH = Mathf.Round(tagFs * 1.35f);
                 var tag = new Rect(Mathf.Round(penX), Mathf.Round(second + (Sized(fs).lineHeight - tagH) / 2f), tagW, tagH);
-                BrowserUi.HudRoundLine(tag, p.ItemColour, 0.65f * faded, Mathf.Round(tagFs * 0.3f));
+                BrowserUi.RoundLine(tag, p.ItemColour, 0.65f * faded, Mathf.Round(tagFs * 0.3f));
                 BoldText(tag.x + Mathf.Round(tagFs * 0.35f), tag.y + Mathf.Round((tagH - Sized(tagFs).lineHeight) / 2f),
                     p.Tier, tagFs, p.ItemColour, a);
             }
@@ -1624,7 +1624,7 @@ namespace V2T
             float textGap = Mathf.Round(fs * 0.25f);
             foreach (VoiceHud.Speaker s in crew)
             {
-                if (s.State == VoiceHud.Link.Connected)
+                if (s.State == VoiceHud.Link.Live)
                     width = Math.Max(width, barX - boxX + fs * 3f + MarksWidth(s, icon, iconGap, textGap, small) + pad);
             }
             if (!draw) return new Vector2(width, height);
