@@ -111,7 +111,7 @@ namespace V2T
                 if (sd == null) return JoinSeat.Unknown;
                 bool host = sd.m_IsServer?.Value ?? false;
                 bool down = sd.m_IsClient?.Value ?? false;
-                return host ? JoinSeat.HostLeg : (down ? JoinSeat.DownLeg : JoinSeat.Unknown);
+                return host ? JoinSeat.Host : (down ? JoinSeat.Guest : JoinSeat.Nowhere);
             }
             catch { return JoinSeat.Unknown; }
         }
@@ -316,6 +316,45 @@ namespace V2T
         private static UnityEngine.Vector2 _fieldHomeSize;
         private static UnityEngine.Rect _fieldHomeRect;
         private static bool _fieldMoved, _fieldMoveWarned;
+
+        /// <summary>Holds the chat box under V2T's chat box (gap pixels below it, as wide as it), or
+        ///  with no box puts it back where the game had it.</summary>
+        public static void PlaceInputField(UnityEngine.Rect? box, float gap)
+        {
+            try
+            {
+                var field = GetManager()?.m_ChatGUI?.m_InputField;
+                var rt = field != null ? field.GetComponent<UnityEngine.RectTransform>() : null;
+                if (_fieldMoved && (box == null || rt != _movedField))
+                {
+                    if (_movedField != null) { _movedField.position = _fieldHome; _movedField.sizeDelta = _fieldHomeSize; }
+                    _movedField = null;
+                    _fieldMoved = false;
+                }
+                if (box == null || rt == null) return;
+                var canvas = field.GetComponentInParent<UnityEngine.Canvas>();
+                var cam = canvas == null || canvas.renderMode == UnityEngine.RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
+                if (!_fieldMoved)
+                {
+                    _fieldHomeRect = ScreenRect(rt, cam);
+                    _fieldHome = rt.position;
+                    _fieldHomeSize = rt.sizeDelta;
+                    _movedField = rt;
+                    _fieldMoved = true;
+                }
+                var b = box.Value;
+                rt.sizeDelta = new UnityEngine.Vector2(_fieldHomeSize.x * b.width / Math.Max(1f, _fieldHomeRect.width), _fieldHomeSize.y);
+                var at = ScreenRect(rt, cam);
+                var p = rt.position;
+                rt.position = new UnityEngine.Vector3(p.x + b.x - at.x, p.y + at.y - (b.yMax + gap), p.z);
+            }
+            catch (Exception ex)
+            {
+                if (_fieldMoveWarned) return;
+                _fieldMoveWarned = true;
+                MelonLoader.MelonLogger.Warning("[hud] could not move the chat input field: " + ex.Message);
+            }
+        }
 
         /// <summary>Where the box actually is, even while we are holding it somewhere else.</summary>
         public static bool TryHomeFieldRect(out UnityEngine.Rect rect)
