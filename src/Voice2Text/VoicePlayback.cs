@@ -107,7 +107,7 @@ namespace V2T
                     _watch.IsBackground = true;
                     _watch.Name = "V2T voice output";
                     // The watcher makes Core Audio calls, so it runs in the MTA.
-                    _watch.SetApartmentState(System.Threading.ApartmentState.MTA);
+                    _watch.TrySetApartmentState(System.Threading.ApartmentState.MTA);
                     _watch.Start();
                     return true;
                 }
