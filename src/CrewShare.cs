@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
@@ -119,7 +121,7 @@ internal static partial class CrewShare
     private static nint Proc(nint eos, string name)
     {
         var p = GetProcAddress(eos, name);
-        if (p == nint.Zero) throw new Exception(name + " is missing");
+        if (p == IntPtr.Zero) throw new Exception(name + " is missing");
         return p;
     }
 
@@ -183,9 +185,9 @@ internal static partial class CrewShare
     {
         try
         {
-            if (options == nint.Zero) return;
+            if (options == IntPtr.Zero) return;
             var ptr = Marshal.ReadIntPtr(options, 0x08);
-            if (ptr == nint.Zero) return;
+            if (ptr == IntPtr.Zero) return;
             var name = Marshal.PtrToStringUTF8(ptr);
             if (!string.IsNullOrEmpty(name)) _sessionName = name;
         }
@@ -227,7 +229,7 @@ internal static partial class CrewShare
         }
         var lv = BrowserModel.LevelWire(Prefs.HostLevelMin.Value, Prefs.HostLevelMax.Value);
         var bare = NativeEos.LastBareName;
-        if (_nameKey == nint.Zero && NativeEos.NameKey.Length > 0) _nameKey = Utf8(NativeEos.NameKey);
+        if (_nameKey == IntPtr.Zero && NativeEos.NameKey.Length > 0) _nameKey = Utf8(NativeEos.NameKey);
         var combined = (values != null ? string.Join("\n", values) : "-") + "\n" + lv + "\n" + bare;
         if (combined == _published) return;
 
@@ -244,9 +246,9 @@ internal static partial class CrewShare
         var self = VoicePeers.LocalKey;
         var ordered = new List<(string name, string np)>();
         if (!string.IsNullOrEmpty(self))
-            foreach (var m in me) if (string.Equals(m.name, self, StringComparison.OrdinalIgnoreCase)) ordered.Add(m);
+            foreach (var m in me) if (string.Equals(m.Id, self, StringComparison.OrdinalIgnoreCase)) ordered.Add(m);
         foreach (var m in me)
-            if (string.IsNullOrEmpty(self) || !string.Equals(m.name, self, StringComparison.OrdinalIgnoreCase)) ordered.Add(m);
+            if (string.IsNullOrEmpty(self) || !string.Equals(m.Id, self, StringComparison.OrdinalIgnoreCase)) ordered.Add(m);
         var values = new string[Slots];
         for (int n = 0; n < Slots; n++)
         {
@@ -263,7 +265,7 @@ internal static partial class CrewShare
         _inFlight = false;
         try
         {
-            int r = info == nint.Zero ? -1 : Marshal.ReadInt32(info);
+            int r = info == IntPtr.Zero ? -1 : Marshal.ReadInt32(info);
             if (r != Success)
             {
                 // Not taken: publish again later.
@@ -293,15 +295,15 @@ internal static partial class CrewShare
     {
         present = false;
         var options = new VersionAndPointer { ApiVersion = _attrByKeyApi, Pointer = key };
-        if (_copyAttr!(details, ref options, out var attr) != 0 || attr == nint.Zero) return null;
+        if (_copyAttr!(details, ref options, out var attr) != 0 || attr == IntPtr.Zero) return null;
         present = true;
         try
         {
             var data = Marshal.ReadIntPtr(attr, 0x08);
-            if (data == nint.Zero) return "";   // an attribute with no data, not an absent one
+            if (data == IntPtr.Zero) return "";   // an attribute with no data, not an absent one
             var a = Marshal.PtrToStructure<AttributeData>(data);
             if (a.ValueType != AtString) return "1";
-            return a.AsUtf8 == nint.Zero ? "" : Marshal.PtrToStringUTF8(a.AsUtf8) ?? "";
+            return a.AsUtf8 == IntPtr.Zero ? "" : Marshal.PtrToStringUTF8(a.AsUtf8) ?? "";
         }
         finally { _attrRelease!(attr); }
     }

@@ -86,8 +86,8 @@ namespace V2T
 
             _connect = eos.InnerHandle;
             var me = eos.GetLoggedInUserByIndex(0);
-            _local = me != null ? me.InnerHandle : nint.Zero;
-            if (_connect == nint.Zero || _local == nint.Zero) { _nextAt = Time.unscaledTime + 10f; return; }
+            _local = me != null ? me.InnerHandle : IntPtr.Zero;
+            if (_connect == IntPtr.Zero || _local == IntPtr.Zero) { _nextAt = Time.unscaledTime + 10f; return; }
 
             _friends.Clear();
             var n = SteamFriends.GetFriendCount(EFriendFlags.k_EFriendFlagImmediate);
@@ -137,7 +137,7 @@ namespace V2T
                 ExternalAccountIds = _array,
                 ExternalAccountIdCount = (uint)batch,
             };
-            _query(_connect, ref options, nint.Zero, _callbackPtr);
+            _query(_connect, ref options, IntPtr.Zero, _callbackPtr);
         }
 
         private static void OnQueried(ref QueryCallbackInfo info)
@@ -165,7 +165,7 @@ namespace V2T
                             TargetExternalUserId = target,
                         };
                         var id = _getMapping(_connect, ref get);
-                        if (id == nint.Zero) continue;   // no Jump Space account - not an error
+                        if (id == IntPtr.Zero) continue;   // no Jump Space account - not an error
 
                         var buffer = new StringBuilder(64);
                         var length = buffer.Capacity;
@@ -209,12 +209,12 @@ namespace V2T
             if (_query != null) return true;
 
             var dll = GetModuleHandleW(EosDll);
-            if (dll == nint.Zero) { _nextAt = Time.unscaledTime + 10f; return false; }   // Epic has not loaded yet
+            if (dll == IntPtr.Zero) { _nextAt = Time.unscaledTime + 10f; return false; }   // Epic has not loaded yet
 
             var query = GetProcAddress(dll, "EOS_Connect_QueryExternalAccountMappings");
             var get = GetProcAddress(dll, "EOS_Connect_GetExternalAccountMapping");
             var toStr = GetProcAddress(dll, "EOS_ProductUserId_ToString");
-            if (query == nint.Zero || get == nint.Zero || toStr == nint.Zero)
+            if (query == IntPtr.Zero || get == IntPtr.Zero || toStr == IntPtr.Zero)
             {
                 _failed = true;
                 MelonLogger.Warning("[browser] Epic's account lookup is missing from its DLL - friends' lobbies will not be marked");
