@@ -2,8 +2,6 @@ using System;
 using UnityEngine;
 namespace V2T;
 using static V2TMod;
-using static V2T.Ui;
-using static V2T.VoiceGate;
 
 internal static partial class BrowserUi
 {

@@ -374,7 +374,7 @@ namespace V2T
                     {
                         bool server = session.m_IsServer?.Value ?? false;
                         bool client = session.m_IsClient?.Value ?? false;
-                        seat = server ? JoinSeat.Host : client ? JoinSeat.Client : JoinSeat.None;
+                        seat = server ? JoinSeat.Host : client ? JoinSeat.Guest : JoinSeat.Nowhere;
                     }
                     catch { }
                 }

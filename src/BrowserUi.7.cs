@@ -69,7 +69,7 @@ internal static partial class BrowserUi
         try
         {
             _browser.RefreshList();
-            _resortPending = true;
+            _resortNext = true;
             _liveAsked = true;
             _liveAskedAt = Time.unscaledTime;
         }
@@ -448,7 +448,7 @@ internal static partial class BrowserUi
         {
             ReadHost(true);
 
-            if (_host.Mode == HostMode.None)
+            if (_host.Mode == HostMode.Start)
             {
                 var menu = _menuInst != null ? _menuInst : MenuNow(false);
                 if (menu == null)

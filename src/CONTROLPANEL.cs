@@ -3,8 +3,6 @@ using UnityEngine;
 using MelonLoader;
 namespace V2T;
 using static V2TMod;
-using static V2T.Ui;
-using static V2T.VoiceGate;
 
 /// <summary>The V2T Control Panel: a card beside the Esc menu, on the right, and beside the lobby list.</summary>
 internal static partial class BrowserUi

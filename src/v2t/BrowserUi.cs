@@ -54,8 +54,8 @@ namespace V2T
 
                 var hostLabel = HostingPublic ? "Manage Session" : "Host Game";
                 float h = Mathf.Round(40 * _s), pad = Mathf.Round(12 * _s);
-                float w1 = Mathf.Round(Width("Browse lobbies", Body, rich: true) + 44 * _s);
-                float w2 = Mathf.Round(Width(hostLabel, Body, rich: true) + 44 * _s);
+                float w1 = Mathf.Round(Width("Browse lobbies", Body, bold: true) + 44 * _s);
+                float w2 = Mathf.Round(Width(hostLabel, Body, bold: true) + 44 * _s);
                 if (Time.unscaledTime >= _gapNext) {
                     _gapCache = MenuGap(pm);
                     _gapNext = Time.unscaledTime + 0.5f;
@@ -68,7 +68,7 @@ namespace V2T
                 Round(r1, Color.black, 0.88f);
                 Round(r1, Green, hot1 ? 0.2f : 0.1f);
                 RoundLine2(r1, Green, hot1 ? 1.3f : 0.55f);
-                float l1 = r1.x + (w1 - Width("Browse lobbies", Body, rich: true)) / 2;
+                float l1 = r1.x + (w1 - Width("Browse lobbies", Body, bold: true)) / 2;
                 TextAt(l1 + 1f, r1.center.y - 0.6f * _s, "Browse lobbies", Body, Green, 0.55f, bold: true);
                 TextAt(l1, r1.center.y - 0.6f * _s, "Browse lobbies", Body, Green, 1f, bold: true);
                 if (GUI.Button(r1, GUIContent.none, _invisible)) {
@@ -76,7 +76,7 @@ namespace V2T
                 }
 
                 var r2 = new Rect(r1.xMax + pad, r1.y, w2, h);
-                float l2 = r2.x + (w2 - Width(hostLabel, Body, rich: true)) / 2;
+                float l2 = r2.x + (w2 - Width(hostLabel, Body, bold: true)) / 2;
                 if (OnSomeoneElsesShip) {
                     Round(r2, ToggleOff);
                     RoundLine(r2, ToggleOffLine);
@@ -580,7 +580,7 @@ namespace V2T
         const float LiveEvery = 5f;
         const float GlowDown = 0.8f;
         static bool _liveAsked;
-        static bool _resortPending;
+        static bool _resortNext;
         static bool _everLoaded;
         static bool _liveWarned;
         static bool _itemsWarned;

@@ -601,7 +601,7 @@ internal static partial class BrowserUi
             Rect it = new Rect(num14, Mathf.Round(num16), num15, Mathf.Round(num8));
             num16 += num8 + num9;
             centerY = it.center.y;
-            bool flag = speaker.State == VoiceHud.Link.Connected && !string.IsNullOrEmpty(speaker.Key);
+            bool flag = speaker.State == VoiceHud.Link.Live && !string.IsNullOrEmpty(speaker.Key);
             bool flag2 = flag && PlayerMutes.IsMuted(speaker.Key);
             bool flag3 = clickable && flag && it.Contains(current.mousePosition);
             float num19 = ((speaker.State == VoiceHud.Link.Failed) ? (0.55f * speaker.Fade) : ((speaker.State == VoiceHud.Link.Connecting) ? 0.8f : 1f));
