@@ -39,7 +39,20 @@ internal static class KeySuppressor
 
     /// <summary>While active, key downs and key ups of the Talk key are swallowed
     /// and other keys pass through. Has no effect until the hook is installed.</summary>
-    public static void SetActive(bool active) => _active = active;
+    public static void SetActive(bool active) { _active = active; if (!active) Held = false; }
+
+    /// <summary>The Talk key as the hook last swallowed it: a swallowed key never reaches GetAsyncKeyState.</summary>
+    public static bool Held { get; private set; }
+
+    /// <summary>Installs the hook once; from then on vk is the Talk key. False when Windows refused it.</summary>
+    public static bool Install(int vk)
+    {
+        _vk = vk;
+        if (_hook != IntPtr.Zero) return true;
+        _proc = Callback;
+        _hook = SetWindowsHookEx(WH_KEYBOARD_LL, _proc, GetModuleHandle(null), 0);
+        return _hook != IntPtr.Zero;
+    }
 
     private static IntPtr Callback(int nCode, IntPtr wParam, IntPtr lParam)
     {
@@ -49,7 +62,7 @@ internal static class KeySuppressor
             if (msg == WM_KEYDOWN || msg == WM_KEYUP || msg == WM_SYSKEYDOWN || msg == WM_SYSKEYUP)
             {
                 var s = Marshal.PtrToStructure<KBDLLHOOKSTRUCT>(lParam);
-                if ((int)s.vkCode == _vk) return (IntPtr)1;
+                if ((int)s.vkCode == _vk) { Held = msg == WM_KEYDOWN || msg == WM_SYSKEYDOWN; return (IntPtr)1; }
             }
         }
         return CallNextHookEx(_hook, nCode, wParam, lParam);
