@@ -18,6 +18,8 @@ using Il2CppKeepsake.HyperSpace.Online.Epic.Util;
 using Il2CppKeepsake.HyperSpace.Online.Epic.Util.Transport;
 using Il2CppKeepsake.HyperSpace.Online.Lobby.Logic;
 using Il2CppKeepsake.HyperSpace.Online.Util;
+using Il2CppKeepsake.HyperSpace.System.LoadingScreen.Presentation;
+using Il2CppKeepsake.Modal;
 using Il2CppSteamworks;
 using Il2CppTMPro;
 using Il2CppUniRx;
@@ -293,6 +295,56 @@ namespace Il2Cpp
             Count();
         }
 
+        private static LoadingScreenPresentationBehaviour _loading;
+        private static EpicSession _joining;
+        public static string LobbyPassword = "";
+
+        /// <summary>A row's join: a full lobby says so; otherwise the game asks (with a password field
+        /// when the lobby has one), and a yes starts loading it, or says the password is wrong.</summary>
+        public static void AskJoin(EpicSession s)
+        {
+            const InputManager.InputKeys no = InputManager.InputKeys.Cancel;
+            if (s.CurrentMemberCount >= s.MaxMemberCount)
+            {
+                ModalManager.Show("Session full", "This session has no free seats.", false, ("OK", no, null));
+                return;
+            }
+            ModalManager.Show("Join session", "Join " + s.Name + "?", s.IsPasswordProtected,
+                ("Join", default, () =>
+                {
+                    if (s.IsPasswordProtected && ModalManager.View.m_InputField.text != LobbyPassword)
+                        ModalManager.Show("Could not join", "The password is wrong.", false, ("OK", no, null));
+                    else StartLoading(s);
+                }),
+                ("Cancel", no, null));
+        }
+
+        private static void StartLoading(EpicSession s)
+        {
+            if (!_loading)
+            {
+                _loading = new GameObject("LoadingScreen").AddComponent<LoadingScreenPresentationBehaviour>();
+                var t = new GameObject("Text").AddComponent<TMP_Text>();
+                t.text = "Connecting to session...";
+                t.transform.parent = _loading.transform;
+                var b = new GameObject("Cancel").AddComponent<Button>();
+                b.transform.parent = _loading.transform;
+                new GameObject("Label").AddComponent<TMP_Text>().transform.parent = b.transform;
+                b.onClick.AddListener(() => { _joining = null; _loading.gameObject.SetActive(false); });
+            }
+            _joining = s;
+            _loading.gameObject.SetActive(true);
+        }
+
+        /// <summary>The join's connection completes: the loading screen goes and you are aboard.</summary>
+        public static void FinishLoading()
+        {
+            var s = _joining;
+            _joining = null;
+            _loading.gameObject.SetActive(false);
+            if (s != null) Join(s);
+        }
+
         /// <summary>You leave the session for the main menu.</summary>
         public static void Leave()
         {
@@ -332,6 +384,15 @@ namespace Il2Cpp
                 _current = null;
             }
             OnUnpublish?.Invoke();
+        }
+
+        /// <summary>The game's own frame: its transport reaches each member through the endpoint
+        /// repository, as its traffic does all through a session.</summary>
+        public static void Tick()
+        {
+            if (!InSession) return;
+            var members = Session.m_SessionMembers;
+            for (int i = 0; i < members.Count; i++) _endpoints.GetOrCreate(ProductUserId.FromString(members[i].Id));
         }
 
         /// <summary>A crewmate comes aboard your current session.</summary>

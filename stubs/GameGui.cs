@@ -26,12 +26,16 @@ namespace Il2CppGameGUI.Options
             m_ServerBrowser.Handle_NextTab();
         }
 
-        public void ExitToMainMenu() => Il2Cpp.GameWorld.Leave();
+        public void ExitToMainMenu() => Sure("Leave the session?", Il2Cpp.GameWorld.Leave);
 
-        public void ReturnToLobby()
+        public void ReturnToLobby() => Sure("Return to your hangar?", () =>
         {
             Il2Cpp.GameWorld.CloseEscMenu();
             Il2Cpp.GameWorld.Session.m_ChallengeRating.Value = 0;
-        }
+        });
+
+        private static void Sure(string question, System.Action yes)
+            => Il2CppKeepsake.Modal.ModalManager.Show("Are you sure?", question, false, ("Yes", default, yes),
+                ("No", Il2CppKeepsake.HyperSpace.NewInputSystem.InputManager.InputKeys.Cancel, null));
     }
 }

@@ -174,7 +174,7 @@ namespace Il2CppKeepsake
             }
         }
 
-        public void Join() => Il2Cpp.GameWorld.Join(m_SessionListItem.TryCast<EpicSession>());
+        public void Join() => Il2Cpp.GameWorld.AskJoin(m_SessionListItem.TryCast<EpicSession>());
     }
 
     // ---- hangar HUD ----
@@ -401,6 +401,44 @@ namespace Il2CppKeepsake.Modal
     {
         public static bool ModalVisible { get; set; }
         public static ModalRequest CurrentModal { get; set; }
+        public static GUI_Modal View { get; private set; }
+
+        /// <summary>The game asks: its modal view shows the request, and a press of one of its buttons
+        /// closes it, then does that button's part.</summary>
+        public static ModalRequest Show(string title, string message, bool input,
+            params (string Label, Il2CppKeepsake.HyperSpace.NewInputSystem.InputManager.InputKeys Key, Action Act)[] buttons)
+        {
+            if (!View)
+            {
+                View = new GameObject("Modal").AddComponent<GUI_Modal>();
+                View.m_InputField = new GameObject("InputField").AddComponent<TMP_InputField>();
+                View.m_InputField.transform.parent = View.transform;
+            }
+            var olds = View.GetComponentsInChildren<Button>(true);
+            for (int i = 0; i < olds.Length; i++) UnityEngine.Object.Destroy(olds[i].gameObject);
+            var req = new ModalRequest { m_Title = title, m_Message = message, m_HasInputField = input };
+            View.m_InputField.text = "";
+            View.m_InputField.gameObject.SetActive(input);
+            foreach (var (label, key, act) in buttons)
+            {
+                req.m_Buttons.Add(new ModalButton { m_Label = label, m_InputKey = key });
+                var b = new GameObject(label).AddComponent<Button>();
+                b.transform.parent = View.transform;
+                var t = new GameObject("Label").AddComponent<TMP_Text>();
+                t.text = label;
+                t.transform.parent = b.transform;
+                b.onClick.AddListener(() =>
+                {
+                    if (CurrentModal != req) return;
+                    ModalVisible = false;
+                    CurrentModal = null;
+                    act?.Invoke();
+                });
+            }
+            CurrentModal = req;
+            ModalVisible = true;
+            return req;
+        }
     }
 }
 

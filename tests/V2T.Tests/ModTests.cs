@@ -54,6 +54,7 @@ internal static class ModHost
         {
             Thread.Sleep(20);
             Time.Advance(0.02f);
+            GameWorld.Tick();
             Mod.OnUpdate();
             Mod.OnLateUpdate();
             GUI.Drawn.Clear();
