@@ -29,6 +29,7 @@ internal static class Program
   press KEY | release KEY              a key by V2T's names: Backquote, Equals, Escape, F8 ...
   click X Y | type TEXT                a mouse click at a screen point (1920 x 1080); typed characters
   tone FILE.wav SECONDS | mic FILE.wav write a plain tone; what the microphone hears (files under the game folder)
+  model WORD ...                       a tiny English speech model (the tests' helper) that hears these words
   host NAME [with A B:LEVEL ...]       you host a session, these crewmates aboard
   lobby NAME host H region R [crew A B] a lobby others host, in the lobby list
   join NAME | leave                    join a listed lobby; leave for the main menu
@@ -108,6 +109,10 @@ internal static class Program
                 Run(1);
                 break;
             case "tone": Tone(Game(w[1]), Num(w[2])); break;
+            case "model":
+                var models = Directory.CreateDirectory(V2T.DataDir.Resolve(typeof(V2TMod).Assembly.Location, MelonEnvironment.ModsDirectory));
+                V2T.Tests.GgmlModel.Write(Path.Combine(models.FullName, V2T.Prefs.ModelEnglish.Value), w.Skip(1).Select(x => " " + x).ToArray());
+                break;
             case "mic":
                 NativeControl.SetMicrophone(Game(w[1]));
                 SteamUser.MicrophoneWav = Game(w[1]);
