@@ -55,6 +55,8 @@ internal static class Program
         // A fresh game folder each run, beside the program. Updates are not checked: nothing here may call out.
         MelonEnvironment.Root = Path.Combine(AppContext.BaseDirectory, "v2t-example-root");
         if (Directory.Exists(MelonEnvironment.Root)) Directory.Delete(MelonEnvironment.Root, true);
+        string models = Path.Combine(AppContext.BaseDirectory, "V2T");   // where V2T looks first for models, beside V2T.dll
+        if (Directory.Exists(models)) Directory.Delete(models, true);
         Console.WriteLine("game folder: " + MelonEnvironment.Root);
         File.WriteAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"), "[V2T]\nCheckForUpdates = false\n");
         NativeControl.SetPlayback(Path.Combine(MelonEnvironment.Root, "speakers.wav"));

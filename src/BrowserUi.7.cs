@@ -212,6 +212,13 @@ internal static partial class BrowserUi
 
         try
         {
+            // a lobby screen the game opened itself (from its main menu) is V2T's to draw over too
+            if (!Open)
+            {
+                var screens = UnityEngine.Object.FindObjectsByType<Il2CppKeepsake.GUI_ServerBrowser>(FindObjectsSortMode.None);
+                for (int i = 0; i < screens.Length; i++) if (screens[i].IsOpen) _browser = screens[i];
+            }
+
             var menu = _menuInst;
             if (menu == null)
                 menu = _menuInst = MenuNow(false);
