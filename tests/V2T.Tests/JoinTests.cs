@@ -19,29 +19,11 @@ public class JoinTests
         ModHost.Run(0.3);
     }
 
-    private static void Press(Vector2 at)
-    {
-        foreach (var t in new[] { EventType.MouseDown, EventType.MouseUp })
-        {
-            Event.current = new Event { type = t, mousePosition = at, button = 0 };
-            ModHost.Mod.OnGUI();
-        }
-        ModHost.Run(0.1);
-    }
-
-    private static Rect Drawn(string text) => GUI.Drawn.Last(d => d.Text == text).Rect;
-
-    private static void Click(string text)
-    {
-        Assert.True(ModHost.RunUntil(() => ModHost.Shows(text), 3), "shown: " + text);
-        Press(Drawn(text).center);
-    }
-
     /// <summary>The Esc menu, then one of V2T's buttons in it.</summary>
     private static void FromEscMenu(string button)
     {
         GameWorld.OpenEscMenu();
-        Click(button);
+        ModHost.Click(button);
     }
 
     /// <summary>A lobby's row, clicked (the browser takes one join click per 1.5 s).</summary>
@@ -49,7 +31,7 @@ public class JoinTests
     {
         float ready = Time.unscaledTime + 1.6f;
         ModHost.RunUntil(() => Time.unscaledTime > ready, 5);
-        Click(name);
+        ModHost.Click(name);
     }
 
     [Fact]
@@ -59,7 +41,7 @@ public class JoinTests
         FromEscMenu("Browse lobbies");
         ClickRow("Ana's run");
         Assert.True(ModHost.RunUntil(() => ModHost.Shows("Join Ana's run?"), 2), "the game's question, drawn by V2T");
-        Click("Join");
+        ModHost.Click("Join");
         Assert.True(ModHost.RunUntil(() => ModHost.Shows("Joining Ana's run"), 2));
         Assert.True(ModHost.Shows("Connecting to session..."), "the game's loading text on V2T's card");
 
@@ -82,11 +64,11 @@ public class JoinTests
         ModalManager.View.m_InputField.text = "nope";       // typed into the game's own field
         ModHost.Run(0.1);
         Assert.True(ModHost.Shows("••••"), "what was typed shows hidden");
-        Click("Join");
+        ModHost.Click("Join");
 
         Assert.True(ModHost.RunUntil(() => ModHost.Shows("Could not join Locked run"), 2));
         Assert.True(ModHost.Shows("The password is wrong."));
-        Click("OK");
+        ModHost.Click("OK");
         Assert.True(ModHost.RunUntil(() => ModHost.Shows("click a lobby to join"), 3), "back on the list");
         Assert.False(ModalManager.ModalVisible);
         Assert.NotEqual(lobby.Session.Id, GameWorld.Session.m_SessionId.Value);
@@ -94,7 +76,7 @@ public class JoinTests
         lobby.Session.CurrentMemberCount = lobby.Session.MaxMemberCount;   // and when it is full
         ClickRow("Locked run");
         Assert.True(ModHost.RunUntil(() => ModHost.Shows("This session has no free seats."), 2));
-        Click("OK");
+        ModHost.Click("OK");
         Assert.False(ModalManager.ModalVisible);
         GameWorld.Lobbies.Remove(lobby);
     }
@@ -105,14 +87,14 @@ public class JoinTests
         var lobby = GameWorld.AddLobby("Cy's run", new GameWorld.Crewmate("Cy", 4), "eu-west");
         GameWorld.Join(lobby.Session);
         FromEscMenu("Browse lobbies");
-        Click("Go to Hangar");
+        ModHost.Click("Go to Hangar");
         Assert.True(ModHost.RunUntil(() => ModHost.Shows("Leave the session?"), 2), "the game's are-you-sure, drawn by V2T");
-        Click("No");
+        ModHost.Click("No");
         Assert.Equal(lobby.Session.Id, GameWorld.Session.m_SessionId.Value);
 
         FromEscMenu("Browse lobbies");
-        Click("Go to Hangar");
-        Click("Yes");
+        ModHost.Click("Go to Hangar");
+        ModHost.Click("Yes");
         Assert.True(ModHost.RunUntil(() => GameWorld.InSession && GameWorld.Session.m_IsServer.Value, 4),
                     "left, then on from the main menu to your own hangar");
         GameWorld.Lobbies.Remove(lobby);
@@ -122,18 +104,18 @@ public class JoinTests
     public void TheHostPanelStartsAPublicLobbyAndSavesTheLevelRange()
     {
         FromEscMenu("Host Game");
-        var name = Drawn("Lobby name");
-        Press(new Vector2(name.x + 200f, name.center.y));     // into the name field
+        var name = ModHost.Drawn("Lobby name");
+        ModHost.Press(new Vector2(name.x + 200f, name.center.y));     // into the name field
         foreach (char c in "Night run")
         {
             Event.current = new Event { type = EventType.KeyDown, character = c };
             ModHost.Mod.OnGUI();
         }
-        var levels = Drawn("Levels");
-        Press(new Vector2(levels.x + 130f + 4 * 23f + 10f, levels.center.y));   // level 5's cell
+        var levels = ModHost.Drawn("Levels");
+        ModHost.Press(new Vector2(levels.x + 130f + 4 * 23f + 10f, levels.center.y));   // level 5's cell
         Assert.True(ModHost.Shows("5–15"));
 
-        Click("Start public lobby");
+        ModHost.Click("Start public lobby");
         Assert.True(GameWorld.Session.m_IsSessionPublic.Value);
         Assert.Equal("Night run", GameWorld.Session.m_SessionName.Value);
         Assert.Equal(5, Prefs.HostLevelMin.Value);

@@ -75,6 +75,26 @@ internal static class ModHost
 
     public static bool Shows(string text) => GUI.Drawn.Any(d => d.Text != null && d.Text.Contains(text, StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>A click (mouse down, then up) at this screen point, then a few frames.</summary>
+    public static void Press(Vector2 at)
+    {
+        foreach (var t in new[] { EventType.MouseDown, EventType.MouseUp })
+        {
+            Event.current = new Event { type = t, mousePosition = at, button = 0 };
+            Mod.OnGUI();
+        }
+        Run(0.1);
+    }
+
+    public static Rect Drawn(string text) => GUI.Drawn.Last(d => d.Text == text).Rect;
+
+    /// <summary>Waits for this text to be drawn, then clicks it.</summary>
+    public static void Click(string text)
+    {
+        Assert.True(RunUntil(() => Shows(text), 3), "shown: " + text);
+        Press(Drawn(text).center);
+    }
+
     /// <summary>Whether the Hud's status (drawn at HudX/HudY: the stand-in game's chat field has no
     /// screen rect) reads this.</summary>
     public static bool StatusShows(string text) => GUI.Drawn.Any(d => d.Text != null && d.Text.Contains(text)
