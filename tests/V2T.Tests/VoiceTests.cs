@@ -7,6 +7,7 @@ using Il2CppEpic.OnlineServices;
 using Il2CppSteamworks;
 using MelonLoader.Utils;
 using StandIn;
+using UnityEngine;
 using Xunit;
 
 namespace V2T.Tests;
@@ -77,12 +78,18 @@ public class VoiceTests
         }
     }
 
-    [Fact]
-    public void ASwitchInTheEscMenusControlPanelChangesAndSavesItsSetting()
+    // In a session with the Esc menu open, and so V2T's Control Panel beside it.
+    private static void EscMenu()
     {
         if (!GameWorld.InSession) GameWorld.Host("Panel");
         if (GameWorld.Browser.IsOpen) GameWorld.Browser.Close(true);   // the Esc menu alone, no lobby screen
         GameWorld.OpenEscMenu();
+    }
+
+    [Fact]
+    public void ASwitchInTheEscMenusControlPanelChangesAndSavesItsSetting()
+    {
+        EscMenu();
         try
         {
             ModHost.Click("V2T chat panel");
@@ -93,6 +100,29 @@ public class VoiceTests
         }
         finally
         {
+            GameWorld.CloseEscMenu();
+        }
+    }
+
+    [Fact]
+    public void TheBalanceSliderTurnsTheGameDownUnderTheVoicesAndBackAtTheMiddle()
+    {
+        EscMenu();
+        try
+        {
+            Assert.True(ModHost.RunUntil(() => ModHost.Shows("Game and voice balance"), 3), "the balance row");
+            var voiceEnd = ModHost.Drawn("Voice");
+            ModHost.Press(new Vector2(voiceEnd.x - 20f, voiceEnd.y + 2f));   // near the Voice end of the slider
+            Assert.True(Prefs.GameVoiceBalance.Value > 0.5f);
+            ModHost.Run(0.2);
+            Assert.True(AkUnitySoundEngine.Rtpc[732857810u] < GameSettings.Get.MasterVolume, "the game's master volume is turned down");
+            Prefs.GameVoiceBalance.Value = 0f;
+            ModHost.Run(0.2);
+            Assert.Equal(GameSettings.Get.MasterVolume, AkUnitySoundEngine.Rtpc[732857810u]);
+        }
+        finally
+        {
+            Prefs.GameVoiceBalance.Value = 0f;
             GameWorld.CloseEscMenu();
         }
     }
