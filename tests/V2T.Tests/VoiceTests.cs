@@ -84,6 +84,7 @@ public class VoiceTests
         if (!GameWorld.InSession) GameWorld.Host("Panel");
         if (GameWorld.Browser.IsOpen) GameWorld.Browser.Close(true);   // the Esc menu alone, no lobby screen
         GameWorld.OpenEscMenu();
+        ModHost.Run(0.6);   // what is drawn from now on is the Esc menu's
     }
 
     [Fact]
