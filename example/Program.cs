@@ -34,6 +34,7 @@ internal static class Program
   lobby NAME host H region R [crew A B] a lobby others host, in the lobby list
   join NAME | leave                    join a listed lobby; leave for the main menu
   arrive NAME[:LEVEL] | depart NAME    a crewmate comes aboard or leaves
+  mission [STATION ...]                the crew launches: the teammate bar, crewmates at these stations
   say NAME TEXT | talk NAME FILE.wav   a crewmate's chat line; a crewmate's voice
   mainmenu | esc                       open the main menu; open or close the Esc menu
   screen | chat | files | prefs [WORD] what was drawn last frame; the chat log; UserData's files; the preferences (lines with WORD)
@@ -144,6 +145,7 @@ internal static class Program
                 break;
             case "arrive": GameWorld.Arrive(Crew(rest)[0]); break;
             case "depart": GameWorld.Depart(rest); break;
+            case "mission": GameWorld.Launch(w.Skip(1).ToArray()); break;
             case "say": GameWorld.Say(w[1], rest.Substring(w[1].Length).Trim()); break;
             case "talk": Talk(w[1], Game(w[2])); break;
             case "mainmenu": GameWorld.OpenMainMenu(); break;

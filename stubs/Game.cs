@@ -1,7 +1,7 @@
 // Stand-in for the game's root IL2CPP namespace (Il2Cpp): menus, settings, players, the sound
 // engine's RTPCs, and GameWorld - the host's plain way to play the game's part: boot the menus,
 // host or join a session with named crewmates, crewmates arriving, talking and leaving, lobbies
-// in the lobby list, the main and Esc menus, and the chat log.
+// in the lobby list, the main and Esc menus, the chat log, and a mission with the crew's vitals.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -20,6 +20,8 @@ using Il2CppKeepsake.HyperSpace.Online.Lobby.Logic;
 using Il2CppKeepsake.HyperSpace.Online.Util;
 using Il2CppKeepsake.HyperSpace.System.LoadingScreen.Presentation;
 using Il2CppKeepsake.Modal;
+using Il2CppKeepsake.NetworkedTimer;
+using Il2CppKeepsake.PlayerGroupBar;
 using Il2CppSteamworks;
 using Il2CppTMPro;
 using Il2CppUniRx;
@@ -154,6 +156,7 @@ namespace Il2Cpp
         private static Lobby _current;
         private static EpicTransportEndpointRepository _endpoints;
         private static GUI_LobbyHandler _hangar;
+        private static GUI_PlayerGroupBar_Controller _bar;
         private static GameSessionLogEntryType _chatType, _eventType;
 
         /// <summary>Called when your session is listed or its listing changes, and when it stops being
@@ -395,6 +398,46 @@ namespace Il2Cpp
             for (int i = 0; i < members.Count; i++) _endpoints.GetOrCreate(ProductUserId.FromString(members[i].Id));
         }
 
+        /// <summary>The crew launches on a mission: the hangar HUD goes, and the player HUD's teammate bar
+        /// has a row for each crewmate (at these stations, in session order), health and shield full.</summary>
+        public static void Launch(params string[] stations)
+        {
+            Session.m_ChallengeRating.Value = 1;
+            _hangar.gameObject.SetActive(false);
+            _bar = Make<GUI_PlayerGroupBar_Controller>("PlayerGroupBar", gameGUI.PlayerHUD.transform);
+            var members = Session.m_SessionMembers;
+            for (int i = 0; i < members.Count; i++)
+            {
+                var pc = Players[members[i].Id];
+                if (pc == PlayerHandler.GetPlayerHandler.localPlayerController) continue;
+                int n = _bar.m_PlayerSlots.Count;
+                var slot = Make<GUI_PlayerGroupBar_Slot>("Slot", _bar);
+                slot.m_CharacterName = Text("Name", slot, members[i].DisplayName);
+                slot.m_Occupation = Text("Occupation", slot, n < stations.Length ? stations[n] : "");
+                slot.m_HealthBlackboard = new HealthComponentBlackboardData { m_CurrentMaxHealth = new(100f), m_CurrentMaxShield = new(100f) };
+                slot.m_HealthBlackboard.m_Health.Value = slot.m_HealthBlackboard.m_Shield.Value = 100f;
+                slot.m_PlayerBlackboard = pc.BlackboardData;
+                slot.m_PlayerController.Value = pc;
+                _bar.m_PlayerSlots.Add(slot);
+            }
+        }
+
+        /// <summary>A teammate's health and shield on the mission; downed, he has 30 s to bleed out.</summary>
+        public static void Hurt(string name, float health, float shield, bool downed)
+        {
+            for (int i = 0; i < _bar.m_PlayerSlots.Count; i++)
+            {
+                var slot = _bar.m_PlayerSlots[i];
+                if (!string.Equals(slot.m_CharacterName.text, name, StringComparison.OrdinalIgnoreCase)) continue;
+                slot.m_HealthBlackboard.m_Health.Value = health;
+                slot.m_HealthBlackboard.m_Shield.Value = shield;
+                slot.m_PlayerBlackboard.m_IsDowned.m_InternalValue = downed;
+                var obj = slot.m_PlayerController.Value.NetworkObject;
+                if (downed) NetworkedTimerManager.Remaining[obj] = 30f;
+                else NetworkedTimerManager.Remaining.Remove(obj);
+            }
+        }
+
         /// <summary>A crewmate comes aboard your current session.</summary>
         public static void Arrive(Crewmate c)
         {
@@ -514,6 +557,7 @@ namespace Il2Cpp
         private static void End()
         {
             if (!InSession) return;
+            if (_bar) Object.Destroy(_bar.gameObject);
             if (Session.m_IsServer.Value && Session.m_IsSessionPublic.Value) MakePrivate();
             var members = Session.m_SessionMembers;
             if (_current != null) _current.Session.CurrentMemberCount = members.Count - 1;

@@ -93,6 +93,38 @@ public class LayoutTests
     }
 
     [Fact]
+    public void OnAMissionACrewmatesCardShowsHisStationAndVitalsFromTheGameAndThatHeIsDowned()
+    {
+        if (GameWorld.InSession) GameWorld.Leave();
+        GameWorld.Host("Mission", new GameWorld.Crewmate("Zedediah", 7));
+        GameWorld.Launch("Gunner");
+        GameWorld.Hurt("Zedediah", 60f, 20f, false);
+        // The card as the mod read it from the game's teammate bar: its health, shield and downed fields.
+        object Card() => ((System.Collections.IEnumerable)typeof(BrowserUi)
+            .GetField("_cards", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null))
+            .Cast<object>().Single(c => (string)c.GetType().GetField("Name").GetValue(c) == "Zedediah");
+        T Of<T>(string field) { var c = Card(); return (T)c.GetType().GetField(field).GetValue(c); }
+        try
+        {
+            Assert.True(ModHost.RunUntil(() => GUI.Drawn.Any(d => d.Text == "Gunner" && BrowserUi.CrewTopRect.Contains(d.Rect.center)), 15),
+                "his station, read from the game's teammate bar, shows on his card");
+            Drawn("Zedediah", BrowserUi.CrewTopRect);
+            Assert.Equal((60f, 100f, 20f, 100f), (Of<float>("Health"), Of<float>("MaxHealth"), Of<float>("Shield"), Of<float>("MaxShield")));
+            Assert.False(Of<bool>("Downed"));
+
+            GameWorld.Hurt("Zedediah", 0f, 0f, true);               // downed: his bar is the bleed-out clock
+            Assert.True(ModHost.RunUntil(() => Of<bool>("Downed"), 3), "his card reads him downed");
+            Drawn("Zedediah", BrowserUi.CrewTopRect);
+            Assert.True(Of<bool>("HasBleed"));
+            Assert.Equal((30f, 30f), (Of<float>("BleedLeft"), Of<float>("BleedMax")));
+        }
+        finally
+        {
+            GameWorld.Leave();
+        }
+    }
+
+    [Fact]
     public void TheHudLayoutNotchOpensTheEditorAndADraggedPanelIsSavedAndPlacedThere()
     {
         if (!GameWorld.InSession) GameWorld.Host("Layout", new GameWorld.Crewmate("Zedediah", 3));
