@@ -420,18 +420,7 @@ namespace V2T
                     var s = items[i]?.TryCast<Il2CppKeepsake.HyperSpace.Online.Epic.Util.EpicSession>();
                     if (s == null) continue;
                     LobbyInfo l = RowById.TryGetValue(s.Id ?? "", out GUI_ServerListEntry row) ? Read(row, me, nowUtc) : null;
-                    if (l == null)
-                    {
-                        l = FromSession(s);
-                        l.Full = l.MaxPlayers > 0 && l.Players >= l.MaxPlayers;
-                        l.RegionText = RegionLabel(l.RegionCode);
-                        string ship = s.CurrentSpaceShipAssetGuid, mission = s.MissionDataAssetGUID;
-                        if (!string.IsNullOrEmpty(ship) && ShipByGuid.TryGetValue(ship, out string sn)) l.Ship = sn;
-                        if (!string.IsNullOrEmpty(mission) && MissionByGuid.TryGetValue(mission, out string mn)) l.MissionRaw = mn;
-                        l.Mission = BrowserModel.MissionName(l.MissionRaw, l.Threat);
-                        Finish(l, me, nowUtc);
-                    }
-                    list.Add(l);
+                    list.Add(l ?? FromListing(s, me, nowUtc));
                 }
             }
             catch (Exception ex)

@@ -603,6 +603,20 @@ namespace V2T
             _resortNext = false;
         }
 
+        // A lobby read from the session alone, as far as a session tells it.
+        private static LobbyInfo FromListing(EpicSession s, string me, DateTime nowUtc)
+        {
+            LobbyInfo li = FromSession(s);
+            li.Full = li.MaxPlayers > 0 && li.Players >= li.MaxPlayers;
+            li.RegionText = RegionLabel(li.RegionCode);
+            string ship = s.CurrentSpaceShipAssetGuid, mission = s.MissionDataAssetGUID;
+            if (!string.IsNullOrEmpty(ship) && ShipByGuid.TryGetValue(ship, out string sn)) li.Ship = sn;
+            if (!string.IsNullOrEmpty(mission) && MissionByGuid.TryGetValue(mission, out string mn)) li.MissionRaw = mn;
+            li.Mission = BrowserModel.MissionName(li.MissionRaw, li.Threat);
+            Finish(li, me, nowUtc);
+            return li;
+        }
+
         // The game's own list leaves out the lobby you are in. We read it from
         // the sessions this client already holds, and only when the list has
         // no row for it, so it is never shown twice.
@@ -625,14 +639,7 @@ namespace V2T
                              || (!string.IsNullOrEmpty(me) && string.Equals(owner, me, StringComparison.OrdinalIgnoreCase));
                     if (!mine) continue;
                     if (list.Exists(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase))) continue;
-                    LobbyInfo li = FromSession(s);
-                    li.Full = li.MaxPlayers > 0 && li.Players >= li.MaxPlayers;
-                    li.RegionText = RegionLabel(li.RegionCode);
-                    string ship = s.CurrentSpaceShipAssetGuid, mission = s.MissionDataAssetGUID;
-                    if (!string.IsNullOrEmpty(ship) && ShipByGuid.TryGetValue(ship, out string sn)) li.Ship = sn;
-                    if (!string.IsNullOrEmpty(mission) && MissionByGuid.TryGetValue(mission, out string mn)) li.MissionRaw = mn;
-                    li.Mission = BrowserModel.MissionName(li.MissionRaw, li.Threat);
-                    Finish(li, me, nowUtc);
+                    LobbyInfo li = FromListing(s, me, nowUtc);
                     list.Add(li);
                     if (!_ownLogged) { _ownLogged = true; MelonLogger.Msg($"[browser] your own lobby added to the list (the game leaves it out): \"{li.Name}\"{(string.IsNullOrEmpty(li.Ship) ? ", ship not seen on another lobby yet" : "")}"); }
                 }
