@@ -13,8 +13,8 @@ internal static partial class BrowserUi
 
     internal static bool LayoutEditing => _layoutEdit;
 
-    // The HUD takes clicks while the Esc menu is up, but not while the layout editor has them.
-    private static bool HudClickable => EscOpen && !_layoutEdit;
+    // The HUD takes clicks while the Esc menu is up, but not while the layout editor, the lobby list or the host panel has them.
+    private static bool HudClickable => EscOpen && !_layoutEdit && !Drawing;
 
     private static void StartLayoutEdit()
     {

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Il2Cpp;
+using Il2CppKeepsake.HyperSpace.Online.Steam;
 using Il2CppKeepsake.Modal;
 using MelonLoader.Utils;
 using UnityEngine;
@@ -79,6 +80,16 @@ public class JoinTests
         ModHost.Click("OK");
         Assert.False(ModalManager.ModalVisible);
         GameWorld.Lobbies.Remove(lobby);
+    }
+
+    [Fact]
+    public void AClickOnTheListOverTheHangarsCrewCardsStaysWithTheList()
+    {
+        FromEscMenu("Browse lobbies");
+        Assert.True(ModHost.RunUntil(() => ModHost.Shows("click a lobby to join"), 3));
+        KeepsakeSteamManager.FriendsOverlayOpen = false;
+        ModHost.Click("Invite");      // the crew card's Invite, under the list
+        Assert.False(KeepsakeSteamManager.FriendsOverlayOpen);
     }
 
     [Fact]
