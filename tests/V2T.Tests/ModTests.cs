@@ -236,6 +236,35 @@ public class ModTests
     }
 
     [Fact]
+    public void ATalkKeyPickedInTheControlPanelIsSwallowedFromItsNextPressOn()
+    {
+        int before = GameWorld.Log.Count;
+        Prefs.SuppressKeyFromGame.Value = true;
+        try
+        {
+            Assert.True(ModHost.Mod.SetTalkKey("Backquote"));
+            GameWorld.OpenEscMenu();
+            ModHost.Click("`");                  // the talk key's button: listening
+            NativeControl.Press(0x78);           // F9
+            ModHost.Run(0.1);
+            Assert.Equal("F9", Prefs.PushToTalkKey.Value);
+            Assert.True(NativeControl.Release(0x78), "the press that picked it comes up as it went down");
+            GameWorld.CloseEscMenu();
+            NativeControl.SetMicrophone(ModHost.Tone(3));
+            Assert.False(NativeControl.Press(0x78), "from then on the game never sees it");
+            ModHost.Run(1.2);
+            Assert.False(NativeControl.Release(0x78));
+            Assert.True(ModHost.RunUntil(() => GameWorld.Log.Count > before, 15), "one talk, ended by the release");
+        }
+        finally
+        {
+            ModHost.Mod.SetTalkKey("Backquote");
+            Prefs.SuppressKeyFromGame.Value = false;
+            KeySuppressor.Uninstall();
+        }
+    }
+
+    [Fact]
     public void RebindingTakesKnownKeysOnlyAndKeepsThem()
     {
         Assert.False(ModHost.Mod.SetTalkKey("NoSuchKey"));

@@ -24,6 +24,7 @@ internal static class KeySuppressor
     private static IntPtr _hook = IntPtr.Zero;
     private static volatile bool _active;
     private static int _vk = -1;
+    private static int _next = -1;   // a Talk key set while it was down: taken once it is up
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern IntPtr SetWindowsHookEx(int idHook, HookProc lpfn, IntPtr hMod, uint dwThreadId);
@@ -44,10 +45,12 @@ internal static class KeySuppressor
     /// <summary>The Talk key as the hook last swallowed it: a swallowed key never reaches GetAsyncKeyState.</summary>
     public static bool Held { get; private set; }
 
-    /// <summary>Installs the hook once; from then on vk is the Talk key. False when Windows refused it.</summary>
+    /// <summary>Installs the hook once; from then on vk is the Talk key (a key down now, once it is up). False when Windows refused it.</summary>
     public static bool Install(int vk)
     {
-        _vk = vk;
+        bool down = Hotkey.IsDown(vk);
+        _vk = down ? -1 : vk;
+        _next = down ? vk : -1;
         if (_hook != IntPtr.Zero) return true;
         _proc = Callback;
         _hook = SetWindowsHookEx(WH_KEYBOARD_LL, _proc, GetModuleHandle(null), 0);
@@ -56,6 +59,13 @@ internal static class KeySuppressor
 
     private static IntPtr Callback(int nCode, IntPtr wParam, IntPtr lParam)
     {
+        if (nCode == HC_ACTION && _next > 0 && (wParam.ToInt32() == WM_KEYUP || wParam.ToInt32() == WM_SYSKEYUP)
+            && (int)Marshal.PtrToStructure<KBDLLHOOKSTRUCT>(lParam).vkCode == _next)
+        {
+            _vk = _next;
+            _next = -1;
+            return CallNextHookEx(_hook, nCode, wParam, lParam);
+        }
         if (nCode == HC_ACTION && _active && _vk > 0)
         {
             int msg = wParam.ToInt32();
