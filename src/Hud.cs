@@ -239,7 +239,7 @@ namespace V2T
             VoiceHud.Speaker[] crew = VoiceHud.Roster(MaxRxRows);
             if (BrowserUi.LayoutEditing) crew = BrowserUi.WithFauxVoices(crew);
             bool cards = BrowserUi.CrewCardsShown;
-            bool comms = !cards && !Prefs.CrewCards.Value;
+            bool comms = !cards && !Prefs.CrewCards.Value && Prefs.ShowHud.Value;
             int shownMode = cards ? 1 : comms ? 2 : 0;
             if (shownMode != _shownMode)
             {
@@ -248,7 +248,7 @@ namespace V2T
             }
             float fadeIn = Prefs.CrewCards.Value ? 1f : Mathf.Clamp01((Time.unscaledTime - _shownModeAt) / 0.2f);
             int commsFs = Math.Max(8, Mathf.RoundToInt(fs * Prefs.PanelScale(Prefs.CommsScale)));
-            Vector2 commsSize = comms ? DrawComms(0f, 0f, commsFs, crew, false) : Vector2.zero;
+            Vector2 commsSize = comms ? BrowserUi.DrawComms(0f, 0f, commsFs, crew, false, false, 0f, 0f, 1f, ToNorm, ZoneColor) : Vector2.zero;
             Perf.End("HUD comms", started);
 
             Prefs.PanelSpot spot = Prefs.Panel;
@@ -314,7 +314,8 @@ namespace V2T
                 _fade *= fadeIn;
                 try
                 {
-                    DrawComms(commsX, commsY, commsFs, crew, true);
+                    BrowserUi.DrawComms(commsX, commsY, commsFs, crew, true, _state == State.Listening || _state == State.Talking,
+                        _level, _peak, _fade, ToNorm, ZoneColor);
                 }
                 finally
                 {

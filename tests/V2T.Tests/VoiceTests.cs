@@ -106,6 +106,30 @@ public class VoiceTests
     }
 
     [Fact]
+    public void WithCrewCardsOffTheCommsPanelSwitchShowsAndHidesV2TsCommsPanel()
+    {
+        Prefs.CrewCards.Value = false;
+        EscMenu();
+        try
+        {
+            GameWorld.CloseEscMenu();
+            ModHost.Run(0.3);
+            Assert.NotEqual(Rect.zero, Hud.CommsRectLast);
+            Assert.False(ModHost.Shows("ACTIVE"), "V2T's card-style panel, not the plain one");
+            GameWorld.OpenEscMenu();
+            ModHost.Click("Comms panel");
+            GameWorld.CloseEscMenu();
+            ModHost.Run(0.3);
+            Assert.Equal(Rect.zero, Hud.CommsRectLast);
+        }
+        finally
+        {
+            Prefs.ShowHud.Value = Prefs.CrewCards.Value = true;
+            GameWorld.CloseEscMenu();
+        }
+    }
+
+    [Fact]
     public void TheBalanceSliderTurnsTheGameDownUnderTheVoicesAndBackAtTheMiddle()
     {
         EscMenu();
