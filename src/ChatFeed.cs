@@ -462,6 +462,7 @@ internal static class ChatFeed
         {
             var log = ChatEntryType();
             if (log == null) return;
+            if (!Prefs.ChatEventLines.Value && Hushed.Count > 0) UnhushAll();   // the game's event lines are its own again
             bool active = Active;
             if (active && !_suppressing)
             {

@@ -130,6 +130,25 @@ public class VoiceTests
     }
 
     [Fact]
+    public void WithGameMessagesSwitchedOffTheGameShowsItsOwnEventLinesAgainAtOnce()
+    {
+        EscMenu();
+        try
+        {
+            GameWorld.LogEvent("Ilse found Med stim");
+            ModHost.Run(0.1);
+            Assert.True(GameWorld.Log.Last().m_LogentryType.m_LifeTime < 0.1f, "taken over by V2T's chat panel");
+            ModHost.Click("Game messages in chat");
+            Assert.Equal(10f, GameWorld.Log.Last().m_LogentryType.m_LifeTime);
+        }
+        finally
+        {
+            Prefs.ChatEventLines.Value = true;
+            GameWorld.CloseEscMenu();
+        }
+    }
+
+    [Fact]
     public void TheBalanceSliderTurnsTheGameDownUnderTheVoicesAndBackAtTheMiddle()
     {
         EscMenu();
