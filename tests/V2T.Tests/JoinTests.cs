@@ -85,6 +85,7 @@ public class JoinTests
     [Fact]
     public void AClickOnTheListOverTheHangarsCrewCardsStaysWithTheList()
     {
+        if (GameWorld.Browser.IsOpen) GameWorld.Browser.Close(true);
         FromEscMenu("Browse lobbies");
         Assert.True(ModHost.RunUntil(() => ModHost.Shows("click a lobby to join"), 3));
         KeepsakeSteamManager.FriendsOverlayOpen = false;
