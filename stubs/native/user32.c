@@ -17,7 +17,12 @@ static volatile uint8_t keys[256];
 static volatile int focused = 1;
 static HOOKPROC hooks[MAXHOOKS];   /* HHOOK is index + 1; a higher index is a newer hook */
 
-int16_t GetAsyncKeyState(int vk) { return keys[vk & 255] ? (int16_t)0x8000 : 0; }
+/* VK_CONTROL (0x11) is down while either Ctrl key is, as Windows reports it. */
+int16_t GetAsyncKeyState(int vk)
+{
+    int down = keys[vk & 255] || ((vk & 255) == 0x11 && (keys[0xA2] || keys[0xA3]));
+    return down ? (int16_t)0x8000 : 0;
+}
 
 intptr_t GetForegroundWindow(void) { return focused ? GAME_WINDOW : OTHER_WINDOW; }
 
