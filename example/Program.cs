@@ -59,7 +59,9 @@ internal static class Program
         string models = Path.Combine(AppContext.BaseDirectory, "V2T");   // where V2T looks first for models, beside V2T.dll
         if (Directory.Exists(models)) Directory.Delete(models, true);
         Console.WriteLine("game folder: " + MelonEnvironment.Root);
-        File.WriteAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"), "[V2T]\nCheckForUpdates = false\n");
+        // Your own preference lines, from a cfg file named after the session file, come after this one and so win.
+        File.WriteAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"),
+            "[V2T]\nCheckForUpdates = false\n" + (args.Length > 1 ? "\n" + File.ReadAllText(args[1]) : ""));
         NativeControl.SetPlayback(Path.Combine(MelonEnvironment.Root, "speakers.wav"));
 
         // MelonLoader: the mod type its MelonInfo names, created, patched and started.
