@@ -15,6 +15,7 @@ using Il2Cpp;
 using Il2CppEpic.OnlineServices;
 using Il2CppEpic.OnlineServices.P2P;
 using Il2CppEpic.OnlineServices.Sessions;
+using Il2CppKeepsake;
 using Il2CppKeepsake.HyperSpace.Online.Epic.Util;
 using Il2CppSteamworks;
 using MelonLoader;
@@ -28,6 +29,10 @@ internal static class Program
   frames N | wait SECONDS              run frames (60 a second, in real time)
   press KEY | release KEY              a key by V2T's names: Backquote, Equals, Escape, F8 ...
   click X Y | type TEXT                a mouse click at a screen point (1920 x 1080); typed characters
+  move X Y | drag X1 Y1 X2 Y2          the pointer to a point, where it stays; a left-button drag
+  wheel N                              N notches of the mouse wheel at the pointer (down; -N up)
+  press T ... type TEXT ... press Enter in a session: T opens the game's chat field, type fills it, Enter sends it
+  event TEXT                           one of the game's event lines, its colour tags and all (see README)
   tone FILE.wav SECONDS | mic FILE.wav write a plain tone; what the microphone hears (files under the game folder)
   model WORD ...                       a tiny English speech model (the tests' helper) that hears these words
   host NAME [with A B:LEVEL ...]       you host a session, these crewmates aboard
@@ -48,6 +53,7 @@ internal static class Program
     private static readonly Stopwatch Clock = Stopwatch.StartNew();
     private static double _next;
     private static ushort _seq;
+    private static Vector2 _mouse;   // where the pointer is, for every event
 
     private sealed class Voice { public ProductUserId From; public short[] Pcm; public int Rate, At; }
 
@@ -104,13 +110,30 @@ internal static class Program
             case "press": Key(w[1], true); break;
             case "release": Key(w[1], false); break;
             case "click":
-                var at = new Vector2((float)Num(w[1]), (float)Num(w[2]));
+                var at = _mouse = new Vector2((float)Num(w[1]), (float)Num(w[2]));
                 Pending.Enqueue(new Event { type = EventType.MouseDown, mousePosition = at, button = 0, clickCount = 1 });
                 Pending.Enqueue(new Event { type = EventType.MouseUp, mousePosition = at, button = 0, clickCount = 1 });
                 Run(1);
                 break;
+            case "move": _mouse = new Vector2((float)Num(w[1]), (float)Num(w[2])); Run(1); break;
+            case "drag":
+                float x1 = (float)Num(w[1]), y1 = (float)Num(w[2]), x2 = (float)Num(w[3]), y2 = (float)Num(w[4]);
+                NativeControl.Press(1);   // the left button (VK_LBUTTON) is held in the key table while it drags
+                for (int i = 0; i <= 4; i++)
+                    Mouse(i == 0 ? EventType.MouseDown : EventType.MouseDrag, x1 + (x2 - x1) * i / 4, y1 + (y2 - y1) * i / 4);
+                NativeControl.Release(1);
+                Mouse(EventType.MouseUp, x2, y2);
+                break;
+            case "wheel":
+                int notches = int.Parse(w[1]);
+                for (int i = 0; i < Math.Abs(notches); i++)
+                    Pending.Enqueue(new Event { type = EventType.ScrollWheel, mousePosition = _mouse, delta = new Vector2(0, Math.Sign(notches)) });
+                Run(1);
+                break;
+            case "event": GameWorld.LogEvent(rest); break;
             case "type":
-                foreach (char c in rest) Pending.Enqueue(new Event { type = EventType.KeyDown, character = c });
+                GameWorld.Type(rest);
+                foreach (char c in rest) Pending.Enqueue(new Event { type = EventType.KeyDown, character = c, mousePosition = _mouse });
                 Run(1);
                 break;
             case "tone": Tone(Game(w[1]), Num(w[2])); break;
@@ -178,6 +201,7 @@ internal static class Program
             default: Console.WriteLine(Help); break;
         }
         Peers();
+        ChatField();
         return true;
     }
 
@@ -209,8 +233,16 @@ internal static class Program
 
     private static void Gui(EventType type)
     {
-        Event.current = new Event { type = type };
+        Event.current = new Event { type = type, mousePosition = _mouse };
         _mod.OnGUI();
+    }
+
+    // A mouse event at a screen point, where the pointer then stays, in a frame of its own.
+    private static void Mouse(EventType type, float x, float y)
+    {
+        _mouse = new Vector2(x, y);
+        Pending.Enqueue(new Event { type = type, mousePosition = _mouse, button = 0, clickCount = 1 });
+        Run(1);
     }
 
     private static void Scene(int index, string name)
@@ -226,8 +258,9 @@ internal static class Program
         if (vk <= 0) throw new FormatException("no key \"" + name + "\"");
         bool reached = down ? NativeControl.Press(vk) : NativeControl.Release(vk);
         if (!reached) Console.WriteLine("  (a keyboard hook kept it from the game)");
+        else if (down) GameWorld.Key(name);
         if (down && Enum.TryParse(name == "Enter" ? "Return" : name, out KeyCode code))
-            Pending.Enqueue(new Event { type = EventType.KeyDown, keyCode = code });
+            Pending.Enqueue(new Event { type = EventType.KeyDown, keyCode = code, mousePosition = _mouse });
         Run(1);
     }
 
@@ -276,6 +309,17 @@ internal static class Program
         foreach (var id in _peers.Except(now)) _p2p.RemovePeer(ProductUserId.FromString(id));
         foreach (var id in now.Except(_peers)) _p2p.AddPeer(ProductUserId.FromString(id));
         _peers = now;
+    }
+
+    // The game's chat field has its place on screen, at the bottom left: V2T draws its typing field there.
+    private static void ChatField()
+    {
+        var chat = TextChatManager.m_Instance.Value?.m_ChatGUI;
+        if (chat == null || chat.GetComponent<Canvas>() != null) return;
+        chat.gameObject.AddComponent<Canvas>();
+        var field = chat.m_InputField.gameObject.AddComponent<RectTransform>();
+        field.position = new Vector3(357f, 60f, 0f);   // its centre, y from the bottom
+        field.sizeDelta = new Vector2(600f, 40f);
     }
 
     // A crewmate running V2T talks: its name, then its voice as Steam frames over V2T's socket, in real time.

@@ -484,6 +484,34 @@ namespace Il2Cpp
         /// <summary>One of the game's event lines ("Ana found ...", "Bo was revived").</summary>
         public static void LogEvent(string text) => Post(_eventType, text);
 
+        /// <summary>A key the game reads while a session plays: T opens the chat field; with it open, Enter
+        /// sends the line typed as your chat message (an empty line sends nothing) and closes it.</summary>
+        public static void Key(string key)
+        {
+            if (_chat == null) return;
+            var gui = _chat.m_ChatGUI;
+            var field = gui.m_InputField;
+            if (!gui.ChatEnabled && key.Equals("T", StringComparison.OrdinalIgnoreCase)
+                && InputManager.CurrentState.Value == InputManager.InputState.ALL)
+                gui.SetChatEnabled(true);
+            else if (gui.ChatEnabled && key.Equals("Enter", StringComparison.OrdinalIgnoreCase))
+            {
+                if (field.text.Trim().Length > 0) _chat.SendMessageServerRpc(field.text);
+                field.text = "";
+                field.caretPosition = 0;
+                gui.SetChatEnabled(false);
+            }
+        }
+
+        /// <summary>Characters typed: they go into the chat field while it is open.</summary>
+        public static void Type(string text)
+        {
+            if (_chat == null || !_chat.m_ChatGUI.ChatEnabled) return;
+            var field = _chat.m_ChatGUI.m_InputField;
+            field.text += text;
+            field.caretPosition = field.text.Length;
+        }
+
         /// <summary>A lobby others host, found by the lobby screen's next search.</summary>
         public static Lobby AddLobby(string name, Crewmate host, string region, params Crewmate[] crew)
         {

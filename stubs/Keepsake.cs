@@ -40,8 +40,9 @@ namespace Il2CppKeepsake
         public TMP_InputField m_InputField;
         public bool ChatEnabled { get; private set; }
 
+        /// <summary>Opens or closes the chat; while it is open its input field has the keyboard.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetChatEnabled(bool active) { ChatEnabled = active; }
+        public void SetChatEnabled(bool active) { ChatEnabled = active; m_InputField.isFocused = active; }
     }
 
     /// <summary>A kind of log line (chat, information, death ...). A wrapper made from a pointer
