@@ -157,6 +157,7 @@ namespace Il2Cpp
         private static EpicTransportEndpointRepository _endpoints;
         private static GUI_LobbyHandler _hangar;
         private static GUI_PlayerGroupBar_Controller _bar;
+        private static SessionManager _sessionManager;
         private static GameSessionLogEntryType _chatType, _eventType;
 
         /// <summary>Called when your session is listed or its listing changes, and when it stops being
@@ -212,7 +213,7 @@ namespace Il2Cpp
             GameSettings.Get = new GameSettings();
             PlayerHandler.GetPlayerHandler = new PlayerHandler();
             NetworkManager.Singleton = Make<NetworkManager>("NetworkManager", null);
-            Make<SessionManager>("SessionManager", null);
+            _sessionManager = Make<SessionManager>("SessionManager", null);
             _endpoints = new EpicTransportEndpointRepository();
 
             var gui = Make<GUI_Toggler>("GUI", null);
@@ -300,6 +301,7 @@ namespace Il2Cpp
 
         private static LoadingScreenPresentationBehaviour _loading;
         private static EpicSession _joining;
+        private static float _connectedAt;
         public static string LobbyPassword = "";
 
         /// <summary>A row's join: a full lobby says so; otherwise the game asks (with a password field
@@ -336,6 +338,7 @@ namespace Il2Cpp
                 b.onClick.AddListener(() => { _joining = null; _loading.gameObject.SetActive(false); });
             }
             _joining = s;
+            _connectedAt = Time.unscaledTime + 2f;
             _loading.gameObject.SetActive(true);
         }
 
@@ -389,10 +392,13 @@ namespace Il2Cpp
             OnUnpublish?.Invoke();
         }
 
-        /// <summary>The game's own frame: its transport reaches each member through the endpoint
+        /// <summary>The game's own frame: an edit of the session asked for is applied, a join's connection
+        /// completes a moment after it began, and its transport reaches each member through the endpoint
         /// repository, as its traffic does all through a session.</summary>
         public static void Tick()
         {
+            _sessionManager?.Tick();
+            if (_joining != null && Time.unscaledTime >= _connectedAt) FinishLoading();
             if (!InSession) return;
             var members = Session.m_SessionMembers;
             for (int i = 0; i < members.Count; i++) _endpoints.GetOrCreate(ProductUserId.FromString(members[i].Id));

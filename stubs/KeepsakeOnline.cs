@@ -127,8 +127,17 @@ namespace Il2CppKeepsake.HyperSpace.Online.Lobby.Logic
 {
     public class SessionManager : MonoBehaviour
     {
-        public void OnEditSessionRequest(EditSessionRequest request)
+        private EditSessionRequest _edit;
+
+        /// <summary>The request goes through the game's network: it is applied on the game's next frame.</summary>
+        public void OnEditSessionRequest(EditSessionRequest request) => _edit = request;
+
+        /// <summary>The game's frame: an edit asked for is applied, with the lobby's password as it is now.</summary>
+        public void Tick()
         {
+            var request = _edit;
+            _edit = null;
+            if (request == null) return;
             if (request.IsPublic)
                 Il2Cpp.GameWorld.Publish(request.Name, Il2Cpp.GameWorld.Password, request.Region);
             else
