@@ -16,6 +16,7 @@ using Il2CppEpic.OnlineServices;
 using Il2CppEpic.OnlineServices.P2P;
 using Il2CppEpic.OnlineServices.Sessions;
 using Il2CppKeepsake.HyperSpace.Online.Epic.Util;
+using Il2CppKeepsake.Modal;
 using Il2CppSteamworks;
 using MelonLoader;
 using MelonLoader.Utils;
@@ -31,8 +32,10 @@ internal static class Program
   tone FILE.wav SECONDS | mic FILE.wav write a plain tone; what the microphone hears (files under the game folder)
   model WORD ...                       a tiny English speech model (the tests' helper) that hears these words
   host NAME [with A B:LEVEL ...]       you host a session, these crewmates aboard
-  lobby NAME host H region R [crew A B] a lobby others host, in the lobby list
-  join NAME | leave                    join a listed lobby; leave for the main menu
+  lobby NAME host H region R [crew A B] a lobby others host, in the lobby list; after the crew:
+        [password P] [full] [v2t]      its password; no free seat; its host runs V2T (V2T's mark, levels, crew)
+  friend NAME | ping REGION MS         a Steam friend with that player's Epic account; the relay ping to a region (eu-west)
+  join NAME | leave                    join a listed lobby (you say Join; aboard once connected); leave for the main menu
   arrive NAME[:LEVEL] | depart NAME    a crewmate comes aboard or leaves
   mission [STATION ...]                the crew launches: the teammate bar, crewmates at these stations
   say NAME TEXT | talk NAME FILE.wav   a crewmate's chat line; a crewmate's voice
@@ -69,7 +72,9 @@ internal static class Program
         _mod.HarmonyInstance.PatchAll(asm);
         _mod.OnInitializeMelon();
 
-        // The game starts: its menus, EOS with the local user signed in, the first scene.
+        // The game starts: V2T's first frames run while it loads, then its menus, EOS with the local user
+        // signed in, the first scene.
+        Run(60);
         GameWorld.Boot();
         _p2p = EpicSessions.Start(GameWorld.LocalId).GetP2PInterface();
         Scene(0, "MainMenu");
@@ -126,9 +131,22 @@ internal static class Program
                 Scene(1, "Hangar");
                 break;
             case "lobby":
-                var l = Regex.Match(rest, @"^(.+?)\s+host\s+(\S+)\s+region\s+(\S+)(?:\s+crew\s+(.*))?$");
-                if (!l.Success) throw new FormatException("lobby NAME host H region R [crew A B ...]");
-                GameWorld.AddLobby(l.Groups[1].Value, Crew(l.Groups[2].Value)[0], l.Groups[3].Value, Crew(l.Groups[4].Value));
+                var l = Regex.Match(rest, @"^(.+?)\s+host\s+(\S+)\s+region\s+(\S+)(?:\s+crew\s+(.*?))?(?:\s+password\s+(\S+))?(\s+full)?(\s+v2t)?$");
+                if (!l.Success) throw new FormatException("lobby NAME host H region R [crew A B ...] [password P] [full] [v2t]");
+                var lobby = GameWorld.AddLobby(l.Groups[1].Value, Crew(l.Groups[2].Value)[0], l.Groups[3].Value, Crew(l.Groups[4].Value));
+                lobby.Password = l.Groups[5].Success ? l.Groups[5].Value : null;
+                lobby.Session.IsPasswordProtected = lobby.Password != null;
+                if (l.Groups[6].Success) lobby.Session.CurrentMemberCount = lobby.Session.MaxMemberCount;
+                if (l.Groups[7].Success) V2THosts(lobby);
+                break;
+            case "friend":
+                ulong steam = 76561190000000001 + (ulong)SteamFriends.Friends.Count;
+                SteamFriends.Friends.Add((steam, rest));
+                EpicSessions.MapSteamAccount(steam, GameWorld.IdFor(rest));
+                break;
+            case "ping":
+                if (!V2T.BrowserModel.RegionPops.TryGetValue(w[1], out var pops)) throw new FormatException("no region \"" + w[1] + "\"");
+                foreach (var pop in pops) SteamNetworkingUtils.PingMs[pop] = int.Parse(w[2]);
                 break;
             case "join":
                 GameWorld.Browser.RefreshList();
@@ -136,8 +154,14 @@ internal static class Program
                 var row = Enumerable.Range(0, rows.Count).Select(i => rows[i])
                     .FirstOrDefault(r => r.m_SessionListItem.TryCast<EpicSession>().Name.StartsWith(rest));
                 if (row == null) throw new InvalidOperationException("no lobby \"" + rest + "\" in the list");
+                string joining = row.m_SessionListItem.TryCast<EpicSession>().Id;
                 row.Join();
-                Scene(1, "Hangar");
+                // The game asks "Join NAME?" and you say Join; you are aboard once its connection is up.
+                Answer("Join");
+                for (int i = 0; i < 240 && GameWorld.Session.m_SessionId.Value != joining && !ModalManager.ModalVisible; i++) Run(1);
+                if (!ModalManager.ModalVisible) { Scene(1, "Hangar"); break; }
+                Console.WriteLine($"  the game: {ModalManager.CurrentModal.m_Title}: {ModalManager.CurrentModal.m_Message}");
+                Answer("OK");
                 break;
             case "leave":
                 GameWorld.Leave();
@@ -227,6 +251,27 @@ internal static class Program
         if (down && Enum.TryParse(name == "Enter" ? "Return" : name, out KeyCode code))
             Pending.Enqueue(new Event { type = EventType.KeyDown, keyCode = code });
         Run(1);
+    }
+
+    // A press of the button with this label on the game's dialog, when one is up.
+    private static void Answer(string label)
+    {
+        if (!ModalManager.ModalVisible) return;
+        ((UnityEngine.UI.Button[])ModalManager.View.GetComponentsInChildren<UnityEngine.UI.Button>(true))
+            .FirstOrDefault(b => b.gameObject.name == label)?.onClick.Invoke();
+        Run(1);
+    }
+
+    // Its host runs V2T: the lobby is listed under the marked name, with V2T, its level band (any) and its
+    // crew (host first, empty seats "-"), as that host's V2T publishes them.
+    private static void V2THosts(GameWorld.Lobby lobby)
+    {
+        lobby.Attributes[EpicOnlineService.PublicSessionNameAttributeName.ToString()] = V2T.NativeEos.Tagged(lobby.Session.Name, 1, V2T.BrowserModel.KnownTopLevel);
+        lobby.Attributes[V2T.NativeEos.V2TKey] = "1";
+        lobby.Attributes[V2T.NativeEos.LevelKey] = V2T.BrowserModel.LevelWire(1, V2T.BrowserModel.KnownTopLevel);
+        var crew = lobby.Crew.Prepend(lobby.Host).ToArray();
+        for (int n = 0; n < V2T.CrewShare.Slots; n++)
+            lobby.Attributes["V2TC" + (n + 1)] = n < crew.Length ? V2T.CrewCodec.Format(crew[n].Level, crew[n].Id, crew[n].Name) : V2T.CrewCodec.EmptySeat;
     }
 
     private static GameWorld.Crewmate[] Crew(string names) =>

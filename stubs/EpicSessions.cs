@@ -78,15 +78,15 @@ namespace Il2Cpp
             _hosted = null;
         }
 
-        // The lobby screen's search: others' lobbies are listed by their own games, then every lobby's
-        // name is the one Epic lists.
+        // The lobby screen's search: others' lobbies are listed by their own games (with what those
+        // publish), then every lobby's name is the one Epic lists.
         private static void Refresh()
         {
             var found = Search(Sessions, NameKey);
             foreach (var l in GameWorld.Lobbies)
                 if (l.Session.Id != GameWorld.Session.m_SessionId.Value && !found.Exists(f => f.Id == l.Session.Id))
                     Advertise(Sessions, l.Session.Id, ProductUserId.FromString(l.Session.OwnerId),
-                              new Dictionary<string, string> { [NameKey] = l.Session.Name });
+                              new Dictionary<string, string>(l.Attributes) { [NameKey] = l.Attributes.GetValueOrDefault(NameKey, l.Session.Name) });
             found = Search(Sessions, NameKey);
             foreach (var l in GameWorld.Lobbies)
             {

@@ -147,6 +147,9 @@ namespace Il2Cpp
             public Crewmate Host;
             public Crewmate[] Crew;
             public string Ship = "", Status = "";
+            /// <summary>Its password (none: LobbyPassword), and the attributes its host's game lists beside the name.</summary>
+            public string Password;
+            public Dictionary<string, string> Attributes = new();
         }
 
         private static readonly string[] Palette = { "FFB347", "5AC8FA", "C78BFF", "7CE07C" };
@@ -317,7 +320,7 @@ namespace Il2Cpp
             ModalManager.Show("Join session", "Join " + s.Name + "?", s.IsPasswordProtected,
                 ("Join", default, () =>
                 {
-                    if (s.IsPasswordProtected && ModalManager.View.m_InputField.text != LobbyPassword)
+                    if (s.IsPasswordProtected && ModalManager.View.m_InputField.text != (Lobbies.Find(l => l.Session == s)?.Password ?? LobbyPassword))
                         ModalManager.Show("Could not join", "The password is wrong.", false, ("OK", no, null));
                     else StartLoading(s);
                 }),
