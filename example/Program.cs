@@ -35,7 +35,7 @@ internal static class Program
   lobby NAME host H region R [crew A B] a lobby others host, in the lobby list; after the crew:
         [password P] [full] [v2t]      its password; no free seat; its host runs V2T (V2T's mark, levels, crew)
   friend NAME | ping REGION MS         a Steam friend with that player's Epic account; the relay ping to a region (eu-west)
-  join NAME | leave                    join a listed lobby (you say Join; aboard once connected); leave for the main menu
+  join NAME [password P] | leave       join a listed lobby (you say Join; aboard once connected); leave for the main menu
   arrive NAME[:LEVEL] | depart NAME    a crewmate comes aboard or leaves
   mission [STATION ...]                the crew launches: the teammate bar, crewmates at these stations
   say NAME TEXT | talk NAME FILE.wav   a crewmate's chat line; a crewmate's voice
@@ -149,14 +149,17 @@ internal static class Program
                 foreach (var pop in pops) SteamNetworkingUtils.PingMs[pop] = int.Parse(w[2]);
                 break;
             case "join":
+                var j = Regex.Match(rest, @"^(.+?)(?:\s+password\s+(\S+))?$");
                 GameWorld.Browser.RefreshList();
                 var rows = GameWorld.Browser.m_EntryList;
                 var row = Enumerable.Range(0, rows.Count).Select(i => rows[i])
-                    .FirstOrDefault(r => r.m_SessionListItem.TryCast<EpicSession>().Name.StartsWith(rest));
-                if (row == null) throw new InvalidOperationException("no lobby \"" + rest + "\" in the list");
+                    .FirstOrDefault(r => r.m_SessionListItem.TryCast<EpicSession>().Name.StartsWith(j.Groups[1].Value));
+                if (row == null) throw new InvalidOperationException("no lobby \"" + j.Groups[1].Value + "\" in the list");
                 string joining = row.m_SessionListItem.TryCast<EpicSession>().Id;
                 row.Join();
-                // The game asks "Join NAME?" and you say Join; you are aboard once its connection is up.
+                // The game asks "Join NAME?" (typed into its field: the password) and you say Join; you are
+                // aboard once its connection is up.
+                ModalManager.View.m_InputField.text = j.Groups[2].Value;
                 Answer("Join");
                 for (int i = 0; i < 240 && GameWorld.Session.m_SessionId.Value != joining && !ModalManager.ModalVisible; i++) Run(1);
                 if (!ModalManager.ModalVisible) { Scene(1, "Hangar"); break; }
