@@ -602,7 +602,8 @@ namespace V2T
             }
             _listSearching = true;
             _listSawPending = false;
-            _listStartedAt = Time.unscaledTime;
+            _pending = true;
+            _listStartedAt = _liveAskedAt = Time.unscaledTime;
         }
 
         // result: 1 listed, 2 not listed, 3 the search did not run

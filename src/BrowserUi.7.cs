@@ -35,6 +35,7 @@ internal static partial class BrowserUi
         try
         {
             _browser.RefreshList();
+            _pending = true;
             _liveAsked = true;
             _liveAskedAt = now;
         }
@@ -69,6 +70,7 @@ internal static partial class BrowserUi
         try
         {
             _browser.RefreshList();
+            _pending = true;
             _resortNext = true;
             _liveAsked = true;
             _liveAskedAt = Time.unscaledTime;

@@ -131,6 +131,35 @@ public class BrowserTests
         }
     }
 
+    // the live list asks the game for a search each round, and the answer starts the next round
+    [Fact]
+    public void TheLiveListSearchesEveryRoundSoANewLobbyShowsByTheNext()
+    {
+        ModHost.Start();
+        if (!GameWorld.InSession) GameWorld.Host("Test crew");
+        GameWorld.Lobby echo = null;
+        try
+        {
+            GameWorld.Browser.Close(true);
+            GameWorld.OpenEscMenu();
+            ModHost.Run(0.3);
+            Click("Browse lobbies");
+            for (int i = 0; i < 4 && (bool)Call("get_LivePaused"); i++) { Time.Advance(6f); ModHost.Run(0.2); }   // a listing check left running
+            Time.Advance(6f);
+            ModHost.Run(0.4);      // a round: searched and answered
+            echo = Lobby("Echo", new GameWorld.Crewmate("Eve"), "eu-west", 0);
+            Time.Advance(6f);      // the next round
+            Assert.True(ModHost.RunUntil(() => Shown("Echo").Contains("Echo"), 1));
+        }
+        finally
+        {
+            GameWorld.Lobbies.Remove(echo);
+            GameWorld.Browser.Close(true);
+            GameWorld.CloseEscMenu();
+            ModHost.Run(0.1);
+        }
+    }
+
     private static LobbyInfo L(string name, int players = 1, int max = 4, string friend = null, bool v2t = false,
                                bool password = false, string host = "", string region = "", int threat = 0)
         => new LobbyInfo

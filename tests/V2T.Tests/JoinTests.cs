@@ -124,4 +124,17 @@ public class JoinTests
         GameWorld.MakePrivate();
         Prefs.HostLevelMin.Value = 1;    // the level gate stays off for the other tests
     }
+
+    [Fact]
+    public void TheListingCheckFindsYourPublicLobbyAmongTheLobbiesTheSearchReturned()
+    {
+        GameWorld.Browser.Close(true);      // the Esc menu again, not a panel left open
+        GameWorld.CloseEscMenu();
+        Time.Advance(2f);                   // the panel takes one lobby action per 1.5 s
+        FromEscMenu("Host Game");
+        ModHost.Click("Start public lobby");
+        ModHost.Click("Check listing");
+        Assert.True(ModHost.RunUntil(() => ModHost.Shows("Listed: found among"), 3), "the search ran and its answer came in");
+        GameWorld.MakePrivate();
+    }
 }

@@ -568,7 +568,15 @@ namespace V2T
                 if (!_warned) { _warned = true; MelonLogger.Warning("[browser] could not read the lobby list: " + ex.Message); }
             }
 
-            if (list.Count == 0 && _pending && _all.Count > 0) return;
+            if (list.Count == 0 && _pending && _all.Count > 0 && Time.unscaledTime - _liveAskedAt < 5f) return;
+            if (_pending)
+            {
+                // the answer to the search V2T asked for
+                _pending = _liveAsked = false;
+                _listSawPending |= _listSearching;
+                _everLoaded = true;
+                _lastResultsAt = _glowDownAt = Time.unscaledTime;
+            }
 
             // one lobby can be listed twice: keep one row per id, in the
             // first one's place, holding the latest one's data
