@@ -208,6 +208,7 @@ public sealed class V2TMod : MelonMod
         Prefs.PushToTalkKey.Value = keyName;
         try { MelonPreferences.Save(); } catch { }
         _talkVk = vk;
+        _talkWas = _menuPress = Hotkey.IsDown(vk);   // a press that picks it is no talk: that begins at its next press
         if (Prefs.SuppressKeyFromGame.Value) KeySuppressor.Install(vk);
         MelonLogger.Msg("talk key -> " + Prefs.TalkKeyName);
         return true;
@@ -221,6 +222,7 @@ public sealed class V2TMod : MelonMod
         Prefs.TextToggleKey.Value = keyName;
         try { MelonPreferences.Save(); } catch { }
         _toggleVk = vk;
+        _toggleWas = Hotkey.IsDown(vk);   // a press that picks it toggles nothing
         MelonLogger.Msg("speech-to-text toggle key -> " + Prefs.TextToggleKeyName);
         return true;
     }

@@ -250,6 +250,7 @@ public class ModTests
             Assert.Equal("F9", Prefs.PushToTalkKey.Value);
             Assert.True(NativeControl.Release(0x78), "the press that picked it comes up as it went down");
             GameWorld.CloseEscMenu();
+            ModHost.Run(0.1);
             NativeControl.SetMicrophone(ModHost.Tone(3));
             Assert.False(NativeControl.Press(0x78), "from then on the game never sees it");
             ModHost.Run(1.2);
@@ -261,6 +262,27 @@ public class ModTests
             ModHost.Mod.SetTalkKey("Backquote");
             Prefs.SuppressKeyFromGame.Value = false;
             KeySuppressor.Uninstall();
+        }
+    }
+
+    [Fact]
+    public void TheKeyPressThatPicksTheToggleKeyTogglesNothing()
+    {
+        GameWorld.OpenEscMenu();
+        try
+        {
+            ModHost.Click("=");                  // the toggle key's button: listening
+            ModHost.Hold(0x78, 0.2);             // F9
+            Assert.Equal("F9", Prefs.TextToggleKey.Value);
+            Assert.True(TalkMode.TextEnabled, "picking it is no press");
+            ModHost.Hold(0x78, 0.1);
+            Assert.False(TalkMode.TextEnabled, "its next press toggles");
+        }
+        finally
+        {
+            GameWorld.CloseEscMenu();
+            ModHost.Mod.SetTextToggleKey("Equals");
+            TalkMode.SetText(true);
         }
     }
 
