@@ -38,11 +38,17 @@ internal static class Program
   model WORD ...                       a tiny English speech model (the tests' helper) that hears these words
   host NAME [with A B:LEVEL ...]       you host a session, these crewmates aboard
   lobby NAME host H region R [crew A B] a lobby others host, in the lobby list; after the crew:
+        [threat N] [jumps N]           its threat level; the jumps its run has made
         [password P] [full] [v2t]      its password; no free seat; its host runs V2T (V2T's mark, levels, crew)
   friend NAME | ping REGION MS         a Steam friend with that player's Epic account; the relay ping to a region (eu-west)
   join NAME [password P] | leave       join a listed lobby (you say Join; aboard once connected); leave for the main menu
   arrive NAME[:LEVEL] | depart NAME    a crewmate comes aboard or leaves
+  rank XP/NEED RANK                    in the hangar: your experience (1200/3000) and rank on the game's status bar
+  wallet AMOUNT ...                    in the hangar: your currency row, a stack for each amount
+  nameplate NAME RRGGBB                a crewmate's nameplate over its head, in that colour
+  menu on | menu off                   in a session: a game menu takes the input, or gives it back
   mission [STATION ...]                the crew launches: the teammate bar, crewmates at these stations
+  hurt NAME HEALTH SHIELD [down]       in a mission: a teammate's health and shield (of 100); down: downed
   say NAME TEXT | talk NAME FILE.wav   a crewmate's chat line; a crewmate's voice
   mainmenu | esc                       open the main menu; open or close the Esc menu
   screen | chat | files | prefs [WORD] what was drawn last frame; the chat log; UserData's files; the preferences (lines with WORD)
@@ -65,6 +71,7 @@ internal static class Program
         // A fresh game folder each run, beside the program. Updates are not checked: nothing here may call out.
         MelonEnvironment.Root = Path.Combine(AppContext.BaseDirectory, "v2t-example-root");
         if (Directory.Exists(MelonEnvironment.Root)) Directory.Delete(MelonEnvironment.Root, true);
+        if (args.Length > 2) Copy(args[2], MelonEnvironment.Root);   // the game's own files, named after the cfg file
         string models = Path.Combine(AppContext.BaseDirectory, "V2T");   // where V2T looks first for models, beside V2T.dll
         if (Directory.Exists(models)) Directory.Delete(models, true);
         Console.WriteLine("game folder: " + MelonEnvironment.Root);
@@ -152,17 +159,20 @@ internal static class Program
                 break;
             case "host":
                 var h = Regex.Match(rest, @"^(.*?)(?:\s*\bwith\s+(.*))?$");
+                GameWorld.Browser.m_LobbyNameText.text = h.Groups[1].Value;   // the name you give your lobby in the game
                 GameWorld.Host(h.Groups[1].Value, Crew(h.Groups[2].Value));
                 Scene(1, "Hangar");
                 break;
             case "lobby":
-                var l = Regex.Match(rest, @"^(.+?)\s+host\s+(\S+)\s+region\s+(\S+)(?:\s+crew\s+(.*?))?(?:\s+password\s+(\S+))?(\s+full)?(\s+v2t)?$");
-                if (!l.Success) throw new FormatException("lobby NAME host H region R [crew A B ...] [password P] [full] [v2t]");
+                var l = Regex.Match(rest, @"^(.+?)\s+host\s+(\S+)\s+region\s+(\S+)(?:\s+crew\s+(.*?))?(?:\s+threat\s+(\d+))?(?:\s+jumps\s+(\d+))?(?:\s+password\s+(\S+))?(\s+full)?(\s+v2t)?$");
+                if (!l.Success) throw new FormatException("lobby NAME host H region R [crew A B ...] [threat N] [jumps N] [password P] [full] [v2t]");
                 var lobby = GameWorld.AddLobby(l.Groups[1].Value, Crew(l.Groups[2].Value)[0], l.Groups[3].Value, Crew(l.Groups[4].Value));
-                lobby.Password = l.Groups[5].Success ? l.Groups[5].Value : null;
+                if (l.Groups[5].Success) lobby.Session.ChallengeRating = int.Parse(l.Groups[5].Value);
+                if (l.Groups[6].Success) lobby.Session.NumberOfJumps = int.Parse(l.Groups[6].Value);
+                lobby.Password = l.Groups[7].Success ? l.Groups[7].Value : null;
                 lobby.Session.IsPasswordProtected = lobby.Password != null;
-                if (l.Groups[6].Success) lobby.Session.CurrentMemberCount = lobby.Session.MaxMemberCount;
-                if (l.Groups[7].Success) V2THosts(lobby);
+                if (l.Groups[8].Success) lobby.Session.CurrentMemberCount = lobby.Session.MaxMemberCount;
+                if (l.Groups[9].Success) V2THosts(lobby);
                 break;
             case "friend":
                 ulong steam = 76561190000000001 + (ulong)SteamFriends.Friends.Count;
@@ -197,7 +207,18 @@ internal static class Program
                 break;
             case "arrive": GameWorld.Arrive(Crew(rest)[0]); break;
             case "depart": GameWorld.Depart(rest); break;
+            case "rank":
+                var xp = w[1].Split('/');
+                GameWorld.Rank(rest.Substring(w[1].Length).Trim(), int.Parse(xp[0]), int.Parse(xp[1]));
+                break;
+            case "wallet": GameWorld.Wallet(w.Skip(1).ToArray()); break;
+            case "nameplate":
+                uint rgb = uint.Parse(w[2].TrimStart('#'), NumberStyles.HexNumber);
+                GameWorld.Nameplate(w[1], new Color((rgb >> 16) / 255f, (rgb >> 8 & 0xFF) / 255f, (rgb & 0xFF) / 255f));
+                break;
+            case "menu": GameWorld.MenuInput(w[1] == "on"); break;
             case "mission": GameWorld.Launch(w.Skip(1).ToArray()); break;
+            case "hurt": GameWorld.Hurt(w[1], (float)Num(w[2]), (float)Num(w[3]), w.Length > 4 && w[4] == "down"); break;
             case "say": GameWorld.Say(w[1], rest.Substring(w[1].Length).Trim()); break;
             case "talk": Talk(w[1], Game(w[2])); break;
             case "mainmenu": GameWorld.OpenMainMenu(); break;
@@ -341,6 +362,15 @@ internal static class Program
         string user = MelonEnvironment.UserDataDirectory;
         foreach (var f in Directory.GetFiles(user, "*", SearchOption.AllDirectories).OrderBy(f => f))
             Console.WriteLine($"  {Path.GetRelativePath(user, f)}  {new FileInfo(f).Length} bytes");
+    }
+
+    private static void Copy(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+            Directory.CreateDirectory(Path.Combine(to, Path.GetRelativePath(from, dir)));
+        foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            File.Copy(f, Path.Combine(to, Path.GetRelativePath(from, f)));
     }
 
     private static double Num(string s) => double.Parse(s, CultureInfo.InvariantCulture);

@@ -434,6 +434,7 @@ namespace Il2Cpp
         /// <summary>A teammate's health and shield on the mission; downed, he has 30 s to bleed out.</summary>
         public static void Hurt(string name, float health, float shield, bool downed)
         {
+            if (!_bar) throw new InvalidOperationException("no mission is under way");
             for (int i = 0; i < _bar.m_PlayerSlots.Count; i++)
             {
                 var slot = _bar.m_PlayerSlots[i];
@@ -445,6 +446,42 @@ namespace Il2Cpp
                 if (downed) NetworkedTimerManager.Remaining[obj] = 30f;
                 else NetworkedTimerManager.Remaining.Remove(obj);
             }
+        }
+
+        /// <summary>Your rank and experience on the hangar's player status bar ("1200/3000"), its bar filled to match.</summary>
+        public static void Rank(string rank, int xp, int need)
+        {
+            var ps = _hangar.m_PlayerStats;
+            (ps.m_RankText ??= Make<TMP_Text>("Rank", ps)).text = rank;
+            (ps.m_Experience ??= Make<TMP_Text>("Experience", ps)).text = xp + "/" + need;
+            (ps.m_ExperienceProgressBar ??= Make<Image>("ExperienceBar", ps)).fillAmount = need > 0 ? (float)xp / need : 0f;
+        }
+
+        /// <summary>Your wallet: the hangar's currency row, a stack for each amount.</summary>
+        public static void Wallet(params string[] amounts)
+        {
+            var old = _hangar.GetComponentInChildren<GUI_PlayerWallet>(true);
+            if (old) Object.Destroy(old.gameObject);
+            var wallet = Make<GUI_PlayerWallet>("PlayerWallet", _hangar);
+            var stacks = new GUI_PlayerWalletStack[amounts.Length];
+            for (int i = 0; i < amounts.Length; i++)
+            {
+                stacks[i] = Make<GUI_PlayerWalletStack>("Stack", wallet);
+                stacks[i].m_CurrencyAmountText = Text("Amount", stacks[i], amounts[i]);
+            }
+            wallet.m_Stacks = stacks;
+        }
+
+        /// <summary>A crewmate's nameplate over its head, in this colour.</summary>
+        public static void Nameplate(string name, Color colour)
+        {
+            PlayerController pc = null;
+            foreach (var p in Players.Values) if (string.Equals(p.PlayerName, name, StringComparison.OrdinalIgnoreCase)) pc = p;
+            if (pc == null) throw new InvalidOperationException(name + " is not aboard");
+            var icon = Make<HUDIconStandard_PlayerIcon>("PlayerIcon", pc);
+            icon.m_PlayerNameText = Text("Name", icon, pc.PlayerName);
+            icon.m_IconImage = Make<Image>("Icon", icon);
+            icon.m_IconImage.color = colour;
         }
 
         /// <summary>A crewmate comes aboard your current session.</summary>
