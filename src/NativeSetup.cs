@@ -20,7 +20,7 @@ internal static class NativeSetup
         string probeDir = Path.Combine(AppContext.BaseDirectory, "runtimes", rid);
         MelonLogger.Msg($"native probe dir: {probeDir}");
 
-        if (AllPresent(probeDir))
+        if (AllPresent(probeDir) && !AllPresent(pluginDir))
         {
             return true;
         }

@@ -287,6 +287,29 @@ public class ModTests
     }
 
     [Fact]
+    public void NativesThatAnUpdateChangedAreStagedAgainAtStart()
+    {
+        string probe = Path.Combine(AppContext.BaseDirectory, "runtimes", "win-x64");
+        string mod = Path.Combine(MelonEnvironment.Root, "updated"), mine = Path.Combine(mod, "runtimes", "win-x64");
+        string kept = Directory.CreateDirectory(Path.Combine(MelonEnvironment.Root, "staged-before")).FullName;
+        Directory.CreateDirectory(mine);
+        foreach (var f in Directory.GetFiles(probe, "*.dll"))
+        {
+            File.Copy(f, Path.Combine(kept, Path.GetFileName(f)));
+            File.WriteAllBytes(Path.Combine(mine, Path.GetFileName(f)), File.ReadAllBytes(f).Append((byte)0).ToArray());
+        }
+        try
+        {
+            Assert.True(NativeSetup.Ensure(mod));
+            Assert.Equal(new FileInfo(Path.Combine(mine, "whisper.dll")).Length, new FileInfo(Path.Combine(probe, "whisper.dll")).Length);
+        }
+        finally
+        {
+            foreach (var f in Directory.GetFiles(kept)) File.Copy(f, Path.Combine(probe, Path.GetFileName(f)), true);
+        }
+    }
+
+    [Fact]
     public void RebindingTakesKnownKeysOnlyAndKeepsThem()
     {
         Assert.False(ModHost.Mod.SetTalkKey("NoSuchKey"));
