@@ -117,7 +117,7 @@ namespace V2T
                 // Each output step advances `ratio` source frames (fractional). When ratio is exactly 1 (a
                 // native-48 kHz device) the interpolation degenerates to a near pass-through.
                 double ratio = (double)_srcRate / _dstRate;
-                int outCount = (int)((frames - _phase) / ratio);
+                int outCount = (int)Math.Ceiling((frames - _phase) / ratio);   // every step before `frames`, so the carried phase stays >= 0
                 if (outCount <= 0) { _phase -= frames; return; }
 
                 var pcm = new byte[outCount * 2];
