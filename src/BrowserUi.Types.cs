@@ -8,7 +8,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using LogLevel = Il2CppEpicOnlineServices.LogLevel;
+using LogLevel = Il2CppEpic.OnlineServices.Logging.LogLevel;
 
 namespace V2T;
 

@@ -9,7 +9,7 @@ using Il2CppEpic.OnlineServices.Connect;
 using Il2CppEpic.OnlineServices.P2P;
 using Il2CppEpic.OnlineServices.Sessions;
 
-namespace Il2CppEpicOnlineServices
+namespace Il2CppEpic.OnlineServices.Logging
 {
     public enum LogLevel { }
 }
