@@ -4,10 +4,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using HarmonyLib;
 using Il2CppKeepsake;
-using Il2CppInterop.Runtime.InteropTypes;
 using MelonLoader;
 using UnityEngine;
-using V2T;
 
 namespace V2T;
 
@@ -71,7 +69,7 @@ internal static class ChatFeed
 
     // Stand-in names and fixed colours, so the preview looks the same every
     // time it's opened and isn't mistaken for something that's live.
-    internal static readonly UnityEngine.Color[] PreviewPalette =
+    internal static readonly Color[] PreviewPalette =
     {
         new(0.43f, 0.80f, 0.65f),   // green
         new(0.92f, 0.56f, 0.40f),   // orange
@@ -306,7 +304,7 @@ internal static class ChatFeed
 
     // Keepsake's item colours by hex - what it writes into chat. The match
     // accepts a trailing alpha byte too.
-    private static readonly System.Text.RegularExpressions.Regex ColourTag = new("<color=#([0-9A-Fa-f]{6})(?:[0-9A-Fa-f]{2})?>", RegexOptions.Compiled);
+    private static readonly Regex ColourTag = new("<color=#([0-9A-Fa-f]{6})(?:[0-9A-Fa-f]{2})?>", RegexOptions.Compiled);
     private static readonly string[][] ItemTiers =
     {
         new[] {"80E6B2", "Standard"}, new[] {"33CCFF", "Refined"},
@@ -315,8 +313,8 @@ internal static class ChatFeed
 
     // An item colour that belongs to no known tier is left exactly as the
     // game wrote it, and remembered so it's warned about once, not on every line.
-    private static readonly System.Collections.Generic.HashSet<string> UnmappedColours =
-        new(System.StringComparer.OrdinalIgnoreCase);
+    private static readonly HashSet<string> UnmappedColours =
+        new(StringComparer.OrdinalIgnoreCase);
 
     private static string TierName(string hex)
     {
@@ -528,7 +526,7 @@ internal static class ChatFeed
         try
         {
             if (t == null || IsChat(t)) return;
-            var key = ((Il2CppObjectBase)t).Pointer;
+            var key = t.Pointer;
             if (Hushed.ContainsKey(key)) return;
 
             float was = t.m_LifeTime;
@@ -563,7 +561,7 @@ internal static class ChatFeed
     {
         if (t == null) return false;
         var chat = ChatEntryType();
-        return chat != null && ((Il2CppObjectBase)t).Pointer == ((Il2CppObjectBase)chat).Pointer;
+        return chat != null && t.Pointer == chat.Pointer;
     }
 
     [HarmonyPatch(typeof(GameSessionLogEntryGUILabel), "Initialize")]
