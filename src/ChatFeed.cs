@@ -277,7 +277,7 @@ internal static class ChatFeed
         Color colour = evt ? EventColour(plain, type)
             : name != null && PlayerLevels.TryColour(name, out Color known) ? known
             : NameColorOf(raw);
-        if (!evt && name != null && ColorTag.IsMatch(raw ?? "") && IsMyName(name))
+        if (!evt && name != null && NameColorTag.IsMatch(raw ?? "") && IsMyName(name))
             PlayerLevels.RememberOwn(name, colour);
 
         string rich = null;
@@ -304,7 +304,7 @@ internal static class ChatFeed
 
     // Keepsake's item colours by hex - what it writes into chat. The match
     // accepts a trailing alpha byte too.
-    private static readonly Regex ColourTag = new("<color=#([0-9A-Fa-f]{6})(?:[0-9A-Fa-f]{2})?>", RegexOptions.Compiled);
+    private static readonly Regex ItemColourTag = new("<color=#([0-9A-Fa-f]{6})(?:[0-9A-Fa-f]{2})?>", RegexOptions.Compiled);
     private static readonly string[][] ItemTiers =
     {
         new[] {"80E6B2", "Standard"}, new[] {"33CCFF", "Refined"},
@@ -326,7 +326,7 @@ internal static class ChatFeed
     private static string WithTierLabel(string rich)
     {
         if (string.IsNullOrEmpty(rich)) return rich;
-        var tags = ColourTag.Matches(rich);
+        var tags = ItemColourTag.Matches(rich);
         if (tags.Count == 0) return rich;
         var last = tags[tags.Count - 1];
         int open = last.Index + last.Length;
@@ -360,7 +360,7 @@ internal static class ChatFeed
         new(@"^</?(color(=[^>]*)?|b|i)>$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex ColorRun =
         new(@"<color[^>]*>.*?</color>", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
-    private static readonly Regex ColorTag = new(@"<color=#?([0-9a-fA-F]{6})(?:[0-9a-fA-F]{2})?>", RegexOptions.Compiled);
+    private static readonly Regex NameColorTag = new(@"<color=#?([0-9a-fA-F]{6})(?:[0-9a-fA-F]{2})?>", RegexOptions.Compiled);
     private static readonly Color Fallback = new(0.25f, 1f, 0.4f);
 
     private static string Squash(string s)
@@ -440,7 +440,7 @@ internal static class ChatFeed
     {
         try
         {
-            var m = ColorTag.Match(raw ?? "");
+            var m = NameColorTag.Match(raw ?? "");
             if (!m.Success) return Fallback;
             string hex = m.Groups[1].Value;
             return new Color(Convert.ToInt32(hex.Substring(0, 2), 16) / 255f,
