@@ -143,9 +143,9 @@ namespace V2T
             // Time-based, not per-frame.
             float dt = Mathf.Clamp(Time.unscaledDeltaTime, 0.0005f, 0.1f);
 
-            float attackTau = rawPeak > _level ? 0.025f : 0.4f;
-            float aA = 1f - Mathf.Exp(-dt / attackTau);
-            _level = Mathf.Lerp(_level, rawPeak, aA);
+            float tau = rawPeak > _level ? 0.025f : 0.4f;
+            float levelBlend = 1f - Mathf.Exp(-dt / tau);
+            _level = Mathf.Lerp(_level, rawPeak, levelBlend);
 
             // Peak hold, then a slow release towards the level.
             if (_level >= _peak) { _peak = _level; _peakAge = 0f; }
@@ -163,8 +163,8 @@ namespace V2T
             if (_state == State.Transcribing && _since.Elapsed.TotalSeconds > 15)
                 { Clear(); show = false; } // whisper hung; don't leave it on screen FOREVER
 
-            float aT = 1f - Mathf.Exp(-dt / (show ? 0.07f : 0.18f));
-            _alpha = Mathf.Lerp(_alpha, show ? 1f : 0f, aT);
+            float fadeBlend = 1f - Mathf.Exp(-dt / (show ? 0.07f : 0.18f));
+            _alpha = Mathf.Lerp(_alpha, show ? 1f : 0f, fadeBlend);
 
             // Reset once it's well and truly faded out, so the next show
             // doesn't ease up from stale values.
@@ -348,12 +348,12 @@ namespace V2T
 
         private static GUIStyle Wrapped(int size, bool bold = false)
         {
-            int k = bold ? -size : size;
-            GUIStyle s; if (_wrapped.TryGetValue(k, out s)) return s;
+            int key = bold ? -size : size;
+            GUIStyle s; if (_wrapped.TryGetValue(key, out s)) return s;
             s = new GUIStyle { fontSize = size, wordWrap = true, richText = bold, alignment = TextAnchor.UpperLeft,
                               fontStyle = bold ? FontStyle.Bold : FontStyle.Normal };
             s.normal.textColor = Color.white;
-            _wrapped[k] = s; return s;
+            _wrapped[key] = s; return s;
         }
 
         /// <summary>Draws wrapped text and returns the height it took.</summary>
@@ -713,7 +713,7 @@ namespace V2T
             return side;
         }
 
-        private static float EventRow(ChatFeed.Line l, int fs, int head, float nameW, float rosterSide,
+        private static float EventRow(ChatFeed.Line l, int fs, int head, float nameW, float badgeSide,
                                       out float evH, out float lead, out float leadGap)
         {
             if (l.Roster != null)
@@ -736,10 +736,10 @@ namespace V2T
             }
             int size = l.Urgent ? fs : head;
             bool badged = l.Badge != null;
-            lead = badged ? rosterSide : l.Urgent || l.Fatal || l.Saved ? size * 1.05f : 0f;
+            lead = badged ? badgeSide : l.Urgent || l.Fatal || l.Saved ? size * 1.05f : 0f;
             leadGap = lead > 0f ? size * 0.75f : 0f;
             evH = Wrapped(size, true).CalcHeight(new GUIContent(l.Rich ?? l.Body), Math.Max(fs * 4f, nameW - lead - leadGap));
-            return Math.Max(Math.Max(evH, badged ? rosterSide * 1.08f : 0f), Sized(fs).lineHeight);
+            return Math.Max(Math.Max(evH, badged ? badgeSide * 1.08f : 0f), Sized(fs).lineHeight);
         }
 
         // 3x3 supersampled polygon coverage of one pixel.
