@@ -398,8 +398,8 @@ namespace V2T
             bool drawn = ChatFeed.ChatOpen || composing;
             if (ChatFeed.ChatOpen) Wheel();
 
-            float fs2 = fs * 0.7f;
-            float tw = w - fs2 * 2f;
+            float inset = fs * 0.7f;
+            float tw = w - inset * 2f;
             if (tw < fs * 6f) return;
             var lines = drawn
                 ? ChatFeed.Snapshot()
@@ -412,7 +412,7 @@ namespace V2T
             float lineH = Sized(nameFs).lineHeight + fs * 0.05f;
             float gap = fs * 0.35f;
             float avail = Math.Max(fs * 8f, bottomEdge - topEdge);
-            float panel = avail - fs2 * 2;
+            float panel = avail - inset * 2;
             if (panel < fs * 3f) return;
             int small = Math.Max(9, head - 1);
             float badgeSide = BadgeSide(lines, small, head * 1.5f);
@@ -436,9 +436,9 @@ namespace V2T
 
             bool scrollBar = drawn;
             float barW = Math.Max(4f, fs * 0.28f);
-            float barRoom = scrollBar ? barW + fs2 * 0.9f : 0f;
+            float barRoom = scrollBar ? barW + inset * 0.9f : 0f;
             float boxW = w + barRoom;
-            float boxH = drawn ? avail : used + fs2 * 2f;
+            float boxH = drawn ? avail : used + inset * 2f;
             float boxTop = bottomEdge - boxH;
             Box(new Rect(left, boxTop, boxW, boxH), Color.black, drawn ? 1f : Backdrop);
             if (drawn) DrawBrand(left + boxW, boxTop, fs);
@@ -449,27 +449,27 @@ namespace V2T
                 Brackets(left, boxTop, boxW, boxH, arm, th, 1f);
             }
             if (scrollBar)
-                DrawScrollBar(left + boxW - fs2 * 0.55f - barW, boxTop + fs2 * 0.6f, barW, boxH - fs2 * 1.2f,
+                DrawScrollBar(left + boxW - inset * 0.55f - barW, boxTop + inset * 0.6f, barW, boxH - inset * 1.2f,
                     lines.Length, fit.Count, skip, fs);
 
-            float rowY = bottomEdge - fs2 - used;
+            float rowY = bottomEdge - inset - used;
             for (int i = 0; i < fit.Count; i++)
             {
                 ChatFeed.Line l = fit[i];
                 float alpha = drawn || i == fit.Count - 1 ? 1f : 0.72f;
                 if (l.Event && l.Roster != null)
                 {
-                    DrawRoster(left + fs2, rowY, tw, l, fs, head, alpha);
+                    DrawRoster(left + inset, rowY, tw, l, fs, head, alpha);
                     rowY += RosterHeight(l, fs, head) + gap;
                 }
                 else if (l.Event && CardFor(l, out CardParts card))
                 {
-                    DrawCard(left + fs2, rowY, tw, card, l, fs, head, alpha);
+                    DrawCard(left + inset, rowY, tw, card, l, fs, head, alpha);
                     rowY += CardHeight(fs, head) + gap;
                 }
                 else if (l.Event && MiniFor(l, out MiniParts mini))
                 {
-                    DrawMini(left + fs2, rowY, tw, mini, l, fs, head, alpha);
+                    DrawMini(left + inset, rowY, tw, mini, l, fs, head, alpha);
                     rowY += MiniHeight(fs) + gap;
                 }
                 else if (l.Event)
@@ -499,35 +499,35 @@ namespace V2T
                     {
                         Color iconColour = pulsing ? Pulse(l.NameColor) : l.NameColor;
                         float drawnSize = iconSize * 1.25f;
-                        DrawIcon(icon.Value, left + fs2 - (drawnSize - iconSize) * 0.5f, top + (evH - drawnSize) * 0.5f,
+                        DrawIcon(icon.Value, left + inset - (drawnSize - iconSize) * 0.5f, top + (evH - drawnSize) * 0.5f,
                             drawnSize, iconColour, alpha);
                     }
                     else if (badged)
                     {
                         BadgeShape shape = ShapeFor(known, level);
-                        DrawBadge(new Rect(left + fs2, top + (evH - lead) * 0.5f, lead, lead), levelText, small,
+                        DrawBadge(new Rect(left + inset, top + (evH - lead) * 0.5f, lead, lead), levelText, small,
                             known ? alpha : alpha * 0.75f, known ? PlayerLevels.RankColor(level) : NeonDim, shape);
                     }
-                    WrapText(left + fs2 + lead + leadGap, top, textW, text, size, colour, alpha, true);
-                    RightText(left + fs2 + nameW, top, tw - nameW, l.Clock, head, Stamp, alpha * 0.9f);
+                    WrapText(left + inset + lead + leadGap, top, textW, text, size, colour, alpha, true);
+                    RightText(left + inset + nameW, top, tw - nameW, l.Clock, head, Stamp, alpha * 0.9f);
                     rowY += rowH + gap;
                 }
                 else
                 {
                     float msgH = MessageHeight(l, fs, lineH, tw);
                     float padX = MsgPadX(fs);
-                    Glass(new Rect(Mathf.Round(left + fs2), Mathf.Round(rowY), Mathf.Round(tw), Mathf.Round(msgH)), fs, alpha);
+                    Glass(new Rect(Mathf.Round(left + inset), Mathf.Round(rowY), Mathf.Round(tw), Mathf.Round(msgH)), fs, alpha);
                     float textY = rowY + MsgPadY(fs);
                     if (l.Name != null)
                     {
-                        float nameX = left + fs2 + padX;
+                        float nameX = left + inset + padX;
                         float nameRoom = nameW - padX;
                         BoldText(nameX, textY, Fit(l.Name, nameRoom, nameFs), nameFs, CrewColour(l.Name), alpha);
-                        RightText(left + fs2 + nameW, textY + (lineH - Sized(head).lineHeight) * 0.5f,
+                        RightText(left + inset + nameW, textY + (lineH - Sized(head).lineHeight) * 0.5f,
                             tw - nameW - padX, l.Clock, head, Stamp, alpha * 0.9f);
                         textY += lineH;
                     }
-                    WrapText(left + fs2 + padX, textY, Math.Max(fs * 4f, tw - padX * 2f), l.Body, fs, Color.white, alpha, false);
+                    WrapText(left + inset + padX, textY, Math.Max(fs * 4f, tw - padX * 2f), l.Body, fs, Color.white, alpha, false);
                     rowY += msgH + gap;
                 }
             }
