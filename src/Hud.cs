@@ -1720,14 +1720,14 @@ namespace V2T
             return text.Substring(0, lo).TrimEnd() + "…";
         }
 
-        private static bool YouMuted(VoiceHud.Speaker c) =>
-            !string.IsNullOrEmpty(c.Key) && PlayerMutes.IsMuted(c.Key);
+        private static bool YouMuted(VoiceHud.Speaker speaker) =>
+            !string.IsNullOrEmpty(speaker.Key) && PlayerMutes.IsMuted(speaker.Key);
 
-        private static float MarksWidth(VoiceHud.Speaker c, float ic, float ig, float tg, int small)
+        private static float MarksWidth(VoiceHud.Speaker speaker, float icon, float iconGap, float textGap, int small)
         {
-            return (YouMuted(c) ? TextWidth(PlayerMutedText, small) + tg + ic + ig : 0f)
-                + (c.MicOff ? ic + ig : 0f)
-                + (c.Muted ? ic + ig : 0f);
+            return (YouMuted(speaker) ? TextWidth(PlayerMutedText, small) + textGap + icon + iconGap : 0f)
+                + (speaker.MicOff ? icon + iconGap : 0f)
+                + (speaker.Muted ? icon + iconGap : 0f);
         }
 
         private static void DrawCross(float x, float centerY, int size, float a)
