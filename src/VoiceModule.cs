@@ -339,8 +339,8 @@ namespace V2T
         {
             // Handled before the live-voice and readiness gates below, so it works even
             // when voice is switched off and there is nothing else to process.
-            bool bDown = (GetAsyncKeyState(_bypassVk) & 0x8000) != 0;
-            if (bDown && !_bypassHeld)
+            bool bypassDown = (GetAsyncKeyState(_bypassVk) & 0x8000) != 0;
+            if (bypassDown && !_bypassHeld)
             {
                 _bypassHeld = true;
                 _bypassDsp.Value = !_bypassDsp.Value;
@@ -351,7 +351,7 @@ namespace V2T
                 VoiceHud.Toast(msg);
                 MelonLogger.Msg("[voice] " + msg);
             }
-            else if (!bDown) _bypassHeld = false;
+            else if (!bypassDown) _bypassHeld = false;
 
             if (!_enabled.Value) return;
             if (!EnsureReady()) return;
@@ -404,8 +404,7 @@ namespace V2T
             {
                 // Nothing is accepted from anyone we cannot see in the lobby: anyone can
                 // put bytes in a packet.
-                bool known = VoicePeers.IsKnown(speaker);
-                if (!known)
+                if (!VoicePeers.IsKnown(speaker))
                 {
                     // Unknown id. Say so, rather than silently ignoring all of someone's
                     // audio and nameplates.
@@ -415,19 +414,19 @@ namespace V2T
                 VoiceNames.Touch(speaker);
 
                 // Name
-                if (type == 1)
+                if (type == VoiceTransport.TypeName)
                 {
                     VoiceNames.Remember(speaker, payload, len);
                     return;
                 }
                 // Roster: the sender's own view of the session.
-                if (type == 2)
+                if (type == VoiceTransport.TypeRoster)
                 {
                     VoicePeers.ApplyShared(speaker, Roster.Decode(payload, 0, len));
                     return;
                 }
                 // Status
-                if (type == 3)
+                if (type == VoiceTransport.TypeStatus)
                 {
                     VoiceNames.RememberStatus(speaker, payload, len);
                     return;
@@ -563,8 +562,8 @@ namespace V2T
                     MelonLogger.Msg($"[voice] 30s: sent {_framesSent} frame(s), received {_framesGot}");
                     string buffers = _playback.DescribeBuffers();
                     if (buffers != null) MelonLogger.Msg("[voice] jitter buffers: " + buffers);
-                    string out1 = _playback.OutputCadence();
-                    if (out1 != null) MelonLogger.Msg("[voice] output thread: " + out1);
+                    string cadence = _playback.OutputCadence();
+                    if (cadence != null) MelonLogger.Msg("[voice] output thread: " + cadence);
                     string mic = VoiceCodec.Stats();
                     if (mic != null) MelonLogger.Warning("[voice] " + mic);
                     string drops = VoiceTransport.Stats();
