@@ -142,7 +142,7 @@ namespace V2T
                         feed = new MonoToStereoSampleProvider(feed);
                     if (tapPath != null)
                     {
-                        _tap = new OutputTap(feed, tapPath, MinJitterMs);
+                        _tap = new OutputTap(feed, tapPath, 60);
                         feed = _tap;
                     }
                     feed = new ReadClock(feed, this);   // outermost: marks when the output actually pulls audio
@@ -169,7 +169,7 @@ namespace V2T
                 ISampleProvider feed = _gain;
                 if (tapPath != null)
                 {
-                    _tap = new OutputTap(feed, tapPath, MinJitterMs);
+                    _tap = new OutputTap(feed, tapPath, 60);
                     feed = _tap;
                 }
                 feed = new ReadClock(feed, this);
