@@ -104,8 +104,8 @@ namespace V2T
         public static void RememberStatus(string userId, byte[] payload, int length)
         {
             if (string.IsNullOrEmpty(userId) || payload == null || length < 1) return;
-            bool muted = (payload[0] & 1) != 0;
-            bool micOff = (payload[0] & 2) != 0;
+            bool muted = (payload[0] & VoiceTransport.StatusMuted) != 0;
+            bool micOff = (payload[0] & VoiceTransport.StatusMicOff) != 0;
             bool mutedChanged, micChanged;
             lock (Lock)
             {
@@ -174,7 +174,7 @@ namespace V2T
             if (!string.IsNullOrEmpty(localKey))
                 lock (Lock)
                 {
-                    if (GameNames.TryGetValue(localKey, out string protag)) return protag;
+                    if (GameNames.TryGetValue(localKey, out string name)) return name;
                 }
             return Mine;
         }
@@ -239,7 +239,7 @@ namespace V2T
         private static int _lastStatus = -1;
 
         /// Bit 0: V2T muted (hears no one). Bit 1: mic off (sends no voice).
-        private static byte MyStatus => (byte)((TalkMode.ReceiveEnabled ? 0 : 1) | (TalkMode.VoiceEnabled ? 0 : 2));
+        private static byte MyStatus => (byte)((TalkMode.ReceiveEnabled ? 0 : VoiceTransport.StatusMuted) | (TalkMode.VoiceEnabled ? 0 : VoiceTransport.StatusMicOff));
 
         /// Name and status go together on every announcement.
         private static void Announce()
