@@ -315,11 +315,11 @@ namespace V2T
                     // is stripped before the payload is handed on.
                     if (type == TypeRoster)
                     {
-                        if (outSize >= 5)
+                        if (outSize >= Roster.Header)
                         {
-                            int n = (int)outSize - 5;
+                            int n = (int)outSize - Roster.Header;
                             var rp = new byte[n];
-                            if (n > 0) System.Buffer.BlockCopy(_rx, 5, rp, 0, n);
+                            if (n > 0) System.Buffer.BlockCopy(_rx, Roster.Header, rp, 0, n);
                             onFrame(id, TypeRoster, rp, n);
                         }
                         continue;
