@@ -49,7 +49,7 @@ namespace V2T
             public double RestartEvery;
         }
 
-        private readonly Dictionary<string, Entry> _e = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Entry> _entries = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>One decision for the peers present this pass. <paramref name="keys"/> are the peers'
         /// keys; <paramref name="heard"/> the keys that have been heard from.</summary>
@@ -63,8 +63,8 @@ namespace V2T
             {
                 if (string.IsNullOrEmpty(raw) || !present.Add(raw)) continue;
                 Entry e;
-                if (!_e.TryGetValue(raw, out e))
-                    _e[raw] = e = new Entry { Added = now, QuietSince = now,
+                if (!_entries.TryGetValue(raw, out e))
+                    _entries[raw] = e = new Entry { Added = now, QuietSince = now,
                         RestartEvery = RestartInterval(self, raw) };
                 bool heardNow = heard != null && heard.Contains(raw);
                 if (heardNow)
@@ -107,7 +107,7 @@ namespace V2T
                     step.NoAnswer.Add(raw);
                 }
             }
-            foreach (var k in _e.Keys.Where(k => !present.Contains(k)).ToList()) _e.Remove(k);
+            foreach (var k in _entries.Keys.Where(k => !present.Contains(k)).ToList()) _entries.Remove(k);
             return step;
         }
 
@@ -115,7 +115,7 @@ namespace V2T
         {
             public readonly List<string> Accept = new List<string>();
             public readonly List<string> Restart = new List<string>();
-            public readonly List<(string key, double trouble)> Up = new List<(string, double)>();
+            public readonly List<(string key, double seconds)> Up = new List<(string, double)>();
             public readonly List<string> NoAnswer = new List<string>();
         }
     }
