@@ -152,19 +152,19 @@ namespace V2T
 
             string who = VoiceNames.NameFor(fromKey);
             foreach (string gone in removed) MelonLogger.Msg($"[voice] {Short(gone)} left (according to {who})");
-            foreach (string iok in added)
+            foreach (string key in added)
             {
-                ProductUserId id = FromKey(iok);
+                ProductUserId id = FromKey(key);
                 if (id == null) continue;
                 int total;
                 lock (Lock)
                 {
-                    if (Remote.ContainsKey(iok) || Remote.Count >= 48) continue;
-                    Remote[iok] = id;
-                    SharedBy[iok] = fromKey;
+                    if (Remote.ContainsKey(key) || Remote.Count >= 48) continue;
+                    Remote[key] = id;
+                    SharedBy[key] = fromKey;
                     total = Remote.Count;
                 }
-                MelonLogger.Msg($"[voice] crewmate via {who}: {iok}  ({total} on voice)");
+                MelonLogger.Msg($"[voice] crewmate via {who}: {key}  ({total} on voice)");
             }
         }
 
@@ -239,19 +239,19 @@ namespace V2T
             CloseLinks(closing);
 
             foreach (string g in removed) MelonLogger.Msg("[voice] " + Short(g) + " left the session");
-            foreach (string iok in added)
+            foreach (string key in added)
             {
-                ProductUserId id = FromKey(iok);
+                ProductUserId id = FromKey(key);
                 if (id == null) continue;
                 int total;
                 lock (Lock)
                 {
-                    if (Remote.ContainsKey(iok) || Remote.Count >= 48) continue;
-                    Remote[iok] = id;
-                    SharedBy[iok] = SessionSource;
+                    if (Remote.ContainsKey(key) || Remote.Count >= 48) continue;
+                    Remote[key] = id;
+                    SharedBy[key] = SessionSource;
                     total = Remote.Count;
                 }
-                MelonLogger.Msg($"[voice] crewmate from the session list: {iok}  ({total} known)");
+                MelonLogger.Msg($"[voice] crewmate from the session list: {key}  ({total} known)");
             }
 
             lock (Lock)
@@ -302,12 +302,12 @@ namespace V2T
         {
             if (string.IsNullOrEmpty(key) || key == "?") return;
             var now = System.DateTime.UtcNow;
-            bool firstAll;
+            bool firstTime;
             System.DateTime last;
-            firstAll = !_strangers.TryGetValue(key, out last);
-            if (!firstAll && (now - last).TotalSeconds < 30) return;
+            firstTime = !_strangers.TryGetValue(key, out last);
+            if (!firstTime && (now - last).TotalSeconds < 30) return;
             _strangers[key] = now;
-            if (firstAll)
+            if (firstTime)
                 MelonLogger.Msg($"[voice] ignoring V2T from {Short(key)}: not in your session");
             ProductUserId id = FromKey(key);
             if (id != null) VoiceTransport.Close(id);
