@@ -45,13 +45,13 @@ namespace V2T
             public readonly string Key;
             public readonly bool MicOff;
 
-            public Speaker(string n, float l, float p, float a, Link state = Link.Live, bool muted = false,
+            public Speaker(string name, float level, float peak, float alpha, Link state = Link.Live, bool muted = false,
                            float fade = 1f, string key = null, bool micOff = false)
             {
-                Name = n;
-                Level = l;
-                Peak = p;
-                Alpha = a;
+                Name = name;
+                Level = level;
+                Peak = peak;
+                Alpha = alpha;
                 State = state;
                 Muted = muted;
                 Fade = fade;
