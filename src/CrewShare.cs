@@ -75,7 +75,7 @@ internal static partial class CrewShare
     private static nint _nameKey;
     private static string? _sessionName;
     // Attribute keys: [0] is V2T, [1..Slots] the crew slots.
-    private static readonly nint[] _keys = new nint[17];
+    private static readonly nint[] _keys = new nint[Slots + 1];
     private static bool _installed, _gaveUp, _warnedRead, _warnedPublish, _loggedRead, _loggedPublish;
     private static float _nextTry;
     private static float _nextPublish;
@@ -239,28 +239,28 @@ internal static partial class CrewShare
 
     private static string[]? CrewValues()
     {
-        var me = ChatBridge.SessionMembers();
-        if (me == null || me.Count == 0) return null;   // not ready — don't publish an empty crew
+        var members = ChatBridge.SessionMembers();
+        if (members == null || members.Count == 0) return null;   // not ready — don't publish an empty crew
 
         // Own entry first, the rest in roster order, vacant slots "-".
         var self = VoicePeers.LocalKey;
-        var ordered = new List<(string name, string np)>();
+        var ordered = new List<(string id, string name)>();
         if (!string.IsNullOrEmpty(self))
-            foreach (var m in me) if (string.Equals(m.Id, self, StringComparison.OrdinalIgnoreCase)) ordered.Add(m);
-        foreach (var m in me)
+            foreach (var m in members) if (string.Equals(m.Id, self, StringComparison.OrdinalIgnoreCase)) ordered.Add(m);
+        foreach (var m in members)
             if (string.IsNullOrEmpty(self) || !string.Equals(m.Id, self, StringComparison.OrdinalIgnoreCase)) ordered.Add(m);
         var values = new string[Slots];
         for (int n = 0; n < Slots; n++)
         {
             if (n >= ordered.Count) { values[n] = "-"; continue; }  // never empty
-            var np = (ordered[n].np ?? "").Trim();
-            PlayerLevels.TryGet(np, out int cachedLevel);
-            values[n] = CrewCodec.Format(cachedLevel, ordered[n].name, np);
+            var name = (ordered[n].name ?? "").Trim();
+            PlayerLevels.TryGet(name, out int cachedLevel);
+            values[n] = CrewCodec.Format(cachedLevel, ordered[n].id, name);
         }
         return values;
     }
 
-    private static void UpdatedDetour(nint info)
+    private static void UpdateFinished(nint info)
     {
         _inFlight = false;
         try
@@ -285,7 +285,7 @@ internal static partial class CrewShare
         MelonLogger.Warning("[browser] " + what);
     }
 
-    private static readonly UpdateCallback OnUpdated = UpdatedDetour;
+    private static readonly UpdateCallback OnUpdated = UpdateFinished;
 
     /// <summary>
     /// Reads one lobby attribute through the copy/release pair: null when the
@@ -295,7 +295,7 @@ internal static partial class CrewShare
     {
         present = false;
         var options = new VersionAndPointer { ApiVersion = _attrByKeyApi, Pointer = key };
-        if (_copyAttr!(details, ref options, out var attr) != 0 || attr == IntPtr.Zero) return null;
+        if (_copyAttr!(details, ref options, out var attr) != Success || attr == IntPtr.Zero) return null;
         present = true;
         try
         {
