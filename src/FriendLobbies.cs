@@ -54,7 +54,7 @@ namespace V2T
         public static string FriendForTail(string tail)
         {
             if (string.IsNullOrEmpty(tail)) return null;
-            string tail_; return _byTail.TryGetValue(tail, out tail_) ? tail_ : null;
+            string name; return _byTail.TryGetValue(tail, out name) ? name : null;
         }
 
         public static string FriendFor(string epicId)
