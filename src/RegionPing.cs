@@ -67,14 +67,14 @@ namespace V2T
                     {
                         var id = new SteamNetworkingPOPID { m_SteamNetworkingPOPID = BrowserModel.PopId(pop) };
                         var viaRelay = default(SteamNetworkingPOPID);
-                        int direct = SteamNetworkingUtils.GetPingToDataCenter(id, ref viaRelay);
-                        if (direct < 0)
+                        int ping = SteamNetworkingUtils.GetPingToDataCenter(id, ref viaRelay);
+                        if (ping < 0)
                         {
                             continue;
                         }
-                        if (best < 0 || direct < best)
+                        if (best < 0 || ping < best)
                         {
-                            best = direct;
+                            best = ping;
                         }
                     }
                     if (best >= 0)
