@@ -37,7 +37,7 @@ internal static class LevelGate
     public static void Tick()
     {
         float now = UnityEngine.Time.unscaledTime;
-        if (now >= _nextAt) _nextAt = now + 1f; else return;
+        if (now >= _nextAt) _nextAt = now + CheckSeconds; else return;
         try
         {
             var members = ChatBridge.SessionMembers();
