@@ -358,13 +358,13 @@ internal static class PlayerLevels
                     var count = sh.GetPropertyCount();
                     for (var p = 0; p < count; p++)
                     {
-                        var n = sh.GetPropertyName(p);
-                        var t = sh.GetPropertyType(p);
-                        if (t == UnityEngine.Rendering.ShaderPropertyType.Color) MelonLogger.Msg($"[icon]       colour {n} = {mat.GetColor(n)}");
-                        else if (t == UnityEngine.Rendering.ShaderPropertyType.Texture)
+                        var name = sh.GetPropertyName(p);
+                        var type = sh.GetPropertyType(p);
+                        if (type == UnityEngine.Rendering.ShaderPropertyType.Color) MelonLogger.Msg($"[icon]       colour {name} = {mat.GetColor(name)}");
+                        else if (type == UnityEngine.Rendering.ShaderPropertyType.Texture)
                         {
-                            var tex = mat.GetTexture(n);
-                            if (tex != null) MelonLogger.Msg($"[icon]       texture {n} = \"{tex.name}\"");
+                            var tex = mat.GetTexture(name);
+                            if (tex != null) MelonLogger.Msg($"[icon]       texture {name} = \"{tex.name}\"");
                         }
                     }
                 }
