@@ -12,25 +12,25 @@ internal static partial class BrowserUi
 {
     private static Texture2D RoundTexture(int size, int radius, float ring)
     {
-        Texture2D val = NewTex(size, size);
-        Color32[] array = new Color32[size * size];
-        float num = (float)size / 2f;
-        float num2 = num - (float)radius;
+        Texture2D tex = NewTex(size, size);
+        Color32[] pixels = new Color32[size * size];
+        float half = size / 2f;
+        float inner = half - radius;
         for (int i = 0; i < size; i++)
         {
             for (int j = 0; j < size; j++)
             {
-                float num3 = Math.Max(Math.Abs((float)j + 0.5f - num) - num2, 0f);
-                float num4 = Math.Max(Math.Abs((float)i + 0.5f - num) - num2, 0f);
-                float num5 = Mathf.Sqrt(num3 * num3 + num4 * num4) - (float)radius;
-                float num6 = Mathf.Clamp01(0.5f - num5);
-                float num7 = ((ring > 0f) ? (num6 * Mathf.Clamp01(num5 + ring + 0.5f)) : num6);
-                array[i * size + j] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(num7 * 255f));
+                float dx = Math.Max(Math.Abs(j + 0.5f - half) - inner, 0f);
+                float dy = Math.Max(Math.Abs(i + 0.5f - half) - inner, 0f);
+                float dist = Mathf.Sqrt(dx * dx + dy * dy) - radius;
+                float cover = Mathf.Clamp01(0.5f - dist);
+                float alpha = ((ring > 0f) ? (cover * Mathf.Clamp01(dist + ring + 0.5f)) : cover);
+                pixels[i * size + j] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(alpha * 255f));
             }
         }
-        val.SetPixels32(array);
-        val.Apply(false, false);
-        return val;
+        tex.SetPixels32(pixels);
+        tex.Apply(false, false);
+        return tex;
     }
 
     public static void LogSample()
@@ -39,8 +39,8 @@ internal static partial class BrowserUi
         {
             return;
         }
-        int num = Math.Min(4, _all.Count);
-        for (int i = 0; i < num; i++)
+        int count = Math.Min(4, _all.Count);
+        for (int i = 0; i < count; i++)
         {
             LobbyInfo lobbyInfo = _all[i];
             MelonLogger.Msg($"[browser] lobby \"{lobbyInfo.Name}\" host {lobbyInfo.Host} region {lobbyInfo.RegionCode}/{lobbyInfo.RegionText} ping {lobbyInfo.PingMs} {lobbyInfo.Players}/{lobbyInfo.MaxPlayers} ship \"{lobbyInfo.Ship}\" jumps {lobbyInfo.Jumps} threat {lobbyInfo.Threat} mission \"{lobbyInfo.MissionRaw}\"" + ((lobbyInfo.ThreatR >= 0f) ? $" (colour {lobbyInfo.ThreatR:F2},{lobbyInfo.ThreatG:F2},{lobbyInfo.ThreatB:F2})" : "") + (lobbyInfo.V2T ? " V2T" : "") + ((lobbyInfo.FriendName != null) ? (" friend " + lobbyInfo.FriendName) : "") + (lobbyInfo.PlayedWith.HasValue ? " played-with" : "") + (lobbyInfo.Password ? " password" : "") + (lobbyInfo.Full ? " full" : ""));
@@ -63,32 +63,32 @@ internal static partial class BrowserUi
             }
             using MemoryStream memoryStream = new MemoryStream();
             stream.CopyTo(memoryStream);
-            byte[] array = memoryStream.ToArray();
-            int num = array[0] | (array[1] << 8);
-            int num2 = array[2] | (array[3] << 8);
-            if (num <= 0 || num2 <= 0 || array.Length < 4 + num * num2 * 4)
+            byte[] data = memoryStream.ToArray();
+            int width = data[0] | (data[1] << 8);
+            int height = data[2] | (data[3] << 8);
+            if (width <= 0 || height <= 0 || data.Length < 4 + width * height * 4)
             {
                 _logoFailed = true;
                 return null;
             }
-            Color32[] array2 = new Color32[num * num2];
-            for (int i = 0; i < num2; i++)
+            Color32[] pixels = new Color32[width * height];
+            for (int i = 0; i < height; i++)
             {
-                for (int j = 0; j < num; j++)
+                for (int j = 0; j < width; j++)
                 {
-                    int num3 = 4 + ((num2 - 1 - i) * num + j) * 4;
-                    array2[i * num + j] = new Color32(array[num3], array[num3 + 1], array[num3 + 2], array[num3 + 3]);
+                    int src = 4 + ((height - 1 - i) * width + j) * 4;
+                    pixels[i * width + j] = new Color32(data[src], data[src + 1], data[src + 2], data[src + 3]);
                 }
             }
-            Texture2D obj = new Texture2D(num, num2, TextureFormat.RGBA32, true)
+            Texture2D tex = new Texture2D(width, height, TextureFormat.RGBA32, true)
             {
                 filterMode = FilterMode.Trilinear,
                 wrapMode = TextureWrapMode.Clamp,
                 hideFlags = HideFlags.HideAndDontSave
             };
-            obj.SetPixels32(array2);
-            obj.Apply(true, false);
-            _logo = obj;
+            tex.SetPixels32(pixels);
+            tex.Apply(true, false);
+            _logo = tex;
         }
         catch (Exception ex)
         {
@@ -114,16 +114,13 @@ internal static partial class BrowserUi
         {
             return;
         }
-        if (!_icons.TryGetValue(shape, out var value) || value == null)
+        if (!_icons.TryGetValue(shape, out var tex) || tex == null)
         {
-            Dictionary<float[][], Texture2D> icons = _icons;
-            float[][] key = shape;
-            Texture2D value2 = (WideIcons.Contains(shape) ? BakeIcon(shape, 96, 64, mips: true) : BakeIcon(shape, 64, 64, IsCommsIcon(shape)));
-            value = (icons[key] = value2);
+            tex = _icons[shape] = (WideIcons.Contains(shape) ? BakeIcon(shape, 96, 64, mips: true) : BakeIcon(shape, 64, 64, IsCommsIcon(shape)));
         }
         Color color = GUI.color;
         GUI.color = Paint(c, a);
-        GUI.DrawTexture(r, value);
+        GUI.DrawTexture(r, tex);
         GUI.color = color;
     }
 
@@ -141,14 +138,14 @@ internal static partial class BrowserUi
         if (_glowRamp == null)
         {
             _glowRamp = NewTex(256, 1);
-            Color32[] array = new Color32[256];
+            Color32[] pixels = new Color32[256];
             for (int i = 0; i < 256; i++)
             {
-                float num = (float)i / 255f;
-                float num2 = ((!(num < 0.45f)) ? Mathf.Lerp(0.3125f, 0f, (num - 0.45f) / 0.55f) : Mathf.Lerp(1f, 0.3125f, num / 0.45f));
-                array[i] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(num2 * 255f));
+                float t = i / 255f;
+                float alpha = ((!(t < 0.45f)) ? Mathf.Lerp(0.3125f, 0f, (t - 0.45f) / 0.55f) : Mathf.Lerp(1f, 0.3125f, t / 0.45f));
+                pixels[i] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(alpha * 255f));
             }
-            _glowRamp.SetPixels32(array);
+            _glowRamp.SetPixels32(pixels);
             _glowRamp.Apply(false, false);
         }
         Color color = GUI.color;
@@ -159,36 +156,36 @@ internal static partial class BrowserUi
 
     private static Texture2D BakeIcon(float[][] shape, int W, int H, bool mips)
     {
-        Texture2D val = (mips ? new Texture2D(W, H, TextureFormat.RGBA32, true)
+        Texture2D tex = (mips ? new Texture2D(W, H, TextureFormat.RGBA32, true)
         {
             filterMode = FilterMode.Trilinear,
             wrapMode = TextureWrapMode.Clamp,
             hideFlags = HideFlags.HideAndDontSave
         } : NewTex(W, H));
-        Color32[] array = new Color32[W * H];
+        Color32[] pixels = new Color32[W * H];
         for (int i = 0; i < H; i++)
         {
             for (int j = 0; j < W; j++)
             {
-                int num = 0;
+                int hits = 0;
                 for (int k = 0; k < 4; k++)
                 {
                     for (int l = 0; l < 4; l++)
                     {
-                        float num2 = ((float)j + ((float)l + 0.5f) / 4f) / (float)W;
-                        float num3 = 1f - ((float)i + ((float)k + 0.5f) / 4f) / (float)H;
-                        if (Inside(shape, num2, num3))
+                        float u = (j + (l + 0.5f) / 4f) / W;
+                        float v = 1f - (i + (k + 0.5f) / 4f) / H;
+                        if (Inside(shape, u, v))
                         {
-                            num++;
+                            hits++;
                         }
                     }
                 }
-                array[i * W + j] = new Color32(255, 255, 255, (byte)(num * 255 / 16));
+                pixels[i * W + j] = new Color32(255, 255, 255, (byte)(hits * 255 / 16));
             }
         }
-        val.SetPixels32(array);
-        val.Apply(mips, false);
-        return val;
+        tex.SetPixels32(pixels);
+        tex.Apply(mips, false);
+        return tex;
     }
 
     private static bool Inside(float[][] shape, float u, float v)
@@ -199,18 +196,18 @@ internal static partial class BrowserUi
         }
         if (shape == Clock)
         {
-            float num = u - 0.5f;
-            float num2 = v - 0.5f;
-            float num3 = Mathf.Sqrt(num * num + num2 * num2);
-            if (num3 <= 0.48f && num3 >= 0.36f)
+            float dx = u - 0.5f;
+            float dy = v - 0.5f;
+            float dist = Mathf.Sqrt(dx * dx + dy * dy);
+            if (dist <= 0.48f && dist >= 0.36f)
             {
                 return true;
             }
-            if (Math.Abs(num) <= 0.05f && num2 <= 0.05f && num2 >= -0.3f)
+            if (Math.Abs(dx) <= 0.05f && dy <= 0.05f && dy >= -0.3f)
             {
                 return true;
             }
-            if (Math.Abs(num2) <= 0.05f && num >= -0.05f && num <= 0.24f)
+            if (Math.Abs(dy) <= 0.05f && dx >= -0.05f && dx <= 0.24f)
             {
                 return true;
             }
@@ -218,15 +215,15 @@ internal static partial class BrowserUi
         }
         if (shape == Person)
         {
-            float num4 = u - 0.5f;
-            float num5 = v - 0.3f;
-            if (num4 * num4 + num5 * num5 <= 0.2f * 0.2f)
+            float dx = u - 0.5f;
+            float dy = v - 0.3f;
+            if (dx * dx + dy * dy <= 0.2f * 0.2f)
             {
                 return true;
             }
-            float num6 = (u - 0.5f) / 0.42f;
-            float num7 = (v - 1f) / 0.42f;
-            if (v <= 1f && v >= 0.58f && num6 * num6 + num7 * num7 <= 1f)
+            float bx = (u - 0.5f) / 0.42f;
+            float by = (v - 1f) / 0.42f;
+            if (v <= 1f && v >= 0.58f && bx * bx + by * by <= 1f)
             {
                 return true;
             }
@@ -234,18 +231,18 @@ internal static partial class BrowserUi
         }
         if (shape == Padlock)
         {
-            float num8 = u - 0.5f;
-            float num9 = v - 0.45f;
-            float num10 = Mathf.Sqrt(num8 * num8 + num9 * num9);
-            if (v <= 0.45f && num10 <= 0.3f && num10 >= 0.18f)
+            float dx = u - 0.5f;
+            float dy = v - 0.45f;
+            float dist = Mathf.Sqrt(dx * dx + dy * dy);
+            if (v <= 0.45f && dist <= 0.3f && dist >= 0.18f)
             {
                 return true;
             }
         }
         for (int i = 0; i < shape.Length; i++)
         {
-            float[] array = shape[i];
-            if (array != null && InPolygon(array, u, v))
+            float[] poly = shape[i];
+            if (poly != null && InPolygon(poly, u, v))
             {
                 return true;
             }
@@ -255,23 +252,23 @@ internal static partial class BrowserUi
 
     private static bool InPolygon(float[] p, float x, float y)
     {
-        bool flag = false;
-        int num = p.Length / 2;
-        int num2 = 0;
-        int num3 = num - 1;
-        while (num2 < num)
+        bool inside = false;
+        int count = p.Length / 2;
+        int i = 0;
+        int j = count - 1;
+        while (i < count)
         {
-            float num4 = p[num2 * 2];
-            float num5 = p[num2 * 2 + 1];
-            float num6 = p[num3 * 2];
-            float num7 = p[num3 * 2 + 1];
-            if (((num5 > y != num7 > y) ? x < (num6 - num4) * (y - num5) / (num7 - num5) + num4 : false))
+            float xi = p[i * 2];
+            float yi = p[i * 2 + 1];
+            float xj = p[j * 2];
+            float yj = p[j * 2 + 1];
+            if (((yi > y != yj > y) ? x < (xj - xi) * (y - yi) / (yj - yi) + xi : false))
             {
-                flag = !flag;
+                inside = !inside;
             }
-            num3 = num2++;
+            j = i++;
         }
-        return flag;
+        return inside;
     }
 
     private static void LogLayout()
@@ -280,15 +277,15 @@ internal static partial class BrowserUi
         {
             GameObject gameObject = _browser.gameObject;
             Canvas componentInParent = gameObject.GetComponentInParent<Canvas>();
-            Canvas val = ((componentInParent != null) ? componentInParent.rootCanvas : null);
-            string text = gameObject.name;
-            Transform val2 = gameObject.transform.parent;
-            for (int i = 0; i < 6 && val2 != null; i++)
+            Canvas canvas = ((componentInParent != null) ? componentInParent.rootCanvas : null);
+            string path = gameObject.name;
+            Transform parent = gameObject.transform.parent;
+            for (int i = 0; i < 6 && parent != null; i++)
             {
-                text = val2.name + "/" + text;
-                val2 = val2.parent;
+                path = parent.name + "/" + path;
+                parent = parent.parent;
             }
-            MelonLogger.Msg("[browser] game browser: " + text + "; canvas " + ((val != null) ? (val.name + " " + val.renderMode.ToString()) : "none") + "; own CanvasGroup " + ((gameObject.GetComponent<CanvasGroup>() != null) ? "yes" : "no") + "; raycaster " + ((val != null && val.GetComponent<GraphicRaycaster>() != null) ? "yes" : "no") + "; V2T browser " + (Prefs.LobbyBrowser.Value ? "on" : "off (LobbyBrowser = false)"));
+            MelonLogger.Msg("[browser] game browser: " + path + "; canvas " + ((canvas != null) ? (canvas.name + " " + canvas.renderMode.ToString()) : "none") + "; own CanvasGroup " + ((gameObject.GetComponent<CanvasGroup>() != null) ? "yes" : "no") + "; raycaster " + ((canvas != null && canvas.GetComponent<GraphicRaycaster>() != null) ? "yes" : "no") + "; V2T browser " + (Prefs.LobbyBrowser.Value ? "on" : "off (LobbyBrowser = false)"));
         }
         catch (Exception ex)
         {
