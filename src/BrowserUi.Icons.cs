@@ -297,13 +297,13 @@ internal static partial class BrowserUi
     // in the given rect.
     internal static Rect FieldBar(Rect f, int fs)
     {
-        float num = Mathf.Round(Math.Max(18f, (float)fs * 1.9f));
-        return new Rect(Mathf.Round(f.x), Mathf.Round(f.y + (f.height - num) / 2f), Mathf.Round(f.width), num);
+        float h = Mathf.Round(Math.Max(18f, fs * 1.9f));
+        return new Rect(Mathf.Round(f.x), Mathf.Round(f.y + (f.height - h) / 2f), Mathf.Round(f.width), h);
     }
 
     private static void FieldSetup()
     {
-        _s = Mathf.Clamp((float)Screen.height / 1080f, 0.7f, 2.2f);
+        _s = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
         _mono = false;
         _dim = 1f;
         Styles();
@@ -311,9 +311,9 @@ internal static partial class BrowserUi
 
     private static void FieldFrame(Rect bar, Color edge, float edgeA, float a)
     {
-        float num = Math.Min(bar.height * 0.22f, 8f * _s) / _s;
-        Round(bar, Color.black, 0.85f * a, num);
-        RoundLine2(bar, edge, edgeA * a, num);
+        float radius = Math.Min(bar.height * 0.22f, 8f * _s) / _s;
+        Round(bar, Color.black, 0.85f * a, radius);
+        RoundLine2(bar, edge, edgeA * a, radius);
     }
 
     internal static void DrawStatusField(Rect bar, int fs, FieldLook look, string text, int redFrom, string chip, float level, float a)
@@ -325,74 +325,74 @@ internal static partial class BrowserUi
         FieldSetup();
         Color color = ((look == FieldLook.NoAudio || look == FieldLook.Warning) ? HealthAmber : Green);
         FieldFrame(bar, color, (look == FieldLook.Sent) ? 0.4f : 0.9f, a);
-        float num = bar.height;
-        float num2 = Mathf.Round(num * 0.3f);
-        float num3 = Mathf.Round(num * 0.55f);
+        float h = bar.height;
+        float pad = Mathf.Round(h * 0.3f);
+        float iconSize = Mathf.Round(h * 0.55f);
         float centerY = bar.center.y;
-        int val = Math.Max(9, fs);
-        Icon(new Rect(Mathf.Round(bar.x + num2), Mathf.Round(centerY - num3 / 2f), num3, num3), (look == FieldLook.NoAudio) ? IcMicOff : ((look == FieldLook.Sent) ? IcCheck : ((look == FieldLook.Warning) ? IcMicOff : ((look != FieldLook.Translating) ? IcMic : IcGlobe))), color, a);
-        float num4 = bar.x + num2 + num3 + Mathf.Round(num2 * 0.8f);
-        float num5 = bar.xMax - num2;
+        int size = Math.Max(9, fs);
+        Icon(new Rect(Mathf.Round(bar.x + pad), Mathf.Round(centerY - iconSize / 2f), iconSize, iconSize), (look == FieldLook.NoAudio) ? IcMicOff : ((look == FieldLook.Sent) ? IcCheck : ((look == FieldLook.Warning) ? IcMicOff : ((look != FieldLook.Translating) ? IcMic : IcGlobe))), color, a);
+        float textX = bar.x + pad + iconSize + Mathf.Round(pad * 0.8f);
+        float right = bar.xMax - pad;
         if (!string.IsNullOrEmpty(chip))
         {
-            int val2 = Math.Max(8, Mathf.RoundToInt((float)val * 0.72f));
-            float num6 = Mathf.Round(Width(chip, val2, true) + (float)val2 * 0.8f);
-            float num7 = Mathf.Round((float)val2 * 1.45f);
-            Rect r = new Rect(Mathf.Round(num5 - num6), Mathf.Round(centerY - num7 / 2f), num6, num7);
+            int chipSize = Math.Max(8, Mathf.RoundToInt(size * 0.72f));
+            float chipW = Mathf.Round(Width(chip, chipSize, true) + chipSize * 0.8f);
+            float chipH = Mathf.Round(chipSize * 1.45f);
+            Rect r = new Rect(Mathf.Round(right - chipW), Mathf.Round(centerY - chipH / 2f), chipW, chipH);
             RoundLine(r, Green, 0.6f * a, 4f);
-            Text(r, chip, val2, Green, a, true, TextAnchor.MiddleCenter);
-            num5 = r.x - Mathf.Round(num2 * 0.6f);
+            Text(r, chip, chipSize, Green, a, true, TextAnchor.MiddleCenter);
+            right = r.x - Mathf.Round(pad * 0.6f);
         }
         if (look == FieldLook.Talking || (look == FieldLook.Live && level >= 0f))
         {
-            float num8 = Math.Max(2f, Mathf.Round(num * 0.08f));
-            float num9 = Math.Max(1f, Mathf.Round(num * 0.05f));
-            float num10 = Mathf.Round(num * 0.5f);
-            int num11 = 8;
-            float num12 = (float)num11 * num8 + (float)(num11 - 1) * num9;
-            float num13 = num5 - num12;
-            float num14 = Time.unscaledTime;
-            for (int i = 0; i < num11; i++)
+            float barW = Math.Max(2f, Mathf.Round(h * 0.08f));
+            float gap = Math.Max(1f, Mathf.Round(h * 0.05f));
+            float maxH = Mathf.Round(h * 0.5f);
+            int bars = 8;
+            float meterW = bars * barW + (bars - 1) * gap;
+            float meterX = right - meterW;
+            float t = Time.unscaledTime;
+            for (int i = 0; i < bars; i++)
             {
-                float num15 = 0.55f + 0.45f * Mathf.Sin(num14 * 7f + (float)i * 1.3f);
-                float num16 = Mathf.Clamp01(Math.Max(0f, level) * (0.6f + 0.4f * num15));
-                float num17 = Math.Max(num8, Mathf.Round(num10 * (0.15f + 0.85f * num16)));
-                Fill(new Rect(Mathf.Round(num13 + (float)i * (num8 + num9)), Mathf.Round(centerY - num17 / 2f), num8, num17), Green, (0.45f + 0.55f * num16) * a);
+                float wave = 0.55f + 0.45f * Mathf.Sin(t * 7f + i * 1.3f);
+                float amp = Mathf.Clamp01(Math.Max(0f, level) * (0.6f + 0.4f * wave));
+                float barH = Math.Max(barW, Mathf.Round(maxH * (0.15f + 0.85f * amp)));
+                Fill(new Rect(Mathf.Round(meterX + i * (barW + gap)), Mathf.Round(centerY - barH / 2f), barW, barH), Green, (0.45f + 0.55f * amp) * a);
             }
-            num5 = num13 - Mathf.Round(num2 * 0.6f);
+            right = meterX - Mathf.Round(pad * 0.6f);
         }
-        float num18 = Math.Max(10f, num5 - num4);
+        float room = Math.Max(10f, right - textX);
         switch (look)
         {
             case FieldLook.Talking:
-                TextAt(num4, centerY, "Talking", val, color, a, bold: true);
+                TextAt(textX, centerY, "Talking", size, color, a, bold: true);
                 break;
             case FieldLook.Listening:
-                TextAt(num4, centerY, "Listening", val, color, a, bold: true);
+                TextAt(textX, centerY, "Listening", size, color, a, bold: true);
                 break;
             case FieldLook.Transcribing:
-                TextAt(num4, centerY, "Transcribing" + Dots(), val, color, a, bold: true);
+                TextAt(textX, centerY, "Transcribing" + Dots(), size, color, a, bold: true);
                 break;
             case FieldLook.Translating:
-                TextAt(num4, centerY, "Translating" + Dots(), val, color, a, bold: true);
+                TextAt(textX, centerY, "Translating" + Dots(), size, color, a, bold: true);
                 break;
             case FieldLook.NoAudio:
             {
-                float num19 = TextAt(num4, centerY, "No audio detected", val, HealthAmber, a, bold: true);
+                float labelW = TextAt(textX, centerY, "No audio detected", size, HealthAmber, a, bold: true);
                 if (!string.IsNullOrEmpty(text))
                 {
-                    TextAt(num4 + num19 + (float)val * 0.6f, centerY, Fit(text, val, bold: false, num18 - num19 - (float)val * 0.6f), val, CpSub, a);
+                    TextAt(textX + labelW + size * 0.6f, centerY, Fit(text, size, bold: false, room - labelW - size * 0.6f), size, CpSub, a);
                 }
                 break;
             }
             case FieldLook.Warning:
-                TextAt(num4, centerY, Fit(text ?? "", val, bold: false, num18), val, HealthAmber, a, bold: true);
+                TextAt(textX, centerY, Fit(text ?? "", size, bold: false, room), size, HealthAmber, a, bold: true);
                 break;
             case FieldLook.Sent:
-                TextAt(num4, centerY, Fit(text ?? "", val, bold: false, num18), val, Ink, a);
+                TextAt(textX, centerY, Fit(text ?? "", size, bold: false, room), size, Ink, a);
                 break;
             default:
-                LiveText(num4, centerY, num18, text ?? "", redFrom, val, a);
+                LiveText(textX, centerY, room, text ?? "", redFrom, size, a);
                 break;
         }
     }
@@ -406,34 +406,34 @@ internal static partial class BrowserUi
     // when it is longer than the room, so the newest words stay on screen.
     private static void LiveText(float x, float cy, float room, string text, int redFrom, int size, float a)
     {
-        int num = 0;
+        int cut = 0;
         if (Width(text, size) > room)
         {
-            int num2 = 1;
-            int num3 = Math.Max(1, text.Length - 1);
-            while (num2 < num3)
+            int lo = 1;
+            int hi = Math.Max(1, text.Length - 1);
+            while (lo < hi)
             {
-                int num4 = (num2 + num3) / 2;
-                if (Width("…" + text.Substring(num4), size) <= room)
+                int mid = (lo + hi) / 2;
+                if (Width("…" + text.Substring(mid), size) <= room)
                 {
-                    num3 = num4;
+                    hi = mid;
                 }
                 else
                 {
-                    num2 = num4 + 1;
+                    lo = mid + 1;
                 }
             }
-            num = num2;
+            cut = lo;
         }
-        string text2 = ((num > 0) ? "…" : "");
+        string lead = ((cut > 0) ? "…" : "");
         if (redFrom < 0 || redFrom >= text.Length)
         {
-            TextAt(x, cy, text2 + text.Substring(num), size, Ink, a);
+            TextAt(x, cy, lead + text.Substring(cut), size, Ink, a);
             return;
         }
-        int num5 = Math.Max(num, redFrom);
-        float num6 = TextAt(x, cy, text2 + text.Substring(num, num5 - num), size, Ink, a);
-        TextAt(x + num6, cy, text.Substring(num5), size, HudRed, a);
+        int redAt = Math.Max(cut, redFrom);
+        float w = TextAt(x, cy, lead + text.Substring(cut, redAt - cut), size, Ink, a);
+        TextAt(x + w, cy, text.Substring(redAt), size, HudRed, a);
     }
 
     internal static void DrawTypingField(Rect bar, int fs, float a)
@@ -446,22 +446,22 @@ internal static partial class BrowserUi
         // Remembered for TypingFieldLate, which runs after the GUI.
         _typingDrawnAt = Time.unscaledTime;
         FieldFrame(bar, Green, 0.9f, a);
-        float num = bar.height;
-        float num2 = Mathf.Round(num * 0.3f);
-        float num3 = Mathf.Round(num * 0.55f);
+        float h = bar.height;
+        float pad = Mathf.Round(h * 0.3f);
+        float iconSize = Mathf.Round(h * 0.55f);
         float centerY = bar.center.y;
-        int val = Math.Max(9, fs);
-        Icon(new Rect(Mathf.Round(bar.x + num2), Mathf.Round(centerY - num3 / 2f), num3, num3), IcKeyboard, CpSub, a);
-        float num4 = bar.x + num2 + num3 + Mathf.Round(num2 * 0.8f);
-        float num5 = bar.xMax - num2;
-        int val2 = Math.Max(8, Mathf.RoundToInt((float)val * 0.7f));
-        float num6 = Width("Enter to send", val2);
-        if (num5 - num4 > num6 + (float)val * 8f)
+        int size = Math.Max(9, fs);
+        Icon(new Rect(Mathf.Round(bar.x + pad), Mathf.Round(centerY - iconSize / 2f), iconSize, iconSize), IcKeyboard, CpSub, a);
+        float textX = bar.x + pad + iconSize + Mathf.Round(pad * 0.8f);
+        float right = bar.xMax - pad;
+        int hintSize = Math.Max(8, Mathf.RoundToInt(size * 0.7f));
+        float hintW = Width("Enter to send", hintSize);
+        if (right - textX > hintW + size * 8f)
         {
-            TextAt(num5 - num6, centerY, "Enter to send", val2, CpSub, 0.8f * a);
-            num5 -= num6 + num2;
+            TextAt(right - hintW, centerY, "Enter to send", hintSize, CpSub, 0.8f * a);
+            right -= hintW + pad;
         }
-        float num7 = Math.Max(10f, num5 - num4);
+        float room = Math.Max(10f, right - textX);
         // The shown text can hold more than ours; the extra run after the caret is
         // underlined, and the selection is only marked when both agree.
         if (string.IsNullOrEmpty(shown))
@@ -472,33 +472,33 @@ internal static partial class BrowserUi
         {
             text = "";
         }
-        int num8 = Math.Max(0, shown.Length - text.Length);
+        int extra = Math.Max(0, shown.Length - text.Length);
         caret = Mathf.Clamp(caret, 0, text.Length);
-        float num9 = PrefixW(shown, caret + num8, val);
-        float num10 = ((num9 > num7 - 4f) ? (num9 - (num7 - 4f)) : 0f);
-        GUI.BeginGroup(new Rect(num4, bar.y, num7, bar.height));
-        float num11 = bar.height / 2f;
-        int num12 = Math.Min(selectFrom, selectTo);
-        int num13 = Math.Max(selectFrom, selectTo);
-        if (num13 > num12 && num8 == 0)
+        float caretX = PrefixW(shown, caret + extra, size);
+        float scroll = ((caretX > room - 4f) ? (caretX - (room - 4f)) : 0f);
+        GUI.BeginGroup(new Rect(textX, bar.y, room, bar.height));
+        float cy = bar.height / 2f;
+        int selStart = Math.Min(selectFrom, selectTo);
+        int selEnd = Math.Max(selectFrom, selectTo);
+        if (selEnd > selStart && extra == 0)
         {
-            float num14 = PrefixW(shown, num12, val) - num10;
-            float num15 = PrefixW(shown, num13, val) - num10;
-            Fill(new Rect(Mathf.Round(num14), Mathf.Round(num11 - (float)val * 0.62f), Mathf.Round(num15 - num14), Mathf.Round((float)val * 1.24f)), Green, 0.35f * a);
+            float selX0 = PrefixW(shown, selStart, size) - scroll;
+            float selX1 = PrefixW(shown, selEnd, size) - scroll;
+            Fill(new Rect(Mathf.Round(selX0), Mathf.Round(cy - size * 0.62f), Mathf.Round(selX1 - selX0), Mathf.Round(size * 1.24f)), Green, 0.35f * a);
         }
         if (shown.Length > 0)
         {
-            TextAt(0f - num10, num11, shown, val, Ink, a);
+            TextAt(0f - scroll, cy, shown, size, Ink, a);
         }
-        if (num8 > 0)
+        if (extra > 0)
         {
-            float num16 = PrefixW(shown, caret, val) - num10;
-            float num17 = num9 - num10;
-            Fill(new Rect(Mathf.Round(num16), Mathf.Round(num11 + (float)val * 0.55f), Mathf.Round(num17 - num16), Math.Max(1f, Mathf.Round((float)val * 0.08f))), Ink, 0.8f * a);
+            float extraX0 = PrefixW(shown, caret, size) - scroll;
+            float extraX1 = caretX - scroll;
+            Fill(new Rect(Mathf.Round(extraX0), Mathf.Round(cy + size * 0.55f), Mathf.Round(extraX1 - extraX0), Math.Max(1f, Mathf.Round(size * 0.08f))), Ink, 0.8f * a);
         }
         if ((int)(Time.unscaledTime * 2f) % 2 == 0)
         {
-            Fill(new Rect(Mathf.Round(num9 - num10 + 1f), Mathf.Round(num11 - (float)val * 0.6f), Math.Max(1f, Mathf.Round((float)val * 0.08f)), Mathf.Round((float)val * 1.2f)), Ink, a);
+            Fill(new Rect(Mathf.Round(caretX - scroll + 1f), Mathf.Round(cy - size * 0.6f), Math.Max(1f, Mathf.Round(size * 0.08f)), Mathf.Round(size * 1.2f)), Ink, a);
         }
         GUI.EndGroup();
     }
