@@ -549,82 +549,81 @@ internal static partial class BrowserUi
 
     internal static Vector2 DrawComms(float x, float y, int fs, VoiceHud.Speaker[] crew, bool draw, bool tx, float myLevel, float myPeak, float fade, Func<float, float> norm, Func<float, Color> zone)
     {
-        _s = Mathf.Clamp((float)Screen.height / 1080f, 0.7f, 2.2f);
+        _s = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
         _mono = false;
         _dim = 1f;
         Styles();
-        float num = (float)fs / 20f;
-        int val = Math.Max(8, Mathf.RoundToInt((float)fs * 0.6f));
-        int num2 = Math.Max(9, Mathf.RoundToInt((float)fs * 0.75f));
-        float num3 = (float)fs * 0.7f;
-        float num4 = (float)fs * 0.5f;
-        float num5 = (float)fs * 0.4f;
-        float num6 = (float)fs * 1.4f;
-        float num7 = (float)fs * 0.3f;
-        float num8 = (float)fs * 1.5f;
-        float num9 = (float)fs * 0.15f;
-        float num10 = (float)fs * 18.6f;
-        int num11 = 1 + crew.Length;
-        float num12 = num4 + num6 + num7 + (float)num11 * num8 + (float)(num11 - 1) * num9 + num5;
+        float k = fs / 20f;
+        int tiny = Math.Max(8, Mathf.RoundToInt(fs * 0.6f));
+        int nameSize = Math.Max(9, Mathf.RoundToInt(fs * 0.75f));
+        float inset = fs * 0.7f;
+        float top = fs * 0.5f;
+        float bottom = fs * 0.4f;
+        float headH = fs * 1.4f;
+        float headGap = fs * 0.3f;
+        float rowH = fs * 1.5f;
+        float rowGap = fs * 0.15f;
+        float width = fs * 18.6f;
+        int rows = 1 + crew.Length;
+        float height = top + headH + headGap + rows * rowH + (rows - 1) * rowGap + bottom;
         if (!draw)
         {
-            return new Vector2(num10, num12);
+            return new Vector2(width, height);
         }
         Event current = Event.current;
         bool clickable = HudClickable && fade >= 0.99f;
-        float num13 = x - num3;
-        Rect rect = new Rect(Mathf.Round(num13), Mathf.Round(y), Mathf.Round(num10), Mathf.Round(num12));
-        Round(rect, Color.black, 0.74f * fade, R(12f, num));
-        RoundLine(rect, Green, 0.35f * fade, R(12f, num));
-        CommsHeader(x, num13 + num10 - num3, y + num4 + num6 / 2f, fs, fade, clickable, current, false);
-        float num14 = Mathf.Round(num13 + (float)fs * 0.6f);
-        float num15 = Mathf.Round(num10 - (float)fs * 1.2f);
-        float num16 = y + num4 + num6 + num7;
-        float num17 = (float)fs * 8f;
-        Rect rect2 = new Rect(num14, Mathf.Round(num16), num15, Mathf.Round(num8));
+        float left = x - inset;
+        Rect panel = new Rect(Mathf.Round(left), Mathf.Round(y), Mathf.Round(width), Mathf.Round(height));
+        Round(panel, Color.black, 0.74f * fade, R(12f, k));
+        RoundLine(panel, Green, 0.35f * fade, R(12f, k));
+        CommsHeader(x, left + width - inset, y + top + headH / 2f, fs, fade, clickable, current, false);
+        float rowX = Mathf.Round(left + fs * 0.6f);
+        float rowW = Mathf.Round(width - fs * 1.2f);
+        float rowY = y + top + headH + headGap;
+        float nameRoom = fs * 8f;
+        Rect mine = new Rect(rowX, Mathf.Round(rowY), rowW, Mathf.Round(rowH));
         if (tx)
         {
-            Round(rect2, Green, 0.07f * fade, R(7f, num));
+            Round(mine, Green, 0.07f * fade, R(7f, k));
         }
-        float num18 = rect2.x + (float)fs * 0.5f;
-        float centerY = rect2.center.y;
+        float nameX = mine.x + fs * 0.5f;
+        float centerY = mine.center.y;
         string name = VoiceNames.MyDisplayName(VoicePeers.LocalKey);
-        TextAt(num18, centerY, Fit(name, num2, bold: true, num17), num2, Ink, fade, bold: true);
-        CommsMeter(rect2.xMax - (float)fs * 0.5f, centerY, fs, tx ? norm(myLevel) : 0f, tx ? norm(myPeak) : 0f, fade, zone);
-        num16 += num8 + num9;
-        VoiceHud.Speaker[] array = crew;
-        foreach (VoiceHud.Speaker speaker in array)
+        TextAt(nameX, centerY, Fit(name, nameSize, bold: true, nameRoom), nameSize, Ink, fade, bold: true);
+        CommsMeter(mine.xMax - fs * 0.5f, centerY, fs, tx ? norm(myLevel) : 0f, tx ? norm(myPeak) : 0f, fade, zone);
+        rowY += rowH + rowGap;
+        foreach (VoiceHud.Speaker speaker in crew)
         {
-            Rect it = new Rect(num14, Mathf.Round(num16), num15, Mathf.Round(num8));
-            num16 += num8 + num9;
+            Rect it = new Rect(rowX, Mathf.Round(rowY), rowW, Mathf.Round(rowH));
+            rowY += rowH + rowGap;
             centerY = it.center.y;
-            bool flag = speaker.State == VoiceHud.Link.Live && !string.IsNullOrEmpty(speaker.Key);
-            bool flag2 = flag && PlayerMutes.IsMuted(speaker.Key);
-            bool flag3 = clickable && flag && it.Contains(current.mousePosition);
-            float num19 = ((speaker.State == VoiceHud.Link.Failed) ? (0.55f * speaker.Fade) : ((speaker.State == VoiceHud.Link.Connecting) ? 0.8f : 1f));
-            if (flag3)
+            bool live = speaker.State == VoiceHud.Link.Live && !string.IsNullOrEmpty(speaker.Key);
+            bool mutedByMe = live && PlayerMutes.IsMuted(speaker.Key);
+            bool hover = clickable && live && it.Contains(current.mousePosition);
+            float dim = ((speaker.State == VoiceHud.Link.Failed) ? (0.55f * speaker.Fade) : ((speaker.State == VoiceHud.Link.Connecting) ? 0.8f : 1f));
+            if (hover)
             {
-                Round(it, Green, 0.1f * fade, R(7f, num));
+                Round(it, Green, 0.1f * fade, R(7f, k));
             }
-            else if (flag && !flag2 && speaker.Alpha > 0.01f)
+            else if (live && !mutedByMe && speaker.Alpha > 0.01f)
             {
-                Round(it, Green, 0.07f * Mathf.Clamp01(speaker.Alpha) * fade, R(7f, num));
+                Round(it, Green, 0.07f * Mathf.Clamp01(speaker.Alpha) * fade, R(7f, k));
             }
-            TextAt(num18, centerY, Fit(speaker.Name, num2, bold: true, num17), num2, flag2 ? CpSub : Ink, num19 * fade, bold: true);
-            float num20 = it.xMax - (float)fs * 0.5f;
-            if (flag3)
+            TextAt(nameX, centerY, Fit(speaker.Name, nameSize, bold: true, nameRoom), nameSize, mutedByMe ? CpSub : Ink, dim * fade, bold: true);
+            float right = it.xMax - fs * 0.5f;
+            if (hover)
             {
-                string text = (flag2 ? "Unmute" : "Mute");
-                Color color = (flag2 ? Green : HudRed);
-                float num21 = Mathf.Round((float)fs * 0.7f);
-                float num22 = Mathf.Round(num21 + Width(text, val, true) + (float)fs * 0.9f);
-                float num23 = Mathf.Round((float)fs * 1.15f);
-                Rect rect3 = new Rect(Mathf.Round(num20 - num22), Mathf.Round(centerY - num23 / 2f), num22, num23);
-                bool flag4 = rect3.Contains(current.mousePosition);
-                Round(rect3, color, (flag4 ? 0.28f : 0.16f) * fade, R(7f, num));
-                RoundLine2(rect3, color, (flag4 ? 0.9f : 0.55f) * fade, R(7f, num));
-                Icon(new Rect(rect3.x + (float)fs * 0.35f, Mathf.Round(centerY - num21 / 2f), num21, num21), flag2 ? IcSpk : IcSpkOff, color, fade);
-                TextAt(rect3.x + (float)fs * 0.35f + num21 + (float)fs * 0.2f, centerY, text, val, color, fade, bold: true);
+                string text = (mutedByMe ? "Unmute" : "Mute");
+                Color color = (mutedByMe ? Green : HudRed);
+                float iconSize = Mathf.Round(fs * 0.7f);
+                float btnW = Mathf.Round(iconSize + Width(text, tiny, true) + fs * 0.9f);
+                float btnH = Mathf.Round(fs * 1.15f);
+                Rect button = new Rect(Mathf.Round(right - btnW), Mathf.Round(centerY - btnH / 2f), btnW, btnH);
+                bool onButton = button.Contains(current.mousePosition);
+                Round(button, color, (onButton ? 0.28f : 0.16f) * fade, R(7f, k));
+                RoundLine2(button, color, (onButton ? 0.9f : 0.55f) * fade, R(7f, k));
+                Icon(new Rect(button.x + fs * 0.35f, Mathf.Round(centerY - iconSize / 2f), iconSize, iconSize), mutedByMe ? IcSpk : IcSpkOff, color, fade);
+                TextAt(button.x + fs * 0.35f + iconSize + fs * 0.2f, centerY, text, tiny, color, fade, bold: true);
                 if (GUI.Button(it, GUIContent.none, _invisible))
                 {
                     PlayerMutes.Toggle(speaker.Key, speaker.Name);
@@ -633,40 +632,40 @@ internal static partial class BrowserUi
             }
             if (speaker.State == VoiceHud.Link.Failed)
             {
-                CommsPuck(num20, centerY, "No V2T", null, 2, fs, num19 * fade, num);
+                CommsPuck(right, centerY, "No V2T", null, 2, fs, dim * fade, k);
                 continue;
             }
             if (speaker.State == VoiceHud.Link.Connecting)
             {
-                float num24 = Width("connecting", val);
-                TextAt(num20 - num24, centerY, "connecting", val, CpSub, fade);
-                float num25 = Mathf.Max(2f, Mathf.Round((float)fs * 0.25f));
-                float num26 = Mathf.Round((float)fs * 0.7f);
-                float num27 = Mathf.Round((float)fs * 0.2f);
-                float num28 = num20 - num24 - (float)fs * 0.4f - (num25 * 3f + num27 * 2f);
-                float num29 = Time.unscaledTime / 1.6f;
+                float labelW = Width("connecting", tiny);
+                TextAt(right - labelW, centerY, "connecting", tiny, CpSub, fade);
+                float dotW = Mathf.Max(2f, Mathf.Round(fs * 0.25f));
+                float dotH = Mathf.Round(fs * 0.7f);
+                float dotGap = Mathf.Round(fs * 0.2f);
+                float dotX = right - labelW - fs * 0.4f - (dotW * 3f + dotGap * 2f);
+                float phase = Time.unscaledTime / 1.6f;
                 for (int j = 0; j < 3; j++)
                 {
-                    float num30 = 0.5f + 0.5f * Mathf.Cos(MathF.PI * 2f * (num29 - (float)j / 3f));
-                    Fill(new Rect(Mathf.Round(num28 + (float)j * (num25 + num27)), Mathf.Round(centerY - num26 / 2f), num25, num26), Color.Lerp(BarOff, Green, num30 * num30), fade);
+                    float pulse = 0.5f + 0.5f * Mathf.Cos(MathF.PI * 2f * (phase - j / 3f));
+                    Fill(new Rect(Mathf.Round(dotX + j * (dotW + dotGap)), Mathf.Round(centerY - dotH / 2f), dotW, dotH), Color.Lerp(BarOff, Green, pulse * pulse), fade);
                 }
                 continue;
             }
-            if (flag2)
+            if (mutedByMe)
             {
-                float num31 = Mathf.Round((float)fs * 0.8f);
-                Icon(new Rect(Mathf.Round(num20 - num31), Mathf.Round(centerY - num31 / 2f), num31, num31), IcSpkOff, HudRed, fade);
-                num20 -= num31 + (float)fs * 0.35f;
+                float iconSize = Mathf.Round(fs * 0.8f);
+                Icon(new Rect(Mathf.Round(right - iconSize), Mathf.Round(centerY - iconSize / 2f), iconSize, iconSize), IcSpkOff, HudRed, fade);
+                right -= iconSize + fs * 0.35f;
             }
             if (speaker.Muted)
             {
-                CommsPuck(num20, centerY, "Muted", IcSpkOff, 1, fs, fade, num);
+                CommsPuck(right, centerY, "Muted", IcSpkOff, 1, fs, fade, k);
             }
             else
             {
-                CommsMeter(num20, centerY, fs, norm(speaker.Level), norm(speaker.Peak), (flag2 ? 0.35f : 1f) * fade, zone);
+                CommsMeter(right, centerY, fs, norm(speaker.Level), norm(speaker.Peak), (mutedByMe ? 0.35f : 1f) * fade, zone);
             }
         }
-        return new Vector2(num10, num12);
+        return new Vector2(width, height);
     }
 }
