@@ -12,25 +12,25 @@ internal static partial class BrowserUi
 {
     private static Texture2D RoundTexture(int size, int radius, float ring)
     {
-        Texture2D val = NewTex(size, size);
-        Color32[] array = new Color32[size * size];
-        float num = (float)size / 2f;
-        float num2 = num - (float)radius;
+        Texture2D tex = NewTex(size, size);
+        Color32[] pixels = new Color32[size * size];
+        float half = size / 2f;
+        float inner = half - radius;
         for (int i = 0; i < size; i++)
         {
             for (int j = 0; j < size; j++)
             {
-                float num3 = Math.Max(Math.Abs((float)j + 0.5f - num) - num2, 0f);
-                float num4 = Math.Max(Math.Abs((float)i + 0.5f - num) - num2, 0f);
-                float num5 = Mathf.Sqrt(num3 * num3 + num4 * num4) - (float)radius;
-                float num6 = Mathf.Clamp01(0.5f - num5);
-                float num7 = ((ring > 0f) ? (num6 * Mathf.Clamp01(num5 + ring + 0.5f)) : num6);
-                array[i * size + j] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(num7 * 255f));
+                float dx = Math.Max(Math.Abs(j + 0.5f - half) - inner, 0f);
+                float dy = Math.Max(Math.Abs(i + 0.5f - half) - inner, 0f);
+                float dist = Mathf.Sqrt(dx * dx + dy * dy) - radius;
+                float cover = Mathf.Clamp01(0.5f - dist);
+                float alpha = ((ring > 0f) ? (cover * Mathf.Clamp01(dist + ring + 0.5f)) : cover);
+                pixels[i * size + j] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(alpha * 255f));
             }
         }
-        val.SetPixels32(array);
-        val.Apply(false, false);
-        return val;
+        tex.SetPixels32(pixels);
+        tex.Apply(false, false);
+        return tex;
     }
 
     public static void LogSample()
@@ -39,8 +39,8 @@ internal static partial class BrowserUi
         {
             return;
         }
-        int num = Math.Min(4, _all.Count);
-        for (int i = 0; i < num; i++)
+        int count = Math.Min(4, _all.Count);
+        for (int i = 0; i < count; i++)
         {
             LobbyInfo lobbyInfo = _all[i];
             MelonLogger.Msg($"[browser] lobby \"{lobbyInfo.Name}\" host {lobbyInfo.Host} region {lobbyInfo.RegionCode}/{lobbyInfo.RegionText} ping {lobbyInfo.PingMs} {lobbyInfo.Players}/{lobbyInfo.MaxPlayers} ship \"{lobbyInfo.Ship}\" jumps {lobbyInfo.Jumps} threat {lobbyInfo.Threat} mission \"{lobbyInfo.MissionRaw}\"" + ((lobbyInfo.ThreatR >= 0f) ? $" (colour {lobbyInfo.ThreatR:F2},{lobbyInfo.ThreatG:F2},{lobbyInfo.ThreatB:F2})" : "") + (lobbyInfo.V2T ? " V2T" : "") + ((lobbyInfo.FriendName != null) ? (" friend " + lobbyInfo.FriendName) : "") + (lobbyInfo.PlayedWith.HasValue ? " played-with" : "") + (lobbyInfo.Password ? " password" : "") + (lobbyInfo.Full ? " full" : ""));
@@ -63,32 +63,32 @@ internal static partial class BrowserUi
             }
             using MemoryStream memoryStream = new MemoryStream();
             stream.CopyTo(memoryStream);
-            byte[] array = memoryStream.ToArray();
-            int num = array[0] | (array[1] << 8);
-            int num2 = array[2] | (array[3] << 8);
-            if (num <= 0 || num2 <= 0 || array.Length < 4 + num * num2 * 4)
+            byte[] data = memoryStream.ToArray();
+            int width = data[0] | (data[1] << 8);
+            int height = data[2] | (data[3] << 8);
+            if (width <= 0 || height <= 0 || data.Length < 4 + width * height * 4)
             {
                 _logoFailed = true;
                 return null;
             }
-            Color32[] array2 = new Color32[num * num2];
-            for (int i = 0; i < num2; i++)
+            Color32[] pixels = new Color32[width * height];
+            for (int i = 0; i < height; i++)
             {
-                for (int j = 0; j < num; j++)
+                for (int j = 0; j < width; j++)
                 {
-                    int num3 = 4 + ((num2 - 1 - i) * num + j) * 4;
-                    array2[i * num + j] = new Color32(array[num3], array[num3 + 1], array[num3 + 2], array[num3 + 3]);
+                    int src = 4 + ((height - 1 - i) * width + j) * 4;
+                    pixels[i * width + j] = new Color32(data[src], data[src + 1], data[src + 2], data[src + 3]);
                 }
             }
-            Texture2D obj = new Texture2D(num, num2, TextureFormat.RGBA32, true)
+            Texture2D tex = new Texture2D(width, height, TextureFormat.RGBA32, true)
             {
                 filterMode = FilterMode.Trilinear,
                 wrapMode = TextureWrapMode.Clamp,
                 hideFlags = HideFlags.HideAndDontSave
             };
-            obj.SetPixels32(array2);
-            obj.Apply(true, false);
-            _logo = obj;
+            tex.SetPixels32(pixels);
+            tex.Apply(true, false);
+            _logo = tex;
         }
         catch (Exception ex)
         {
@@ -114,16 +114,13 @@ internal static partial class BrowserUi
         {
             return;
         }
-        if (!_icons.TryGetValue(shape, out var value) || value == null)
+        if (!_icons.TryGetValue(shape, out var tex) || tex == null)
         {
-            Dictionary<float[][], Texture2D> icons = _icons;
-            float[][] key = shape;
-            Texture2D value2 = (WideIcons.Contains(shape) ? BakeIcon(shape, 96, 64, mips: true) : BakeIcon(shape, 64, 64, IsCommsIcon(shape)));
-            value = (icons[key] = value2);
+            tex = _icons[shape] = (WideIcons.Contains(shape) ? BakeIcon(shape, 96, 64, mips: true) : BakeIcon(shape, 64, 64, IsCommsIcon(shape)));
         }
         Color color = GUI.color;
         GUI.color = Paint(c, a);
-        GUI.DrawTexture(r, value);
+        GUI.DrawTexture(r, tex);
         GUI.color = color;
     }
 
@@ -141,14 +138,14 @@ internal static partial class BrowserUi
         if (_glowRamp == null)
         {
             _glowRamp = NewTex(256, 1);
-            Color32[] array = new Color32[256];
+            Color32[] pixels = new Color32[256];
             for (int i = 0; i < 256; i++)
             {
-                float num = (float)i / 255f;
-                float num2 = ((!(num < 0.45f)) ? Mathf.Lerp(0.3125f, 0f, (num - 0.45f) / 0.55f) : Mathf.Lerp(1f, 0.3125f, num / 0.45f));
-                array[i] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(num2 * 255f));
+                float t = i / 255f;
+                float alpha = ((!(t < 0.45f)) ? Mathf.Lerp(0.3125f, 0f, (t - 0.45f) / 0.55f) : Mathf.Lerp(1f, 0.3125f, t / 0.45f));
+                pixels[i] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(alpha * 255f));
             }
-            _glowRamp.SetPixels32(array);
+            _glowRamp.SetPixels32(pixels);
             _glowRamp.Apply(false, false);
         }
         Color color = GUI.color;
@@ -159,36 +156,36 @@ internal static partial class BrowserUi
 
     private static Texture2D BakeIcon(float[][] shape, int W, int H, bool mips)
     {
-        Texture2D val = (mips ? new Texture2D(W, H, TextureFormat.RGBA32, true)
+        Texture2D tex = (mips ? new Texture2D(W, H, TextureFormat.RGBA32, true)
         {
             filterMode = FilterMode.Trilinear,
             wrapMode = TextureWrapMode.Clamp,
             hideFlags = HideFlags.HideAndDontSave
         } : NewTex(W, H));
-        Color32[] array = new Color32[W * H];
+        Color32[] pixels = new Color32[W * H];
         for (int i = 0; i < H; i++)
         {
             for (int j = 0; j < W; j++)
             {
-                int num = 0;
+                int hits = 0;
                 for (int k = 0; k < 4; k++)
                 {
                     for (int l = 0; l < 4; l++)
                     {
-                        float num2 = ((float)j + ((float)l + 0.5f) / 4f) / (float)W;
-                        float num3 = 1f - ((float)i + ((float)k + 0.5f) / 4f) / (float)H;
-                        if (Inside(shape, num2, num3))
+                        float u = (j + (l + 0.5f) / 4f) / W;
+                        float v = 1f - (i + (k + 0.5f) / 4f) / H;
+                        if (Inside(shape, u, v))
                         {
-                            num++;
+                            hits++;
                         }
                     }
                 }
-                array[i * W + j] = new Color32(255, 255, 255, (byte)(num * 255 / 16));
+                pixels[i * W + j] = new Color32(255, 255, 255, (byte)(hits * 255 / 16));
             }
         }
-        val.SetPixels32(array);
-        val.Apply(mips, false);
-        return val;
+        tex.SetPixels32(pixels);
+        tex.Apply(mips, false);
+        return tex;
     }
 
     private static bool Inside(float[][] shape, float u, float v)
@@ -199,18 +196,18 @@ internal static partial class BrowserUi
         }
         if (shape == Clock)
         {
-            float num = u - 0.5f;
-            float num2 = v - 0.5f;
-            float num3 = Mathf.Sqrt(num * num + num2 * num2);
-            if (num3 <= 0.48f && num3 >= 0.36f)
+            float dx = u - 0.5f;
+            float dy = v - 0.5f;
+            float dist = Mathf.Sqrt(dx * dx + dy * dy);
+            if (dist <= 0.48f && dist >= 0.36f)
             {
                 return true;
             }
-            if (Math.Abs(num) <= 0.05f && num2 <= 0.05f && num2 >= -0.3f)
+            if (Math.Abs(dx) <= 0.05f && dy <= 0.05f && dy >= -0.3f)
             {
                 return true;
             }
-            if (Math.Abs(num2) <= 0.05f && num >= -0.05f && num <= 0.24f)
+            if (Math.Abs(dy) <= 0.05f && dx >= -0.05f && dx <= 0.24f)
             {
                 return true;
             }
@@ -218,15 +215,15 @@ internal static partial class BrowserUi
         }
         if (shape == Person)
         {
-            float num4 = u - 0.5f;
-            float num5 = v - 0.3f;
-            if (num4 * num4 + num5 * num5 <= 0.2f * 0.2f)
+            float dx = u - 0.5f;
+            float dy = v - 0.3f;
+            if (dx * dx + dy * dy <= 0.2f * 0.2f)
             {
                 return true;
             }
-            float num6 = (u - 0.5f) / 0.42f;
-            float num7 = (v - 1f) / 0.42f;
-            if (v <= 1f && v >= 0.58f && num6 * num6 + num7 * num7 <= 1f)
+            float bx = (u - 0.5f) / 0.42f;
+            float by = (v - 1f) / 0.42f;
+            if (v <= 1f && v >= 0.58f && bx * bx + by * by <= 1f)
             {
                 return true;
             }
@@ -234,18 +231,18 @@ internal static partial class BrowserUi
         }
         if (shape == Padlock)
         {
-            float num8 = u - 0.5f;
-            float num9 = v - 0.45f;
-            float num10 = Mathf.Sqrt(num8 * num8 + num9 * num9);
-            if (v <= 0.45f && num10 <= 0.3f && num10 >= 0.18f)
+            float dx = u - 0.5f;
+            float dy = v - 0.45f;
+            float dist = Mathf.Sqrt(dx * dx + dy * dy);
+            if (v <= 0.45f && dist <= 0.3f && dist >= 0.18f)
             {
                 return true;
             }
         }
         for (int i = 0; i < shape.Length; i++)
         {
-            float[] array = shape[i];
-            if (array != null && InPolygon(array, u, v))
+            float[] poly = shape[i];
+            if (poly != null && InPolygon(poly, u, v))
             {
                 return true;
             }
@@ -255,23 +252,23 @@ internal static partial class BrowserUi
 
     private static bool InPolygon(float[] p, float x, float y)
     {
-        bool flag = false;
-        int num = p.Length / 2;
-        int num2 = 0;
-        int num3 = num - 1;
-        while (num2 < num)
+        bool inside = false;
+        int count = p.Length / 2;
+        int i = 0;
+        int j = count - 1;
+        while (i < count)
         {
-            float num4 = p[num2 * 2];
-            float num5 = p[num2 * 2 + 1];
-            float num6 = p[num3 * 2];
-            float num7 = p[num3 * 2 + 1];
-            if (((num5 > y != num7 > y) ? x < (num6 - num4) * (y - num5) / (num7 - num5) + num4 : false))
+            float xi = p[i * 2];
+            float yi = p[i * 2 + 1];
+            float xj = p[j * 2];
+            float yj = p[j * 2 + 1];
+            if (((yi > y != yj > y) ? x < (xj - xi) * (y - yi) / (yj - yi) + xi : false))
             {
-                flag = !flag;
+                inside = !inside;
             }
-            num3 = num2++;
+            j = i++;
         }
-        return flag;
+        return inside;
     }
 
     private static void LogLayout()
@@ -280,15 +277,15 @@ internal static partial class BrowserUi
         {
             GameObject gameObject = _browser.gameObject;
             Canvas componentInParent = gameObject.GetComponentInParent<Canvas>();
-            Canvas val = ((componentInParent != null) ? componentInParent.rootCanvas : null);
-            string text = gameObject.name;
-            Transform val2 = gameObject.transform.parent;
-            for (int i = 0; i < 6 && val2 != null; i++)
+            Canvas canvas = ((componentInParent != null) ? componentInParent.rootCanvas : null);
+            string path = gameObject.name;
+            Transform parent = gameObject.transform.parent;
+            for (int i = 0; i < 6 && parent != null; i++)
             {
-                text = val2.name + "/" + text;
-                val2 = val2.parent;
+                path = parent.name + "/" + path;
+                parent = parent.parent;
             }
-            MelonLogger.Msg("[browser] game browser: " + text + "; canvas " + ((val != null) ? (val.name + " " + val.renderMode.ToString()) : "none") + "; own CanvasGroup " + ((gameObject.GetComponent<CanvasGroup>() != null) ? "yes" : "no") + "; raycaster " + ((val != null && val.GetComponent<GraphicRaycaster>() != null) ? "yes" : "no") + "; V2T browser " + (Prefs.LobbyBrowser.Value ? "on" : "off (LobbyBrowser = false)"));
+            MelonLogger.Msg("[browser] game browser: " + path + "; canvas " + ((canvas != null) ? (canvas.name + " " + canvas.renderMode.ToString()) : "none") + "; own CanvasGroup " + ((gameObject.GetComponent<CanvasGroup>() != null) ? "yes" : "no") + "; raycaster " + ((canvas != null && canvas.GetComponent<GraphicRaycaster>() != null) ? "yes" : "no") + "; V2T browser " + (Prefs.LobbyBrowser.Value ? "on" : "off (LobbyBrowser = false)"));
         }
         catch (Exception ex)
         {
@@ -300,13 +297,13 @@ internal static partial class BrowserUi
     // in the given rect.
     internal static Rect FieldBar(Rect f, int fs)
     {
-        float num = Mathf.Round(Math.Max(18f, (float)fs * 1.9f));
-        return new Rect(Mathf.Round(f.x), Mathf.Round(f.y + (f.height - num) / 2f), Mathf.Round(f.width), num);
+        float h = Mathf.Round(Math.Max(18f, fs * 1.9f));
+        return new Rect(Mathf.Round(f.x), Mathf.Round(f.y + (f.height - h) / 2f), Mathf.Round(f.width), h);
     }
 
     private static void FieldSetup()
     {
-        _s = Mathf.Clamp((float)Screen.height / 1080f, 0.7f, 2.2f);
+        _s = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
         _mono = false;
         _dim = 1f;
         Styles();
@@ -314,9 +311,9 @@ internal static partial class BrowserUi
 
     private static void FieldFrame(Rect bar, Color edge, float edgeA, float a)
     {
-        float num = Math.Min(bar.height * 0.22f, 8f * _s) / _s;
-        Round(bar, Color.black, 0.85f * a, num);
-        RoundLine2(bar, edge, edgeA * a, num);
+        float radius = Math.Min(bar.height * 0.22f, 8f * _s) / _s;
+        Round(bar, Color.black, 0.85f * a, radius);
+        RoundLine2(bar, edge, edgeA * a, radius);
     }
 
     internal static void DrawStatusField(Rect bar, int fs, FieldLook look, string text, int redFrom, string chip, float level, float a)
@@ -328,74 +325,74 @@ internal static partial class BrowserUi
         FieldSetup();
         Color color = ((look == FieldLook.NoAudio || look == FieldLook.Warning) ? HealthAmber : Green);
         FieldFrame(bar, color, (look == FieldLook.Sent) ? 0.4f : 0.9f, a);
-        float num = bar.height;
-        float num2 = Mathf.Round(num * 0.3f);
-        float num3 = Mathf.Round(num * 0.55f);
+        float h = bar.height;
+        float pad = Mathf.Round(h * 0.3f);
+        float iconSize = Mathf.Round(h * 0.55f);
         float centerY = bar.center.y;
-        int val = Math.Max(9, fs);
-        Icon(new Rect(Mathf.Round(bar.x + num2), Mathf.Round(centerY - num3 / 2f), num3, num3), (look == FieldLook.NoAudio) ? IcMicOff : ((look == FieldLook.Sent) ? IcCheck : ((look == FieldLook.Warning) ? IcMicOff : ((look != FieldLook.Translating) ? IcMic : IcGlobe))), color, a);
-        float num4 = bar.x + num2 + num3 + Mathf.Round(num2 * 0.8f);
-        float num5 = bar.xMax - num2;
+        int size = Math.Max(9, fs);
+        Icon(new Rect(Mathf.Round(bar.x + pad), Mathf.Round(centerY - iconSize / 2f), iconSize, iconSize), (look == FieldLook.NoAudio) ? IcMicOff : ((look == FieldLook.Sent) ? IcCheck : ((look == FieldLook.Warning) ? IcMicOff : ((look != FieldLook.Translating) ? IcMic : IcGlobe))), color, a);
+        float textX = bar.x + pad + iconSize + Mathf.Round(pad * 0.8f);
+        float right = bar.xMax - pad;
         if (!string.IsNullOrEmpty(chip))
         {
-            int val2 = Math.Max(8, Mathf.RoundToInt((float)val * 0.72f));
-            float num6 = Mathf.Round(Width(chip, val2, true) + (float)val2 * 0.8f);
-            float num7 = Mathf.Round((float)val2 * 1.45f);
-            Rect r = new Rect(Mathf.Round(num5 - num6), Mathf.Round(centerY - num7 / 2f), num6, num7);
+            int chipSize = Math.Max(8, Mathf.RoundToInt(size * 0.72f));
+            float chipW = Mathf.Round(Width(chip, chipSize, true) + chipSize * 0.8f);
+            float chipH = Mathf.Round(chipSize * 1.45f);
+            Rect r = new Rect(Mathf.Round(right - chipW), Mathf.Round(centerY - chipH / 2f), chipW, chipH);
             RoundLine(r, Green, 0.6f * a, 4f);
-            Text(r, chip, val2, Green, a, true, TextAnchor.MiddleCenter);
-            num5 = r.x - Mathf.Round(num2 * 0.6f);
+            Text(r, chip, chipSize, Green, a, true, TextAnchor.MiddleCenter);
+            right = r.x - Mathf.Round(pad * 0.6f);
         }
         if (look == FieldLook.Talking || (look == FieldLook.Live && level >= 0f))
         {
-            float num8 = Math.Max(2f, Mathf.Round(num * 0.08f));
-            float num9 = Math.Max(1f, Mathf.Round(num * 0.05f));
-            float num10 = Mathf.Round(num * 0.5f);
-            int num11 = 8;
-            float num12 = (float)num11 * num8 + (float)(num11 - 1) * num9;
-            float num13 = num5 - num12;
-            float num14 = Time.unscaledTime;
-            for (int i = 0; i < num11; i++)
+            float barW = Math.Max(2f, Mathf.Round(h * 0.08f));
+            float gap = Math.Max(1f, Mathf.Round(h * 0.05f));
+            float maxH = Mathf.Round(h * 0.5f);
+            int bars = 8;
+            float meterW = bars * barW + (bars - 1) * gap;
+            float meterX = right - meterW;
+            float t = Time.unscaledTime;
+            for (int i = 0; i < bars; i++)
             {
-                float num15 = 0.55f + 0.45f * Mathf.Sin(num14 * 7f + (float)i * 1.3f);
-                float num16 = Mathf.Clamp01(Math.Max(0f, level) * (0.6f + 0.4f * num15));
-                float num17 = Math.Max(num8, Mathf.Round(num10 * (0.15f + 0.85f * num16)));
-                Fill(new Rect(Mathf.Round(num13 + (float)i * (num8 + num9)), Mathf.Round(centerY - num17 / 2f), num8, num17), Green, (0.45f + 0.55f * num16) * a);
+                float wave = 0.55f + 0.45f * Mathf.Sin(t * 7f + i * 1.3f);
+                float amp = Mathf.Clamp01(Math.Max(0f, level) * (0.6f + 0.4f * wave));
+                float barH = Math.Max(barW, Mathf.Round(maxH * (0.15f + 0.85f * amp)));
+                Fill(new Rect(Mathf.Round(meterX + i * (barW + gap)), Mathf.Round(centerY - barH / 2f), barW, barH), Green, (0.45f + 0.55f * amp) * a);
             }
-            num5 = num13 - Mathf.Round(num2 * 0.6f);
+            right = meterX - Mathf.Round(pad * 0.6f);
         }
-        float num18 = Math.Max(10f, num5 - num4);
+        float room = Math.Max(10f, right - textX);
         switch (look)
         {
             case FieldLook.Talking:
-                TextAt(num4, centerY, "Talking", val, color, a, bold: true);
+                TextAt(textX, centerY, "Talking", size, color, a, bold: true);
                 break;
             case FieldLook.Listening:
-                TextAt(num4, centerY, "Listening", val, color, a, bold: true);
+                TextAt(textX, centerY, "Listening", size, color, a, bold: true);
                 break;
             case FieldLook.Transcribing:
-                TextAt(num4, centerY, "Transcribing" + Dots(), val, color, a, bold: true);
+                TextAt(textX, centerY, "Transcribing" + Dots(), size, color, a, bold: true);
                 break;
             case FieldLook.Translating:
-                TextAt(num4, centerY, "Translating" + Dots(), val, color, a, bold: true);
+                TextAt(textX, centerY, "Translating" + Dots(), size, color, a, bold: true);
                 break;
             case FieldLook.NoAudio:
             {
-                float num19 = TextAt(num4, centerY, "No audio detected", val, HealthAmber, a, bold: true);
+                float labelW = TextAt(textX, centerY, "No audio detected", size, HealthAmber, a, bold: true);
                 if (!string.IsNullOrEmpty(text))
                 {
-                    TextAt(num4 + num19 + (float)val * 0.6f, centerY, Fit(text, val, bold: false, num18 - num19 - (float)val * 0.6f), val, CpSub, a);
+                    TextAt(textX + labelW + size * 0.6f, centerY, Fit(text, size, bold: false, room - labelW - size * 0.6f), size, CpSub, a);
                 }
                 break;
             }
             case FieldLook.Warning:
-                TextAt(num4, centerY, Fit(text ?? "", val, bold: false, num18), val, HealthAmber, a, bold: true);
+                TextAt(textX, centerY, Fit(text ?? "", size, bold: false, room), size, HealthAmber, a, bold: true);
                 break;
             case FieldLook.Sent:
-                TextAt(num4, centerY, Fit(text ?? "", val, bold: false, num18), val, Ink, a);
+                TextAt(textX, centerY, Fit(text ?? "", size, bold: false, room), size, Ink, a);
                 break;
             default:
-                LiveText(num4, centerY, num18, text ?? "", redFrom, val, a);
+                LiveText(textX, centerY, room, text ?? "", redFrom, size, a);
                 break;
         }
     }
@@ -409,34 +406,34 @@ internal static partial class BrowserUi
     // when it is longer than the room, so the newest words stay on screen.
     private static void LiveText(float x, float cy, float room, string text, int redFrom, int size, float a)
     {
-        int num = 0;
+        int cut = 0;
         if (Width(text, size) > room)
         {
-            int num2 = 1;
-            int num3 = Math.Max(1, text.Length - 1);
-            while (num2 < num3)
+            int lo = 1;
+            int hi = Math.Max(1, text.Length - 1);
+            while (lo < hi)
             {
-                int num4 = (num2 + num3) / 2;
-                if (Width("…" + text.Substring(num4), size) <= room)
+                int mid = (lo + hi) / 2;
+                if (Width("…" + text.Substring(mid), size) <= room)
                 {
-                    num3 = num4;
+                    hi = mid;
                 }
                 else
                 {
-                    num2 = num4 + 1;
+                    lo = mid + 1;
                 }
             }
-            num = num2;
+            cut = lo;
         }
-        string text2 = ((num > 0) ? "…" : "");
+        string lead = ((cut > 0) ? "…" : "");
         if (redFrom < 0 || redFrom >= text.Length)
         {
-            TextAt(x, cy, text2 + text.Substring(num), size, Ink, a);
+            TextAt(x, cy, lead + text.Substring(cut), size, Ink, a);
             return;
         }
-        int num5 = Math.Max(num, redFrom);
-        float num6 = TextAt(x, cy, text2 + text.Substring(num, num5 - num), size, Ink, a);
-        TextAt(x + num6, cy, text.Substring(num5), size, HudRed, a);
+        int redAt = Math.Max(cut, redFrom);
+        float w = TextAt(x, cy, lead + text.Substring(cut, redAt - cut), size, Ink, a);
+        TextAt(x + w, cy, text.Substring(redAt), size, HudRed, a);
     }
 
     internal static void DrawTypingField(Rect bar, int fs, float a)
@@ -449,22 +446,22 @@ internal static partial class BrowserUi
         // Remembered for TypingFieldLate, which runs after the GUI.
         _typingDrawnAt = Time.unscaledTime;
         FieldFrame(bar, Green, 0.9f, a);
-        float num = bar.height;
-        float num2 = Mathf.Round(num * 0.3f);
-        float num3 = Mathf.Round(num * 0.55f);
+        float h = bar.height;
+        float pad = Mathf.Round(h * 0.3f);
+        float iconSize = Mathf.Round(h * 0.55f);
         float centerY = bar.center.y;
-        int val = Math.Max(9, fs);
-        Icon(new Rect(Mathf.Round(bar.x + num2), Mathf.Round(centerY - num3 / 2f), num3, num3), IcKeyboard, CpSub, a);
-        float num4 = bar.x + num2 + num3 + Mathf.Round(num2 * 0.8f);
-        float num5 = bar.xMax - num2;
-        int val2 = Math.Max(8, Mathf.RoundToInt((float)val * 0.7f));
-        float num6 = Width("Enter to send", val2);
-        if (num5 - num4 > num6 + (float)val * 8f)
+        int size = Math.Max(9, fs);
+        Icon(new Rect(Mathf.Round(bar.x + pad), Mathf.Round(centerY - iconSize / 2f), iconSize, iconSize), IcKeyboard, CpSub, a);
+        float textX = bar.x + pad + iconSize + Mathf.Round(pad * 0.8f);
+        float right = bar.xMax - pad;
+        int hintSize = Math.Max(8, Mathf.RoundToInt(size * 0.7f));
+        float hintW = Width("Enter to send", hintSize);
+        if (right - textX > hintW + size * 8f)
         {
-            TextAt(num5 - num6, centerY, "Enter to send", val2, CpSub, 0.8f * a);
-            num5 -= num6 + num2;
+            TextAt(right - hintW, centerY, "Enter to send", hintSize, CpSub, 0.8f * a);
+            right -= hintW + pad;
         }
-        float num7 = Math.Max(10f, num5 - num4);
+        float room = Math.Max(10f, right - textX);
         // The shown text can hold more than ours; the extra run after the caret is
         // underlined, and the selection is only marked when both agree.
         if (string.IsNullOrEmpty(shown))
@@ -475,33 +472,33 @@ internal static partial class BrowserUi
         {
             text = "";
         }
-        int num8 = Math.Max(0, shown.Length - text.Length);
+        int extra = Math.Max(0, shown.Length - text.Length);
         caret = Mathf.Clamp(caret, 0, text.Length);
-        float num9 = PrefixW(shown, caret + num8, val);
-        float num10 = ((num9 > num7 - 4f) ? (num9 - (num7 - 4f)) : 0f);
-        GUI.BeginGroup(new Rect(num4, bar.y, num7, bar.height));
-        float num11 = bar.height / 2f;
-        int num12 = Math.Min(selectFrom, selectTo);
-        int num13 = Math.Max(selectFrom, selectTo);
-        if (num13 > num12 && num8 == 0)
+        float caretX = PrefixW(shown, caret + extra, size);
+        float scroll = ((caretX > room - 4f) ? (caretX - (room - 4f)) : 0f);
+        GUI.BeginGroup(new Rect(textX, bar.y, room, bar.height));
+        float cy = bar.height / 2f;
+        int selStart = Math.Min(selectFrom, selectTo);
+        int selEnd = Math.Max(selectFrom, selectTo);
+        if (selEnd > selStart && extra == 0)
         {
-            float num14 = PrefixW(shown, num12, val) - num10;
-            float num15 = PrefixW(shown, num13, val) - num10;
-            Fill(new Rect(Mathf.Round(num14), Mathf.Round(num11 - (float)val * 0.62f), Mathf.Round(num15 - num14), Mathf.Round((float)val * 1.24f)), Green, 0.35f * a);
+            float selX0 = PrefixW(shown, selStart, size) - scroll;
+            float selX1 = PrefixW(shown, selEnd, size) - scroll;
+            Fill(new Rect(Mathf.Round(selX0), Mathf.Round(cy - size * 0.62f), Mathf.Round(selX1 - selX0), Mathf.Round(size * 1.24f)), Green, 0.35f * a);
         }
         if (shown.Length > 0)
         {
-            TextAt(0f - num10, num11, shown, val, Ink, a);
+            TextAt(0f - scroll, cy, shown, size, Ink, a);
         }
-        if (num8 > 0)
+        if (extra > 0)
         {
-            float num16 = PrefixW(shown, caret, val) - num10;
-            float num17 = num9 - num10;
-            Fill(new Rect(Mathf.Round(num16), Mathf.Round(num11 + (float)val * 0.55f), Mathf.Round(num17 - num16), Math.Max(1f, Mathf.Round((float)val * 0.08f))), Ink, 0.8f * a);
+            float extraX0 = PrefixW(shown, caret, size) - scroll;
+            float extraX1 = caretX - scroll;
+            Fill(new Rect(Mathf.Round(extraX0), Mathf.Round(cy + size * 0.55f), Mathf.Round(extraX1 - extraX0), Math.Max(1f, Mathf.Round(size * 0.08f))), Ink, 0.8f * a);
         }
         if ((int)(Time.unscaledTime * 2f) % 2 == 0)
         {
-            Fill(new Rect(Mathf.Round(num9 - num10 + 1f), Mathf.Round(num11 - (float)val * 0.6f), Math.Max(1f, Mathf.Round((float)val * 0.08f)), Mathf.Round((float)val * 1.2f)), Ink, a);
+            Fill(new Rect(Mathf.Round(caretX - scroll + 1f), Mathf.Round(cy - size * 0.6f), Math.Max(1f, Mathf.Round(size * 0.08f)), Mathf.Round(size * 1.2f)), Ink, a);
         }
         GUI.EndGroup();
     }
@@ -552,82 +549,81 @@ internal static partial class BrowserUi
 
     internal static Vector2 DrawComms(float x, float y, int fs, VoiceHud.Speaker[] crew, bool draw, bool tx, float myLevel, float myPeak, float fade, Func<float, float> norm, Func<float, Color> zone)
     {
-        _s = Mathf.Clamp((float)Screen.height / 1080f, 0.7f, 2.2f);
+        _s = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
         _mono = false;
         _dim = 1f;
         Styles();
-        float num = (float)fs / 20f;
-        int val = Math.Max(8, Mathf.RoundToInt((float)fs * 0.6f));
-        int num2 = Math.Max(9, Mathf.RoundToInt((float)fs * 0.75f));
-        float num3 = (float)fs * 0.7f;
-        float num4 = (float)fs * 0.5f;
-        float num5 = (float)fs * 0.4f;
-        float num6 = (float)fs * 1.4f;
-        float num7 = (float)fs * 0.3f;
-        float num8 = (float)fs * 1.5f;
-        float num9 = (float)fs * 0.15f;
-        float num10 = (float)fs * 18.6f;
-        int num11 = 1 + crew.Length;
-        float num12 = num4 + num6 + num7 + (float)num11 * num8 + (float)(num11 - 1) * num9 + num5;
+        float k = fs / 20f;
+        int tiny = Math.Max(8, Mathf.RoundToInt(fs * 0.6f));
+        int nameSize = Math.Max(9, Mathf.RoundToInt(fs * 0.75f));
+        float inset = fs * 0.7f;
+        float top = fs * 0.5f;
+        float bottom = fs * 0.4f;
+        float headH = fs * 1.4f;
+        float headGap = fs * 0.3f;
+        float rowH = fs * 1.5f;
+        float rowGap = fs * 0.15f;
+        float width = fs * 18.6f;
+        int rows = 1 + crew.Length;
+        float height = top + headH + headGap + rows * rowH + (rows - 1) * rowGap + bottom;
         if (!draw)
         {
-            return new Vector2(num10, num12);
+            return new Vector2(width, height);
         }
         Event current = Event.current;
         bool clickable = HudClickable && fade >= 0.99f;
-        float num13 = x - num3;
-        Rect rect = new Rect(Mathf.Round(num13), Mathf.Round(y), Mathf.Round(num10), Mathf.Round(num12));
-        Round(rect, Color.black, 0.74f * fade, R(12f, num));
-        RoundLine(rect, Green, 0.35f * fade, R(12f, num));
-        CommsHeader(x, num13 + num10 - num3, y + num4 + num6 / 2f, fs, fade, clickable, current, false);
-        float num14 = Mathf.Round(num13 + (float)fs * 0.6f);
-        float num15 = Mathf.Round(num10 - (float)fs * 1.2f);
-        float num16 = y + num4 + num6 + num7;
-        float num17 = (float)fs * 8f;
-        Rect rect2 = new Rect(num14, Mathf.Round(num16), num15, Mathf.Round(num8));
+        float left = x - inset;
+        Rect panel = new Rect(Mathf.Round(left), Mathf.Round(y), Mathf.Round(width), Mathf.Round(height));
+        Round(panel, Color.black, 0.74f * fade, R(12f, k));
+        RoundLine(panel, Green, 0.35f * fade, R(12f, k));
+        CommsHeader(x, left + width - inset, y + top + headH / 2f, fs, fade, clickable, current, false);
+        float rowX = Mathf.Round(left + fs * 0.6f);
+        float rowW = Mathf.Round(width - fs * 1.2f);
+        float rowY = y + top + headH + headGap;
+        float nameRoom = fs * 8f;
+        Rect mine = new Rect(rowX, Mathf.Round(rowY), rowW, Mathf.Round(rowH));
         if (tx)
         {
-            Round(rect2, Green, 0.07f * fade, R(7f, num));
+            Round(mine, Green, 0.07f * fade, R(7f, k));
         }
-        float num18 = rect2.x + (float)fs * 0.5f;
-        float centerY = rect2.center.y;
+        float nameX = mine.x + fs * 0.5f;
+        float centerY = mine.center.y;
         string name = VoiceNames.MyDisplayName(VoicePeers.LocalKey);
-        TextAt(num18, centerY, Fit(name, num2, bold: true, num17), num2, Ink, fade, bold: true);
-        CommsMeter(rect2.xMax - (float)fs * 0.5f, centerY, fs, tx ? norm(myLevel) : 0f, tx ? norm(myPeak) : 0f, fade, zone);
-        num16 += num8 + num9;
-        VoiceHud.Speaker[] array = crew;
-        foreach (VoiceHud.Speaker speaker in array)
+        TextAt(nameX, centerY, Fit(name, nameSize, bold: true, nameRoom), nameSize, Ink, fade, bold: true);
+        CommsMeter(mine.xMax - fs * 0.5f, centerY, fs, tx ? norm(myLevel) : 0f, tx ? norm(myPeak) : 0f, fade, zone);
+        rowY += rowH + rowGap;
+        foreach (VoiceHud.Speaker speaker in crew)
         {
-            Rect it = new Rect(num14, Mathf.Round(num16), num15, Mathf.Round(num8));
-            num16 += num8 + num9;
+            Rect it = new Rect(rowX, Mathf.Round(rowY), rowW, Mathf.Round(rowH));
+            rowY += rowH + rowGap;
             centerY = it.center.y;
-            bool flag = speaker.State == VoiceHud.Link.Live && !string.IsNullOrEmpty(speaker.Key);
-            bool flag2 = flag && PlayerMutes.IsMuted(speaker.Key);
-            bool flag3 = clickable && flag && it.Contains(current.mousePosition);
-            float num19 = ((speaker.State == VoiceHud.Link.Failed) ? (0.55f * speaker.Fade) : ((speaker.State == VoiceHud.Link.Connecting) ? 0.8f : 1f));
-            if (flag3)
+            bool live = speaker.State == VoiceHud.Link.Live && !string.IsNullOrEmpty(speaker.Key);
+            bool mutedByMe = live && PlayerMutes.IsMuted(speaker.Key);
+            bool hover = clickable && live && it.Contains(current.mousePosition);
+            float dim = ((speaker.State == VoiceHud.Link.Failed) ? (0.55f * speaker.Fade) : ((speaker.State == VoiceHud.Link.Connecting) ? 0.8f : 1f));
+            if (hover)
             {
-                Round(it, Green, 0.1f * fade, R(7f, num));
+                Round(it, Green, 0.1f * fade, R(7f, k));
             }
-            else if (flag && !flag2 && speaker.Alpha > 0.01f)
+            else if (live && !mutedByMe && speaker.Alpha > 0.01f)
             {
-                Round(it, Green, 0.07f * Mathf.Clamp01(speaker.Alpha) * fade, R(7f, num));
+                Round(it, Green, 0.07f * Mathf.Clamp01(speaker.Alpha) * fade, R(7f, k));
             }
-            TextAt(num18, centerY, Fit(speaker.Name, num2, bold: true, num17), num2, flag2 ? CpSub : Ink, num19 * fade, bold: true);
-            float num20 = it.xMax - (float)fs * 0.5f;
-            if (flag3)
+            TextAt(nameX, centerY, Fit(speaker.Name, nameSize, bold: true, nameRoom), nameSize, mutedByMe ? CpSub : Ink, dim * fade, bold: true);
+            float right = it.xMax - fs * 0.5f;
+            if (hover)
             {
-                string text = (flag2 ? "Unmute" : "Mute");
-                Color color = (flag2 ? Green : HudRed);
-                float num21 = Mathf.Round((float)fs * 0.7f);
-                float num22 = Mathf.Round(num21 + Width(text, val, true) + (float)fs * 0.9f);
-                float num23 = Mathf.Round((float)fs * 1.15f);
-                Rect rect3 = new Rect(Mathf.Round(num20 - num22), Mathf.Round(centerY - num23 / 2f), num22, num23);
-                bool flag4 = rect3.Contains(current.mousePosition);
-                Round(rect3, color, (flag4 ? 0.28f : 0.16f) * fade, R(7f, num));
-                RoundLine2(rect3, color, (flag4 ? 0.9f : 0.55f) * fade, R(7f, num));
-                Icon(new Rect(rect3.x + (float)fs * 0.35f, Mathf.Round(centerY - num21 / 2f), num21, num21), flag2 ? IcSpk : IcSpkOff, color, fade);
-                TextAt(rect3.x + (float)fs * 0.35f + num21 + (float)fs * 0.2f, centerY, text, val, color, fade, bold: true);
+                string text = (mutedByMe ? "Unmute" : "Mute");
+                Color color = (mutedByMe ? Green : HudRed);
+                float iconSize = Mathf.Round(fs * 0.7f);
+                float btnW = Mathf.Round(iconSize + Width(text, tiny, true) + fs * 0.9f);
+                float btnH = Mathf.Round(fs * 1.15f);
+                Rect button = new Rect(Mathf.Round(right - btnW), Mathf.Round(centerY - btnH / 2f), btnW, btnH);
+                bool onButton = button.Contains(current.mousePosition);
+                Round(button, color, (onButton ? 0.28f : 0.16f) * fade, R(7f, k));
+                RoundLine2(button, color, (onButton ? 0.9f : 0.55f) * fade, R(7f, k));
+                Icon(new Rect(button.x + fs * 0.35f, Mathf.Round(centerY - iconSize / 2f), iconSize, iconSize), mutedByMe ? IcSpk : IcSpkOff, color, fade);
+                TextAt(button.x + fs * 0.35f + iconSize + fs * 0.2f, centerY, text, tiny, color, fade, bold: true);
                 if (GUI.Button(it, GUIContent.none, _invisible))
                 {
                     PlayerMutes.Toggle(speaker.Key, speaker.Name);
@@ -636,40 +632,40 @@ internal static partial class BrowserUi
             }
             if (speaker.State == VoiceHud.Link.Failed)
             {
-                CommsPuck(num20, centerY, "No V2T", null, 2, fs, num19 * fade, num);
+                CommsPuck(right, centerY, "No V2T", null, 2, fs, dim * fade, k);
                 continue;
             }
             if (speaker.State == VoiceHud.Link.Connecting)
             {
-                float num24 = Width("connecting", val);
-                TextAt(num20 - num24, centerY, "connecting", val, CpSub, fade);
-                float num25 = Mathf.Max(2f, Mathf.Round((float)fs * 0.25f));
-                float num26 = Mathf.Round((float)fs * 0.7f);
-                float num27 = Mathf.Round((float)fs * 0.2f);
-                float num28 = num20 - num24 - (float)fs * 0.4f - (num25 * 3f + num27 * 2f);
-                float num29 = Time.unscaledTime / 1.6f;
+                float labelW = Width("connecting", tiny);
+                TextAt(right - labelW, centerY, "connecting", tiny, CpSub, fade);
+                float dotW = Mathf.Max(2f, Mathf.Round(fs * 0.25f));
+                float dotH = Mathf.Round(fs * 0.7f);
+                float dotGap = Mathf.Round(fs * 0.2f);
+                float dotX = right - labelW - fs * 0.4f - (dotW * 3f + dotGap * 2f);
+                float phase = Time.unscaledTime / 1.6f;
                 for (int j = 0; j < 3; j++)
                 {
-                    float num30 = 0.5f + 0.5f * Mathf.Cos(MathF.PI * 2f * (num29 - (float)j / 3f));
-                    Fill(new Rect(Mathf.Round(num28 + (float)j * (num25 + num27)), Mathf.Round(centerY - num26 / 2f), num25, num26), Color.Lerp(BarOff, Green, num30 * num30), fade);
+                    float pulse = 0.5f + 0.5f * Mathf.Cos(MathF.PI * 2f * (phase - j / 3f));
+                    Fill(new Rect(Mathf.Round(dotX + j * (dotW + dotGap)), Mathf.Round(centerY - dotH / 2f), dotW, dotH), Color.Lerp(BarOff, Green, pulse * pulse), fade);
                 }
                 continue;
             }
-            if (flag2)
+            if (mutedByMe)
             {
-                float num31 = Mathf.Round((float)fs * 0.8f);
-                Icon(new Rect(Mathf.Round(num20 - num31), Mathf.Round(centerY - num31 / 2f), num31, num31), IcSpkOff, HudRed, fade);
-                num20 -= num31 + (float)fs * 0.35f;
+                float iconSize = Mathf.Round(fs * 0.8f);
+                Icon(new Rect(Mathf.Round(right - iconSize), Mathf.Round(centerY - iconSize / 2f), iconSize, iconSize), IcSpkOff, HudRed, fade);
+                right -= iconSize + fs * 0.35f;
             }
             if (speaker.Muted)
             {
-                CommsPuck(num20, centerY, "Muted", IcSpkOff, 1, fs, fade, num);
+                CommsPuck(right, centerY, "Muted", IcSpkOff, 1, fs, fade, k);
             }
             else
             {
-                CommsMeter(num20, centerY, fs, norm(speaker.Level), norm(speaker.Peak), (flag2 ? 0.35f : 1f) * fade, zone);
+                CommsMeter(right, centerY, fs, norm(speaker.Level), norm(speaker.Peak), (mutedByMe ? 0.35f : 1f) * fade, zone);
             }
         }
-        return new Vector2(num10, num12);
+        return new Vector2(width, height);
     }
 }
