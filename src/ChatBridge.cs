@@ -110,8 +110,8 @@ namespace V2T
                 var sd = mgr.m_NetworkSessionData;
                 if (sd == null) return JoinSeat.Unknown;
                 bool host = sd.m_IsServer?.Value ?? false;
-                bool down = sd.m_IsClient?.Value ?? false;
-                return host ? JoinSeat.Host : (down ? JoinSeat.Guest : JoinSeat.Nowhere);
+                bool client = sd.m_IsClient?.Value ?? false;
+                return host ? JoinSeat.Host : (client ? JoinSeat.Guest : JoinSeat.Nowhere);
             }
             catch { return JoinSeat.Unknown; }
         }
