@@ -126,8 +126,8 @@ public sealed class V2TMod : MelonMod
     {
         if (now < _sessionAt) return;
         _sessionAt = now + 0.5f;
-        var list = ChatBridge.SessionMembers();
-        bool inSession = list != null;
+        var roster = ChatBridge.SessionMembers();
+        bool inSession = roster != null;
         Hud.SetInSession(inSession);
         if (inSession != (_members != null))
         {
@@ -143,10 +143,10 @@ public sealed class V2TMod : MelonMod
             _rosterDue = inSession;
             if (inSession && UpdateCheck.Result == UpdateCheck.State.Newer) ChatFeed.NoteUpdate(UpdateCheck.Latest);
         }
-        if (!inSession || list.Count == 0) return;   // an empty list is a lobby being torn down
+        if (!inSession || roster.Count == 0) return;   // an empty list is a lobby being torn down
 
         var seen = new Dictionary<string, string>();
-        foreach (var (id, name) in list) seen[id] = name;
+        foreach (var (id, name) in roster) seen[id] = name;
         bool changed = seen.Count != _members.Count || seen.Keys.Any(id => !_members.ContainsKey(id));
         if (_rosterDue)
         {
@@ -158,7 +158,7 @@ public sealed class V2TMod : MelonMod
             foreach (var m in seen) if (!_members.ContainsKey(m.Key)) ChatFeed.NoteJoin(m.Value);
             foreach (var m in _members) if (!seen.ContainsKey(m.Key)) ChatFeed.NoteLeave(m.Value);
         }
-        if (changed) RecentPlayers.Note(list.Select(m => (Roster.ExtractId(m.Id) ?? m.Id, m.Name)), VoicePeers.LocalKey, DateTime.UtcNow);
+        if (changed) RecentPlayers.Note(roster.Select(m => (Roster.ExtractId(m.Id) ?? m.Id, m.Name)), VoicePeers.LocalKey, DateTime.UtcNow);
         RecentPlayers.Save(DateTime.UtcNow);
         _members = seen;
     }
