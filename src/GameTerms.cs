@@ -326,11 +326,11 @@ static class GameTerms
     };
 
     /// <summary>Every untiered name in each language.</summary>
-    private static volatile System.Collections.Generic.HashSet<string> _untiered;
+    private static volatile HashSet<string> _untiered;
 
-    private static System.Collections.Generic.HashSet<string> BuildUntiered()
+    private static HashSet<string> BuildUntiered()
     {
-        var set = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+        var set = new HashSet<string>(StringComparer.Ordinal);
         foreach (var e in UntieredEnglish) set.Add(NormItem(e));
         var tables = _tables;
         if (tables != null)
@@ -365,11 +365,11 @@ static class GameTerms
     }
 
     /// <summary>Every command name in every language, mapped to what it answers. Built on first use.</summary>
-    private static volatile System.Collections.Generic.Dictionary<string, ItemKind> _kinds;
+    private static volatile Dictionary<string, ItemKind> _kinds;
 
-    private static System.Collections.Generic.Dictionary<string, ItemKind> BuildKinds()
+    private static Dictionary<string, ItemKind> BuildKinds()
     {
-        var map = new System.Collections.Generic.Dictionary<string, ItemKind>(StringComparer.Ordinal);
+        var map = new Dictionary<string, ItemKind>(StringComparer.Ordinal);
         var tables = _tables;
         AddKinds(map, tables, StimEnglish, ItemKind.Stim);
         AddKinds(map, tables, WeaponEnglish, ItemKind.Weapon);
@@ -379,8 +379,8 @@ static class GameTerms
         return map;
     }
 
-    private static void AddKinds(System.Collections.Generic.Dictionary<string, ItemKind> map,
-        System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<long, string>> tables,
+    private static void AddKinds(Dictionary<string, ItemKind> map,
+        Dictionary<string, Dictionary<long, string>> tables,
         string[] english, ItemKind kind)
     {
         foreach (var e in english) map[NormItem(e)] = kind;
@@ -395,7 +395,7 @@ static class GameTerms
 
     /// <summary>Every template's literal fragments, parsed once per template.</summary>
     private static readonly
-        System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string[]>> _templateBits =
+        Dictionary<string, List<string[]>> _templateBits =
         new(StringComparer.Ordinal);
 
     /// <summary>
@@ -416,12 +416,12 @@ static class GameTerms
         return false;
     }
 
-    private static System.Collections.Generic.List<string[]> TemplateBits(string template)
+    private static List<string[]> TemplateBits(string template)
     {
         lock (_templateBits)
         {
             if (_templateBits.TryGetValue(template, out var cached)) return cached;
-            var forms = new System.Collections.Generic.List<string[]> { Bits(template) };
+            var forms = new List<string[]> { Bits(template) };
             var tables = _tables;
             if (tables != null)
                 foreach (var locale in tables.Keys)
@@ -437,7 +437,7 @@ static class GameTerms
     /// <summary>Literal fragments of a game template, holes cut and edges trimmed.</summary>
     private static string[] Bits(string template)
     {
-        var bits = new System.Collections.Generic.List<string>();
+        var bits = new List<string>();
         foreach (var piece in Regex.Split(template, @"\{[^}]*\}"))
         {
             var bit = piece.Trim().ToLowerInvariant();
@@ -455,8 +455,8 @@ static class GameTerms
     private static string[] BuildFoundBits()
     {
         var tables = _tables;
-        if (tables == null) return System.Array.Empty<string>();
-        var bits = new System.Collections.Generic.List<string>();
+        if (tables == null) return Array.Empty<string>();
+        var bits = new List<string>();
         foreach (var locale in tables.Keys)
         {
             var sentence = Official("found {global.Value}", locale);
@@ -571,7 +571,7 @@ static class GameTerms
     /// The game's word for what was said, "" when it is already written that way, or null when
     /// it is not one of ours.
     /// </summary>
-    private static string Best(string candidate, int span)
+    private static string Best(string candidate, int wordCount)
     {
         var norm = Norm(candidate);
         if (norm.Length < 4) return null;
@@ -595,7 +595,7 @@ static class GameTerms
 
         // Fuzzy matching applies to single words only: multi-word spans are far too likely to be
         // English that merely resembles a term.
-        if (span > 1) return null;
+        if (wordCount > 1) return null;
         string best = null;
         int bestDist = int.MaxValue;
         foreach (var (form, plural) in forms)
