@@ -29,14 +29,14 @@ namespace V2T
         private float[] _ring = new float[1];
         private int _ringAt, _ringFill;
         private List<float> _utt;               // the utterance being recorded, null between them
-        private int _max, _afterRelease = -1;   // samples captured since the release, -1 before it
+        private int _maxSamples, _afterRelease = -1;   // samples captured since the release, -1 before it
         private float _peak, _lastPeak;
         private bool _fresh;
 
         private volatile string _mic;
         private string _modelDir;
 
-        private bool _open, _text, _capped;
+        private bool _open, _toText, _capped;
         private float _pressedAt, _releasedAt = -1f;
         private int _utterance, _previewedAt, _busy;
         private bool _previewing;
@@ -108,7 +108,7 @@ namespace V2T
                     _ring[_ringAt] = v;
                     _ringAt = (_ringAt + 1) % _ring.Length;
                     if (_ringFill < _ring.Length) _ringFill++;
-                    if (_utt != null && _utt.Count < _max)
+                    if (_utt != null && _utt.Count < _maxSamples)
                     {
                         _utt.Add(v);
                         if (_afterRelease >= 0) _afterRelease++;
@@ -137,8 +137,8 @@ namespace V2T
             if (talking && !_open && !_capped) Begin(now);
             else if (!talking && _open) Release(now);
 
-            if (_open && _text && Recorded >= _max) { Release(now); _capped = true; }
-            if (_open && _text && Prefs.LivePreview.Value) Preview();
+            if (_open && _toText && Recorded >= _maxSamples) { Release(now); _capped = true; }
+            if (_open && _toText && Prefs.LivePreview.Value) Preview();
             if (_releasedAt >= 0f && TailDone(now)) Finish();
 
             while (_done.TryDequeue(out var apply)) apply();
@@ -160,23 +160,23 @@ namespace V2T
 
         private void Begin(float now)
         {
-            _text = TalkMode.TextEnabled && Hud.InSession;
-            if (!_text && !TalkMode.VoiceEnabled) return;
+            _toText = TalkMode.TextEnabled && Hud.InSession;
+            if (!_toText && !TalkMode.VoiceEnabled) return;
             if (_releasedAt >= 0f) Finish();   // the last one's tail is cut short
             _open = true;
             _pressedAt = now;
             Hud.Done();
-            Hud.Listening(!_text ? 1 : TalkMode.VoiceEnabled ? 2 : 0);
-            if (!_text) return;
+            Hud.Listening(!_toText ? 1 : TalkMode.VoiceEnabled ? 2 : 0);
+            if (!_toText) return;
             _utterance++;
             _previewedAt = 0;
             _releasedAt = -1f;
             _names = CrewNames();
             lock (_lock)
             {
-                _max = Math.Max(1, Prefs.MaxRecordSeconds.Value) * Rate;
+                _maxSamples = Math.Max(1, Prefs.MaxRecordSeconds.Value) * Rate;
                 int take = Math.Min(_ringFill, Prefs.PreRollMs.Value * Rate / 1000);
-                _utt = new List<float>(_max);
+                _utt = new List<float>(_maxSamples);
                 for (int i = take; i > 0; i--) _utt.Add(_ring[(_ringAt - i + _ring.Length) % _ring.Length]);
                 _afterRelease = -1;
             }
@@ -185,7 +185,7 @@ namespace V2T
         private void Release(float now)
         {
             _open = false;
-            if (!_text) { Hud.Clear(); return; }
+            if (!_toText) { Hud.Clear(); return; }
             if ((now - _pressedAt) * 1000f < Prefs.MinHoldMs.Value)
             {
                 lock (_lock) _utt = null;
@@ -201,7 +201,7 @@ namespace V2T
         private bool TailDone(float now)
         {
             lock (_lock)
-                return _utt == null || _afterRelease >= Prefs.TailMs.Value * Rate / 1000 || _utt.Count >= _max
+                return _utt == null || _afterRelease >= Prefs.TailMs.Value * Rate / 1000 || _utt.Count >= _maxSamples
                     || now - _releasedAt > Prefs.TailMs.Value / 1000f + 1f;
         }
 
