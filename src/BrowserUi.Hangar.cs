@@ -23,13 +23,13 @@ namespace V2T
         {
             if (_meHidden)
             {
-                bool switched = _groupMe == null || ((Component)_groupMe).gameObject != _meGo ||
-                                (_wallet != null && (_groupWallet == null || ((Component)_groupWallet).gameObject != ((Component)_wallet).gameObject));
+                bool switched = _groupMe == null || _groupMe.gameObject != _meGo ||
+                                (_wallet != null && (_groupWallet == null || _groupWallet.gameObject != _wallet.gameObject));
                 if (switched) RestoreHangarMe();
             }
 
             TakeGroup(ref _groupMe, ref _alphaMe, _meGo);
-            TakeGroup(ref _groupWallet, ref _alphaWallet, _wallet != null ? ((Component)_wallet).gameObject : null);
+            TakeGroup(ref _groupWallet, ref _alphaWallet, _wallet != null ? _wallet.gameObject : null);
 
             if (!_meHidden)
                 MelonLogger.Msg("[hangar] the game's own card" + (_groupWallet != null ? " and currency row" : "") + " hidden (V2T's are up)");
@@ -171,7 +171,7 @@ namespace V2T
             float ring = Math.Max(1f, Mathf.Round(2f * k));
             Matrix4x4 saved = GUI.matrix;
             Matrix4x4 pop = Matrix4x4.identity;
-            float popT = Mathf.Clamp01(shownFor / 0.4f);
+            float popT = Mathf.Clamp01(shownFor / PopTime);
             float popAlpha = 1f;
             if (popT < 1f)
             {
@@ -189,7 +189,7 @@ namespace V2T
                     float spread = Mathf.Round(3f * glow * k);
                     Round(new Rect(box.x - spread, box.y - spread, box.width + 2f * spread, box.height + 2f * spread), ReadyAmber, 0.16f * flash * alpha, R(9f + 3f * glow, k));
                 }
-                float sinceIn = shownFor - 0.4f;
+                float sinceIn = shownFor - PopTime;
                 float ping = sinceIn >= 0f ? sinceIn % PingEvery : -1f;
                 if (ping >= 0f && ping < PingTime)
                 {
@@ -207,8 +207,8 @@ namespace V2T
                 float labelY = Mathf.Round(box.y + (box.height - labelH - keyGap - keySize) / 2f);
                 Text(new Rect(box.x, labelY, box.width, labelH), Fit(label, fs, true, box.width - 2f * Mathf.Round(4f * k)), fs, ReadyAmber, alpha, true, TextAnchor.MiddleCenter);
                 Rect key = new Rect(Mathf.Round(box.center.x - keySize / 2f), labelY + labelH + keyGap, keySize, keySize);
-                if (ping >= 0f && ping < 0.3f)
-                    GUI.matrix = pop * ScaleAbout(key.center.x, key.center.y, 1f + 0.18f * Mathf.Sin(Mathf.PI * ping / 0.3f)) * saved;
+                if (ping >= 0f && ping < BounceTime)
+                    GUI.matrix = pop * ScaleAbout(key.center.x, key.center.y, 1f + 0.18f * Mathf.Sin(Mathf.PI * ping / BounceTime)) * saved;
                 float keyAlpha = (0.6f + 0.4f * flash) * alpha;
                 Round(key, KeyYellow, keyAlpha, R(5f, k));
                 Text(key, ReadyKeyLabel, Math.Max(8, Mathf.RoundToInt(13.5f * k)), CardInk, keyAlpha, true, TextAnchor.MiddleCenter);
@@ -671,7 +671,7 @@ namespace V2T
                 FinishListing(1, count);
                 return;
             }
-            if (_listTry < 3)
+            if (_listTry < ListTries)
             {
                 MelonLogger.Msg($"[host] listing check: try {_listTry} - " + (_listSawPending ? $"not among the {count} lobbies yet" : "the search did not run") + ", again in 5 s");
                 _listRetryAt = now + 5f;
