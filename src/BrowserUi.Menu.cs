@@ -55,7 +55,7 @@ internal static partial class BrowserUi
         _resortNext = true;
         _everLoaded = false;
         _liveAsked = false;
-        _liveEvery = 5f;
+        _liveEvery = LiveEvery;
         _lastResultsAt = Time.unscaledTime - GlowDown;
         _glowDownAt = -100f;
         _joinWait = null;
@@ -151,7 +151,7 @@ internal static partial class BrowserUi
 
     private static float LiveBarsWidth()
     {
-        return 3f * Mathf.Round(5f * _s) + 2f * Mathf.Round(4f * _s);
+        return 3f * Mathf.Round(LiveBarW * _s) + 2f * Mathf.Round(LiveBarGap * _s);
     }
 
     // Three bars: all lit while a search runs, fading out once its results are in, then
@@ -159,8 +159,8 @@ internal static partial class BrowserUi
     private static void DrawLiveBars(float cx, float cy)
     {
         var now = Time.unscaledTime;
-        var barW = Mathf.Round(5f * _s);
-        var gap = Mathf.Round(4f * _s);
+        var barW = Mathf.Round(LiveBarW * _s);
+        var gap = Mathf.Round(LiveBarGap * _s);
         var barH = Mathf.Round(LiveBarH * _s);
         var radius = Mathf.Max(3f, 1.5f);
         var glow = Mathf.Max(2f, 1.5f) * _s;
@@ -613,7 +613,7 @@ internal static partial class BrowserUi
 
         if (e.type == EventType.Repaint)
         {
-            var cycle = Time.unscaledTime % 5f / 5f;
+            var cycle = Time.unscaledTime % SheenEvery / SheenEvery;
             if (cycle > SheenIdle)
             {
                 var progress = Mathf.SmoothStep(0f, 1f, (cycle - SheenIdle) / 0.38f);
