@@ -186,8 +186,8 @@ namespace V2T
                 {
                     var r = new Rect(x + i * (w + gap), cy - h / 2, w, h);
                     bool taken = i < count;
-                    bool mine = taken && SeatFriend(l, i) != null;
-                    if (mine)
+                    bool friend = taken && SeatFriend(l, i) != null;
+                    if (friend)
                     {
                         float gapB = 2.5f * _s, grow = 5 * _s;   // three layers: lit,
                         Round(new Rect(r.x - grow, r.y - grow,    // then the outline,
@@ -197,7 +197,7 @@ namespace V2T
                                        r.width + gapB * 2, r.height + gapB * 2),
                               FriendBlue, SeatIn * a, 4f);
                     }
-                    var col = taken ? (mine ? FriendBlue : Ink) : Empty;
+                    var col = taken ? (friend ? FriendBlue : Ink) : Empty;
                     bool appeared = taken && i >= shown;
                     bool left_off = !taken && i < shown;
                     if (appeared)                              // someone new joined:
@@ -207,11 +207,11 @@ namespace V2T
                         col = LostColour(Ink, since);
                     Round(r, col, a, 2f);
                     if (appeared)                        // ... while the square swells
-                        ChangeRing(r, mine ? FriendBlue : Ink, since, 9f, 2f, 1f);
+                        ChangeRing(r, friend ? FriendBlue : Ink, since, 9f, 2f, 1f);
                     else if (left_off)                    // ... a red wash expands,
                         ChangeRing(r, GoneRed, since, 7f, 2f, GlowDown);   // then fades
                     // Just joined a friend's lobby: their seat rings blue once.
-                    if (seen != null && mine && !appeared
+                    if (seen != null && friend && !appeared
                         && (seen.FriendsNew & (1 << i)) != 0)
                         ChangeRing(r, FriendBlue, t - seen.FriendAt, 9f, 2f, 1f);
                 }
@@ -446,8 +446,8 @@ namespace V2T
             float since = seen != null ? Time.unscaledTime - seen.MissionAt : -1f;
             bool changing = since >= 0f && since < MissionWindow;
             Color missionCol = col;
-            if (changing && since < 0.45f)           // the number crossfades colour
-                col = Color.Lerp(seen.MissionFrom, col, since / 0.45f);
+            if (changing && since < MissionIn)           // the number crossfades colour
+                col = Color.Lerp(seen.MissionFrom, col, since / MissionIn);
             // Whole pixels throughout, so fills and outlines stay crisp.
             float h = Mathf.Round(34 * _s);
             float badgeW = Mathf.Round(RegionPuckH * _s);   // the threat number's cap
@@ -487,7 +487,7 @@ namespace V2T
                 float r = Mathf.Round(bub.x + px + (i + 1) * bw - edgeLine);
                 float f = i < lit ? 1f : 0f;
                 if (changing && i < lit && i >= seen.LitFrom)     // new blocks fill in turn
-                    f = Mathf.Clamp01((since - (i - seen.LitFrom) * BlockStep) / 0.225f);
+                    f = Mathf.Clamp01((since - (i - seen.LitFrom) * BlockStep) / BlockIn);
                 else if (changing && i >= lit && i < seen.LitFrom)    // lost blocks fade
                     f = 1f - Mathf.Clamp01(since / BlockOut);
                 Round(new Rect(bx, barY, r - bx, barH),
@@ -632,8 +632,8 @@ namespace V2T
             _pressedReq = req.Pointer;
             if (joining) StartJoin(_asked, req);
             _asked = null;
-            MelonLoader.MelonLogger.Msg((string)("[browser] dialog \"" + title
-                                   + "\": " + label + " (" + how + ")"));
+            MelonLoader.MelonLogger.Msg("[browser] dialog \"" + title
+                                   + "\": " + label + " (" + how + ")");
         }
         // ---- Drawing primitives ----
 

@@ -612,7 +612,7 @@ namespace V2T
                     float fade = it.Gone != null ? it.Fade : 1f;
                     if (l.Mine) GoldGlow(row, fade);
                     if (it.Gone != null)
-                        Glow(row, GoneRed, 0.26f * Mathf.Clamp01((now - it.Gone.At) / 0.225f) * fade);
+                        Glow(row, GoneRed, 0.26f * Mathf.Clamp01((now - it.Gone.At) / GoneRedIn) * fade);
                     else
                     {
                         Seen seen = SeenOf(l);
