@@ -19,7 +19,7 @@ internal static partial class BrowserUi
             foreach (char ch in "COMMS")
             {
                 string s = ch.ToString();
-                TextAt(cx, hc, s, tiny, Green, GlowDown * fade, true);
+                TextAt(cx, hc, s, tiny, Green, 0.8f * fade, true);
                 cx += Width(s, tiny, true) + fs * 0.12f;
             }
         }
@@ -91,7 +91,7 @@ internal static partial class BrowserUi
             for (; ; )
             {
                 int tin = Math.Max(8, Mathf.RoundToInt(fs * 0.55f));
-                float btn2 = Mathf.Round(fs * SheenIdle);
+                float btn2 = Mathf.Round(fs * 0.62f);
                 float hy2 = Mathf.Round((btn - btn2) / 2f);
                 float pad2 = btn2 + fs * 0.15f + 2f * hy2;
                 tw = Mathf.Round(pad2 + Math.Max(Width("Voice activated", tin, true), Math.Max(Width("Push to talk", tin, true), Width("Mic off", tin, true))));
@@ -132,12 +132,12 @@ internal static partial class BrowserUi
     private static bool CommsTile(Rect r, float[][] icon, string label, int state, int fs, float fade, bool esc, Event e,
         bool glass = false, bool centre = false)
     {
-        float sc = fs / DetectSeconds;
+        float sc = fs / 20f;
         bool hover = esc && r.Contains(e.mousePosition);
         Color stroke = state == 1 ? HudRed : state == 0 ? Green : Grey;
         if (state == 2)
         {
-            if (glass) Round(r, Color.black, (hover ? 0.4f : SeatIn) * fade, R(7f, sc)); else Round(r, ToggleOff, fade, R(7f, sc));
+            if (glass) Round(r, Color.black, (hover ? 0.4f : 0.28f) * fade, R(7f, sc)); else Round(r, ToggleOff, fade, R(7f, sc));
             RoundLine(r, hover ? Muted : ToggleOffLine, fade, R(7f, sc));
         }
         else
@@ -145,7 +145,7 @@ internal static partial class BrowserUi
             Round(r, stroke, (hover ? 0.26f : state == 0 ? 0.14f : 0.16f) * fade, R(7f, sc));
             RoundLine2(r, stroke, (hover ? 0.85f : state == 0 ? 0.4f : 0.55f) * fade, R(7f, sc));
         }
-        float ish = Mathf.Round(fs * SheenIdle);
+        float ish = Mathf.Round(fs * 0.62f);
         float x = label == null ? r.center.x - ish / 2f
             : r.x + (r.height - ish) / 2f;   // inside a tile its own height, not the line
         // Centred, the icon and the label sit together in the middle of the tile.
@@ -162,8 +162,8 @@ internal static partial class BrowserUi
     private static void CommsPuck(float right, float cy, string text, float[][] icon, int state, int fs, float a, float k)
     {
         int sm = Math.Max(8, Mathf.RoundToInt(fs * 0.6f));   // the status type's floor, as CommsHeader's tiny
-        float ish = icon != null ? Mathf.Round(fs * SheenIdle) : 0f;
-        float w = Mathf.Round(Width(text, sm, true) + fs * GlowDown + (icon != null ? ish + fs * 0.25f : 0f));
+        float ish = icon != null ? Mathf.Round(fs * 0.62f) : 0f;
+        float w = Mathf.Round(Width(text, sm, true) + fs * 0.8f + (icon != null ? ish + fs * 0.25f : 0f));
         float h = Mathf.Round(fs * 1.15f);
         Rect r = new Rect(Mathf.Round(right - w), Mathf.Round(cy - h / 2f), w, h);
         Color ink = state == 1 ? HudRed : Grey;
@@ -181,7 +181,7 @@ internal static partial class BrowserUi
     // Sixteen bars ending at the right edge, lit up to the level, plus the bar that holds the peak.
     private static void CommsMeter(float right, float cy, int fs, float level, float peak, float a, Func<float, Color> zone)
     {
-        float wh = Mathf.Max(3f, Mathf.Round(fs * FadeOut));
+        float wh = Mathf.Max(3f, Mathf.Round(fs * 0.35f));
         float bh = Mathf.Round(fs * 0.6f);
         float gap = Mathf.Max(1f, Mathf.Round(fs * 0.1f));
         float left = Mathf.Round(right - (16f * wh + 15f * gap));
@@ -204,8 +204,8 @@ internal static partial class BrowserUi
         {
             hit = Math.Pow(u - 0.36f, 2) + Math.Pow(v - 0.3f, 2) <= 0.0256f                        // head
                 || v <= 0.92f && (Math.Pow((u - 0.36f) / 0.3f, 2) + Math.Pow((v - 0.92f) / 0.32f, 2) <= 1f)   // shoulders, cut flat
-                || Math.Abs(u - GlowDown) <= 0.05f && Math.Abs(v - 0.45f) <= 0.17f                   // plus, upright
-                || Math.Abs(v - 0.45f) <= 0.05f && Math.Abs(u - GlowDown) <= 0.17f;                  // plus, crossbar
+                || Math.Abs(u - 0.8f) <= 0.05f && Math.Abs(v - 0.45f) <= 0.17f                   // plus, upright
+                || Math.Abs(v - 0.45f) <= 0.05f && Math.Abs(u - 0.8f) <= 0.17f;                  // plus, crossbar
             return true;
         }
 
@@ -213,11 +213,11 @@ internal static partial class BrowserUi
         if (s == IcSkull)
         {
             float dx = u - 0.36f, dy = v - 0.46f, ex = u - 0.64f, ey = v - 0.46f;
-            bool skull = Math.Pow(u - 0.5f, 2) + Math.Pow(v - CardBodyAlpha, 2) <= 0.1296f
-                      || RoundRectAt(u, v, 0.3f, 0.56f, BlockOut, PingTime, 0.07f);                 // jaw
+            bool skull = Math.Pow(u - 0.5f, 2) + Math.Pow(v - 0.42f, 2) <= 0.1296f
+                      || RoundRectAt(u, v, 0.3f, 0.56f, 0.7f, 0.9f, 0.07f);                 // jaw
             bool cut = dx * dx + dy * dy <= 0.01f || ex * ex + ey * ey <= 0.01f                      // eye sockets
-                    || v >= 0.58f && v <= BlockOut && Math.Abs(u - 0.5f) <= (v - 0.58f) * 0.45f     // nasal cavity
-                    || v >= 0.78f && (Math.Abs(u - RedIn) <= 0.025f || Math.Abs(u - 0.57f) <= 0.025f);   // tooth gaps
+                    || v >= 0.58f && v <= 0.7f && Math.Abs(u - 0.5f) <= (v - 0.58f) * 0.45f     // nasal cavity
+                    || v >= 0.78f && (Math.Abs(u - 0.43f) <= 0.025f || Math.Abs(u - 0.57f) <= 0.025f);   // tooth gaps
             hit = skull && !cut;
             return true;
         }
@@ -225,27 +225,27 @@ internal static partial class BrowserUi
         // Headphones struck by a diagonal.
         if (s == IcPhonesOff)
         {
-            float slash = SegDist(u, v, 0.12f, 0.1f, PingTime, 0.88f);
+            float slash = SegDist(u, v, 0.12f, 0.1f, 0.9f, 0.88f);
             if (slash <= 0.06f) { hit = true; return true; }                                       // the bar
             if (slash <= 0.12f) return true;                                                       // ...its cut
             hit = v <= 0.56f && RingAt(u, v, 0.5f, 0.54f, 0.3f, 0.38f)                             // band
                     || RoundRectAt(u, v, 0.1f, 0.5f, 0.3f, 0.86f, 0.07f)
-                    || RoundRectAt(u, v, BlockOut, 0.5f, PingTime, 0.86f, 0.07f);    // cups
+                    || RoundRectAt(u, v, 0.7f, 0.5f, 0.9f, 0.86f, 0.07f);    // cups
             return true;
         }
 
         // Check mark: a two-stroke polyline.
         if (s == IcCheck)
         {
-            hit = SegDist(u, v, 0.16f, 0.52f, CardBodyAlpha, 0.78f) <= 0.09f
-               || SegDist(u, v, CardBodyAlpha, 0.78f, 0.86f, 0.24f) <= 0.09f;
+            hit = SegDist(u, v, 0.16f, 0.52f, 0.42f, 0.78f) <= 0.09f
+               || SegDist(u, v, 0.42f, 0.78f, 0.86f, 0.24f) <= 0.09f;
             return true;
         }
 
         // A keyboard: rounded-rect outline, two rows of keys and a space bar.
         if (s == IcKeyboard)
         {
-            bool body = RoundRectAt(u, v, 0.04f, 0.22f, 0.96f, 0.78f, 0.1f) && !RoundRectAt(u, v, 0.12f, 0.3f, 0.88f, BlockOut, 0.05f);   // the outline, around a hollow window
+            bool body = RoundRectAt(u, v, 0.04f, 0.22f, 0.96f, 0.78f, 0.1f) && !RoundRectAt(u, v, 0.12f, 0.3f, 0.88f, 0.7f, 0.05f);   // the outline, around a hollow window
             bool keys = false;
             for (int k = 0; k < 5 && !keys; k++)
             {
@@ -275,7 +275,7 @@ internal static partial class BrowserUi
         // Switched off: a diagonal bar with a clear cut around it crosses the glyph.
         if (s == IcMicOff || s == IcChatOff)
         {
-            float slash = SegDist(u, v, 0.12f, 0.1f, PingTime, 0.88f);
+            float slash = SegDist(u, v, 0.12f, 0.1f, 0.9f, 0.88f);
             if (slash <= 0.06f) { hit = true; return true; }                                       // the bar
             if (slash <= 0.12f) return true;                                                       // ...and its cut
         }
@@ -285,16 +285,16 @@ internal static partial class BrowserUi
             // A microphone: head, the arc around it, the stem and the foot.
             hit = SegDist(u, v, 0.5f, 0.22f, 0.5f, 0.44f) <= 0.15f
                || v >= 0.46f && RingAt(u, v, 0.5f, 0.46f, 0.25f, 0.32f)
-               || Math.Abs(u - 0.5f) <= 0.04f && v >= 0.76f && v <= PingTime
+               || Math.Abs(u - 0.5f) <= 0.04f && v >= 0.76f && v <= 0.9f
                || Math.Abs(u - 0.5f) <= 0.18f && v >= 0.86f && v <= 0.93f;
         }
         else if (s == IcSpk || s == IcSpkOff)
         {
             // A speaker cone, with sound rings when on and an X when off.
             hit = (u >= 0.08f && u <= 0.3f && v >= 0.36f && v <= 0.64f)
-               || (u >= SeatIn && u <= 0.52f && Math.Abs(v - 0.5f) <= 0.14f + (u - SeatIn) * PingTime);
+               || (u >= 0.28f && u <= 0.52f && Math.Abs(v - 0.5f) <= 0.14f + (u - 0.28f) * 0.9f);
             if (!hit && s == IcSpk)
-                hit = u >= 0.6f && Math.Abs(v - 0.5f) <= (u - 0.52f) * GoneFadeAt && (RingAt(u, v, 0.52f, 0.5f, 0.15f, 0.22f) || RingAt(u, v, 0.52f, 0.5f, 0.3f, 0.37f));
+                hit = u >= 0.6f && Math.Abs(v - 0.5f) <= (u - 0.52f) * 1.25f && (RingAt(u, v, 0.52f, 0.5f, 0.15f, 0.22f) || RingAt(u, v, 0.52f, 0.5f, 0.3f, 0.37f));
 
             if (!hit && s == IcSpkOff)
                 hit = SegDist(u, v, 0.64f, 0.36f, 0.92f, 0.64f) <= 0.05f || SegDist(u, v, 0.64f, 0.64f, 0.92f, 0.36f) <= 0.05f;
@@ -302,7 +302,7 @@ internal static partial class BrowserUi
         else
         {
             // A chat balloon with a tail, and two lines cut out of it.
-            bool balloon = RoundRectAt(u, v, 0.08f, 0.12f, 0.92f, BlockOut, 0.12f) || InPolygon(ChatTail, u, v);
+            bool balloon = RoundRectAt(u, v, 0.08f, 0.12f, 0.92f, 0.7f, 0.12f) || InPolygon(ChatTail, u, v);
             bool bars = v >= 0.3f && v <= 0.37f && u >= 0.24f && u <= 0.76f
                      || v >= 0.45f && v <= 0.52f && u >= 0.24f && u <= 0.6f;
             hit = balloon && !bars;
