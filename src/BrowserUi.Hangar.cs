@@ -66,7 +66,7 @@ namespace V2T
         private static void DrawHangarMeCard(Rect r, int fs, float fade, bool tx, float myLevel, float myPeak, Func<float, float> norm, Func<float, Color> zone)
         {
             _meDrawnAt = Time.unscaledTime;
-            float s = fs / DetectSeconds;
+            float s = fs / 20f;
             int nameFs = Math.Max(9, Mathf.RoundToInt(15f * s));
             int rankFs = Math.Max(8, Mathf.RoundToInt(11f * s));
             float tabW = TabW(s);
@@ -87,7 +87,7 @@ namespace V2T
             string rank = ready ? null : _meRank;
             float tailW = ready ? Width("READY", readyFs, true) : string.IsNullOrEmpty(rank) ? 0f : Width(rank, rankFs, true);
             float gap = 6f * s;
-            float nameMax = Math.Max(DetectSeconds * s, right - left - gap - tailW);
+            float nameMax = Math.Max(20f * s, right - left - gap - tailW);
             TextAt(left, nameY, Fit(name, nameFs, true, nameMax), nameFs, Ink, fade, true);
             if (ready)
                 ReadyWord(Mathf.Round(right - tailW), nameY, tailW, readyFs, readyAge, fade);
@@ -95,7 +95,7 @@ namespace V2T
                 TextAt(right - tailW, nameY + Mathf.Round(1f * s), rank, rankFs, Ink, fade, true);
 
             float barX = inner.x + Mathf.Round(10f * s);
-            float barW = inner.width - Mathf.Round(DetectSeconds * s);
+            float barW = inner.width - Mathf.Round(20f * s);
             Rect bar = new Rect(barX, rowY - Mathf.Round(1f * s), barW, Mathf.Round(13f * s));
             float radius = R(4f, s);
             if (ready)
@@ -159,8 +159,8 @@ namespace V2T
                 _readyShownAt = now;
             }
             float shownFor = now - _readyShownAt;
-            float target = _mePrompt ? 1f : FadeOut;
-            _readyFlash += (target - _readyFlash) * Mathf.Clamp01(Time.unscaledDeltaTime * LiveBarH);
+            float target = _mePrompt ? 1f : 0.35f;
+            _readyFlash += (target - _readyFlash) * Mathf.Clamp01(Time.unscaledDeltaTime * 14f);
             float flash = _readyFlash;
             string label = (_meReadyText.Length > 0 ? _meReadyText : "Ready up").ToUpperInvariant();
             int fs = Math.Max(8, Mathf.RoundToInt(8.5f * k));
@@ -194,7 +194,7 @@ namespace V2T
                 if (ping >= 0f && ping < PingTime)
                 {
                     float pt = ping / PingTime;
-                    float grow = Mathf.Round((2f + LiveBarH * (1f - (1f - pt) * (1f - pt))) * k);
+                    float grow = Mathf.Round((2f + 14f * (1f - (1f - pt) * (1f - pt))) * k);
                     RoundLine2(new Rect(box.x - grow, box.y - grow, box.width + 2f * grow, box.height + 2f * grow), ReadyAmber, 0.75f * (1f - pt) * (1f - pt) * alpha, radius + grow / _s);
                 }
                 Rect body = new Rect(box.x + ring, box.y + ring, box.width - 2f * ring, box.height - 2f * ring);
@@ -267,7 +267,7 @@ namespace V2T
             int coinFs = Math.Max(ingotFs + 1, Mathf.RoundToInt(ingotFs * 1.3f));
             float coinH = Mathf.Round(coinFs * 1.55f);
             float ingotH = Mathf.Round(ingotFs * 1.55f);
-            float rowGap = Mathf.Round(ingotFs * FadeOut);
+            float rowGap = Mathf.Round(ingotFs * 0.35f);
             float rowY = y;
             float coinsW = 0f;
             float ingotsW = 0f;
@@ -305,8 +305,8 @@ namespace V2T
 
         private static void DrawChip(Rect r, WalletChip c, int fs, float fade)
         {
-            float s = fs / DetectSeconds;
-            Round(r, Color.black, FadeOut * fade, R(6f, s));
+            float s = fs / 20f;
+            Round(r, Color.black, 0.35f * fade, R(6f, s));
             RoundLine(r, c.Colour, 0.45f * fade, R(6f, s));
             float icon = Mathf.Round(fs * 1f);
             float iconGap = fs * 0.3f;

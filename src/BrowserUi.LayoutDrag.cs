@@ -143,14 +143,14 @@ namespace V2T
         private static void SetFaux(float mx)
         {
             float f = (mx - _fauxTrack.x) / Math.Max(1f, _fauxTrack.width);
-            _fauxPlayers = Mathf.Clamp(2 + Mathf.RoundToInt(f * 9f), 2, FauxMax);
+            _fauxPlayers = Mathf.Clamp(FauxMin + Mathf.RoundToInt(f * 9f), FauxMin, FauxMax);
         }
 
         // The one bar, bottom centre: Reset all, then Done.
         private static void LayoutToolbar()
         {
             float h = Mathf.Round(30 * _s), gap = Mathf.Round(8 * _s), pad = Mathf.Round(10 * _s);
-            float w1 = Mathf.Round(Width("Reset all", Small, true) + RegionPuckH * _s);
+            float w1 = Mathf.Round(Width("Reset all", Small, true) + 28 * _s);
             float w2 = Mathf.Round(Width("Done", Small, true) + 40 * _s);
             float total = pad + w1 + gap + w2 + pad, barH = h + pad * 2;
             _lBar = new Rect(Mathf.Round((Screen.width - total) / 2f), Mathf.Round(Screen.height - barH - 24 * _s), Mathf.Round(total), Mathf.Round(barH));
@@ -172,21 +172,21 @@ namespace V2T
             Round(track, ToggleOff, 1f, 3f);
             RoundLine(track, ToggleOffLine, 1f, 3f);
             int count = 9;
-            float at = track.x + track.width * (_fauxPlayers - 2) / count;
+            float at = track.x + track.width * (_fauxPlayers - FauxMin) / count;
             if (at - track.x >= 1f) Round(new Rect(track.x, track.y, Mathf.Round(at - track.x), track.height), Green, 0.85f, 3f);
             float tick = Math.Max(2f, Mathf.Round(3 * _s));
             for (int i = 0; i <= count; i++)
             {
                 float px = track.x + track.width * i / count;
-                bool on = 2 + i <= _fauxPlayers;
-                Round(new Rect(Mathf.Round(px - tick / 2f), Mathf.Round(track.center.y - tick / 2f), tick, tick), on ? Ink : Grey, on ? 0.5f : GlowDown, 2f);
+                bool on = FauxMin + i <= _fauxPlayers;
+                Round(new Rect(Mathf.Round(px - tick / 2f), Mathf.Round(track.center.y - tick / 2f), tick, tick), on ? Ink : Grey, on ? 0.5f : 0.8f, 2f);
             }
             float hand = Mathf.Round(13 * _s);
             var knob = new Rect(Mathf.Round(at - hand / 2f), Mathf.Round(track.center.y - hand / 2f), hand, hand);
             var grabArea = new Rect(track.x - 8 * _s, area.y, track.width + 16 * _s, area.height);
             bool held = _fauxDrag || grabArea.Contains(m);
             Round(knob, Ink, 1f, 7f);
-            RoundLine2(knob, Green, held ? 1f : BlockOut, 7f);
+            RoundLine2(knob, Green, held ? 1f : 0.7f, 7f);
             TextAt(track.xMax + gap, cy, _fauxPlayers.ToString(), CpTiny, Green, 1f, true);
             _fauxTrack = track; _fauxHit = grabArea;
         }
@@ -230,7 +230,7 @@ namespace V2T
                 if (it == LayoutItem.Chat)
                 {
                     var field = new Rect(r.x, Mathf.Round(r.yMax + Hud.ChatFieldGap), r.width, Mathf.Round(FieldHeight()));
-                    Round(field, CpTroughDeep, BlockOut, 4f);
+                    Round(field, CpTroughDeep, 0.7f, 4f);
                     RoundLine(field, CpFrame, 0.55f, 4f);
                     TextAt(field.x + 10 * _s, field.center.y, "Chat input", CpTiny, CpSub, 1f, false);
                 }
@@ -239,7 +239,7 @@ namespace V2T
                 for (int c = 0; c < 4; c++)
                 {
                     bool held = (_lDrag == it && _lCorner == 1 + c) || (_lDrag == LayoutItem.None && (pts[c] - m).sqrMagnitude <= 256f * _s * _s);
-                    float cs = Mathf.Round((held ? 18 : (Chats.Spec.Dockable ? 0 : LiveBarH)) * _s);
+                    float cs = Mathf.Round((held ? 18 : (Chats.Spec.Dockable ? 0 : 14f)) * _s);
                     var cr = new Rect(Mathf.Round(pts[c].x - cs / 2f), Mathf.Round(pts[c].y - cs / 2f), cs, cs);
                     Round(cr, Ink, 1f, cs / 2f / _s); // a full round, the same on every corner
                     RoundLine2(cr, Green, 1f, cs / 2f / _s);
@@ -331,14 +331,14 @@ namespace V2T
             for (int i = 0; i < n; i++)
             {
                 float px = track.x + track.width * i / (n - 1f);
-                Round(new Rect(Mathf.Round(px - tick / 2f), Mathf.Round(track.center.y - tick / 2f), tick, tick), i <= cur ? Ink : Grey, i <= cur ? 0.5f : GlowDown, 2f);
+                Round(new Rect(Mathf.Round(px - tick / 2f), Mathf.Round(track.center.y - tick / 2f), tick, tick), i <= cur ? Ink : Grey, i <= cur ? 0.5f : 0.8f, 2f);
             }
             float hand = Mathf.Round(13 * _s);
             var knob = new Rect(Mathf.Round(at - hand / 2f), Mathf.Round(track.center.y - hand / 2f), hand, hand);
             var grabArea = new Rect(track.x - 8 * _s, area.y, track.width + 16 * _s, area.height);
             bool held = _sizeDrag || grabArea.Contains(m);
             Round(knob, Ink, 1f, 7f);
-            RoundLine2(knob, Green, held ? 1f : BlockOut, 7f);
+            RoundLine2(knob, Green, held ? 1f : 0.7f, 7f);
             _lTextTrack = track;
             _lTextHit = new Rect(track.x - 8 * _s, area.y, track.width + 16 * _s, area.height);
         }
@@ -361,8 +361,8 @@ namespace V2T
                 if (!onMid) Fill(new Rect(0, Mathf.Round(y), Screen.width, 1), Color.white, tick);
             }
             float w = Math.Max(1f, Mathf.Round(1.5f * _s));
-            Fill(new Rect(midX - Mathf.Floor(w / 2f), 0, w, Screen.height), Green, SeatIn);
-            Fill(new Rect(0, midY - Mathf.Floor(w / 2f), Screen.width, w), Green, SeatIn);
+            Fill(new Rect(midX - Mathf.Floor(w / 2f), 0, w, Screen.height), Green, 0.28f);
+            Fill(new Rect(0, midY - Mathf.Floor(w / 2f), Screen.width, w), Green, 0.28f);
         }
 
         // The HUD-layout notch: a dark tab with filleted corners at its foot, a glyph of four
@@ -375,8 +375,8 @@ namespace V2T
             float t = Mathf.Clamp01((now - _notchSince) / 0.22f);     // an ease-out rise
             float rise = 1f - (1 - t) * (1 - t) * (1 - t);
             float reveal = Mathf.Round(38 * _s);                      // how far it hides below the edge
-            float tab = LiveBarH;
-            float pill = Mathf.Round(LiveBarH * _s), gap = Mathf.Round(9 * _s);
+            float tab = 14f;
+            float pill = Mathf.Round(14 * _s), gap = Mathf.Round(9 * _s);
             float contentW = Mathf.Round(pill + gap + Width("HUD layout", Small, true) + 56 * _s);
             float x = Mathf.Round((Screen.width - contentW) / 2f);
             float baseY = Mathf.Round(Screen.height - reveal * rise);
@@ -399,12 +399,12 @@ namespace V2T
                 GUI.color = prev;
             }
             // The glyph at the notch's left edge — four small boxes.
-            float pillX = x + Mathf.Round(RegionPuckH * _s);
+            float pillX = x + Mathf.Round(28 * _s);
             float pillY = baseY + reveal / 2f;
             float dot = Mathf.Round(pill / 2f - 1 * _s), st = dot + 2 * _s;
             var ink = under ? Green : Ink;
             for (int i = 0; i < 4; i++)
-                Round(new Rect(Mathf.Round(pillX + (i % 2) * st), Mathf.Round(pillY - pill / 2f + (i / 2) * st), dot, dot), ink, PingTime, 1.5f);
+                Round(new Rect(Mathf.Round(pillX + (i % 2) * st), Mathf.Round(pillY - pill / 2f + (i / 2) * st), dot, dot), ink, 0.9f, 1.5f);
             TextAt(pillX + pill + gap, pillY, "HUD layout", Small, ink, 1f, true);
             if (t >= 1f && GUI.Button(click, GUIContent.none, _invisible)) StartLayoutEdit();
         }
