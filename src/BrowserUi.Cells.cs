@@ -19,7 +19,7 @@ namespace V2T
 
             if (!string.IsNullOrEmpty(host))
                 host = Fit(host, Small, meFriend,
-                           Mathf.Min(200 * _s, w * FadeOut));
+                           Mathf.Min(200 * _s, w * 0.35f));
             string flewT = l.PlayedWith.HasValue
                 ? BrowserModel.FlewTogether(l.PlayedWith.Value, DateTime.UtcNow) : null;
             float padW   = l.Password ? 16 * _s : 0f;
@@ -195,7 +195,7 @@ namespace V2T
                               FriendBlue, 0.12f * a, 5f);         // then the fill
                         Round(new Rect(r.x - gapB, r.y - gapB,
                                        r.width + gapB * 2, r.height + gapB * 2),
-                              FriendBlue, SeatIn * a, 4f);
+                              FriendBlue, 0.28f * a, 4f);
                     }
                     var col = taken ? (friend ? FriendBlue : Ink) : Empty;
                     bool appeared = taken && i >= shown;
@@ -209,7 +209,7 @@ namespace V2T
                     if (appeared)                        // ... while the square swells
                         ChangeRing(r, friend ? FriendBlue : Ink, since, 9f, 2f, 1f);
                     else if (left_off)                    // ... a red wash expands,
-                        ChangeRing(r, GoneRed, since, 7f, 2f, GlowDown);   // then fades
+                        ChangeRing(r, GoneRed, since, 7f, 2f, 0.8f);   // then fades
                     // Just joined a friend's lobby: their seat rings blue once.
                     if (seen != null && friend && !appeared
                         && (seen.FriendsNew & (1 << i)) != 0)
@@ -259,7 +259,7 @@ namespace V2T
             }
 
             string head = $"In this lobby ({l.Players}/{l.MaxPlayers})";
-            float pad = 12 * _s, rowh = RegionHeadH * _s;
+            float pad = 12 * _s, rowh = 26 * _s;
             float chipW = 30 * _s, chipH = 19 * _s, fri = 13 * _s;
             float w = Width(head, Small, true);
             foreach (var rr in rows)
@@ -285,7 +285,7 @@ namespace V2T
                 bool known = row.Level > 0;
                 var rc = known ? PlayerLevels.RankColor(row.Level) : Grey;
                 Round(chip, rc, 0.22f, 5f);
-                RoundLine(chip, rc, PingTime, 5f);
+                RoundLine(chip, rc, 0.9f, 5f);
                 Text(chip, known ? row.Level.ToString() : "?", Small, rc, 1f,
                      true, TextAnchor.MiddleCenter);
                 float tx = lx + chipW + 8 * _s;
@@ -373,7 +373,7 @@ namespace V2T
             GUI.EndGroup();
 
             string label = Fit(l.Ship, Small, false,
-                               bw - DetectSeconds * _s - 1f);
+                               bw - 20 * _s - 1f);
             var tc = Color.Lerp(col, Color.white, 0.45f);    // readable, still the hull colour
             TextAt(r.x + 10 * _s + 1, cy, label, Small, tc, 0.55f * a);
             TextAt(r.x + 10 * _s, cy, label, Small, tc, a);
@@ -450,7 +450,7 @@ namespace V2T
                 col = Color.Lerp(seen.MissionFrom, col, since / MissionIn);
             // Whole pixels throughout, so fills and outlines stay crisp.
             float h = Mathf.Round(34 * _s);
-            float badgeW = Mathf.Round(RegionPuckH * _s);   // the threat number's cap
+            float badgeW = Mathf.Round(28 * _s);   // the threat number's cap
             float bodyW = MissionBodyWidth;         // the mission's grey speech panel
             float bord = Mathf.Max(1f, Mathf.Round(2f * _s));
             float x0 = Mathf.Round(x), cy0 = Mathf.Round(cy - h / 2f);
@@ -535,7 +535,7 @@ namespace V2T
             float tx = right - tw;
             TextAt(tx, cy, label, Small, c, 1f);
             Fill(new Rect(tx - dot - 5 * _s, cy - dot / 2, dot, dot), c, 1f);
-            return tx - dot - DetectSeconds * _s;
+            return tx - dot - 20 * _s;
         }
 
         // ---- The game's dialogs ----
@@ -656,7 +656,7 @@ namespace V2T
         // Every size scales with the window.
         private static int Body => Mathf.RoundToInt(16f * _s);
         private static int Small => Mathf.RoundToInt(13f * _s);
-        private static int Big => Mathf.RoundToInt(DetectSeconds * _s);
+        private static int Big => Mathf.RoundToInt(20f * _s);
 
         private static GUIStyle Sized(int size, bool bold, TextAnchor align)
         {
@@ -722,7 +722,7 @@ namespace V2T
                 c = new Color(c.r * _dim, c.g * _dim, c.b * _dim, c.a);
             if (!_mono)
                 return new Color(c.r, c.g, c.b, c.a * a);
-            float lum = (c.r * 0.299f + c.g * 0.587f + c.b * 0.114f) * BlockOut;
+            float lum = (c.r * 0.299f + c.g * 0.587f + c.b * 0.114f) * 0.7f;
             return new Color(lum, lum, lum, c.a * a);
         }
 

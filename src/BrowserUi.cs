@@ -165,8 +165,8 @@ namespace V2T
             float PanelH = Mathf.Min(Screen.height - 90f * _s, 940f * _s);
             float GroupW = PanelW + (cpBeside ? CpGap + CpWidth : 0f);
             Rect box = new Rect((Screen.width - GroupW) / 2f, (Screen.height - PanelH) / 2f, PanelW, PanelH);
-            Round(box, Color.black, PingTime, LiveBarH);
-            RoundLine(box, Green, FadeOut, LiveBarH);
+            Round(box, Color.black, 0.9f, 14f);
+            RoundLine(box, Green, 0.35f, 14f);
 
             float inset = 16f * _s;
             float left = box.x + inset;
@@ -174,15 +174,15 @@ namespace V2T
             float contentW = box.width - inset * 2f;
             float topBarH = 40f * _s;
             float cgap = 10f * _s;
-            float left2 = RegionPuckH * _s;
-            float stripW = topBarH + cgap + left2;
+            float filtersH = 28f * _s;
+            float stripW = topBarH + cgap + filtersH;
             float logoTop = top;
 
             float stripX = left;
             float stripY = top;
             DrawLogo(new Rect(stripX, stripY, stripW, stripW));
-            float innerX = stripX + stripW + LiveBarH * _s;
-            float innerW = contentW - stripW - LiveBarH * _s;
+            float innerX = stripX + stripW + 14f * _s;
+            float innerW = contentW - stripW - 14f * _s;
 
             top = DrawTopBar(innerX, top, innerW, e);
             top = DrawFilters(innerX, top + cgap, innerW, e); // вторая линия фильтров
@@ -346,7 +346,7 @@ namespace V2T
 
         private static float DrawFilters(float x, float y, float w, Event e)
         {
-            float h = RegionPuckH * _s;
+            float h = 28f * _s;
             float cx = x;
             cx = Chip(cx, y, h, "Not full", ref Filter.NotFull, e);
             cx = Chip(cx, y, h, "No password", ref Filter.NoPassword, e);
@@ -396,7 +396,7 @@ namespace V2T
         {
             MeasureNames();
             float gap = 8f * _s;
-            float k = RegionHeadH * _s;
+            float k = 26f * _s;
             Cols c = new Cols();
             c.Lobby = x;
             c.End = x + w;
@@ -435,11 +435,11 @@ namespace V2T
         }
 
         private static float MissionBodyWidth =>
-            Mathf.Round(Mathf.Max(100f * _s, _missionTextW + LiveBarH * _s + 2f));
+            Mathf.Round(Mathf.Max(100f * _s, _missionTextW + 14f * _s + 2f));
 
-        private static float MissionPuckWidth => Mathf.Round(RegionPuckH * _s) + MissionBodyWidth;
+        private static float MissionPuckWidth => Mathf.Round(28f * _s) + MissionBodyWidth;
 
-        private static float ShipPuckWidth => Mathf.Round(Mathf.Max(96f * _s, _shipTextW + DetectSeconds * _s + 1f));
+        private static float ShipPuckWidth => Mathf.Round(Mathf.Max(96f * _s, _shipTextW + 20f * _s + 1f));
 
         private static float PlayersCellWidth =>
             Width("16/16", Body, false) + 8f * _s + _mostSeats * 10f * _s;
@@ -617,7 +617,7 @@ namespace V2T
                     {
                         Seen seen = SeenOf(l);
                         if (seen != null)
-                            Glow(row, Green, SeatIn * ChangeFade(now - seen.NewAt, NewGlow));
+                            Glow(row, Green, 0.28f * ChangeFade(now - seen.NewAt, NewGlow));
                     }
                     if (hover) Fill(row, Green, 0.08f);
                     Fill(new Rect(0f, rt + h - 1f, area.width, 1f), Color.white, 0.05f * fade);
