@@ -13,18 +13,18 @@ namespace V2T
         {
             float right = x + w;
             float gap = 7 * _s;
-            bool meFriend = l.FriendName != null;
-            string host = meFriend ? l.FriendName : l.Host;
-            float hostIcon = meFriend ? 13 * _s + 4 * _s : 0f;
+            bool hasFriend = l.FriendName != null;
+            string host = hasFriend ? l.FriendName : l.Host;
+            float hostIcon = hasFriend ? 13 * _s + 4 * _s : 0f;
 
             if (!string.IsNullOrEmpty(host))
-                host = Fit(host, Small, meFriend,
+                host = Fit(host, Small, hasFriend,
                            Mathf.Min(200 * _s, w * 0.35f));
             string flewT = l.PlayedWith.HasValue
                 ? BrowserModel.FlewTogether(l.PlayedWith.Value, DateTime.UtcNow) : null;
             float padW   = l.Password ? 16 * _s : 0f;
             float hostW  = string.IsNullOrEmpty(host)
-                ? 0f : hostIcon + Width(host, Small, meFriend) + gap;
+                ? 0f : hostIcon + Width(host, Small, hasFriend) + gap;
             float flewW  = flewT == null ? 0f : GreenPuckWidth(flewT) + gap;
             float v2tW   = l.V2T ? GreenPuckWidth("V2T") + gap : 0f;
             // "Your lobby" leads the tags, then the others.
@@ -38,7 +38,7 @@ namespace V2T
             {
                 nameMax += flewW;  flewW = 0f;  flewT = null;
             }
-            if (nameMax < 90 * _s && hostW > 0 && !meFriend)   // then the host.
+            if (nameMax < 90 * _s && hostW > 0 && !hasFriend)   // then the host.
             {
                 nameMax += hostW;  hostW = 0f;  host = null;
             }
@@ -70,14 +70,14 @@ namespace V2T
             float end = right;
             if (!string.IsNullOrEmpty(host) && hostW > 0)
             {
-                end -= Width(host, Small, meFriend);
+                end -= Width(host, Small, hasFriend);
                 if (seen != null)
                     ChangeWash(new Rect(end - 4 * _s, cy - 11 * _s,
-                                        Width(host, Small, meFriend) + 8 * _s,
+                                        Width(host, Small, hasFriend) + 8 * _s,
                                         22 * _s),
-                               meFriend ? FriendBlue : Ink, t - seen.HostAt, a);
-                TextAt(end, cy, host, Small, meFriend ? FriendBlue : Grey, a, meFriend);
-                if (meFriend)
+                               hasFriend ? FriendBlue : Ink, t - seen.HostAt, a);
+                TextAt(end, cy, host, Small, hasFriend ? FriendBlue : Grey, a, hasFriend);
+                if (hasFriend)
                 {
                     float fs = 13 * _s;
                     end -= hostIcon;
