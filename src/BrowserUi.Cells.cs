@@ -469,13 +469,13 @@ namespace V2T
             float edgeLine = Mathf.Max(1f, Mathf.Round(2f * _s));
             float barH = Mathf.Max(2f, Mathf.Round(5f * _s));
             float barY = cy0 + Mathf.Round(21f * _s);
-            string gotTitle = l.Mission ?? "";
-            if (gotTitle.Length > 0)
+            string title = l.Mission ?? "";
+            if (title.Length > 0)
             {
-                string t1 = Fit(gotTitle, Small, false, trackW - 1f);
+                string fitted = Fit(title, Small, false, trackW - 1f);
                 float td = cy0 + Mathf.Round(11.9f * _s);
-                TextAt(bub.x + px + 1, td, t1, Small, Ink, 0.55f * a);
-                TextAt(bub.x + px, td, t1, Small, Ink, a);
+                TextAt(bub.x + px + 1, td, fitted, Small, Ink, 0.55f * a);
+                TextAt(bub.x + px, td, fitted, Small, Ink, a);
             }
             else
                 barY = Mathf.Round(bub.y + (bub.height - barH) / 2f);  // no title: centred

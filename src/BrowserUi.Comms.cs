@@ -91,9 +91,9 @@ internal static partial class BrowserUi
             for (; ; )
             {
                 int tin = Math.Max(8, Mathf.RoundToInt(fs * 0.55f));
-                float btn2 = Mathf.Round(fs * 0.62f);
-                float hy2 = Mathf.Round((btn - btn2) / 2f);
-                float pad2 = btn2 + fs * 0.15f + 2f * hy2;
+                float iconSize = Mathf.Round(fs * 0.62f);
+                float inset = Mathf.Round((btn - iconSize) / 2f);
+                float pad2 = iconSize + fs * 0.15f + 2f * inset;
                 tw = Mathf.Round(pad2 + Math.Max(Width("Voice activated", tin, true), Math.Max(Width("Push to talk", tin, true), Width("Mic off", tin, true))));
                 sw = Mathf.Round(pad2 + Math.Max(Width("Voice on", tin, true), Math.Max(Width("Muted", tin, true), Width("Voice off", tin, true))));
                 iw = Mathf.Round(pad2 + Math.Max(Width("Speech to text", tin, true), Width("Text off", tin, true)));
