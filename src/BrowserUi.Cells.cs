@@ -13,18 +13,18 @@ namespace V2T
         {
             float right = x + w;
             float gap = 7 * _s;
-            bool meFriend = l.FriendName != null;
-            string host = meFriend ? l.FriendName : l.Host;
-            float hostIcon = meFriend ? 13 * _s + 4 * _s : 0f;
+            bool hasFriend = l.FriendName != null;
+            string host = hasFriend ? l.FriendName : l.Host;
+            float hostIcon = hasFriend ? 13 * _s + 4 * _s : 0f;
 
             if (!string.IsNullOrEmpty(host))
-                host = Fit(host, Small, meFriend,
-                           Mathf.Min(200 * _s, w * FadeOut));
+                host = Fit(host, Small, hasFriend,
+                           Mathf.Min(200 * _s, w * 0.35f));
             string flewT = l.PlayedWith.HasValue
                 ? BrowserModel.FlewTogether(l.PlayedWith.Value, DateTime.UtcNow) : null;
             float padW   = l.Password ? 16 * _s : 0f;
             float hostW  = string.IsNullOrEmpty(host)
-                ? 0f : hostIcon + Width(host, Small, meFriend) + gap;
+                ? 0f : hostIcon + Width(host, Small, hasFriend) + gap;
             float flewW  = flewT == null ? 0f : GreenPuckWidth(flewT) + gap;
             float v2tW   = l.V2T ? GreenPuckWidth("V2T") + gap : 0f;
             // "Your lobby" leads the tags, then the others.
@@ -38,7 +38,7 @@ namespace V2T
             {
                 nameMax += flewW;  flewW = 0f;  flewT = null;
             }
-            if (nameMax < 90 * _s && hostW > 0 && !meFriend)   // then the host.
+            if (nameMax < 90 * _s && hostW > 0 && !hasFriend)   // then the host.
             {
                 nameMax += hostW;  hostW = 0f;  host = null;
             }
@@ -70,14 +70,14 @@ namespace V2T
             float end = right;
             if (!string.IsNullOrEmpty(host) && hostW > 0)
             {
-                end -= Width(host, Small, meFriend);
+                end -= Width(host, Small, hasFriend);
                 if (seen != null)
                     ChangeWash(new Rect(end - 4 * _s, cy - 11 * _s,
-                                        Width(host, Small, meFriend) + 8 * _s,
+                                        Width(host, Small, hasFriend) + 8 * _s,
                                         22 * _s),
-                               meFriend ? FriendBlue : Ink, t - seen.HostAt, a);
-                TextAt(end, cy, host, Small, meFriend ? FriendBlue : Grey, a, meFriend);
-                if (meFriend)
+                               hasFriend ? FriendBlue : Ink, t - seen.HostAt, a);
+                TextAt(end, cy, host, Small, hasFriend ? FriendBlue : Grey, a, hasFriend);
+                if (hasFriend)
                 {
                     float fs = 13 * _s;
                     end -= hostIcon;
@@ -186,8 +186,8 @@ namespace V2T
                 {
                     var r = new Rect(x + i * (w + gap), cy - h / 2, w, h);
                     bool taken = i < count;
-                    bool mine = taken && SeatFriend(l, i) != null;
-                    if (mine)
+                    bool friend = taken && SeatFriend(l, i) != null;
+                    if (friend)
                     {
                         float gapB = 2.5f * _s, grow = 5 * _s;   // three layers: lit,
                         Round(new Rect(r.x - grow, r.y - grow,    // then the outline,
@@ -195,9 +195,9 @@ namespace V2T
                               FriendBlue, 0.12f * a, 5f);         // then the fill
                         Round(new Rect(r.x - gapB, r.y - gapB,
                                        r.width + gapB * 2, r.height + gapB * 2),
-                              FriendBlue, SeatIn * a, 4f);
+                              FriendBlue, 0.28f * a, 4f);
                     }
-                    var col = taken ? (mine ? FriendBlue : Ink) : Empty;
+                    var col = taken ? (friend ? FriendBlue : Ink) : Empty;
                     bool appeared = taken && i >= shown;
                     bool left_off = !taken && i < shown;
                     if (appeared)                              // someone new joined:
@@ -207,11 +207,11 @@ namespace V2T
                         col = LostColour(Ink, since);
                     Round(r, col, a, 2f);
                     if (appeared)                        // ... while the square swells
-                        ChangeRing(r, mine ? FriendBlue : Ink, since, 9f, 2f, 1f);
+                        ChangeRing(r, friend ? FriendBlue : Ink, since, 9f, 2f, 1f);
                     else if (left_off)                    // ... a red wash expands,
-                        ChangeRing(r, GoneRed, since, 7f, 2f, GlowDown);   // then fades
+                        ChangeRing(r, GoneRed, since, 7f, 2f, 0.8f);   // then fades
                     // Just joined a friend's lobby: their seat rings blue once.
-                    if (seen != null && mine && !appeared
+                    if (seen != null && friend && !appeared
                         && (seen.FriendsNew & (1 << i)) != 0)
                         ChangeRing(r, FriendBlue, t - seen.FriendAt, 9f, 2f, 1f);
                 }
@@ -259,7 +259,7 @@ namespace V2T
             }
 
             string head = $"In this lobby ({l.Players}/{l.MaxPlayers})";
-            float pad = 12 * _s, rowh = RegionHeadH * _s;
+            float pad = 12 * _s, rowh = 26 * _s;
             float chipW = 30 * _s, chipH = 19 * _s, fri = 13 * _s;
             float w = Width(head, Small, true);
             foreach (var rr in rows)
@@ -285,7 +285,7 @@ namespace V2T
                 bool known = row.Level > 0;
                 var rc = known ? PlayerLevels.RankColor(row.Level) : Grey;
                 Round(chip, rc, 0.22f, 5f);
-                RoundLine(chip, rc, PingTime, 5f);
+                RoundLine(chip, rc, 0.9f, 5f);
                 Text(chip, known ? row.Level.ToString() : "?", Small, rc, 1f,
                      true, TextAnchor.MiddleCenter);
                 float tx = lx + chipW + 8 * _s;
@@ -373,7 +373,7 @@ namespace V2T
             GUI.EndGroup();
 
             string label = Fit(l.Ship, Small, false,
-                               bw - DetectSeconds * _s - 1f);
+                               bw - 20 * _s - 1f);
             var tc = Color.Lerp(col, Color.white, 0.45f);    // readable, still the hull colour
             TextAt(r.x + 10 * _s + 1, cy, label, Small, tc, 0.55f * a);
             TextAt(r.x + 10 * _s, cy, label, Small, tc, a);
@@ -446,11 +446,11 @@ namespace V2T
             float since = seen != null ? Time.unscaledTime - seen.MissionAt : -1f;
             bool changing = since >= 0f && since < MissionWindow;
             Color missionCol = col;
-            if (changing && since < 0.45f)           // the number crossfades colour
-                col = Color.Lerp(seen.MissionFrom, col, since / 0.45f);
+            if (changing && since < MissionIn)           // the number crossfades colour
+                col = Color.Lerp(seen.MissionFrom, col, since / MissionIn);
             // Whole pixels throughout, so fills and outlines stay crisp.
             float h = Mathf.Round(34 * _s);
-            float badgeW = Mathf.Round(RegionPuckH * _s);   // the threat number's cap
+            float badgeW = Mathf.Round(28 * _s);   // the threat number's cap
             float bodyW = MissionBodyWidth;         // the mission's grey speech panel
             float bord = Mathf.Max(1f, Mathf.Round(2f * _s));
             float x0 = Mathf.Round(x), cy0 = Mathf.Round(cy - h / 2f);
@@ -469,13 +469,13 @@ namespace V2T
             float edgeLine = Mathf.Max(1f, Mathf.Round(2f * _s));
             float barH = Mathf.Max(2f, Mathf.Round(5f * _s));
             float barY = cy0 + Mathf.Round(21f * _s);
-            string gotTitle = l.Mission ?? "";
-            if (gotTitle.Length > 0)
+            string title = l.Mission ?? "";
+            if (title.Length > 0)
             {
-                string t1 = Fit(gotTitle, Small, false, trackW - 1f);
+                string fitted = Fit(title, Small, false, trackW - 1f);
                 float td = cy0 + Mathf.Round(11.9f * _s);
-                TextAt(bub.x + px + 1, td, t1, Small, Ink, 0.55f * a);
-                TextAt(bub.x + px, td, t1, Small, Ink, a);
+                TextAt(bub.x + px + 1, td, fitted, Small, Ink, 0.55f * a);
+                TextAt(bub.x + px, td, fitted, Small, Ink, a);
             }
             else
                 barY = Mathf.Round(bub.y + (bub.height - barH) / 2f);  // no title: centred
@@ -487,7 +487,7 @@ namespace V2T
                 float r = Mathf.Round(bub.x + px + (i + 1) * bw - edgeLine);
                 float f = i < lit ? 1f : 0f;
                 if (changing && i < lit && i >= seen.LitFrom)     // new blocks fill in turn
-                    f = Mathf.Clamp01((since - (i - seen.LitFrom) * BlockStep) / 0.225f);
+                    f = Mathf.Clamp01((since - (i - seen.LitFrom) * BlockStep) / BlockIn);
                 else if (changing && i >= lit && i < seen.LitFrom)    // lost blocks fade
                     f = 1f - Mathf.Clamp01(since / BlockOut);
                 Round(new Rect(bx, barY, r - bx, barH),
@@ -535,7 +535,7 @@ namespace V2T
             float tx = right - tw;
             TextAt(tx, cy, label, Small, c, 1f);
             Fill(new Rect(tx - dot - 5 * _s, cy - dot / 2, dot, dot), c, 1f);
-            return tx - dot - DetectSeconds * _s;
+            return tx - dot - 20 * _s;
         }
 
         // ---- The game's dialogs ----
@@ -632,8 +632,8 @@ namespace V2T
             _pressedReq = req.Pointer;
             if (joining) StartJoin(_asked, req);
             _asked = null;
-            MelonLoader.MelonLogger.Msg((string)("[browser] dialog \"" + title
-                                   + "\": " + label + " (" + how + ")"));
+            MelonLoader.MelonLogger.Msg("[browser] dialog \"" + title
+                                   + "\": " + label + " (" + how + ")");
         }
         // ---- Drawing primitives ----
 
@@ -656,7 +656,7 @@ namespace V2T
         // Every size scales with the window.
         private static int Body => Mathf.RoundToInt(16f * _s);
         private static int Small => Mathf.RoundToInt(13f * _s);
-        private static int Big => Mathf.RoundToInt(DetectSeconds * _s);
+        private static int Big => Mathf.RoundToInt(20f * _s);
 
         private static GUIStyle Sized(int size, bool bold, TextAnchor align)
         {
@@ -722,7 +722,7 @@ namespace V2T
                 c = new Color(c.r * _dim, c.g * _dim, c.b * _dim, c.a);
             if (!_mono)
                 return new Color(c.r, c.g, c.b, c.a * a);
-            float lum = (c.r * 0.299f + c.g * 0.587f + c.b * 0.114f) * BlockOut;
+            float lum = (c.r * 0.299f + c.g * 0.587f + c.b * 0.114f) * 0.7f;
             return new Color(lum, lum, lum, c.a * a);
         }
 

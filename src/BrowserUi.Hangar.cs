@@ -23,13 +23,13 @@ namespace V2T
         {
             if (_meHidden)
             {
-                bool switched = _groupMe == null || ((Component)_groupMe).gameObject != _meGo ||
-                                (_wallet != null && (_groupWallet == null || ((Component)_groupWallet).gameObject != ((Component)_wallet).gameObject));
+                bool switched = _groupMe == null || _groupMe.gameObject != _meGo ||
+                                (_wallet != null && (_groupWallet == null || _groupWallet.gameObject != _wallet.gameObject));
                 if (switched) RestoreHangarMe();
             }
 
             TakeGroup(ref _groupMe, ref _alphaMe, _meGo);
-            TakeGroup(ref _groupWallet, ref _alphaWallet, _wallet != null ? ((Component)_wallet).gameObject : null);
+            TakeGroup(ref _groupWallet, ref _alphaWallet, _wallet != null ? _wallet.gameObject : null);
 
             if (!_meHidden)
                 MelonLogger.Msg("[hangar] the game's own card" + (_groupWallet != null ? " and currency row" : "") + " hidden (V2T's are up)");
@@ -66,7 +66,7 @@ namespace V2T
         private static void DrawHangarMeCard(Rect r, int fs, float fade, bool tx, float myLevel, float myPeak, Func<float, float> norm, Func<float, Color> zone)
         {
             _meDrawnAt = Time.unscaledTime;
-            float s = fs / DetectSeconds;
+            float s = fs / 20f;
             int nameFs = Math.Max(9, Mathf.RoundToInt(15f * s));
             int rankFs = Math.Max(8, Mathf.RoundToInt(11f * s));
             float tabW = TabW(s);
@@ -87,7 +87,7 @@ namespace V2T
             string rank = ready ? null : _meRank;
             float tailW = ready ? Width("READY", readyFs, true) : string.IsNullOrEmpty(rank) ? 0f : Width(rank, rankFs, true);
             float gap = 6f * s;
-            float nameMax = Math.Max(DetectSeconds * s, right - left - gap - tailW);
+            float nameMax = Math.Max(20f * s, right - left - gap - tailW);
             TextAt(left, nameY, Fit(name, nameFs, true, nameMax), nameFs, Ink, fade, true);
             if (ready)
                 ReadyWord(Mathf.Round(right - tailW), nameY, tailW, readyFs, readyAge, fade);
@@ -95,7 +95,7 @@ namespace V2T
                 TextAt(right - tailW, nameY + Mathf.Round(1f * s), rank, rankFs, Ink, fade, true);
 
             float barX = inner.x + Mathf.Round(10f * s);
-            float barW = inner.width - Mathf.Round(DetectSeconds * s);
+            float barW = inner.width - Mathf.Round(20f * s);
             Rect bar = new Rect(barX, rowY - Mathf.Round(1f * s), barW, Mathf.Round(13f * s));
             float radius = R(4f, s);
             if (ready)
@@ -159,8 +159,8 @@ namespace V2T
                 _readyShownAt = now;
             }
             float shownFor = now - _readyShownAt;
-            float target = _mePrompt ? 1f : FadeOut;
-            _readyFlash += (target - _readyFlash) * Mathf.Clamp01(Time.unscaledDeltaTime * LiveBarH);
+            float target = _mePrompt ? 1f : 0.35f;
+            _readyFlash += (target - _readyFlash) * Mathf.Clamp01(Time.unscaledDeltaTime * 14f);
             float flash = _readyFlash;
             string label = (_meReadyText.Length > 0 ? _meReadyText : "Ready up").ToUpperInvariant();
             int fs = Math.Max(8, Mathf.RoundToInt(8.5f * k));
@@ -171,7 +171,7 @@ namespace V2T
             float ring = Math.Max(1f, Mathf.Round(2f * k));
             Matrix4x4 saved = GUI.matrix;
             Matrix4x4 pop = Matrix4x4.identity;
-            float popT = Mathf.Clamp01(shownFor / 0.4f);
+            float popT = Mathf.Clamp01(shownFor / PopTime);
             float popAlpha = 1f;
             if (popT < 1f)
             {
@@ -189,12 +189,12 @@ namespace V2T
                     float spread = Mathf.Round(3f * glow * k);
                     Round(new Rect(box.x - spread, box.y - spread, box.width + 2f * spread, box.height + 2f * spread), ReadyAmber, 0.16f * flash * alpha, R(9f + 3f * glow, k));
                 }
-                float sinceIn = shownFor - 0.4f;
+                float sinceIn = shownFor - PopTime;
                 float ping = sinceIn >= 0f ? sinceIn % PingEvery : -1f;
                 if (ping >= 0f && ping < PingTime)
                 {
                     float pt = ping / PingTime;
-                    float grow = Mathf.Round((2f + LiveBarH * (1f - (1f - pt) * (1f - pt))) * k);
+                    float grow = Mathf.Round((2f + 14f * (1f - (1f - pt) * (1f - pt))) * k);
                     RoundLine2(new Rect(box.x - grow, box.y - grow, box.width + 2f * grow, box.height + 2f * grow), ReadyAmber, 0.75f * (1f - pt) * (1f - pt) * alpha, radius + grow / _s);
                 }
                 Rect body = new Rect(box.x + ring, box.y + ring, box.width - 2f * ring, box.height - 2f * ring);
@@ -207,8 +207,8 @@ namespace V2T
                 float labelY = Mathf.Round(box.y + (box.height - labelH - keyGap - keySize) / 2f);
                 Text(new Rect(box.x, labelY, box.width, labelH), Fit(label, fs, true, box.width - 2f * Mathf.Round(4f * k)), fs, ReadyAmber, alpha, true, TextAnchor.MiddleCenter);
                 Rect key = new Rect(Mathf.Round(box.center.x - keySize / 2f), labelY + labelH + keyGap, keySize, keySize);
-                if (ping >= 0f && ping < 0.3f)
-                    GUI.matrix = pop * ScaleAbout(key.center.x, key.center.y, 1f + 0.18f * Mathf.Sin(Mathf.PI * ping / 0.3f)) * saved;
+                if (ping >= 0f && ping < BounceTime)
+                    GUI.matrix = pop * ScaleAbout(key.center.x, key.center.y, 1f + 0.18f * Mathf.Sin(Mathf.PI * ping / BounceTime)) * saved;
                 float keyAlpha = (0.6f + 0.4f * flash) * alpha;
                 Round(key, KeyYellow, keyAlpha, R(5f, k));
                 Text(key, ReadyKeyLabel, Math.Max(8, Mathf.RoundToInt(13.5f * k)), CardInk, keyAlpha, true, TextAnchor.MiddleCenter);
@@ -267,7 +267,7 @@ namespace V2T
             int coinFs = Math.Max(ingotFs + 1, Mathf.RoundToInt(ingotFs * 1.3f));
             float coinH = Mathf.Round(coinFs * 1.55f);
             float ingotH = Mathf.Round(ingotFs * 1.55f);
-            float rowGap = Mathf.Round(ingotFs * FadeOut);
+            float rowGap = Mathf.Round(ingotFs * 0.35f);
             float rowY = y;
             float coinsW = 0f;
             float ingotsW = 0f;
@@ -305,8 +305,8 @@ namespace V2T
 
         private static void DrawChip(Rect r, WalletChip c, int fs, float fade)
         {
-            float s = fs / DetectSeconds;
-            Round(r, Color.black, FadeOut * fade, R(6f, s));
+            float s = fs / 20f;
+            Round(r, Color.black, 0.35f * fade, R(6f, s));
             RoundLine(r, c.Colour, 0.45f * fade, R(6f, s));
             float icon = Mathf.Round(fs * 1f);
             float iconGap = fs * 0.3f;
@@ -671,7 +671,7 @@ namespace V2T
                 FinishListing(1, count);
                 return;
             }
-            if (_listTry < 3)
+            if (_listTry < ListTries)
             {
                 MelonLogger.Msg($"[host] listing check: try {_listTry} - " + (_listSawPending ? $"not among the {count} lobbies yet" : "the search did not run") + ", again in 5 s");
                 _listRetryAt = now + 5f;
