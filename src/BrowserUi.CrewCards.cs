@@ -90,12 +90,12 @@ internal static partial class BrowserUi {
                 if (box == null || location == null) {
                     why = "no card with a location around the health ring";
                 } else if (!CardSized(box)) {
-                    why = "\"" + ((Object)box).name + "\" is not a card (the whole HUD, or half the screen)";
+                    why = "\"" + box.name + "\" is not a card (the whole HUD, or half the screen)";
                 } else {
                     _ownHealth = health;
                     _ownName = nameLabel;
                     _ownLoc = location;
-                    _ownBox = ((Component)box).gameObject;
+                    _ownBox = box.gameObject;
                 }
             }
         } catch (System.Exception ex) {
@@ -114,7 +114,7 @@ internal static partial class BrowserUi {
                 return false;
             }
         } catch { }
-        Rect? node = ScreenRect(((Component)box).GetComponent<RectTransform>(), ((Component)box).gameObject);
+        Rect? node = ScreenRect(box.GetComponent<RectTransform>(), box.gameObject);
         return !node.HasValue || node.Value.width < Screen.width * 0.5f;
     }
     // what the chain is, once a change
@@ -122,18 +122,18 @@ internal static partial class BrowserUi {
         try {
             System.Text.StringBuilder path = new System.Text.StringBuilder();
             for (Transform t = box; t != null && path.Length < 300; t = t.parent) {
-                path.Append(((Object)t).name).Append(" < ");
+                path.Append(t.name).Append(" < ");
             }
             System.Text.StringBuilder kids = new System.Text.StringBuilder();
             {
                 int n = box.childCount;
-                int xi9 = 0;
-                for (; xi9 < n && xi9 < 14; xi9++) {
-                    Transform c = box.GetChild((xi9));
-                    kids.Append(((Object)c).name).Append(((Component)c).gameObject.activeSelf ? "" : " (off)").Append(", ");
+                int i = 0;
+                for (; i < n && i < 14; i++) {
+                    Transform c = box.GetChild(i);
+                    kids.Append(c.name).Append(c.gameObject.activeSelf ? "" : " (off)").Append(", ");
                 }
             }
-            System.String state = "your card = \"" + ((Object)box).name + "\" (path " + path + "); children: " + kids + "own group: " + (((Component)box).GetComponent<CanvasGroup>() != null ? "yes" : "no");
+            string state = "your card = \"" + box.name + "\" (path " + path + "); children: " + kids + "own group: " + (box.GetComponent<CanvasGroup>() != null ? "yes" : "no");
             if (state != _ownCardLogged) {
                 _ownCardLogged = state;
                 MelonLogger.Msg("[cards] " + state);
@@ -143,15 +143,15 @@ internal static partial class BrowserUi {
         }
     }
     private static bool ReadOwn(NetworkSessionData data) {
-        System.String me = VoicePeers.LocalKey;
-        System.String name = null;
+        string me = VoicePeers.LocalKey;
+        string name = null;
         try {
             name = _ownName?.m_PlayerName?.text;
         } catch { }
-        if (System.String.IsNullOrWhiteSpace(name) || name.Trim() == "Name") {
+        if (string.IsNullOrWhiteSpace(name) || name.Trim() == "Name") {
             name = VoiceNames.MyDisplayName(me);
         }
-        BrowserUi.CrewCard card = new BrowserUi.CrewCard {
+        CrewCard card = new CrewCard {
             You = true,
             Id = me,
             Name = (name ?? "?").Trim(),
@@ -159,21 +159,21 @@ internal static partial class BrowserUi {
         };
         PlayerLevels.TryGet(card.Name, out card.Level);
         try {
-            System.String gameId = data.m_SessionOwnerOnlineUser?.Value?.Id;
-            card.Host = gameId != null && (me != null) && System.String.Equals(gameId, me, System.StringComparison.OrdinalIgnoreCase); // the session's own owner id
+            string gameId = data.m_SessionOwnerOnlineUser?.Value?.Id;
+            card.Host = gameId != null && (me != null) && string.Equals(gameId, me, System.StringComparison.OrdinalIgnoreCase); // the session's own owner id
         } catch { }
         // where he's sitting - the game's location line
         try {
-            card.Station = BrowserUi.Sentence(_ownLoc?.m_LocationText?.text);
+            card.Station = Sentence(_ownLoc?.m_LocationText?.text);
         } catch { }
         // then the health ring's data: the magnitudes and the states
         try {
             Il2CppKeepsake.HealthComponentBlackboardData hb = _ownHealth.m_HealthBlackboardData;
             if (hb != null) {
-                card.Health = BrowserUi.RxF(hb.m_Health);
-                card.Shield = BrowserUi.RxF(hb.m_Shield);
-                card.MaxHealth = System.Math.Max(BrowserUi.NetF(hb.m_CurrentMaxHealth), card.Health);
-                card.MaxShield = System.Math.Max(BrowserUi.NetF(hb.m_CurrentMaxShield), card.Shield);
+                card.Health = RxF(hb.m_Health);
+                card.Shield = RxF(hb.m_Shield);
+                card.MaxHealth = System.Math.Max(NetF(hb.m_CurrentMaxHealth), card.Health);
+                card.MaxShield = System.Math.Max(NetF(hb.m_CurrentMaxShield), card.Shield);
                 if (card.MaxHealth <= 0) {
                     card.MaxHealth = 100;
                 }
@@ -184,30 +184,30 @@ internal static partial class BrowserUi {
             Il2Cpp.PlayerController lp = Il2Cpp.PlayerHandler.GetPlayerHandler?.localPlayerController;
             Il2CppKeepsake.PlayerCharacterBlackboardData cb = lp != null ? lp.BlackboardData : null;
             if (cb != null) {
-                card.InJumpSeat = BrowserUi.NetB(cb.m_IsInValidJumpSeat);
+                card.InJumpSeat = NetB(cb.m_IsInValidJumpSeat);
             }
             if (card.Downed && !card.Defeated) {
                 ReadBleed(lp, ref card);
             } else {
-                BrowserUi._bleedMax.Remove(card.Name);
-                BrowserUi._bleedLogged.Remove(card.Name);
+                _bleedMax.Remove(card.Name);
+                _bleedLogged.Remove(card.Name);
             }
-            BrowserUi.ReadRevive(lp, ref card);
+            ReadRevive(lp, ref card);
         } catch { }
-        BrowserUi._ownCard = card;
-        if (BrowserUi._seat && BrowserUi._ownRectKnown) {
+        _ownCard = card;
+        if (_seat && _ownRectKnown) {
             return true;
         }
-        Rect? node = BrowserUi.ScreenRect(BrowserUi._ownBox.GetComponent<RectTransform>(), BrowserUi._ownBox);
-        BrowserUi._ownRectKnown = node.HasValue && node.Value.width > BrowserUi.DetectSeconds; // off-screen / degenerate reads stay not known
-        if (BrowserUi._ownRectKnown) {
-            BrowserUi._ownRect = node.Value;
-            BrowserUi.RememberMissionHome(BrowserUi._ownRect);
+        Rect? node = ScreenRect(_ownBox.GetComponent<RectTransform>(), _ownBox);
+        _ownRectKnown = node.HasValue && node.Value.width > DetectSeconds; // off-screen / degenerate reads stay not known
+        if (_ownRectKnown) {
+            _ownRect = node.Value;
+            RememberMissionHome(_ownRect);
         }
         return true;
     }
     // an all-caps label in sentence case
-    private static System.String Sentence(System.String s) {
+    private static string Sentence(string s) {
         s = (s ?? "").Trim();
         return s.Length >= 2 && s == s.ToUpperInvariant() ? s.Substring(0, 1) + s.Substring(1).ToLowerInvariant() : s;
     }
@@ -222,8 +222,8 @@ internal static partial class BrowserUi {
     // a networked float: the variable's boxed value
     private static float NetF(NetworkReactiveProperty<float> p) {
         try {
-            Il2CppSystem.Object o = p != null ? p.Keepsake_Framework_Networking_Data_INetworkVariableBoxedValue_GetBoxedValue() : (Il2CppSystem.Object)null;
-            return o != null ? (float)o.Unbox<float>() : 0;
+            Il2CppSystem.Object o = p != null ? p.Keepsake_Framework_Networking_Data_INetworkVariableBoxedValue_GetBoxedValue() : null;
+            return o != null ? o.Unbox<float>() : 0;
         } catch {
             return 0;
         }
@@ -231,8 +231,8 @@ internal static partial class BrowserUi {
     // a networked bool, the same way
     private static bool NetB(NetworkReactiveProperty<bool> p) {
         try {
-            Il2CppSystem.Object o = p != null ? p.Keepsake_Framework_Networking_Data_INetworkVariableBoxedValue_GetBoxedValue() : (Il2CppSystem.Object)null;
-            return o != null && (bool)o.Unbox<bool>();
+            Il2CppSystem.Object o = p != null ? p.Keepsake_Framework_Networking_Data_INetworkVariableBoxedValue_GetBoxedValue() : null;
+            return o != null && o.Unbox<bool>();
         } catch {
             return false;
         }
