@@ -11,10 +11,10 @@ namespace V2T
 {
     internal static partial class BrowserUi
     {
-        private static void HealthBar(Rect bar, BrowserUi.CrewCard c, float fade, float k)
+        private static void HealthBar(Rect bar, CrewCard c, float fade, float k)
         {
             float rad = R(3f, k);
-            BrowserUi.GlassTrackUnder(bar, fade, rad);
+            GlassTrackUnder(bar, fade, rad);
             if (c.Defeated) { RoundLine(bar, HudRed, BlockOut * fade, rad); return; }
             if (c.Downed)
             {
@@ -27,14 +27,14 @@ namespace V2T
             float shield = Mathf.Round(bar.width * Mathf.Clamp01(c.Shield / total));
             if (health + shield > bar.width) shield = bar.width - health;
             float frac = c.MaxHealth > 0f ? c.Health / c.MaxHealth : 0f;
-            BrowserUi.Glass tone = frac >= 0.5f ? BrowserUi.GlassGreen : frac >= 0.25f ? BrowserUi.GlassAmber : BrowserUi.GlassRed;
+            Glass tone = frac >= 0.5f ? GlassGreen : frac >= 0.25f ? GlassAmber : GlassRed;
             float gap = Math.Max(1f, Mathf.Round(2f * k));
-            if (health >= 1f) BrowserUi.GlassPiece(bar, 0f, health, tone, fade, rad);
+            if (health >= 1f) GlassPiece(bar, 0f, health, tone, fade, rad);
             if (shield >= 1f)
             {
                 float x0 = health >= 1f ? health + gap : 0f;
                 float x1 = Math.Min(bar.width, Math.Max(x0 + 1f, health + shield));
-                if (x1 - x0 >= 1f) BrowserUi.GlassPiece(bar, x0, x1 - x0, BrowserUi.GlassBlue, fade, rad);
+                if (x1 - x0 >= 1f) GlassPiece(bar, x0, x1 - x0, GlassBlue, fade, rad);
             }
         }
 
@@ -43,7 +43,7 @@ namespace V2T
             return new Color(((rgb >> 16) & 255) / 255f, ((rgb >> 8) & 255) / 255.0f, (rgb & 255) / 255.0f);
         }
 
-        private static void GlassBar(Rect r, BrowserUi.Glass g, float a, float rad)
+        private static void GlassBar(Rect r, Glass g, float a, float rad)
         {
             if (Event.current.type != EventType.Repaint) return;
             int height = Math.Max(2, Mathf.RoundToInt(r.height));
@@ -83,7 +83,7 @@ namespace V2T
             GUI.color = was;
         }
 
-        private static void GlassPiece(Rect bar, float x0, float w, BrowserUi.Glass g, float fade, float rad)
+        private static void GlassPiece(Rect bar, float x0, float w, Glass g, float fade, float rad)
         {
             GUI.BeginGroup(new Rect(bar.x + x0, bar.y, w, bar.height));
             GlassBar(new Rect(-x0, 0f, bar.width, bar.height), g, fade, rad);
@@ -462,7 +462,7 @@ namespace V2T
                 catch
                 {
                 }
-                BrowserUi.WalletChip chip = new BrowserUi.WalletChip
+                WalletChip chip = new WalletChip
                 {
                     Text = amount,
                     Colour = amountText.color,
@@ -480,12 +480,12 @@ namespace V2T
                 seen.Append(id.Length > 0 ? id + " " : "").Append(amount).Append(chip.Icon != null ? "" : " (no icon)").Append("; ");
             }
             bool anyIngot = false;
-            foreach (BrowserUi.WalletChip chip in _chips) anyIngot |= chip.Ingot;
+            foreach (WalletChip chip in _chips) anyIngot |= chip.Ingot;
             if (!anyIngot)
             {
                 for (int i = 1; i < _chips.Count; i++)
                 {
-                    BrowserUi.WalletChip chip = _chips[i];
+                    WalletChip chip = _chips[i];
                     chip.Ingot = true;
                     _chips[i] = chip;
                 }

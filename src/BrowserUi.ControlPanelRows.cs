@@ -439,7 +439,7 @@ internal static partial class BrowserUi
     internal static bool CrewCardsShown =>
         _cardsWanted && CardsMode && Prefs.ShowHud.Value;
 
-    private static bool CardsMode => Prefs.CrewCards.Value || BrowserUi.EscOpen && !BrowserUi._layoutEdit;
+    private static bool CardsMode => Prefs.CrewCards.Value || EscOpen && !_layoutEdit;
 
     internal static void CrewCardsTick()
     {

@@ -36,7 +36,7 @@ namespace V2T
         /// public session. On someone else's ship the second one is greyed out
         /// and does nothing.
         /// </summary>
-        static System.Nullable<float> _gapCache;      // the run's measured height, in Unity pixels
+        static float? _gapCache;      // the run's measured height, in Unity pixels
         static float _gapNext;                        // when to look for it again
         private static void DrawBrowseButton() {
             var pm = EscMenu;
@@ -163,14 +163,14 @@ namespace V2T
         /// while it is still packed together no gap is wide enough and the fallback
         /// height is used.
         /// </summary>
-        static System.Nullable<float> MenuGap(Il2CppGameGUI.Options.GUI_PauseMenu pm) {
+        static float? MenuGap(Il2CppGameGUI.Options.GUI_PauseMenu pm) {
             try {
                 var all = pm.gameObject.GetComponentsInChildren<Selectable>(false);
                 if (all == null || all.Length < 2) {
                     _gapNote = "no buttons found";
                     return null;
                 }
-                var rows = new System.Collections.Generic.List<(float top, float bottom)>();
+                var rows = new List<(float top, float bottom)>();
                 for (int i = 0; i < all.Length; i++) {
                     var s = all[i];
                     if (s == null || !s.gameObject.activeInHierarchy) {

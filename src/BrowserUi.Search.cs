@@ -514,7 +514,7 @@ namespace V2T
                 else if (_hiding) Unhide();
                 DialogLateTick();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 if (!_warned)
                 {
@@ -563,7 +563,7 @@ namespace V2T
                 ordered = ReadItems(list, me, now);
                 if (!ordered) { list.AddRange(given); AddOwn(list, me, now); }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 if (!_warned) { _warned = true; MelonLogger.Warning("[browser] could not read the lobby list: " + ex.Message); }
             }
