@@ -131,7 +131,7 @@ internal static partial class BrowserUi
     private static void StationText(float x, float cy, string text, int size, float fade)
     {
         TextAt(x, cy, text, size, StationInk, fade, false);
-        TextAt(x + 1f, cy, text, size, StationInk, 0.4f * fade, false); // bold, as the game's role labels are
+        TextAt(x + 1f, cy, text, size, StationInk, StationWeight * fade, false); // bold, as the game's role labels are
     }
 
     // Width of a CardTag pill plus its trailing gap.
@@ -286,7 +286,7 @@ internal static partial class BrowserUi
 
         // Fill sweeps left→right.
         GlassTrackUnder(hb, fade, rd);
-        var sw = Mathf.Clamp01(age / 0.45f);
+        var sw = Mathf.Clamp01(age / ReadyFillTime);
         sw = 1f - (1f - sw) * (1f - sw) * (1f - sw);
         var w0 = Mathf.Round(hb.width * sw);
         if (w0 >= 1f)
@@ -306,7 +306,7 @@ internal static partial class BrowserUi
         }
 
         // PULSE: a ring flash around the bar and a slanted white sheen running across it.
-        var p = (age - 0.45f) / 0.4f;
+        var p = (age - ReadyFillTime) / ReadySwooshTime;
         if (p <= 0f || p >= 1f)
             return;
         var env = Mathf.Sin(Mathf.PI * p);
@@ -341,7 +341,7 @@ internal static partial class BrowserUi
     // and turns from white to green.
     private static void ReadyWord(float x, float cy, float rw, int size, float age, float fade)
     {
-        var p = (age - ReadyPopAt) / 0.3f;
+        var p = (age - ReadyPopAt) / ReadyPopTime;
         if (p < 0f)
             return;
         if (p >= 1f)

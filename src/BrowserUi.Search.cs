@@ -224,15 +224,15 @@ namespace V2T
         {
             switch (kind)
             {
-                case 0:                                    // one region
+                case HitRegion:                            // one region
                     if (!Filter.HiddenRegions.Remove(code)) Filter.HiddenRegions.Add(code);
                     break;
-                case 1:                                    // a whole continent
+                case HitContinent:                         // a whole continent
                     BrowserModel.ToggleContinent(Filter, BrowserModel.Continents[index].Item2);
                     break;
-                case 2: Filter.HiddenRegions.Clear(); break;                                // All
-                case 3: foreach (string c in BrowserModel.MenuRegions()) Filter.HiddenRegions.Add(c); break; // None
-                case 4: BrowserModel.KeepGoodPing(Filter, RegionPing.Get); break;           // Good ping only
+                case HitAll: Filter.HiddenRegions.Clear(); break;                           // All
+                case HitNone: foreach (string c in BrowserModel.MenuRegions()) Filter.HiddenRegions.Add(c); break; // None
+                case HitGoodPing: BrowserModel.KeepGoodPing(Filter, RegionPing.Get); break; // Good ping only
             }
             _scroll = 0;
             Arrange(false);
@@ -324,7 +324,7 @@ namespace V2T
                     TextAt(groupRect.xMax - 10f * _s - Width(tail, Small, false), hmy, tail, Small, Grey, 1f, false);
                     Fill(new Rect(groupRect.x + 10f * _s, head.yMax - 1f,
                                   groupRect.width - 20f * _s, Mathf.Max(1f, _s)), Green, 0.18f);
-                    _menuHits.Add((head, 1, gi, null));
+                    _menuHits.Add((head, HitContinent, gi, null));
 
                     float ry = head.yMax + 3f * _s;
                     for (int i = 0; i < codes.Length; i++)
@@ -357,7 +357,7 @@ namespace V2T
                         counts.TryGetValue(c, out int count);
                         string cnt = count > 0 ? count.ToString() : "–";
                         TextAt(groupRect.xMax - 10f * _s - Width(cnt, Small, false), cy, cnt, Small, Grey, 1f, false);
-                        _menuHits.Add((rowr, 0, gi, c));
+                        _menuHits.Add((rowr, HitRegion, gi, c));
                     }
                 }
                 yy += rowHeight[row] + dotGap;
@@ -369,9 +369,9 @@ namespace V2T
             float btnH = Mathf.Round(24f * _s);
             Fill(new Rect(r.x + lineH, barY - dotGap / 2f,
                           r.width - lineH * 2f, Mathf.Max(1f, _s)), Green, 0.15f);
-            float bx1 = MenuButton(left, barY, btnH, "All", 2, m);
-            float bx2 = MenuButton(bx1, barY, btnH, "None", 3, m);
-            MenuButton(bx2, barY, btnH, "Good ping only", 4, m);
+            float bx1 = MenuButton(left, barY, btnH, "All", HitAll, m);
+            float bx2 = MenuButton(bx1, barY, btnH, "None", HitNone, m);
+            MenuButton(bx2, barY, btnH, "Good ping only", HitGoodPing, m);
         }
 
         // one of the three controls at the foot of the panel
