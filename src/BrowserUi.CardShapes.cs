@@ -55,7 +55,7 @@ internal static partial class BrowserUi
     {
         var slot = new Rect(r.x, r.y, block, Mathf.Round(r.height / 2f));
         var text = level > 0 ? level.ToString() : "?";
-        var size = Math.Max(8, Mathf.RoundToInt(LiveBarH * k));
+        var size = Math.Max(8, Mathf.RoundToInt(14f * k));
 
         // A soft dark halo from four diagonal taps, then a tighter eight-way outline.
         var o = Math.Max(1f, Mathf.Round(k));
@@ -100,7 +100,7 @@ internal static partial class BrowserUi
                           Mathf.Round(cy - bh / 2f),
                           w, bh);
         Round(rr, col, 0.2f * fade, R(6f, k));
-        RoundLine2(rr, col, GlowDown * fade, R(6f, k));
+        RoundLine2(rr, col, 0.8f * fade, R(6f, k));
         Icon(new Rect(rr.x + 6f * k, Mathf.Round(cy - gl / 2f), gl, gl), mine ? IcSpk : IcSpkOff, col, fade);
         TextAt(rr.x + 6f * k + gl + 4f * k, cy, label, small, col, fade, true);
         // The click zone reaches a little past the pill.
@@ -111,7 +111,7 @@ internal static partial class BrowserUi
     // Red microphone crossed out to hide voice/mic state.
     private static float MicOffMark(float end, float cy, float k, float fade)
     {
-        var g = Mathf.Round(LiveBarH * k);
+        var g = Mathf.Round(14f * k);
         Icon(new Rect(Mathf.Round(end - g), Mathf.Round(cy - g / 2f), g, g), IcMicOff, HudRed, fade);
         return end - g - 6f * k;
     }
@@ -119,7 +119,7 @@ internal static partial class BrowserUi
     // Red headphones crossed out: this player has their hearing off.
     private static float HearOffMark(float end, float cy, float k, float fade)
     {
-        var g = Mathf.Round(LiveBarH * k);
+        var g = Mathf.Round(14f * k);
         Icon(new Rect(Mathf.Round(end - g), Mathf.Round(cy - g / 2f), g, g), IcPhonesOff, HudRed, fade);
         return end - g - 6f * k;
     }
@@ -143,13 +143,13 @@ internal static partial class BrowserUi
         Mathf.Round(Mathf.Round(13f * k) + Width(mine ? "Unmute" : "Mute", small, true) + 16f * k);
 
     // Shares the room on a line between a name and a station text: both fit when they can,
-    // otherwise the name keeps at least SheenIdle of the room.
+    // otherwise the name keeps at least 0.62 of the room.
     private static void SplitLine(float room, float wantName, float wantStation,
         out float nameMax, out float stationMax)
     {
         if (room <= 0f) { nameMax = 0f; stationMax = 0f; return; }
         if (wantName + wantStation <= room) { nameMax = wantName + 1f; stationMax = wantStation + 1f; return; }
-        var nm = Math.Min(wantName, Math.Max(room - wantStation, room * SheenIdle));
+        var nm = Math.Min(wantName, Math.Max(room - wantStation, room * 0.62f));
         nameMax = nm;
         stationMax = Math.Max(0f, room - nm);
     }
@@ -171,7 +171,7 @@ internal static partial class BrowserUi
         float myLevel, float myPeak, int fs, float fade, bool esc, Event e, Func<float, float> norm,
         Func<float, Color> zone)
     {
-        var k = fs / DetectSeconds;
+        var k = fs / 20f;
         var tag = Math.Max(9, Mathf.RoundToInt(15f * k));
         var small = Math.Max(8, Mathf.RoundToInt(11f * k));
         var col = CardColour(card);
@@ -195,9 +195,9 @@ internal static partial class BrowserUi
         var gap = 6f * k;
         var gk = (card.Host ? Mathf.Round(15f * k) + gap : 0f)
                  + (pill ? MutePillW(muted, small, k) + gap : ((card.HasReady && card.Ready ? Width("READY", readySize, true) + 8f * k : 0f) + (muted ? Mathf.Round(15f * k) + gap : 0f)
-                        + (mine && v.Value.MicOff ? Mathf.Round(LiveBarH * k) + gap : 0f)
-                        + (mine && v.Value.Muted ? Mathf.Round(LiveBarH * k) + gap : 0f)));
-        var naw = Math.Max(DetectSeconds * k, tRight - namX - gap - gk);
+                        + (mine && v.Value.MicOff ? Mathf.Round(14f * k) + gap : 0f)
+                        + (mine && v.Value.Muted ? Mathf.Round(14f * k) + gap : 0f)));
+        var naw = Math.Max(20f * k, tRight - namX - gap - gk);
         var namW = TextAt(namX, nameY, Fit(card.Name, tag, true, naw), tag, muted ? CpSub : Ink, fade, true);
         var left = namX + namW + 6f * k;
         if (card.Host)
@@ -297,7 +297,7 @@ internal static partial class BrowserUi
             {
                 var wvx = Mathf.Round(8f * k);
                 var pcol = GUI.color;
-                GUI.color = new Color(1f, 1f, 1f, GlowDown * fade);
+                GUI.color = new Color(1f, 1f, 1f, 0.8f * fade);
                 GUI.DrawTexture(new Rect(w0 - wvx, 0f, 2f * wvx, hb.height), SwooshTex());
                 GUI.color = pcol;
             }
@@ -316,7 +316,7 @@ internal static partial class BrowserUi
         if (Event.current.type != EventType.Repaint)
             return;
         var q = p < 0.5f ? 2f * p * p : 1f - 2f * (1f - p) * (1f - p);
-        var sh = Math.Max(LiveBarH * k, hb.width * 0.22f);
+        var sh = Math.Max(14f * k, hb.width * 0.22f);
         var hh = hb.height;
         var lean = 1.2f;
         var x0 = -sh - lean * hh + (hb.width + sh + lean * hh) * q;
@@ -324,7 +324,7 @@ internal static partial class BrowserUi
         var t = Mathf.Clamp01(Math.Min(cx, hb.width - cx) / (hb.width * 0.12f));
         GUI.BeginGroup(hb);
         var prev = GUI.color;
-        GUI.color = new Color(1f, 1f, 1f, PingTime * t * fade);
+        GUI.color = new Color(1f, 1f, 1f, 0.9f * t * fade);
         {
             // One DrawTexture per 1px row, each shifted by the lean: every row is an axis-aligned
             // rectangle, so the slanted sheen stays clipped to the bar.
@@ -351,9 +351,9 @@ internal static partial class BrowserUi
         }
 
         var s = p - 1f; // local clock after the pop, −1 .. 0
-        var curve = 1f + 3.4f * s * s * s + GoneEnd * s * s;
-        var scale = FadeOut + 0.65f * curve;
-        var kc = Color.Lerp(Color.white, Green, Mathf.Clamp01(p * PingEvery));
+        var curve = 1f + 3.4f * s * s * s + 2.4f * s * s;
+        var scale = 0.35f + 0.65f * curve;
+        var kc = Color.Lerp(Color.white, Green, Mathf.Clamp01(p * 1.6f));
         var prev = GUI.matrix;
         var m = Matrix4x4.identity;
         m.m00 = scale;
@@ -381,7 +381,7 @@ internal static partial class BrowserUi
         if (live)
         {
             // A muted player's meter is dimmed.
-            CardMeter(mx, my, mw, mh, norm(v!.Value.Level), norm(v!.Value.Peak), (mine ? FadeOut : 1f) * fade, zone, k);
+            CardMeter(mx, my, mw, mh, norm(v!.Value.Level), norm(v!.Value.Peak), (mine ? 0.35f : 1f) * fade, zone, k);
             MeterLed(mx, my, mw, mh, Green, fade, k);
         }
         else if (detecting)
@@ -438,7 +438,7 @@ internal static partial class BrowserUi
             var ex = Mathf.Round(x + i * (sw + g) + sw);
             var r = new Rect(sx, y, ex - sx, h);
             Fill(r, MeterOff, 0.6f * a);
-            var on = BrowserModel.Sweep(i, now, 10, PingEvery, 3f);
+            var on = BrowserModel.Sweep(i, now, 10, 1.6f, 3f);
             if (on > 0.01f) Fill(r, Green, on * a);
         }
     }
@@ -449,7 +449,7 @@ internal static partial class BrowserUi
         float myLevel, float myPeak, int fs, float fade, bool esc, Event e, Func<float, float> norm,
         Func<float, Color> zone)
     {
-        var k = fs / DetectSeconds;
+        var k = fs / 20f;
         var tag = Math.Max(9, Mathf.RoundToInt(15f * k));
         var small = Math.Max(8, Mathf.RoundToInt(11f * k));
         // While the jump charges, seated members show green and the rest red.
@@ -529,9 +529,9 @@ internal static partial class BrowserUi
         var stW = pill || stTxt.Length <= 0 ? 0f : Width(stTxt, stPx, false) + 1f;
         var gk = (card.Host ? Mathf.Round(15f * k) + gap : 0f)
                  + (card.Defeated ? Mathf.Round(15f * k) + 6 * k : 0f)
-                 + (pill ? MutePillW(muted, small, k) + gap : ((muted ? Mathf.Round(LiveBarH * k) + gap : 0f)
-                        + (mine && v.Value.MicOff ? Mathf.Round(LiveBarH * k) + gap : 0f)
-                        + (mine && v.Value.Muted ? Mathf.Round(LiveBarH * k) + gap : 0f)))
+                 + (pill ? MutePillW(muted, small, k) + gap : ((muted ? Mathf.Round(14f * k) + gap : 0f)
+                        + (mine && v.Value.MicOff ? Mathf.Round(14f * k) + gap : 0f)
+                        + (mine && v.Value.Muted ? Mathf.Round(14f * k) + gap : 0f)))
                  + (stW > 0f ? 6f * k : 0f);
         SplitLine(tRight - namX - gap - gk, Width(card.Name, tag, true), stW, out var namMax, out var stMax);
 
@@ -539,7 +539,7 @@ internal static partial class BrowserUi
         {
             var sk = Mathf.Round(15f * k);
             Icon(new Rect(Mathf.Round(namX), Mathf.Round(nameY - sk / 2f), sk, sk),
-                IcSkull, Ink, PingTime * fade);
+                IcSkull, Ink, 0.9f * fade);
             namX += sk + 6f * k;
         }
 
@@ -566,7 +566,7 @@ internal static partial class BrowserUi
 
             if (muted)
             {
-                var sg = Mathf.Round(LiveBarH * k);
+                var sg = Mathf.Round(14f * k);
                 Icon(new Rect(Mathf.Round(tRight - sg), Mathf.Round(nameY - sg / 2f), sg, sg), IcSpkOff, HudRed, fade);
                 tRight -= sg + 6f * k;
             }

@@ -15,7 +15,7 @@ namespace V2T
         {
             float rad = R(3f, k);
             GlassTrackUnder(bar, fade, rad);
-            if (c.Defeated) { RoundLine(bar, HudRed, BlockOut * fade, rad); return; }
+            if (c.Defeated) { RoundLine(bar, HudRed, 0.7f * fade, rad); return; }
             if (c.Downed)
             {
                 if (c.Reviving && c.ReviveTime > 0f) { ReviveBar(bar, c, fade, k); return; }
@@ -92,7 +92,7 @@ namespace V2T
 
         private static void GlassTrackUnder(Rect bar, float fade, float rad)
         {
-            GlassBar(bar, GlassTrack, PingTime * fade, rad);
+            GlassBar(bar, GlassTrack, 0.9f * fade, rad);
             RoundLine(bar, Color.white, 0.06f * fade, rad);
         }
 
@@ -100,9 +100,9 @@ namespace V2T
         {
             int percent = PlayerVolumes.Percent(key);
             float labelW = Mathf.Round(Width("200 %", small, true) + 8f * k);
-            Rect track = new Rect(row.x, row.y, Math.Max(DetectSeconds, row.width - labelW), row.height);
+            Rect track = new Rect(row.x, row.y, Math.Max(20f, row.width - labelW), row.height);
             float rad = R(3f, k);
-            float fillA = mine ? FadeOut : 1f;
+            float fillA = mine ? 0.35f : 1f;
             GlassTrackUnder(track, fade, rad);
             float mid = track.x + track.width / 2f;
             float at = track.x + track.width * percent / 200f;
@@ -165,7 +165,7 @@ namespace V2T
 
         private static void DrawInviteCard(Rect r, int fs, float fade, bool esc, Event e)
         {
-            float s = fs / DetectSeconds;
+            float s = fs / 20f;
             float tab = TabW(s);
             bool hover = esc && r.Contains(e.mousePosition);
             CardShape(r, hover ? new Color(0.23f, 0.3f, 0.26f) : InviteGrey, fade, s, tab);
@@ -174,7 +174,7 @@ namespace V2T
             float iconY = r.y + Mathf.Round(r.height / 2f) / 2f;
             Icon(new Rect(Mathf.Round(r.x + tab / 2f - icon / 2f), Mathf.Round(iconY - icon / 2f), icon, icon), IcPersonPlus, Ink, fade);
             Rect body = new Rect(r.x + tab + Mathf.Round(2f * s), r.y + Mathf.Round(2f * s), r.width - tab - Mathf.Round(4f * s), r.height - Mathf.Round(4f * s));
-            float keySize = Mathf.Round(DetectSeconds * s);
+            float keySize = Mathf.Round(20f * s);
             Rect keyRect = new Rect(Mathf.Round(body.x + 10f * s), Mathf.Round(body.center.y - keySize / 2f), keySize, keySize);
             Round(keyRect, KeyYellow, fade, R(4f, s));
             Text(keyRect, "I", Math.Max(8, Mathf.RoundToInt(13f * s)), CardInk, fade, true, TextAnchor.MiddleCenter);

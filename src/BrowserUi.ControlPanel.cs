@@ -22,7 +22,7 @@ internal static partial class BrowserUi
         int savedDepth = GUI.depth;
         try
         {
-            _s = Mathf.Clamp(Screen.height / 1080f, BlockOut, 2.2f);
+            _s = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
             _mono = false;
             _dim = 1f;
             Styles();
@@ -41,14 +41,14 @@ internal static partial class BrowserUi
             if (!_layoutEdit && Hud.InSession)
             {
                 float smNotch = _s;
-                _s = Mathf.Clamp(Screen.height / 1080f, BlockOut, 2.2f);
+                _s = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
                 DrawLayoutNotch(e);
                 _s = smNotch;
             }
             else _notchSince = -1f;
             if (_layoutEdit)
             {
-                _s = Mathf.Clamp(Screen.height / 1080f, BlockOut, 2.2f);
+                _s = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
                 LayoutEditInput(e);
                 LayoutEditDraw(e);
                 _cpFailures = 0;
@@ -64,16 +64,16 @@ internal static partial class BrowserUi
             _cpFailures = 0;
         }
         catch (Exception ex) { if (_cpFailures++ == 0) MelonLogger.Warning("[panel] drawing failed: " + ex); if (_cpFailures >= 3) { _cpOff = true; MelonLogger.Warning("[panel] the Control Panel is off for this session"); } }
-        finally { GUI.depth = savedDepth; _s = Mathf.Clamp(Screen.height / 1080f, BlockOut, 2.2f); }
+        finally { GUI.depth = savedDepth; _s = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f); }
     }
 
     /// <summary>The panel's flat-card body. The scale is the caller's settled _s on both paths.</summary>
     private static void CpDraw(Rect panel, Event e, bool beside)
     {
         float w = panel.width;
-        float ins = Mathf.Round(LiveBarH * _s);
-        Round(panel, Color.black, PingTime, 12);
-        RoundLine(panel, Green, FadeOut, 12);
+        float ins = Mathf.Round(14f * _s);
+        Round(panel, Color.black, 0.9f, 12);
+        RoundLine(panel, Green, 0.35f, 12);
 
         float ix = panel.x + ins;
         float iw = w - ins * 2f;
@@ -91,7 +91,7 @@ internal static partial class BrowserUi
                 Texture2D logo = Logo();
                 if (logo != null) { if (e.type == EventType.Repaint) GUI.DrawTexture(logoRect, logo); }
                 else Text(logoRect, "V2T", Small, Green, 1, true, TextAnchor.MiddleCenter);
-                if (logoRect.Contains(e.mousePosition)) RoundLine2(logoRect, Green, GlowDown, 8);
+                if (logoRect.Contains(e.mousePosition)) RoundLine2(logoRect, Green, 0.8f, 8);
                 if (GUI.Button(logoRect, GUIContent.none, _invisible)) OpenStorePages();
             }
             TextAt(logoRect.xMax + 12 * _s, logoRect.center.y - 0.6f * _s, "Control Panel", Body, Green, 1f, true);

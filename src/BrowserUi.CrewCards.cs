@@ -199,7 +199,7 @@ internal static partial class BrowserUi {
             return true;
         }
         Rect? node = ScreenRect(_ownBox.GetComponent<RectTransform>(), _ownBox);
-        _ownRectKnown = node.HasValue && node.Value.width > DetectSeconds; // off-screen / degenerate reads stay not known
+        _ownRectKnown = node.HasValue && node.Value.width > 20f; // off-screen / degenerate reads stay not known
         if (_ownRectKnown) {
             _ownRect = node.Value;
             RememberMissionHome(_ownRect);
@@ -357,7 +357,7 @@ internal static partial class BrowserUi {
     }
     // the cards: your own at your slot with the blocks under it, the others in a grid
     internal static void DrawCrewCards(int fs, VoiceHud.Speaker[] crew, bool tx, float myLevel, float myPeak, float fade, System.Func<float, float> norm, System.Func<float, Color> zone, float topX, float topY, bool chatOpen) {
-        _s = Mathf.Clamp(Screen.height / 1080f, BlockOut, 2.2f);
+        _s = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
         _mono = false;
         _dim = 1;
         Styles();
@@ -373,12 +373,12 @@ internal static partial class BrowserUi {
         }
         bool mine = MeCardUp;
         bool inCol = (_mission && _ownWanted) | mine;
-        int px = System.Math.Max(8, Mathf.RoundToInt(DetectSeconds * ownH / 58f));
+        int px = System.Math.Max(8, Mathf.RoundToInt(20f * ownH / 58f));
         int smallPx = System.Math.Max(8, Mathf.RoundToInt(px * 0.88f));
-        float magY = px / DetectSeconds;
-        float magH = smallPx / DetectSeconds;
+        float magY = px / 20f;
+        float magH = smallPx / 20f;
         float gap = Mathf.Round(4 * magY);
-        float padH = Mathf.Round(RegionPuckH * magH);
+        float padH = Mathf.Round(28f * magH);
         float lay = Mathf.Round(58 * magY);
         float laxY = Mathf.Round(310 * magY);
         Rect? own = _mission && _ownWanted && _ownRectKnown ? _ownRect : (Rect?)null;
@@ -391,7 +391,7 @@ internal static partial class BrowserUi {
             }
         }
         float cx = Mathf.Round(own.HasValue ? own.GetValueOrDefault().x : home.HasValue ? home.GetValueOrDefault().x : Screen.width * 0.035f);
-        float cy = own.HasValue ? own.Value.yMax : ((!_mission && _hangarCrewFootKnown) ? (_hangarCrewFoot + Mathf.Round(6 * _s) + padH) : (home.HasValue ? home.Value.y - Mathf.Round(8 * _s) : Screen.height * GlowDown));
+        float cy = own.HasValue ? own.Value.yMax : ((!_mission && _hangarCrewFootKnown) ? (_hangarCrewFoot + Mathf.Round(6 * _s) + padH) : (home.HasValue ? home.Value.y - Mathf.Round(8 * _s) : Screen.height * 0.8f));
         if (mine) {
             float homeX, homeY;
             if (MissionHome(out homeX, out homeY)) {
@@ -434,7 +434,7 @@ internal static partial class BrowserUi {
         _walletRect = Rect.zero;
         if (mine && _chips.Count > 0) {
             float pingScale = Prefs.PanelScale(Prefs.WalletScale);
-            int payPop = System.Math.Max(8, Mathf.RoundToInt(px * PingTime * pingScale));
+            int payPop = System.Math.Max(8, Mathf.RoundToInt(px * 0.9f * pingScale));
             float fx = Mathf.Round(laxY * pingScale);
             Rect probe = DrawWallet(0, 0, payPop, fx, fade, true); // its size first, at 0,0
             Vector2? moved = PlacedAt(Prefs.WalletX, Prefs.WalletY, probe.size);
@@ -479,8 +479,8 @@ internal static partial class BrowserUi {
                 }
                 shrink = Mathf.Max(0.55f, room / gridH);
             }
-            cardPx = System.Math.Max(8, Mathf.RoundToInt(DetectSeconds * crewH / 58f * shrink));
-            mag = cardPx / DetectSeconds;
+            cardPx = System.Math.Max(8, Mathf.RoundToInt(20f * crewH / 58f * shrink));
+            mag = cardPx / 20f;
             cellGap = Mathf.Round(6 * mag);
             cellH = Mathf.Round(58 * mag);
             cellW = Mathf.Round(310 * mag * (cols == 2 ? 0.88f : 1f));
@@ -536,7 +536,7 @@ internal static partial class BrowserUi {
         return (bub.y + 1 + barY) / 2;
     }
     private static float TabW(float k) {
-        return Mathf.Round(RegionPuckH * k);
+        return Mathf.Round(28f * k);
     }
     // a rounded corner for the card's outline, as an alpha mask - cached by radius and side
     private static Texture2D Fillet(int rad, bool top, bool left = true) {

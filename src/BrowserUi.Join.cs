@@ -168,8 +168,8 @@ namespace V2T
                 float w = Mathf.Round(Mathf.Min(560f * _s, Screen.width - 40f * _s)), h = Mathf.Round(200f * _s);
                 var box = new Rect(Mathf.Round((Screen.width - w) / 2f), Mathf.Round((Screen.height - h) / 2f), w, h);
                 Color accent = failed ? FailAmber : Green;
-                Round(box, Color.black, PingTime, LiveBarH);
-                RoundLine(box, accent, FadeOut, LiveBarH);
+                Round(box, Color.black, 0.9f, 14f);
+                RoundLine(box, accent, 0.35f, 14f);
 
                 float pad = Mathf.Round(22f * _s), x = box.x + pad, iw = w - pad * 2f;
                 string name = string.IsNullOrEmpty(j.L.Name) ? "(no name)" : j.L.Name;
@@ -403,8 +403,8 @@ namespace V2T
             float w = Mathf.Round(Mathf.Min(Screen.width - 60f * _s, 760f * _s));
             float h = Mathf.Round(Mathf.Min(Screen.height - 60f * _s, 560f * _s));
             var box = new Rect(Mathf.Round((Screen.width - w) / 2f), Mathf.Round((Screen.height - h) / 2f), w, h);
-            Round(box, Color.black, PingTime, LiveBarH);
-            RoundLine(box, Green, FadeOut, LiveBarH);
+            Round(box, Color.black, 0.9f, 14f);
+            RoundLine(box, Green, 0.35f, 14f);
             float pad = Mathf.Round(20f * _s), x = box.x + pad, iw = w - pad * 2f, y = box.y + pad;
             float now = Time.unscaledTime;
 
@@ -597,7 +597,7 @@ namespace V2T
             int top = BrowserModel.KnownTopLevel;
             var (lo, hi) = BrowserModel.LevelRange(CurLevelMin, CurLevelMax);
             float labelW = 130f * _s, h = Mathf.Round(RegionPuckH * _s);
-            float cell = Mathf.Round(20f * _s), gap = Mathf.Max(1f, Mathf.Round(3f * _s)), cellH = Mathf.Round(LiveBarH * _s);
+            float cell = Mathf.Round(20f * _s), gap = Mathf.Max(1f, Mathf.Round(3f * _s)), cellH = Mathf.Round(14f * _s);
             float tx = x + labelW;
             TextAt(x, y + h / 2f, "Levels", Small, Grey, 1f, true);
             var track = new Rect(tx, y, top * cell + (top - 1) * gap, h);

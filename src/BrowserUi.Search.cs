@@ -30,7 +30,7 @@ namespace V2T
         {
             int range = 10;
             float cell = Mathf.Round(12f * _s);
-            float cellH = Mathf.Round(LiveBarH * _s);
+            float cellH = Mathf.Round(14f * _s);
             float gap = Mathf.Max(1f, Mathf.Round(2f * _s));
             float trackW = (range + 1) * cell + range * gap;
 
@@ -43,7 +43,7 @@ namespace V2T
             Rect outline = new Rect(Mathf.Round(x), y, totalW, h);
             var m = e.mousePosition;
             // the bar's own outline, in green
-            RoundLine(outline, Green, Filter.ThreatAll ? FadeOut : PingTime, 7f);
+            RoundLine(outline, Green, Filter.ThreatAll ? 0.35f : 0.9f, 7f);
 
             float labelX = outline.x + pad;
             _threatLabel = new Rect(labelX - 4f * _s, y, label + 8f * _s, h);
@@ -52,7 +52,7 @@ namespace V2T
             // mouse only while there is something to put back)
             bool labelHot = !Filter.ThreatAll && _threatLabel.Contains(m);
             Text(new Rect(labelX, y, label + 2f, h), "Threat", Small,
-                 labelHot ? Ink : new Color(SheenIdle, 0.69f, 0.64f), 1f, false,
+                 labelHot ? Ink : new Color(0.62f, 0.69f, 0.64f), 1f, false,
                  TextAnchor.MiddleLeft);
 
             float trackX = labelX + label + g;
@@ -171,9 +171,9 @@ namespace V2T
                 Round(r, Green, _regionsOpen ? 0.22f : 0.14f, 7f);
             else if (hot)
                 Round(r, Green, 0.07f, 7f);
-            RoundLine(r, Green, lit ? 1f : FadeOut, 7f);
+            RoundLine(r, Green, lit ? 1f : 0.35f, 7f);
 
-            Color ink = lit ? Green : new Color(SheenIdle, 0.69f, 0.64f);
+            Color ink = lit ? Green : new Color(0.62f, 0.69f, 0.64f);
             Text(new Rect(r.x + 11f * _s, y, w, h), label, Small, ink, 1f, false,
                  TextAnchor.MiddleLeft);
             Rect chev = new Rect(r.xMax - 11f * _s - pad, y + (h - pad) / 2f, pad, pad);
@@ -255,7 +255,7 @@ namespace V2T
 
             // measure first, so the panel fits its longest name
             float box = Mathf.Round(RegionHeadH * _s);
-            float barH = Mathf.Round(LiveBarH * _s);
+            float barH = Mathf.Round(14f * _s);
             float pad = 8f * _s;
             float nameW = 0;
             foreach (var (title, codes) in groups)
@@ -269,7 +269,7 @@ namespace V2T
             float rowH = Mathf.Round(RegionHeadH * _s);
             float headH = Mathf.Round(30f * _s);
             float dotGap = 12f * _s;
-            float lineH = LiveBarH * _s;
+            float lineH = 14f * _s;
             float gap = 16f * _s;
 
             int cols = 3, rows = (groups.Length + cols - 1) / cols;
@@ -292,9 +292,9 @@ namespace V2T
             _regionsMenu = r;
 
             Fill(new Rect(r.x + 4f * _s, r.y + 8f * _s, r.width, r.height),
-                 Color.black, FadeOut);
-            Round(r, new Color(0.02f, 0.04f, 0.05f), 0.99f, LiveBarH);
-            RoundLine(r, Green, 0.6f, LiveBarH);
+                 Color.black, 0.35f);
+            Round(r, new Color(0.02f, 0.04f, 0.05f), 0.99f, 14f);
+            RoundLine(r, Green, 0.6f, 14f);
 
             Vector2 m = Event.current.mousePosition;
             float yy = r.y + top;
@@ -378,12 +378,12 @@ namespace V2T
         private static float MenuButton(float x, float y, float h,
                                         string label, int kind, Vector2 mouse)
         {
-            float w = Mathf.Round(Width(label, Small, false) + DetectSeconds * _s);
+            float w = Mathf.Round(Width(label, Small, false) + 20f * _s);
             Rect r = new Rect(x, y, w, h);
             bool hot = r.Contains(mouse);
             if (hot) Round(r, Green, 0.10f, 7f);
-            RoundLine(r, Green, hot ? GlowDown : 0.30f, 7f);
-            Text(r, label, Small, hot ? Green : new Color(SheenIdle, 0.69f, 0.64f),
+            RoundLine(r, Green, hot ? 0.8f : 0.30f, 7f);
+            Text(r, label, Small, hot ? Green : new Color(0.62f, 0.69f, 0.64f),
                  1f, false, TextAnchor.MiddleCenter);
             _menuHits.Add((r, kind, -1, null));
             return x + w + 8f * _s;
@@ -394,11 +394,11 @@ namespace V2T
         private static void Switch(Rect r, bool on, bool some)
         {
             float pill = r.height / 2f / _s;
-            Round(r, on || some ? Green : Empty, on ? FadeOut : (some ? 0.18f : 1f), pill);
+            Round(r, on || some ? Green : Empty, on ? 0.35f : (some ? 0.18f : 1f), pill);
             float kn = r.height - 4f * _s;
             Round(new Rect(on ? r.xMax - 2f * _s - kn : (some ? r.center.x - kn / 2f : r.x + 2f * _s),
                            r.y + 2f * _s, kn, kn),
-                  on ? Green : (some ? new Color(0.25f, 1f, 0.4f, BlockOut) : Grey), 1f, kn / 2f / _s);
+                  on ? Green : (some ? new Color(0.25f, 1f, 0.4f, 0.7f) : Grey), 1f, kn / 2f / _s);
         }
 
         // is a typing field the player is in
