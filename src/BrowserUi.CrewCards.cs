@@ -18,16 +18,16 @@ internal static partial class BrowserUi {
         string why = null;
         int hs = 0, ns = 0, ls = 0;
         try {
-            Il2CppArrayBase<Il2CppKeepsake.GUI_PlayerStatusBar_Health> hBox = Object.FindObjectsByType<Il2CppKeepsake.GUI_PlayerStatusBar_Health>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+            Il2CppArrayBase<Il2CppKeepsake.GUI_PlayerStatusBar_Health> healths = Object.FindObjectsByType<Il2CppKeepsake.GUI_PlayerStatusBar_Health>(FindObjectsInactive.Include, FindObjectsSortMode.None);
             Il2CppArrayBase<GUI_PlayerStatusBar_Name> names = Object.FindObjectsByType<GUI_PlayerStatusBar_Name>(FindObjectsInactive.Include, FindObjectsSortMode.None);
             Il2CppArrayBase<GUI_PlayerStatusBar_LocationText> locs = Object.FindObjectsByType<GUI_PlayerStatusBar_LocationText>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-            hs = hBox?.Length ?? 0;
+            hs = healths?.Length ?? 0;
             ns = names?.Length ?? 0;
             ls = locs?.Length ?? 0;
             Il2CppKeepsake.GUI_PlayerStatusBar_Health health = null;
             for (int hi = 0; hi < hs && health == null; hi++) {
-                if (hBox[hi] != null && Shown(hBox[hi].gameObject)) {
-                    health = hBox[hi];
+                if (healths[hi] != null && Shown(healths[hi].gameObject)) {
+                    health = healths[hi];
                 }
             }
             if (health == null) {
@@ -379,8 +379,8 @@ internal static partial class BrowserUi {
         float magH = smallPx / 20f;
         float gap = Mathf.Round(4 * magY);
         float padH = Mathf.Round(28f * magH);
-        float lay = Mathf.Round(58 * magY);
-        float laxY = Mathf.Round(310 * magY);
+        float cardH = Mathf.Round(58 * magY);
+        float cardW = Mathf.Round(310 * magY);
         Rect? own = _mission && _ownWanted && _ownRectKnown ? _ownRect : (Rect?)null;
         Rect? home = null;
         if (!inCol) {
@@ -403,43 +403,43 @@ internal static partial class BrowserUi {
             }
         }
         cy = System.Math.Min(cy, Screen.height - Mathf.Round(34 * _s));
-        float col = (inCol ? lay + gap : 0) + padH;
-        Vector2? place = PlacedAt(Prefs.OwnCardX, Prefs.OwnCardY, new Vector2(System.Math.Max(inCol ? laxY : 0, _ownBlockRect.width), col));
+        float col = (inCol ? cardH + gap : 0) + padH;
+        Vector2? place = PlacedAt(Prefs.OwnCardX, Prefs.OwnCardY, new Vector2(System.Math.Max(inCol ? cardW : 0, _ownBlockRect.width), col));
         if (place.HasValue) {
             cx = place.Value.x;
             cy = place.Value.y + col;
         }
-        float blocks = Mathf.Round(cy - (inCol ? lay + gap : 0) - padH); // its top edge
+        float blocks = Mathf.Round(cy - (inCol ? cardH + gap : 0) - padH); // its top edge
         float bubbleY = blocks;
         float bubble = 0;
         float writeGap = Mathf.Round(6 * magY);
         if (inCol) {
             if (mine) {
-                DrawHangarMeCard(new Rect(cx, blocks, laxY, lay), px, fade, tx, myLevel, myPeak, norm, zone);
-                bubble = DrawReadyBlock(cx + laxY + writeGap, blocks, lay, fade, magY);
+                DrawHangarMeCard(new Rect(cx, blocks, cardW, cardH), px, fade, tx, myLevel, myPeak, norm, zone);
+                bubble = DrawReadyBlock(cx + cardW + writeGap, blocks, cardH, fade, magY);
             } else {
-                DrawMissionCard(new Rect(cx, blocks, laxY, lay), _ownCard, crew, tx, myLevel, myPeak, px, fade, live, ev, norm, zone);
+                DrawMissionCard(new Rect(cx, blocks, cardW, cardH), _ownCard, crew, tx, myLevel, myPeak, px, fade, live, ev, norm, zone);
             }
-            blocks += lay + gap;
+            blocks += cardH + gap;
         }
         float buttonsEnd;
         if (inCol) {
             float row = TabW(magY);
-            buttonsEnd = CommsButtons(cx + row, blocks + padH / 2f, smallPx, fade, live, ev, laxY - row);
+            buttonsEnd = CommsButtons(cx + row, blocks + padH / 2f, smallPx, fade, live, ev, cardW - row);
         } else {
             buttonsEnd = CommsButtons(cx, blocks + padH / 2f, smallPx, fade, live, ev, 0f);
         }
-        float outerEdge = inCol ? laxY + (bubble > 0 ? writeGap + bubble : 0) : 0;
+        float outerEdge = inCol ? cardW + (bubble > 0 ? writeGap + bubble : 0) : 0;
         _ownBlockRect = new Rect(cx, bubbleY, System.Math.Max(outerEdge, buttonsEnd - cx), col);
         _walletRect = Rect.zero;
         if (mine && _chips.Count > 0) {
-            float pingScale = Prefs.PanelScale(Prefs.WalletScale);
-            int payPop = System.Math.Max(8, Mathf.RoundToInt(px * 0.9f * pingScale));
-            float fx = Mathf.Round(laxY * pingScale);
-            Rect probe = DrawWallet(0, 0, payPop, fx, fade, true); // its size first, at 0,0
+            float walletScale = Prefs.PanelScale(Prefs.WalletScale);
+            int walletPx = System.Math.Max(8, Mathf.RoundToInt(px * 0.9f * walletScale));
+            float walletW = Mathf.Round(cardW * walletScale);
+            Rect probe = DrawWallet(0, 0, walletPx, walletW, fade, true); // its size first, at 0,0
             Vector2? moved = PlacedAt(Prefs.WalletX, Prefs.WalletY, probe.size);
             Vector2 at = moved.HasValue ? moved.GetValueOrDefault() : new Vector2(cx, bubbleY - Mathf.Round(8 * _s) - probe.height);
-            _walletRect = DrawWallet(at.x, at.y, payPop, fx, fade, false);
+            _walletRect = DrawWallet(at.x, at.y, walletPx, walletW, fade, false);
             if (!moved.HasValue) {
                 bubbleY = System.Math.Min(bubbleY, _walletRect.y);
             }
@@ -455,7 +455,7 @@ internal static partial class BrowserUi {
         if (count == 0) {
             return;
         }
-        bool replyAside = Prefs.CrewGridX != null && Prefs.CrewGridX.Value >= 0f && Prefs.CrewGridY.Value >= 0f;
+        bool gridPlaced = Prefs.CrewGridX != null && Prefs.CrewGridX.Value >= 0f && Prefs.CrewGridY.Value >= 0f;
         int cols = cards.Count >= 4 ? 2 : 1;
         int rows = (count + cols - 1) / cols;
         float bottomY = System.Math.Min(Screen.height * 0.75f, bubbleY - Mathf.Round(12 * _s));
@@ -463,7 +463,7 @@ internal static partial class BrowserUi {
         if (ChatBridge.TryInputFieldRect(out input) && input.y > topY) {
             bottomY = System.Math.Min(bottomY, input.y - System.Math.Max(fs * 6f, Screen.height * 0.1f));
         }
-        if (replyAside) {
+        if (gridPlaced) {
             topY = Mathf.Clamp01(Prefs.CrewGridY.Value) * Screen.height;
             bottomY = Screen.height - Mathf.Round(8 * _s);
         }
@@ -492,11 +492,11 @@ internal static partial class BrowserUi {
             topX = user.Value.x; // where the drag left it
             topY = user.Value.y;
         }
-        float gapX = Mathf.Round(topX);
-        float need = Mathf.Round(topY);
+        float gridX = Mathf.Round(topX);
+        float gridY = Mathf.Round(topY);
         int nth = 0;
         foreach (CrewCard c in cards) {
-            Rect node = new Rect(gapX + nth % cols * (cellW + cellGap), need + nth / cols * (cellH + cellGap), cellW, cellH);
+            Rect node = new Rect(gridX + nth % cols * (cellW + cellGap), gridY + nth / cols * (cellH + cellGap), cellW, cellH);
             if (_mission) {
                 DrawMissionCard(node, c, crew, tx, myLevel, myPeak, cardPx, fade, live, ev, norm, zone);
             } else {
@@ -505,9 +505,9 @@ internal static partial class BrowserUi {
             nth++;
         }
         if (wantInvite) {
-            DrawInviteCard(new Rect(gapX + nth % cols * (cellW + cellGap), need + nth / cols * (cellH + cellGap), cellW, cellH), cardPx, fade, live, ev);
+            DrawInviteCard(new Rect(gridX + nth % cols * (cellW + cellGap), gridY + nth / cols * (cellH + cellGap), cellW, cellH), cardPx, fade, live, ev);
         }
-        _crewTopRect = new Rect(gapX, need, gridW, gridH);
+        _crewTopRect = new Rect(gridX, gridY, gridW, gridH);
     }
     // a card's body colour
     private static Color CardColour(CrewCard c) {
@@ -547,17 +547,17 @@ internal static partial class BrowserUi {
         }
         int s = rad + 1;
         tex = NewTex(s, s);
-        Color32[] palette = new Color32[s * s];
+        Color32[] pixels = new Color32[s * s];
         for (int row = 0; row < s; row++) {
             for (int col = 0; col < s; col++) {
-                float gone = left ? System.Math.Max(rad - (col + 0.5f), 0) : System.Math.Max(col + 0.5f - (s - rad), 0);
-                float across = top ? System.Math.Max(rad - (row + 0.5f), 0) : System.Math.Max(row + 0.5f - (s - rad), 0);
-                float drift = Mathf.Sqrt(gone * gone + across * across) - rad;
-                byte alpha = (byte)Mathf.RoundToInt(Mathf.Clamp01(0.5f + drift) * 255);
-                palette[(s - 1 - row) * s + col] = new Color32(255, 255, 255, alpha);
+                float dx = left ? System.Math.Max(rad - (col + 0.5f), 0) : System.Math.Max(col + 0.5f - (s - rad), 0);
+                float dy = top ? System.Math.Max(rad - (row + 0.5f), 0) : System.Math.Max(row + 0.5f - (s - rad), 0);
+                float dist = Mathf.Sqrt(dx * dx + dy * dy) - rad;
+                byte alpha = (byte)Mathf.RoundToInt(Mathf.Clamp01(0.5f + dist) * 255);
+                pixels[(s - 1 - row) * s + col] = new Color32(255, 255, 255, alpha);
             }
         }
-        tex.SetPixels32(palette);
+        tex.SetPixels32(pixels);
         tex.Apply(false, false);
         _fillets[k] = tex;
         return tex;
