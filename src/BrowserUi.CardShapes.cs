@@ -89,10 +89,10 @@ internal static partial class BrowserUi
     // A hover pill on the name line that toggles this player's mute: red "Mute" while audible,
     // green "Unmute" once muted.
     private static void CardMuteButton(Rect r, float end, float cy,
-        bool mine, string key, string name, int small, float k, float fade)
+        bool muted, string key, string name, int small, float k, float fade)
     {
-        var label = mine ? "Unmute" : "Mute";
-        var col = mine ? Green : HudRed;
+        var label = muted ? "Unmute" : "Mute";
+        var col = muted ? Green : HudRed;
         var gl = Mathf.Round(13f * k);     // speaker sized to the name line, as the link icons are
         var bh = Mathf.Round(20f * k);
         var w = Mathf.Round(gl + Width(label, small, true) + 16f * k);
@@ -101,7 +101,7 @@ internal static partial class BrowserUi
                           w, bh);
         Round(rr, col, 0.2f * fade, R(6f, k));
         RoundLine2(rr, col, 0.8f * fade, R(6f, k));
-        Icon(new Rect(rr.x + 6f * k, Mathf.Round(cy - gl / 2f), gl, gl), mine ? IcSpk : IcSpkOff, col, fade);
+        Icon(new Rect(rr.x + 6f * k, Mathf.Round(cy - gl / 2f), gl, gl), muted ? IcSpk : IcSpkOff, col, fade);
         TextAt(rr.x + 6f * k + gl + 4f * k, cy, label, small, col, fade, true);
         // The click zone reaches a little past the pill.
         if (GUI.Button(new Rect(rr.x - 4f * k, rr.y - 4f * k, rr.width + 8f * k, rr.height + 8f * k), GUIContent.none, _invisible))
@@ -139,8 +139,8 @@ internal static partial class BrowserUi
         Mathf.Round(Width(text, small, true) + 12f * k) + 5f * k;
 
     // The mute pill's width, reserved on the name line while the pill shows.
-    private static float MutePillW(bool mine, int small, float k) =>
-        Mathf.Round(Mathf.Round(13f * k) + Width(mine ? "Unmute" : "Mute", small, true) + 16f * k);
+    private static float MutePillW(bool muted, int small, float k) =>
+        Mathf.Round(Mathf.Round(13f * k) + Width(muted ? "Unmute" : "Mute", small, true) + 16f * k);
 
     // Shares the room on a line between a name and a station text: both fit when they can,
     // otherwise the name keeps at least 0.62 of the room.
@@ -193,12 +193,12 @@ internal static partial class BrowserUi
         var tRight = tr.xMax - Mathf.Round(8f * k);
         var readySize = Math.Max(10, Mathf.RoundToInt(16f * k));
         var gap = 6f * k;
-        var gk = (card.Host ? Mathf.Round(15f * k) + gap : 0f)
+        var marksW = (card.Host ? Mathf.Round(15f * k) + gap : 0f)
                  + (pill ? MutePillW(muted, small, k) + gap : ((card.HasReady && card.Ready ? Width("READY", readySize, true) + 8f * k : 0f) + (muted ? Mathf.Round(15f * k) + gap : 0f)
                         + (mine && v.Value.MicOff ? Mathf.Round(14f * k) + gap : 0f)
                         + (mine && v.Value.Muted ? Mathf.Round(14f * k) + gap : 0f)));
-        var naw = Math.Max(20f * k, tRight - namX - gap - gk);
-        var namW = TextAt(namX, nameY, Fit(card.Name, tag, true, naw), tag, muted ? CpSub : Ink, fade, true);
+        var nameMax = Math.Max(20f * k, tRight - namX - gap - marksW);
+        var namW = TextAt(namX, nameY, Fit(card.Name, tag, true, nameMax), tag, muted ? CpSub : Ink, fade, true);
         var left = namX + namW + 6f * k;
         if (card.Host)
         {
@@ -374,14 +374,14 @@ internal static partial class BrowserUi
         return v.Value.State == VoiceHud.Link.Connecting;
     }
 
-    private static void CardVoiceLine(float mx, float my, float mw, float mh, VoiceHud.Speaker? v, bool live, bool mine,
+    private static void CardVoiceLine(float mx, float my, float mw, float mh, VoiceHud.Speaker? v, bool live, bool muted,
         bool detecting, int small, float k, float fade, Func<float, float> norm, Func<float, Color> zone, string who)
     {
         if (live || detecting) _noV2tAt.Remove(who ?? "");
         if (live)
         {
             // A muted player's meter is dimmed.
-            CardMeter(mx, my, mw, mh, norm(v!.Value.Level), norm(v!.Value.Peak), (mine ? 0.35f : 1f) * fade, zone, k);
+            CardMeter(mx, my, mw, mh, norm(v!.Value.Level), norm(v!.Value.Peak), (muted ? 0.35f : 1f) * fade, zone, k);
             MeterLed(mx, my, mw, mh, Green, fade, k);
         }
         else if (detecting)
@@ -527,13 +527,13 @@ internal static partial class BrowserUi
         var stPx = Math.Max(9, Mathf.RoundToInt(13f * k));
         var gap = 6f * k;
         var stW = pill || stTxt.Length <= 0 ? 0f : Width(stTxt, stPx, false) + 1f;
-        var gk = (card.Host ? Mathf.Round(15f * k) + gap : 0f)
+        var marksW = (card.Host ? Mathf.Round(15f * k) + gap : 0f)
                  + (card.Defeated ? Mathf.Round(15f * k) + 6 * k : 0f)
                  + (pill ? MutePillW(muted, small, k) + gap : ((muted ? Mathf.Round(14f * k) + gap : 0f)
                         + (mine && v.Value.MicOff ? Mathf.Round(14f * k) + gap : 0f)
                         + (mine && v.Value.Muted ? Mathf.Round(14f * k) + gap : 0f)))
                  + (stW > 0f ? 6f * k : 0f);
-        SplitLine(tRight - namX - gap - gk, Width(card.Name, tag, true), stW, out var namMax, out var stMax);
+        SplitLine(tRight - namX - gap - marksW, Width(card.Name, tag, true), stW, out var namMax, out var stMax);
 
         if (card.Defeated)
         {

@@ -96,13 +96,13 @@ namespace V2T
             RoundLine(bar, Color.white, 0.06f * fade, rad);
         }
 
-        private static void VolumeSlider(Rect row, string key, string name, bool mine, int small, float k, float fade, Event e)
+        private static void VolumeSlider(Rect row, string key, string name, bool muted, int small, float k, float fade, Event e)
         {
             int percent = PlayerVolumes.Percent(key);
             float labelW = Mathf.Round(Width("200 %", small, true) + 8f * k);
             Rect track = new Rect(row.x, row.y, Math.Max(20f, row.width - labelW), row.height);
             float rad = R(3f, k);
-            float fillA = mine ? 0.35f : 1f;
+            float fillA = muted ? 0.35f : 1f;
             GlassTrackUnder(track, fade, rad);
             float mid = track.x + track.width / 2f;
             float at = track.x + track.width * percent / 200f;
@@ -116,8 +116,8 @@ namespace V2T
             Fill(new Rect(Mathf.Round(mid - lineW / 2f), track.y - Mathf.Round(2f * k), lineW, track.height + Mathf.Round(4f * k)), Ink, 0.6f * fade);
             float knob = Mathf.Round(track.height + 6f * k);
             Round(new Rect(Mathf.Round(at - knob / 2f), Mathf.Round(track.center.y - knob / 2f), knob, knob), Ink, fillA * fade, R(knob / 2f / k, k));
-            string label = mine ? "Muted" : percent.ToString() + " %";
-            TextAt(track.xMax + 8f * k, track.center.y, label, small, mine ? HudRed : percent > 100 ? HealthAmber : Ink, fade, true);
+            string label = muted ? "Muted" : percent.ToString() + " %";
+            TextAt(track.xMax + 8f * k, track.center.y, label, small, muted ? HudRed : percent > 100 ? HealthAmber : Ink, fade, true);
             Rect hit = new Rect(track.x - 6f * k, track.y - 8f * k, track.width + 12f * k, track.height + 16f * k);
             bool dragging = _volDragKey != null && string.Equals(_volDragKey, key, StringComparison.OrdinalIgnoreCase);
             if (e.type == EventType.MouseDown && e.button == 0 && hit.Contains(e.mousePosition))

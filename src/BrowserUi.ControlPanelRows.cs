@@ -532,19 +532,19 @@ internal static partial class BrowserUi
         {
             string id = m.id, name = (m.name ?? "").Trim();
             if (name.Length == 0) name = "?";
-            bool hasReady = ready.TryGetValue(name, out var yes) && yes;
-            NoteReady(name, hasReady);
+            bool isReady = ready.TryGetValue(name, out var yes) && yes;
+            NoteReady(name, isReady);
             bool you = own != null ? string.Equals(id, own, StringComparison.OrdinalIgnoreCase)
                                    : string.Equals(name, ownName, StringComparison.OrdinalIgnoreCase);
             PlayerLevels.TryGet(name, out int level);
-            bool mrHas = ready.TryGetValue(name, out bool mrReady);
+            bool hasMark = ready.TryGetValue(name, out bool markReady);
             var card = new CrewCard
             {
                 Id = id, Name = name, Level = level, You = you,
                 Host = host != null && string.Equals(id, host, StringComparison.OrdinalIgnoreCase),
-                HasReady = mrHas, Ready = mrReady
+                HasReady = hasMark, Ready = markReady
             };
-            if (you) { _meHasReady = mrHas; _meReady = mrReady; } else _cards.Add(card);
+            if (you) { _meHasReady = hasMark; _meReady = markReady; } else _cards.Add(card);
         }
         var who = new StringBuilder("hangar: ");
         foreach (var c in _cards) who.Append(c.Name).Append(" lv").Append(c.Level)

@@ -78,11 +78,11 @@ namespace V2T
                 }
             }
 
-            string range2 = Filter.ThreatAll ? "Any"
+            string rangeText = Filter.ThreatAll ? "Any"
                            : (Filter.ThreatMin == Filter.ThreatMax
                                  ? Filter.ThreatMin.ToString()
                                  : $"{Filter.ThreatMin}–{Filter.ThreatMax}");
-            TextAt(trackX + trackW + g, y + h / 2f, range2, Small,
+            TextAt(trackX + trackW + g, y + h / 2f, rangeText, Small,
                    Filter.ThreatAll ? Grey : Ink, 1f, true);
 
             if (e.type == EventType.MouseDown && e.button == 0)
