@@ -183,8 +183,8 @@ internal static partial class BrowserUi
         var namY = Mathf.Round(tr.y + 25f * k);
 
         var v = card.You ? null : VoiceOf(card, crew); // your own detail line is the meters below it
-        var mine = v is { State: VoiceHud.Link.Live } && !string.IsNullOrEmpty(v.Value.Key);
-        var key = mine ? v.Value.Key : null;
+        var live = v is { State: VoiceHud.Link.Live } && !string.IsNullOrEmpty(v.Value.Key);
+        var key = live ? v.Value.Key : null;
         var muted = key != null && PlayerMutes.IsMuted(key);
         var pill = esc && key != null && r.Contains(e.mousePosition); // hovering the card shows the mute pill
 
@@ -195,8 +195,8 @@ internal static partial class BrowserUi
         var gap = 6f * k;
         var marksW = (card.Host ? Mathf.Round(15f * k) + gap : 0f)
                  + (pill ? MutePillW(muted, small, k) + gap : ((card.HasReady && card.Ready ? Width("READY", readySize, true) + 8f * k : 0f) + (muted ? Mathf.Round(15f * k) + gap : 0f)
-                        + (mine && v.Value.MicOff ? Mathf.Round(14f * k) + gap : 0f)
-                        + (mine && v.Value.Muted ? Mathf.Round(14f * k) + gap : 0f)));
+                        + (live && v.Value.MicOff ? Mathf.Round(14f * k) + gap : 0f)
+                        + (live && v.Value.Muted ? Mathf.Round(14f * k) + gap : 0f)));
         var nameMax = Math.Max(20f * k, tRight - namX - gap - marksW);
         var namW = TextAt(namX, nameY, Fit(card.Name, tag, true, nameMax), tag, muted ? CpSub : Ink, fade, true);
         var left = namX + namW + 6f * k;
@@ -225,9 +225,9 @@ internal static partial class BrowserUi
                 tRight -= sg + 6f * k;
             }
 
-            if (mine && v.Value.MicOff)
+            if (live && v.Value.MicOff)
                 tRight = MicOffMark(tRight, nameY, k, fade);
-            if (mine && v.Value.Muted)
+            if (live && v.Value.Muted)
                 tRight = HearOffMark(tRight, nameY, k, fade);
         }
 
@@ -251,7 +251,7 @@ internal static partial class BrowserUi
             MeterLed(hmx, my, hmw, mh, Green, fade, k);
         }
         else
-            CardVoiceLine(hmx, my, hmw, mh, v, mine, muted, Detecting(card, v), small, k, fade, norm, zone, card.Name);
+            CardVoiceLine(hmx, my, hmw, mh, v, live, muted, Detecting(card, v), small, k, fade, norm, zone, card.Name);
     }
 
     // The READY flourish texture: a horizontal highlight, bright in the centre and transparent at
@@ -511,8 +511,8 @@ internal static partial class BrowserUi
             Round(tr, HealthGreen, (0.06f + 0.12f * rf) * (0.6f + 0.4f * heal) * fade, R(7f, k));
 
         var v = card.You ? null : VoiceOf(card, crew);
-        var mine = v is { State: VoiceHud.Link.Live } && !string.IsNullOrEmpty(v.Value.Key);
-        var key = mine ? v.Value.Key : null;
+        var live = v is { State: VoiceHud.Link.Live } && !string.IsNullOrEmpty(v.Value.Key);
+        var key = live ? v.Value.Key : null;
         var muted = key != null && PlayerMutes.IsMuted(key);
         var pill = esc && key != null && r.Contains(e.mousePosition);
 
@@ -530,8 +530,8 @@ internal static partial class BrowserUi
         var marksW = (card.Host ? Mathf.Round(15f * k) + gap : 0f)
                  + (card.Defeated ? Mathf.Round(15f * k) + 6 * k : 0f)
                  + (pill ? MutePillW(muted, small, k) + gap : ((muted ? Mathf.Round(14f * k) + gap : 0f)
-                        + (mine && v.Value.MicOff ? Mathf.Round(14f * k) + gap : 0f)
-                        + (mine && v.Value.Muted ? Mathf.Round(14f * k) + gap : 0f)))
+                        + (live && v.Value.MicOff ? Mathf.Round(14f * k) + gap : 0f)
+                        + (live && v.Value.Muted ? Mathf.Round(14f * k) + gap : 0f)))
                  + (stW > 0f ? 6f * k : 0f);
         SplitLine(tRight - namX - gap - marksW, Width(card.Name, tag, true), stW, out var namMax, out var stMax);
 
@@ -571,9 +571,9 @@ internal static partial class BrowserUi
                 tRight -= sg + 6f * k;
             }
 
-            if (mine && v.Value.MicOff)
+            if (live && v.Value.MicOff)
                 tRight = MicOffMark(tRight, nameY, k, fade);
-            if (mine && v.Value.Muted)
+            if (live && v.Value.Muted)
                 tRight = HearOffMark(tRight, nameY, k, fade);
         }
 
@@ -594,6 +594,6 @@ internal static partial class BrowserUi
             MeterLed(mx, my, mw, mh, Green, fade, k);
         }
         else
-            CardVoiceLine(mx, my, mw, mh, v, mine, muted, Detecting(card, v), small, k, fade, norm, zone, card.Name);
+            CardVoiceLine(mx, my, mw, mh, v, live, muted, Detecting(card, v), small, k, fade, norm, zone, card.Name);
     }
 }

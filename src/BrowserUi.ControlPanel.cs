@@ -40,10 +40,10 @@ internal static partial class BrowserUi
             // The layout notch, at the menu's scale.
             if (!_layoutEdit && Hud.InSession)
             {
-                float smNotch = _s;
+                float savedScale = _s;
                 _s = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
                 DrawLayoutNotch(e);
-                _s = smNotch;
+                _s = savedScale;
             }
             else _notchSince = -1f;
             if (_layoutEdit)
