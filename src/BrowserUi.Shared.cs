@@ -163,7 +163,7 @@ namespace V2T
 
         // ---- timers, flags and small state ----
         private static float _joinAt = -100f, _askedAt, _drawnAt = -100f, _dialogAt = -100f, _storeOpenedAt = -100f;
-        private static float _lastResultsAt, _liveEvery = 5f, _liveAskedAt, _glowDownAt = -100f;
+        private static float _lastResultsAt, _liveEvery = LiveEvery, _liveAskedAt, _glowDownAt = -100f;
         private static bool _menuArmed;
         private static float _menuSeenAt = -1f, _hangarNextAt, _leaveAt, _cardShownAt = -1f, _updateOpenedAt = -100f;
         private static float _hostReadAt = -100f, _hostActAt = -100f, _autoCheckAt = -1f, _listRetryAt = -1f, _listStartedAt, _listDoneAt;
