@@ -11,11 +11,11 @@ namespace V2T
 {
     internal static partial class BrowserUi
     {
-        private static void HealthBar(Rect bar, BrowserUi.CrewCard c, float fade, float k)
+        private static void HealthBar(Rect bar, CrewCard c, float fade, float k)
         {
             float rad = R(3f, k);
-            BrowserUi.GlassTrackUnder(bar, fade, rad);
-            if (c.Defeated) { RoundLine(bar, HudRed, BlockOut * fade, rad); return; }
+            GlassTrackUnder(bar, fade, rad);
+            if (c.Defeated) { RoundLine(bar, HudRed, 0.7f * fade, rad); return; }
             if (c.Downed)
             {
                 if (c.Reviving && c.ReviveTime > 0f) { ReviveBar(bar, c, fade, k); return; }
@@ -27,14 +27,14 @@ namespace V2T
             float shield = Mathf.Round(bar.width * Mathf.Clamp01(c.Shield / total));
             if (health + shield > bar.width) shield = bar.width - health;
             float frac = c.MaxHealth > 0f ? c.Health / c.MaxHealth : 0f;
-            BrowserUi.Glass tone = frac >= 0.5f ? BrowserUi.GlassGreen : frac >= 0.25f ? BrowserUi.GlassAmber : BrowserUi.GlassRed;
+            Glass tone = frac >= 0.5f ? GlassGreen : frac >= 0.25f ? GlassAmber : GlassRed;
             float gap = Math.Max(1f, Mathf.Round(2f * k));
-            if (health >= 1f) BrowserUi.GlassPiece(bar, 0f, health, tone, fade, rad);
+            if (health >= 1f) GlassPiece(bar, 0f, health, tone, fade, rad);
             if (shield >= 1f)
             {
                 float x0 = health >= 1f ? health + gap : 0f;
                 float x1 = Math.Min(bar.width, Math.Max(x0 + 1f, health + shield));
-                if (x1 - x0 >= 1f) BrowserUi.GlassPiece(bar, x0, x1 - x0, BrowserUi.GlassBlue, fade, rad);
+                if (x1 - x0 >= 1f) GlassPiece(bar, x0, x1 - x0, GlassBlue, fade, rad);
             }
         }
 
@@ -43,7 +43,7 @@ namespace V2T
             return new Color(((rgb >> 16) & 255) / 255f, ((rgb >> 8) & 255) / 255.0f, (rgb & 255) / 255.0f);
         }
 
-        private static void GlassBar(Rect r, BrowserUi.Glass g, float a, float rad)
+        private static void GlassBar(Rect r, Glass g, float a, float rad)
         {
             if (Event.current.type != EventType.Repaint) return;
             int height = Math.Max(2, Mathf.RoundToInt(r.height));
@@ -83,7 +83,7 @@ namespace V2T
             GUI.color = was;
         }
 
-        private static void GlassPiece(Rect bar, float x0, float w, BrowserUi.Glass g, float fade, float rad)
+        private static void GlassPiece(Rect bar, float x0, float w, Glass g, float fade, float rad)
         {
             GUI.BeginGroup(new Rect(bar.x + x0, bar.y, w, bar.height));
             GlassBar(new Rect(-x0, 0f, bar.width, bar.height), g, fade, rad);
@@ -92,17 +92,17 @@ namespace V2T
 
         private static void GlassTrackUnder(Rect bar, float fade, float rad)
         {
-            GlassBar(bar, GlassTrack, PingTime * fade, rad);
+            GlassBar(bar, GlassTrack, 0.9f * fade, rad);
             RoundLine(bar, Color.white, 0.06f * fade, rad);
         }
 
-        private static void VolumeSlider(Rect row, string key, string name, bool mine, int small, float k, float fade, Event e)
+        private static void VolumeSlider(Rect row, string key, string name, bool muted, int small, float k, float fade, Event e)
         {
             int percent = PlayerVolumes.Percent(key);
             float labelW = Mathf.Round(Width("200 %", small, true) + 8f * k);
-            Rect track = new Rect(row.x, row.y, Math.Max(DetectSeconds, row.width - labelW), row.height);
+            Rect track = new Rect(row.x, row.y, Math.Max(20f, row.width - labelW), row.height);
             float rad = R(3f, k);
-            float fillA = mine ? FadeOut : 1f;
+            float fillA = muted ? 0.35f : 1f;
             GlassTrackUnder(track, fade, rad);
             float mid = track.x + track.width / 2f;
             float at = track.x + track.width * percent / 200f;
@@ -116,8 +116,8 @@ namespace V2T
             Fill(new Rect(Mathf.Round(mid - lineW / 2f), track.y - Mathf.Round(2f * k), lineW, track.height + Mathf.Round(4f * k)), Ink, 0.6f * fade);
             float knob = Mathf.Round(track.height + 6f * k);
             Round(new Rect(Mathf.Round(at - knob / 2f), Mathf.Round(track.center.y - knob / 2f), knob, knob), Ink, fillA * fade, R(knob / 2f / k, k));
-            string label = mine ? "Muted" : percent.ToString() + " %";
-            TextAt(track.xMax + 8f * k, track.center.y, label, small, mine ? HudRed : percent > 100 ? HealthAmber : Ink, fade, true);
+            string label = muted ? "Muted" : percent.ToString() + " %";
+            TextAt(track.xMax + 8f * k, track.center.y, label, small, muted ? HudRed : percent > 100 ? HealthAmber : Ink, fade, true);
             Rect hit = new Rect(track.x - 6f * k, track.y - 8f * k, track.width + 12f * k, track.height + 16f * k);
             bool dragging = _volDragKey != null && string.Equals(_volDragKey, key, StringComparison.OrdinalIgnoreCase);
             if (e.type == EventType.MouseDown && e.button == 0 && hit.Contains(e.mousePosition))
@@ -165,7 +165,7 @@ namespace V2T
 
         private static void DrawInviteCard(Rect r, int fs, float fade, bool esc, Event e)
         {
-            float s = fs / DetectSeconds;
+            float s = fs / 20f;
             float tab = TabW(s);
             bool hover = esc && r.Contains(e.mousePosition);
             CardShape(r, hover ? new Color(0.23f, 0.3f, 0.26f) : InviteGrey, fade, s, tab);
@@ -174,7 +174,7 @@ namespace V2T
             float iconY = r.y + Mathf.Round(r.height / 2f) / 2f;
             Icon(new Rect(Mathf.Round(r.x + tab / 2f - icon / 2f), Mathf.Round(iconY - icon / 2f), icon, icon), IcPersonPlus, Ink, fade);
             Rect body = new Rect(r.x + tab + Mathf.Round(2f * s), r.y + Mathf.Round(2f * s), r.width - tab - Mathf.Round(4f * s), r.height - Mathf.Round(4f * s));
-            float keySize = Mathf.Round(DetectSeconds * s);
+            float keySize = Mathf.Round(20f * s);
             Rect keyRect = new Rect(Mathf.Round(body.x + 10f * s), Mathf.Round(body.center.y - keySize / 2f), keySize, keySize);
             Round(keyRect, KeyYellow, fade, R(4f, s));
             Text(keyRect, "I", Math.Max(8, Mathf.RoundToInt(13f * s)), CardInk, fade, true, TextAnchor.MiddleCenter);
@@ -462,7 +462,7 @@ namespace V2T
                 catch
                 {
                 }
-                BrowserUi.WalletChip chip = new BrowserUi.WalletChip
+                WalletChip chip = new WalletChip
                 {
                     Text = amount,
                     Colour = amountText.color,
@@ -480,12 +480,12 @@ namespace V2T
                 seen.Append(id.Length > 0 ? id + " " : "").Append(amount).Append(chip.Icon != null ? "" : " (no icon)").Append("; ");
             }
             bool anyIngot = false;
-            foreach (BrowserUi.WalletChip chip in _chips) anyIngot |= chip.Ingot;
+            foreach (WalletChip chip in _chips) anyIngot |= chip.Ingot;
             if (!anyIngot)
             {
                 for (int i = 1; i < _chips.Count; i++)
                 {
-                    BrowserUi.WalletChip chip = _chips[i];
+                    WalletChip chip = _chips[i];
                     chip.Ingot = true;
                     _chips[i] = chip;
                 }

@@ -18,16 +18,16 @@ internal static partial class BrowserUi {
         string why = null;
         int hs = 0, ns = 0, ls = 0;
         try {
-            Il2CppArrayBase<Il2CppKeepsake.GUI_PlayerStatusBar_Health> hBox = Object.FindObjectsByType<Il2CppKeepsake.GUI_PlayerStatusBar_Health>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+            Il2CppArrayBase<Il2CppKeepsake.GUI_PlayerStatusBar_Health> healths = Object.FindObjectsByType<Il2CppKeepsake.GUI_PlayerStatusBar_Health>(FindObjectsInactive.Include, FindObjectsSortMode.None);
             Il2CppArrayBase<GUI_PlayerStatusBar_Name> names = Object.FindObjectsByType<GUI_PlayerStatusBar_Name>(FindObjectsInactive.Include, FindObjectsSortMode.None);
             Il2CppArrayBase<GUI_PlayerStatusBar_LocationText> locs = Object.FindObjectsByType<GUI_PlayerStatusBar_LocationText>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-            hs = hBox?.Length ?? 0;
+            hs = healths?.Length ?? 0;
             ns = names?.Length ?? 0;
             ls = locs?.Length ?? 0;
             Il2CppKeepsake.GUI_PlayerStatusBar_Health health = null;
             for (int hi = 0; hi < hs && health == null; hi++) {
-                if (hBox[hi] != null && Shown(hBox[hi].gameObject)) {
-                    health = hBox[hi];
+                if (healths[hi] != null && Shown(healths[hi].gameObject)) {
+                    health = healths[hi];
                 }
             }
             if (health == null) {
@@ -90,12 +90,12 @@ internal static partial class BrowserUi {
                 if (box == null || location == null) {
                     why = "no card with a location around the health ring";
                 } else if (!CardSized(box)) {
-                    why = "\"" + ((Object)box).name + "\" is not a card (the whole HUD, or half the screen)";
+                    why = "\"" + box.name + "\" is not a card (the whole HUD, or half the screen)";
                 } else {
                     _ownHealth = health;
                     _ownName = nameLabel;
                     _ownLoc = location;
-                    _ownBox = ((Component)box).gameObject;
+                    _ownBox = box.gameObject;
                 }
             }
         } catch (System.Exception ex) {
@@ -114,7 +114,7 @@ internal static partial class BrowserUi {
                 return false;
             }
         } catch { }
-        Rect? node = ScreenRect(((Component)box).GetComponent<RectTransform>(), ((Component)box).gameObject);
+        Rect? node = ScreenRect(box.GetComponent<RectTransform>(), box.gameObject);
         return !node.HasValue || node.Value.width < Screen.width * 0.5f;
     }
     // what the chain is, once a change
@@ -122,18 +122,18 @@ internal static partial class BrowserUi {
         try {
             System.Text.StringBuilder path = new System.Text.StringBuilder();
             for (Transform t = box; t != null && path.Length < 300; t = t.parent) {
-                path.Append(((Object)t).name).Append(" < ");
+                path.Append(t.name).Append(" < ");
             }
             System.Text.StringBuilder kids = new System.Text.StringBuilder();
             {
                 int n = box.childCount;
-                int xi9 = 0;
-                for (; xi9 < n && xi9 < 14; xi9++) {
-                    Transform c = box.GetChild((xi9));
-                    kids.Append(((Object)c).name).Append(((Component)c).gameObject.activeSelf ? "" : " (off)").Append(", ");
+                int i = 0;
+                for (; i < n && i < 14; i++) {
+                    Transform c = box.GetChild(i);
+                    kids.Append(c.name).Append(c.gameObject.activeSelf ? "" : " (off)").Append(", ");
                 }
             }
-            System.String state = "your card = \"" + ((Object)box).name + "\" (path " + path + "); children: " + kids + "own group: " + (((Component)box).GetComponent<CanvasGroup>() != null ? "yes" : "no");
+            string state = "your card = \"" + box.name + "\" (path " + path + "); children: " + kids + "own group: " + (box.GetComponent<CanvasGroup>() != null ? "yes" : "no");
             if (state != _ownCardLogged) {
                 _ownCardLogged = state;
                 MelonLogger.Msg("[cards] " + state);
@@ -143,15 +143,15 @@ internal static partial class BrowserUi {
         }
     }
     private static bool ReadOwn(NetworkSessionData data) {
-        System.String me = VoicePeers.LocalKey;
-        System.String name = null;
+        string me = VoicePeers.LocalKey;
+        string name = null;
         try {
             name = _ownName?.m_PlayerName?.text;
         } catch { }
-        if (System.String.IsNullOrWhiteSpace(name) || name.Trim() == "Name") {
+        if (string.IsNullOrWhiteSpace(name) || name.Trim() == "Name") {
             name = VoiceNames.MyDisplayName(me);
         }
-        BrowserUi.CrewCard card = new BrowserUi.CrewCard {
+        CrewCard card = new CrewCard {
             You = true,
             Id = me,
             Name = (name ?? "?").Trim(),
@@ -159,21 +159,21 @@ internal static partial class BrowserUi {
         };
         PlayerLevels.TryGet(card.Name, out card.Level);
         try {
-            System.String gameId = data.m_SessionOwnerOnlineUser?.Value?.Id;
-            card.Host = gameId != null && (me != null) && System.String.Equals(gameId, me, System.StringComparison.OrdinalIgnoreCase); // the session's own owner id
+            string gameId = data.m_SessionOwnerOnlineUser?.Value?.Id;
+            card.Host = gameId != null && (me != null) && string.Equals(gameId, me, System.StringComparison.OrdinalIgnoreCase); // the session's own owner id
         } catch { }
         // where he's sitting - the game's location line
         try {
-            card.Station = BrowserUi.Sentence(_ownLoc?.m_LocationText?.text);
+            card.Station = Sentence(_ownLoc?.m_LocationText?.text);
         } catch { }
         // then the health ring's data: the magnitudes and the states
         try {
             Il2CppKeepsake.HealthComponentBlackboardData hb = _ownHealth.m_HealthBlackboardData;
             if (hb != null) {
-                card.Health = BrowserUi.RxF(hb.m_Health);
-                card.Shield = BrowserUi.RxF(hb.m_Shield);
-                card.MaxHealth = System.Math.Max(BrowserUi.NetF(hb.m_CurrentMaxHealth), card.Health);
-                card.MaxShield = System.Math.Max(BrowserUi.NetF(hb.m_CurrentMaxShield), card.Shield);
+                card.Health = RxF(hb.m_Health);
+                card.Shield = RxF(hb.m_Shield);
+                card.MaxHealth = System.Math.Max(NetF(hb.m_CurrentMaxHealth), card.Health);
+                card.MaxShield = System.Math.Max(NetF(hb.m_CurrentMaxShield), card.Shield);
                 if (card.MaxHealth <= 0) {
                     card.MaxHealth = 100;
                 }
@@ -184,30 +184,30 @@ internal static partial class BrowserUi {
             Il2Cpp.PlayerController lp = Il2Cpp.PlayerHandler.GetPlayerHandler?.localPlayerController;
             Il2CppKeepsake.PlayerCharacterBlackboardData cb = lp != null ? lp.BlackboardData : null;
             if (cb != null) {
-                card.InJumpSeat = BrowserUi.NetB(cb.m_IsInValidJumpSeat);
+                card.InJumpSeat = NetB(cb.m_IsInValidJumpSeat);
             }
             if (card.Downed && !card.Defeated) {
                 ReadBleed(lp, ref card);
             } else {
-                BrowserUi._bleedMax.Remove(card.Name);
-                BrowserUi._bleedLogged.Remove(card.Name);
+                _bleedMax.Remove(card.Name);
+                _bleedLogged.Remove(card.Name);
             }
-            BrowserUi.ReadRevive(lp, ref card);
+            ReadRevive(lp, ref card);
         } catch { }
-        BrowserUi._ownCard = card;
-        if (BrowserUi._seat && BrowserUi._ownRectKnown) {
+        _ownCard = card;
+        if (_seat && _ownRectKnown) {
             return true;
         }
-        Rect? node = BrowserUi.ScreenRect(BrowserUi._ownBox.GetComponent<RectTransform>(), BrowserUi._ownBox);
-        BrowserUi._ownRectKnown = node.HasValue && node.Value.width > BrowserUi.DetectSeconds; // off-screen / degenerate reads stay not known
-        if (BrowserUi._ownRectKnown) {
-            BrowserUi._ownRect = node.Value;
-            BrowserUi.RememberMissionHome(BrowserUi._ownRect);
+        Rect? node = ScreenRect(_ownBox.GetComponent<RectTransform>(), _ownBox);
+        _ownRectKnown = node.HasValue && node.Value.width > 20f; // off-screen / degenerate reads stay not known
+        if (_ownRectKnown) {
+            _ownRect = node.Value;
+            RememberMissionHome(_ownRect);
         }
         return true;
     }
     // an all-caps label in sentence case
-    private static System.String Sentence(System.String s) {
+    private static string Sentence(string s) {
         s = (s ?? "").Trim();
         return s.Length >= 2 && s == s.ToUpperInvariant() ? s.Substring(0, 1) + s.Substring(1).ToLowerInvariant() : s;
     }
@@ -222,8 +222,8 @@ internal static partial class BrowserUi {
     // a networked float: the variable's boxed value
     private static float NetF(NetworkReactiveProperty<float> p) {
         try {
-            Il2CppSystem.Object o = p != null ? p.Keepsake_Framework_Networking_Data_INetworkVariableBoxedValue_GetBoxedValue() : (Il2CppSystem.Object)null;
-            return o != null ? (float)o.Unbox<float>() : 0;
+            Il2CppSystem.Object o = p != null ? p.Keepsake_Framework_Networking_Data_INetworkVariableBoxedValue_GetBoxedValue() : null;
+            return o != null ? o.Unbox<float>() : 0;
         } catch {
             return 0;
         }
@@ -231,8 +231,8 @@ internal static partial class BrowserUi {
     // a networked bool, the same way
     private static bool NetB(NetworkReactiveProperty<bool> p) {
         try {
-            Il2CppSystem.Object o = p != null ? p.Keepsake_Framework_Networking_Data_INetworkVariableBoxedValue_GetBoxedValue() : (Il2CppSystem.Object)null;
-            return o != null && (bool)o.Unbox<bool>();
+            Il2CppSystem.Object o = p != null ? p.Keepsake_Framework_Networking_Data_INetworkVariableBoxedValue_GetBoxedValue() : null;
+            return o != null && o.Unbox<bool>();
         } catch {
             return false;
         }
@@ -357,7 +357,7 @@ internal static partial class BrowserUi {
     }
     // the cards: your own at your slot with the blocks under it, the others in a grid
     internal static void DrawCrewCards(int fs, VoiceHud.Speaker[] crew, bool tx, float myLevel, float myPeak, float fade, System.Func<float, float> norm, System.Func<float, Color> zone, float topX, float topY, bool chatOpen) {
-        _s = Mathf.Clamp(Screen.height / 1080f, BlockOut, 2.2f);
+        _s = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
         _mono = false;
         _dim = 1;
         Styles();
@@ -373,14 +373,14 @@ internal static partial class BrowserUi {
         }
         bool mine = MeCardUp;
         bool inCol = (_mission && _ownWanted) | mine;
-        int px = System.Math.Max(8, Mathf.RoundToInt(DetectSeconds * ownH / 58f));
+        int px = System.Math.Max(8, Mathf.RoundToInt(20f * ownH / 58f));
         int smallPx = System.Math.Max(8, Mathf.RoundToInt(px * 0.88f));
-        float magY = px / DetectSeconds;
-        float magH = smallPx / DetectSeconds;
+        float magY = px / 20f;
+        float magH = smallPx / 20f;
         float gap = Mathf.Round(4 * magY);
-        float padH = Mathf.Round(RegionPuckH * magH);
-        float lay = Mathf.Round(58 * magY);
-        float laxY = Mathf.Round(310 * magY);
+        float padH = Mathf.Round(28f * magH);
+        float cardH = Mathf.Round(58 * magY);
+        float cardW = Mathf.Round(310 * magY);
         Rect? own = _mission && _ownWanted && _ownRectKnown ? _ownRect : (Rect?)null;
         Rect? home = null;
         if (!inCol) {
@@ -391,7 +391,7 @@ internal static partial class BrowserUi {
             }
         }
         float cx = Mathf.Round(own.HasValue ? own.GetValueOrDefault().x : home.HasValue ? home.GetValueOrDefault().x : Screen.width * 0.035f);
-        float cy = own.HasValue ? own.Value.yMax : ((!_mission && _hangarCrewFootKnown) ? (_hangarCrewFoot + Mathf.Round(6 * _s) + padH) : (home.HasValue ? home.Value.y - Mathf.Round(8 * _s) : Screen.height * GlowDown));
+        float cy = own.HasValue ? own.Value.yMax : ((!_mission && _hangarCrewFootKnown) ? (_hangarCrewFoot + Mathf.Round(6 * _s) + padH) : (home.HasValue ? home.Value.y - Mathf.Round(8 * _s) : Screen.height * 0.8f));
         if (mine) {
             float homeX, homeY;
             if (MissionHome(out homeX, out homeY)) {
@@ -403,43 +403,43 @@ internal static partial class BrowserUi {
             }
         }
         cy = System.Math.Min(cy, Screen.height - Mathf.Round(34 * _s));
-        float col = (inCol ? lay + gap : 0) + padH;
-        Vector2? place = PlacedAt(Prefs.OwnCardX, Prefs.OwnCardY, new Vector2(System.Math.Max(inCol ? laxY : 0, _ownBlockRect.width), col));
+        float col = (inCol ? cardH + gap : 0) + padH;
+        Vector2? place = PlacedAt(Prefs.OwnCardX, Prefs.OwnCardY, new Vector2(System.Math.Max(inCol ? cardW : 0, _ownBlockRect.width), col));
         if (place.HasValue) {
             cx = place.Value.x;
             cy = place.Value.y + col;
         }
-        float blocks = Mathf.Round(cy - (inCol ? lay + gap : 0) - padH); // its top edge
+        float blocks = Mathf.Round(cy - (inCol ? cardH + gap : 0) - padH); // its top edge
         float bubbleY = blocks;
         float bubble = 0;
         float writeGap = Mathf.Round(6 * magY);
         if (inCol) {
             if (mine) {
-                DrawHangarMeCard(new Rect(cx, blocks, laxY, lay), px, fade, tx, myLevel, myPeak, norm, zone);
-                bubble = DrawReadyBlock(cx + laxY + writeGap, blocks, lay, fade, magY);
+                DrawHangarMeCard(new Rect(cx, blocks, cardW, cardH), px, fade, tx, myLevel, myPeak, norm, zone);
+                bubble = DrawReadyBlock(cx + cardW + writeGap, blocks, cardH, fade, magY);
             } else {
-                DrawMissionCard(new Rect(cx, blocks, laxY, lay), _ownCard, crew, tx, myLevel, myPeak, px, fade, live, ev, norm, zone);
+                DrawMissionCard(new Rect(cx, blocks, cardW, cardH), _ownCard, crew, tx, myLevel, myPeak, px, fade, live, ev, norm, zone);
             }
-            blocks += lay + gap;
+            blocks += cardH + gap;
         }
         float buttonsEnd;
         if (inCol) {
             float row = TabW(magY);
-            buttonsEnd = CommsButtons(cx + row, blocks + padH / 2f, smallPx, fade, live, ev, laxY - row);
+            buttonsEnd = CommsButtons(cx + row, blocks + padH / 2f, smallPx, fade, live, ev, cardW - row);
         } else {
             buttonsEnd = CommsButtons(cx, blocks + padH / 2f, smallPx, fade, live, ev, 0f);
         }
-        float outerEdge = inCol ? laxY + (bubble > 0 ? writeGap + bubble : 0) : 0;
+        float outerEdge = inCol ? cardW + (bubble > 0 ? writeGap + bubble : 0) : 0;
         _ownBlockRect = new Rect(cx, bubbleY, System.Math.Max(outerEdge, buttonsEnd - cx), col);
         _walletRect = Rect.zero;
         if (mine && _chips.Count > 0) {
-            float pingScale = Prefs.PanelScale(Prefs.WalletScale);
-            int payPop = System.Math.Max(8, Mathf.RoundToInt(px * PingTime * pingScale));
-            float fx = Mathf.Round(laxY * pingScale);
-            Rect probe = DrawWallet(0, 0, payPop, fx, fade, true); // its size first, at 0,0
+            float walletScale = Prefs.PanelScale(Prefs.WalletScale);
+            int walletPx = System.Math.Max(8, Mathf.RoundToInt(px * 0.9f * walletScale));
+            float walletW = Mathf.Round(cardW * walletScale);
+            Rect probe = DrawWallet(0, 0, walletPx, walletW, fade, true); // its size first, at 0,0
             Vector2? moved = PlacedAt(Prefs.WalletX, Prefs.WalletY, probe.size);
             Vector2 at = moved.HasValue ? moved.GetValueOrDefault() : new Vector2(cx, bubbleY - Mathf.Round(8 * _s) - probe.height);
-            _walletRect = DrawWallet(at.x, at.y, payPop, fx, fade, false);
+            _walletRect = DrawWallet(at.x, at.y, walletPx, walletW, fade, false);
             if (!moved.HasValue) {
                 bubbleY = System.Math.Min(bubbleY, _walletRect.y);
             }
@@ -455,7 +455,7 @@ internal static partial class BrowserUi {
         if (count == 0) {
             return;
         }
-        bool replyAside = Prefs.CrewGridX != null && Prefs.CrewGridX.Value >= 0f && Prefs.CrewGridY.Value >= 0f;
+        bool gridPlaced = Prefs.CrewGridX != null && Prefs.CrewGridX.Value >= 0f && Prefs.CrewGridY.Value >= 0f;
         int cols = cards.Count >= 4 ? 2 : 1;
         int rows = (count + cols - 1) / cols;
         float bottomY = System.Math.Min(Screen.height * 0.75f, bubbleY - Mathf.Round(12 * _s));
@@ -463,7 +463,7 @@ internal static partial class BrowserUi {
         if (ChatBridge.TryInputFieldRect(out input) && input.y > topY) {
             bottomY = System.Math.Min(bottomY, input.y - System.Math.Max(fs * 6f, Screen.height * 0.1f));
         }
-        if (replyAside) {
+        if (gridPlaced) {
             topY = Mathf.Clamp01(Prefs.CrewGridY.Value) * Screen.height;
             bottomY = Screen.height - Mathf.Round(8 * _s);
         }
@@ -479,8 +479,8 @@ internal static partial class BrowserUi {
                 }
                 shrink = Mathf.Max(0.55f, room / gridH);
             }
-            cardPx = System.Math.Max(8, Mathf.RoundToInt(DetectSeconds * crewH / 58f * shrink));
-            mag = cardPx / DetectSeconds;
+            cardPx = System.Math.Max(8, Mathf.RoundToInt(20f * crewH / 58f * shrink));
+            mag = cardPx / 20f;
             cellGap = Mathf.Round(6 * mag);
             cellH = Mathf.Round(58 * mag);
             cellW = Mathf.Round(310 * mag * (cols == 2 ? 0.88f : 1f));
@@ -492,11 +492,11 @@ internal static partial class BrowserUi {
             topX = user.Value.x; // where the drag left it
             topY = user.Value.y;
         }
-        float gapX = Mathf.Round(topX);
-        float need = Mathf.Round(topY);
+        float gridX = Mathf.Round(topX);
+        float gridY = Mathf.Round(topY);
         int nth = 0;
         foreach (CrewCard c in cards) {
-            Rect node = new Rect(gapX + nth % cols * (cellW + cellGap), need + nth / cols * (cellH + cellGap), cellW, cellH);
+            Rect node = new Rect(gridX + nth % cols * (cellW + cellGap), gridY + nth / cols * (cellH + cellGap), cellW, cellH);
             if (_mission) {
                 DrawMissionCard(node, c, crew, tx, myLevel, myPeak, cardPx, fade, live, ev, norm, zone);
             } else {
@@ -505,9 +505,9 @@ internal static partial class BrowserUi {
             nth++;
         }
         if (wantInvite) {
-            DrawInviteCard(new Rect(gapX + nth % cols * (cellW + cellGap), need + nth / cols * (cellH + cellGap), cellW, cellH), cardPx, fade, live, ev);
+            DrawInviteCard(new Rect(gridX + nth % cols * (cellW + cellGap), gridY + nth / cols * (cellH + cellGap), cellW, cellH), cardPx, fade, live, ev);
         }
-        _crewTopRect = new Rect(gapX, need, gridW, gridH);
+        _crewTopRect = new Rect(gridX, gridY, gridW, gridH);
     }
     // a card's body colour
     private static Color CardColour(CrewCard c) {
@@ -536,7 +536,7 @@ internal static partial class BrowserUi {
         return (bub.y + 1 + barY) / 2;
     }
     private static float TabW(float k) {
-        return Mathf.Round(RegionPuckH * k);
+        return Mathf.Round(28f * k);
     }
     // a rounded corner for the card's outline, as an alpha mask - cached by radius and side
     private static Texture2D Fillet(int rad, bool top, bool left = true) {
@@ -547,17 +547,17 @@ internal static partial class BrowserUi {
         }
         int s = rad + 1;
         tex = NewTex(s, s);
-        Color32[] palette = new Color32[s * s];
+        Color32[] pixels = new Color32[s * s];
         for (int row = 0; row < s; row++) {
             for (int col = 0; col < s; col++) {
-                float gone = left ? System.Math.Max(rad - (col + 0.5f), 0) : System.Math.Max(col + 0.5f - (s - rad), 0);
-                float across = top ? System.Math.Max(rad - (row + 0.5f), 0) : System.Math.Max(row + 0.5f - (s - rad), 0);
-                float drift = Mathf.Sqrt(gone * gone + across * across) - rad;
-                byte alpha = (byte)Mathf.RoundToInt(Mathf.Clamp01(0.5f + drift) * 255);
-                palette[(s - 1 - row) * s + col] = new Color32(255, 255, 255, alpha);
+                float dx = left ? System.Math.Max(rad - (col + 0.5f), 0) : System.Math.Max(col + 0.5f - (s - rad), 0);
+                float dy = top ? System.Math.Max(rad - (row + 0.5f), 0) : System.Math.Max(row + 0.5f - (s - rad), 0);
+                float dist = Mathf.Sqrt(dx * dx + dy * dy) - rad;
+                byte alpha = (byte)Mathf.RoundToInt(Mathf.Clamp01(0.5f + dist) * 255);
+                pixels[(s - 1 - row) * s + col] = new Color32(255, 255, 255, alpha);
             }
         }
-        tex.SetPixels32(palette);
+        tex.SetPixels32(pixels);
         tex.Apply(false, false);
         _fillets[k] = tex;
         return tex;
