@@ -288,8 +288,8 @@ namespace V2T
             }
             _filtersLoaded = true;
             try {
-                int min = Math.Max(0, Math.Min(10, Prefs.BrowserThreatMin.Value));
-                int max = Math.Max(0, Math.Min(10, Prefs.BrowserThreatMax.Value));
+                int min = Math.Max(0, Math.Min(BrowserModel.ThreatBlocks, Prefs.BrowserThreatMin.Value));
+                int max = Math.Max(0, Math.Min(BrowserModel.ThreatBlocks, Prefs.BrowserThreatMax.Value));
                 Filter.ThreatMin = Math.Min(min, max);
                 Filter.ThreatMax = Math.Max(min, max);
                 Filter.HiddenRegions.Clear();

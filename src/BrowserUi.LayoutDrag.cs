@@ -239,7 +239,7 @@ namespace V2T
                 for (int c = 0; c < 4; c++)
                 {
                     bool held = (_lDrag == it && _lCorner == 1 + c) || (_lDrag == LayoutItem.None && (pts[c] - m).sqrMagnitude <= 256f * _s * _s);
-                    float cs = Mathf.Round((held ? 18 : (Chats.Spec.Dockable ? 0 : 14f)) * _s);
+                    float cs = Mathf.Round((held ? 18 : 14f) * _s);
                     var cr = new Rect(Mathf.Round(pts[c].x - cs / 2f), Mathf.Round(pts[c].y - cs / 2f), cs, cs);
                     Round(cr, Ink, 1f, cs / 2f / _s); // a full round, the same on every corner
                     RoundLine2(cr, Green, 1f, cs / 2f / _s);

@@ -162,8 +162,8 @@ internal static partial class BrowserUi
         var barW = Mathf.Round(LiveBarW * _s);
         var gap = Mathf.Round(LiveBarGap * _s);
         var barH = Mathf.Round(LiveBarH * _s);
-        var radius = Mathf.Max(3f, 1.5f);
-        var glow = Mathf.Max(2f, 1.5f) * _s;
+        var radius = 3f;
+        var glow = 2f * _s;
         var left = Mathf.Round(cx - LiveBarsWidth() / 2f);
         var top = Mathf.Round(cy - barH / 2f);
         var phase = (now - _lastResultsAt - GlowDown) / (_liveEvery / 3f);

@@ -37,8 +37,6 @@ namespace V2T
             public Color MissionFrom;
         }
 
-        private static class Chats { internal static class Spec { internal const bool Dockable = false; } }
-
         // ---- scale, paint and caches ----
         private static float _s = 1f;
         private static float _dim = 1f;

@@ -185,7 +185,7 @@ namespace V2T
             float innerW = contentW - stripW - 14f * _s;
 
             top = DrawTopBar(innerX, top, innerW, e);
-            top = DrawFilters(innerX, top + cgap, innerW, e); // вторая линия фильтров
+            top = DrawFilters(innerX, top + cgap, innerW, e); // the second row: the filters
             top = Mathf.Max(top, logoTop + stripW);
             top += 12f * _s;
 
