@@ -102,7 +102,7 @@ namespace V2T
         // The answer to a peer's shared ids: the incoming ids you do not already know (never yourself
         // or the sender), in the order they came, and the ids you shared with that peer that it did
         // not send back.
-        public static (List<string> wanted, List<string> requestBack) Diff(
+        public static (List<string> added, List<string> removed) Diff(
             ICollection<string> sharedByFrom, ICollection<string> known, IEnumerable<string> incoming,
             string localKey, string fromKey)
         {
@@ -120,8 +120,8 @@ namespace V2T
                 }
             }
             var asked = wanted.Where(w => !known.Any(k => Same(k, w))).ToList();
-            var requestBack = sharedByFrom.Where(s => !wanted.Any(w => Same(w, s))).ToList();
-            return (asked, requestBack);
+            var removed = sharedByFrom.Where(s => !wanted.Any(w => Same(w, s))).ToList();
+            return (asked, removed);
         }
 
         private static bool Same(string a, string b)

@@ -142,8 +142,8 @@ namespace V2T
                 foreach (var kv in SharedBy) if (kv.Value == fromKey) direct.Add(kv.Key);
 
                 var d = Roster.Diff(direct, new List<string>(Remote.Keys), incoming, _localKey, fromKey);
-                added = d.Item1;
-                removed = d.Item2;
+                added = d.added;
+                removed = d.removed;
 
                 foreach (string gone in removed) RemoveLocked(gone, closing);
             }
@@ -231,8 +231,8 @@ namespace V2T
                 foreach (var kv in SharedBy) if (kv.Value == SessionSource) fromSession.Add(kv.Key);
 
                 var d = Roster.Diff(fromSession, new List<string>(Remote.Keys), ids, _localKey, SessionSource);
-                added = d.Item1;
-                removed = d.Item2;
+                added = d.added;
+                removed = d.removed;
 
                 foreach (string g in removed) RemoveLocked(g, closing);
             }
