@@ -243,6 +243,7 @@ public class ModTests
         try
         {
             Assert.True(ModHost.Mod.SetTalkKey("Backquote"));
+            if (GameWorld.Browser.IsOpen) GameWorld.Browser.Close(true);   // the Esc menu alone, no lobby screen
             GameWorld.OpenEscMenu();
             ModHost.Click("`");                  // the talk key's button: listening
             NativeControl.Press(0x78);           // F9
@@ -268,6 +269,7 @@ public class ModTests
     [Fact]
     public void TheKeyPressThatPicksTheToggleKeyTogglesNothing()
     {
+        if (GameWorld.Browser.IsOpen) GameWorld.Browser.Close(true);   // the Esc menu alone, no lobby screen
         GameWorld.OpenEscMenu();
         try
         {
