@@ -75,8 +75,9 @@ internal static partial class BrowserUi
             _liveAsked = true;
             _liveAskedAt = Time.unscaledTime;
         }
-        catch
+        catch (Exception ex)
         {
+            MelonLogger.Warning("[browser] refresh: " + ex.Message);
         }
     }
 
@@ -698,6 +699,7 @@ internal static partial class BrowserUi
 
         if (_sheen == null || _sheenW != w || _sheenH != h)
         {
+            if (_sheen != null) UnityEngine.Object.Destroy(_sheen);
             _sheen = NewTex(w, h);
             _sheenW = w;
             _sheenH = h;

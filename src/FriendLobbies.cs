@@ -103,6 +103,7 @@ namespace V2T
             if (_friends.Count == 0)
             {
                 _byEpicId = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                _byTail = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 Known = true;   // "nobody has an account" is a real answer
                 MelonLogger.Msg("[browser] Steam lists no friends");
                 return;

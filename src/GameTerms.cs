@@ -587,7 +587,7 @@ static class GameTerms
             {
                 var heard = candidate.Replace('-', ' ').ToLowerInvariant();
                 var target = t.Suggest.ToLowerInvariant() + (plural ? "s" : "");
-                if (heard == target || (heard.Replace(" ", "") == target.Replace(" ", "")
+                if (heard == target || (heard.Replace(" ", "") == target
                     && candidate.IndexOf(' ') < 0))
                     return "";
                 return t.Suggest + (plural ? "s" : "");

@@ -281,7 +281,9 @@ internal static class PlayerLevels
     public static bool TryColour(string name, out Color colour)
     {
         colour = Fallback;
-        return !string.IsNullOrWhiteSpace(name) && ColourByName.TryGetValue(name.Trim(), out colour);
+        if (string.IsNullOrWhiteSpace(name) || !ColourByName.TryGetValue(name.Trim(), out var known)) return false;
+        colour = known;
+        return true;
     }
 
     /// <summary>The longest known name the text starts with: its length and its colour, and false when no
@@ -465,9 +467,9 @@ internal static class PlayerLevels
             var scale = new Vector2(rect.width / tex.width, rect.height / tex.height);
             var offset = new Vector2(rect.x / tex.width, rect.y / tex.height);
             crop = RenderTexture.GetTemporary(side, side, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default);
+            prev = RenderTexture.active;
             UnityEngine.Graphics.Blit(tex, crop, scale, offset);
 
-            prev = RenderTexture.active;
             RenderTexture.active = crop;
             shot = new Texture2D(side, side, TextureFormat.RGBA32, false) { hideFlags = UnityEngine.HideFlags.HideAndDontSave };
             shot.ReadPixels(new Rect(0, 0, side, side), 0, 0, false);

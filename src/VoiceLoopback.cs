@@ -83,8 +83,8 @@ namespace V2T
         public void SetPassing(bool on)
         {
             if (on == _passing) return;
-            _passing = on;
             if (on) { _phase = 0; _havePrev = false; }     // fresh resampler state on every open
+            _passing = on;
         }
 
         private void OnData(object sender, NAudio.Wave.WaveInEventArgs e)

@@ -276,11 +276,10 @@ namespace V2T
             if (!_playback.Start((int)VoiceCodec.SampleRate, _latencyMs.Value, _jitterMs.Value, _useWasapi.Value, wavPath))
                 return Waiting("an audio output device");
             _playback.Volume = _volume.Value;
-            _initialised = true;
 
             // One stage per file, so the raw audio can be compared against itself
             // processed rather than against a mixture of several streams.
-            if (_diagWav.Value)
+            if (_diagWav.Value && _wavRaw == null)
             {
                 string dir = MelonEnvironment.UserDataDirectory;
                 string tag = ((_loopMode.Value ?? "off").Trim().ToLowerInvariant() == "off" ? "live" : (_loopMode.Value ?? "off").Trim().ToLowerInvariant());
@@ -295,6 +294,7 @@ namespace V2T
             }
             else if (mode == "codec") MelonLogger.Warning("[voice] LOOPBACK: codec - through Steam, but not the network");
             else if (mode == "network") MelonLogger.Warning("[voice] LOOPBACK: network - full path through EOS");
+            _initialised = true;
 
             MelonLogger.Msg("[voice] ready");
             MelonLogger.Msg("[voice] chain: "

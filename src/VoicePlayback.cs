@@ -149,9 +149,9 @@ namespace V2T
 
                     // Shared mode, so the device stays available to the rest of the system.
                     var w = new WasapiOut(device, AudioClientShareMode.Shared, true, latencyMs);
+                    _out = w;
                     w.Init(feed);
                     w.PlaybackStopped += OnOutputStopped;
-                    _out = w;
                     _outId = device.ID;
                     OutputName = device.FriendlyName ?? "";
                     return "WASAPI " + latencyMs + " ms -> " + device.FriendlyName + " @ " + mix.SampleRate + " Hz";
