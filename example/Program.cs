@@ -307,7 +307,7 @@ internal static class Program
         bool reached = down ? NativeControl.Press(vk) : NativeControl.Release(vk);
         if (!reached) Console.WriteLine("  (a keyboard hook kept it from the game)");
         else if (down) GameWorld.Key(name);
-        if (down && Enum.TryParse(name == "Enter" ? "Return" : name, out KeyCode code))
+        if (reached && down && Enum.TryParse(name == "Enter" ? "Return" : name, out KeyCode code))
             Pending.Enqueue(new Event { type = EventType.KeyDown, keyCode = code, mousePosition = _mouse });
         Run(1);
     }
